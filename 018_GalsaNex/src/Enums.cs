@@ -6,6 +6,7 @@ public enum AgeReference
     ExhaustAge,
 }
 
+#if ENUMS_DUPLICATE // AirSeedOrigin stands in its own file; that copy is built
 public enum AirSeedOrigin
 {
     Centre,
@@ -13,7 +14,9 @@ public enum AirSeedOrigin
     User,
     Unverified,
 }
+#endif
 
+#if ENUMS_DUPLICATE // AnnualPeriod stands in its own file; that copy is built
 public enum AnnualPeriod
 {
     Year,
@@ -34,6 +37,7 @@ public enum AnnualPeriod
     November,
     December,
 }
+#endif
 
 public enum Ashrae55Outcome
 {
@@ -63,6 +67,7 @@ public enum ChtBoundaryKind
     Convective,
 }
 
+#if ENUMS_DUPLICATE // ChtFace stands in its own file; that copy is built
 public enum ChtFace
 {
     MinX,
@@ -72,6 +77,7 @@ public enum ChtFace
     MinZ,
     MaxZ,
 }
+#endif
 
 public enum ClimateSource
 {
@@ -148,11 +154,13 @@ public enum InterpolationScheme
     cellPatchConstrained,
 }
 
+#if ENUMS_DUPLICATE // LandCoverColorMode stands in its own file; that copy is built
 public enum LandCoverColorMode
 {
     LandUse,
     Roughness,
 }
+#endif
 
 public enum LandCoverFamily
 {
@@ -259,6 +267,7 @@ public enum ReplayKind
     NeedsSolverModule,
 }
 
+#if ENUMS_DUPLICATE // SettleVerdict stands in its own file; that copy is built
 public enum SettleVerdict
 {
     Insufficient,
@@ -266,6 +275,7 @@ public enum SettleVerdict
     Drifting,
     NotApplicable,
 }
+#endif
 
 public enum SolarSampleAt
 {
@@ -347,11 +357,13 @@ public enum WeatherSeriesKind
     TextItem,
 }
 
+#if ENUMS_DUPLICATE // WindAuthority stands in its own file; that copy is built
 public enum WindAuthority
 {
     None,
     CityOfLondon2019,
 }
+#endif
 
 public enum WindComfortMetric
 {

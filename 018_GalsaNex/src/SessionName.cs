@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 namespace GalsaNex; // shared through GlobalUsings
 
 /// <summary>

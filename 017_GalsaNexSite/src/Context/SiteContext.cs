@@ -359,7 +359,7 @@ public static class SiteContext
                     for (int i = 0; i < request.Directions.Count; i++)
                     {
                         z0[i] = Roughness.UpstreamRoughness
-                            .Sector(raster, terrainRadius, request.Directions[i]).Z0LogMean;
+                            .Sector(raster, terrainRadius, request.Directions[i]).Z0;
                     }
                     // A copy is taken, so the report does not share the list returned in the
                     // result.

@@ -73,6 +73,7 @@ public sealed class SiteContextSources
                         "gba-lod1", b.Source))
                     .ToList(),
                 "GlobalBuildingAtlas LoD1 (TUM, CC BY-NC 4.0), tile " + Gba.TileFor(frame.Lat, frame.Lon),
+                Timestamp: null,
                 Notes: ["GBA heights are PREDICTED by a model (RMSE 1.5-8.9 m), not measured"]);
             return Task.FromResult(set);
         };

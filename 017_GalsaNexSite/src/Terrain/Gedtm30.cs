@@ -17,7 +17,7 @@ public static class Gedtm30
     {
         // Only the default source reads from the public bucket. Tests can pass their own range
         // source.
-        source ??= new HttpRangeSource(Url, concurrency: 4);
+        source ??= new HttpRangeSource(Url);
         using var tiff = await GeoTiff.OpenAsync(source, ct).ConfigureAwait(false);
         var (minX, minY, maxX, maxY) = site.Bounds(halfM);
         var z = await Resample.BilinearAsync(tiff, minX, minY, maxX, maxY, n, n, ct).ConfigureAwait(false);

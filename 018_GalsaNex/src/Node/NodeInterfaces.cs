@@ -16,6 +16,7 @@ public interface IYieldingCaseRunner
     void RequestYield(string caseId);
 }
 
+#if CONSOLE_MODE_DUPLICATE // IConsoleModeApi stands, documented, in ConsoleModeApi.cs; that copy is built
 /// <summary>Reads and writes the console's input mode.</summary>
 public interface IConsoleModeApi
 {
@@ -25,6 +26,8 @@ public interface IConsoleModeApi
 
     bool TrySetMode(uint mode, out string error);
 }
+
+#endif
 
 /// <summary>Asks the system to keep the machine awake, or lets it sleep again.</summary>
 public interface IExecutionState
