@@ -231,3 +231,7 @@ public sealed class OverpassOptions
     /// <summary>Back-off jitter in [0, 1).</summary>
     public Func<double> NextJitter { get; init; } = static () => Random.Shared.NextDouble();
 }
+
+public sealed class OverpassClient
+{
+}

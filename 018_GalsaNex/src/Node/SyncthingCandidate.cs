@@ -1,0 +1,5 @@
+namespace GalsaNex.Node;
+
+public sealed class SyncthingCandidate
+{
+}

@@ -1,0 +1,5 @@
+namespace GalsaNex.Remote;
+
+public sealed class RemoteTarget
+{
+}

@@ -1,0 +1,9 @@
+namespace GalsaNex.Share;
+
+public sealed class PdfDocument
+{
+}
+
+public sealed class PdfCanvas
+{
+}

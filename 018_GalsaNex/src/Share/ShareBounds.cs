@@ -1,0 +1,5 @@
+namespace GalsaNex.Share;
+
+public readonly struct ShareBounds
+{
+}

@@ -1,0 +1,5 @@
+namespace GalsaNex;
+
+public class Weather
+{
+}
