@@ -110,6 +110,38 @@ namespace Pelnovex
     }
 
     [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+    internal sealed class PelnovexAddedObjectResult
+    {
+        public string InstanceId { get; set; }
+        public string ComponentId { get; set; }
+        public string Name { get; set; }
+        public float X { get; set; }
+        public float Y { get; set; }
+        public List<Core.PelnovexCanvasParam> Inputs { get; set; } = new List<Core.PelnovexCanvasParam>();
+        public List<Core.PelnovexCanvasParam> Outputs { get; set; } = new List<Core.PelnovexCanvasParam>();
+        public List<string> Warnings { get; set; } = new List<string>();
+        public List<string> Errors { get; set; } = new List<string>();
+    }
+
+    [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+    internal sealed class PelnovexPersistentValueResult
+    {
+        public string TargetObjectId { get; set; }
+        public string Name { get; set; }
+        public string ValueType { get; set; }
+        public string Value { get; set; }
+    }
+
+    [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+    internal sealed class PelnovexSelectionResult
+    {
+        public string TargetObjectId { get; set; }
+        public string Name { get; set; }
+        public List<string> Selected { get; set; } = new List<string>();
+        public List<string> Options { get; set; } = new List<string>();
+    }
+
+    [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
     internal sealed class PelnovexModifierResult
     {
         public string TargetObjectId { get; set; }

@@ -4,6 +4,7 @@ public static class PelnovexTemplateRepository
 {
     public const string Owner = "GalreDor-Dev";
     public const string Name = "GalreDor-Templates";
+    public const string Repository = Owner + "/" + Name;
 
     [Obsolete("Internal template access now uses an authenticated Hugging Face session.")]
     public const string ShowInternalTemplatesSettingKey = "GalreDor.Templates.ShowInternal";

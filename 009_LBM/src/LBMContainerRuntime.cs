@@ -168,7 +168,7 @@ public static class LBMContainerRuntime
         int? cpuLimit = null,
         int? ompThreads = null)
     {
-        if (kind == LBMRuntimeKind.None)
+        if (kind == LBMRuntimeKind.Auto)
             throw new ArgumentException("Resolve the runtime before building arguments.", nameof(kind));
         if (string.IsNullOrWhiteSpace(caseDirectory))
             throw new ArgumentException("Case directory is required.", nameof(caseDirectory));

@@ -2,6 +2,9 @@ using System.Text.Json;
 
 namespace LBM;
 
+// Repeat of LBMGpuSupport.cs, kept out of the build: that copy makes Unknown the default (0),
+// which the results below that set no Support (daemon silent, podman, unparseable info) mean.
+#if LBM_GPU_SUPPORT_REPEAT
 /// <summary>
 /// How likely the container daemon is to launch a GPU container, as judged from its <c>info</c> output.
 /// </summary>
@@ -16,6 +19,7 @@ public enum LBMGpuSupport
     /// <summary>No NVIDIA runtime in the daemon — the GPU image would fail to launch.</summary>
     Unlikely,
 }
+#endif
 
 public sealed class LBMGpuPreflightResult
 {

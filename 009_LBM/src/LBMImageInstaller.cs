@@ -26,7 +26,7 @@ public static class LBMImageInstaller
 
         // `image inspect` exits 0 only when the named image exists locally; "{{.Id}}" keeps output tiny.
         var r = LBMProcess.RunCaptured(resolved.Value.Executable,
-            new[] { "image", "inspect", LBMContainers.Image, "--format", "{{.Id}}" }, timeoutMs: 15000);
+            new[] { "image", "inspect", LBMContainerRuntime.DefaultImage, "--format", "{{.Id}}" }, timeoutMs: 15000);
         return r.ExitCode == 0; // unreachable daemon => false, not an exception
     }
 
@@ -48,15 +48,15 @@ public static class LBMImageInstaller
                    + LBMNativeInstaller.Install(forceCpu: false, ct);
         }
 
-        string output = PullImage(resolved.Value.Executable, LBMContainers.Image);
+        string output = PullImage(resolved.Value.Executable, LBMContainerRuntime.DefaultImage);
         // The CUDA image is pulled only when nvidia-smi succeeds on this host.
         if (HasNvidiaGpu())
         {
-            output += PullImage(resolved.Value.Executable, LBMContainers.GpuImage);
+            output += PullImage(resolved.Value.Executable, LBMContainerRuntime.DefaultGpuImage);
         }
         else
         {
-            output += "No NVIDIA GPU detected — skipped the CUDA image (" + LBMContainers.GpuImage + ")." + "\n";
+            output += "No NVIDIA GPU detected — skipped the CUDA image (" + LBMContainerRuntime.DefaultGpuImage + ")." + "\n";
         }
 
         return output;

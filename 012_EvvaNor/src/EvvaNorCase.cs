@@ -633,9 +633,8 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
         {
             check.Add($"checkMesh -region {TerrainRegion.Name} 2>&1 | tee -a checkMesh_{TerrainRegion.Name}.txt");
         }
-        // Interactive scripts mark completion as not successful, while headless ones mark it as
-        // successful.
-        check.Add(ScriptConventions.DoneLine(OpenFoamEngine.BlueCFD, "MESHING", success: !interactive));
+        // Interactive scripts pause after the done line; headless ones do not.
+        check.Add(ScriptConventions.DoneLine(OpenFoamEngine.BlueCFD, "MESHING", headless: !interactive));
         cmds.AddRange(check);
 
         return cmds;
@@ -767,7 +766,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             cmds.AddRange(step.Commands);
         }
 
-        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.BlueCFD, "SIMULATION", success: !interactive));
+        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.BlueCFD, "SIMULATION", headless: !interactive));
         return cmds;
     }
 
@@ -832,7 +831,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             commands.AddRange(step.Commands);
         }
 
-        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "MESHING", success: false));
+        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "MESHING", headless: false));
         log.AppendLine(Container.RunInteractive(ctx, commands, "Meshing.sh"));
         return log.ToString();
     }
@@ -930,7 +929,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
         }
 
         // success is false so that the interactive window stays open after the combined run.
-        cmds.Add(ScriptConventions.DoneLine(Engine, "MESHING + SIMULATION", success: false));
+        cmds.Add(ScriptConventions.DoneLine(Engine, "MESHING + SIMULATION", headless: false));
         return cmds;
     }
 
@@ -945,7 +944,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             commands.AddRange(step.Commands);
         }
 
-        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "SIMULATION", success: false));
+        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "SIMULATION", headless: false));
         return Container.RunInteractive(ctx, commands, "Running.sh");
     }
 
@@ -966,7 +965,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             cmds.AddRange(step.Commands);
         }
 
-        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.WSL, "MESHING", success: !interactive));
+        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.WSL, "MESHING", headless: !interactive));
         return cmds;
     }
 
@@ -1031,7 +1030,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             cmds.AddRange(step.Commands);
         }
 
-        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.WSL, "SIMULATION", success: !interactive));
+        cmds.Add(ScriptConventions.DoneLine(OpenFoamEngine.WSL, "SIMULATION", headless: !interactive));
         return cmds;
     }
 

@@ -87,8 +87,8 @@ public static class DavenportRoughness
                         System.Math.Log10(o.RoughnessLength / 0.0001),
                         o.RoughnessLength.ToString("0.####",
                             System.Globalization.CultureInfo.InvariantCulture) + " m",
-                        Active: ReferenceEquals(o, c))).ToList(),
-                    ReadoutYFraction: 4.5)))
+                        Highlight: ReferenceEquals(o, c))).ToList(),
+                    BarMax: 4.5)))
             .ToList();
 
         /// <summary>

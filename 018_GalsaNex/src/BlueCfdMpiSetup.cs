@@ -816,7 +816,7 @@ public static class BlueCfdMpiSetup
     {
         /// <summary>True only when a runtime was found and its <c>mpiexec.exe</c> is x64 (AMD64).</summary>
         public bool RuntimeOk => Runtime != null
-            && RuntimeMachine == (ushort)MsMpiRedist.Machine.Amd64;
+            && RuntimeMachine == MsMpiRedist.MachineAmd64;
 
         /// <summary>
         /// True when any MS-MPI-* folder holds a libPstream.dll, whether built here or elsewhere.

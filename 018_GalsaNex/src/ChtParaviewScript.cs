@@ -40,8 +40,8 @@ public static class ChtParaviewScript
         views ??= AxisViews;
         var sb = new StringBuilder();
         sb.AppendLine("from paraview.simple import *");
-        sb.AppendVtkWarningSilencer(messageLogPath);
-        sb.AppendRegionSelector();
+        ParaviewScriptFragments.AppendVtkWarningSilencer(sb, messageLogPath);
+        ParaviewScriptFragments.AppendRegionSelector(sb);
         sb.AppendLine();
         sb.AppendLine("# Any host API this script reaches for and misses lands here instead of a");
         sb.AppendLine("# silent no-op; the real-pvpython E2E asserts the list stays empty.");
@@ -66,7 +66,7 @@ public static class ChtParaviewScript
         sb.AppendLine("reader.UpdatePipeline()");
         sb.AppendLine();
         sb.AppendLine("view = GetActiveViewOrCreate('RenderView')");
-        sb.AppendDepthPeelingOff(usePoints: false);
+        ParaviewScriptFragments.AppendDepthPeelingOff(sb, false);
         sb.AppendLine($"view.ViewSize = [{width}, {height}]");
         sb.AppendLine();
         sb.AppendLine("display = Show(reader, view)");

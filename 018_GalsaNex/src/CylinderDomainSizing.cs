@@ -142,15 +142,15 @@ public static class CylinderDomainSizing
 
         // A cylinder whose automatic height was grown by the terrain has its sides switched.
         return new CylinderSizing(
-            FloorZ: floorZ,
+            Floor: floorZ,
             Height: height,
-            OuterCylinderRadius: outer,
-            InnerCylinderRadius: inner,
-            CyclicVertexCount: vertex,
-            TerrainLowestZ: observed?.LowestZ,
-            TerrainHighestZ: observed?.HighestZ,
-            UsedExplicitHeight: terrainFreeHeight,
-            NeedsSideSwitching: !terrainFreeHeight && stillGrowing);
+            Radius: outer,
+            SizeInnerR: inner,
+            DivsRadial: vertex,
+            TerrainMinInside: observed?.LowestZ,
+            TerrainMaxInside: observed?.HighestZ,
+            HeightIsExplicit: terrainFreeHeight,
+            TopRaisedForTerrain: !terrainFreeHeight && stillGrowing);
     }
 
     /// <summary>Where the cylinder's floor and top go, given what is known of the

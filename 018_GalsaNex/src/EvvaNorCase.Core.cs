@@ -21,7 +21,7 @@ namespace GalsaNex
             reason = string.Empty;
             // Only the blueCFD engine is checked; every other engine passes without looking at
             // binaries.
-            if (engine != OpenFoamEngine.BlueCfd)
+            if (engine != OpenFoamEngine.BlueCFD)
                 return true;
             string binDir = UmfInstallConfig.BlueCfdOfUserBinDir;
             if (UmfBlueCfdBinaries.Present(binDir, out IReadOnlyList<string> missing))

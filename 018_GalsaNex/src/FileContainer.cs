@@ -60,7 +60,7 @@ namespace GalsaNex
         {
             List<string> keys = new List<string>();
             List<string> scrap = new List<string>();
-            Util.ExtractKeyValuesNew(Foamonary, keys, scrap);
+            Util.ExtractKeyValuesNew(Foamonary, keys, scrap, "");
             return keys;
         }
 
@@ -68,14 +68,14 @@ namespace GalsaNex
         {
             List<string> scrap = new List<string>();
             List<string> values = new List<string>();
-            Util.ExtractKeyValuesNew(Foamonary, scrap, values);
+            Util.ExtractKeyValuesNew(Foamonary, scrap, values, "");
             return values;
         }
 
         public virtual string GetRawContent()
         {
             StringBuilder sb = new StringBuilder();
-            Util.PrintOFDictionaryNew(Foamonary, 0, addSemis: false, ref sb);
+            Util.PrintOFDictionaryNew(Foamonary, 0, printAll: false, ref sb);
             return sb.ToString();
         }
 
@@ -319,7 +319,7 @@ namespace GalsaNex
         {
             List<string> keys = new List<string>();
             List<string> scrap = new List<string>();
-            Util.ExtractKeyValuesNew(Foamonary.GetFoamonary(" "), keys, scrap);
+            Util.ExtractKeyValuesNew(Foamonary.GetFoamonary(" "), keys, scrap, "");
             return keys;
         }
 
@@ -327,14 +327,14 @@ namespace GalsaNex
         {
             List<string> scrap = new List<string>();
             List<string> values = new List<string>();
-            Util.ExtractKeyValuesNew(Foamonary.GetFoamonary(" "), scrap, values);
+            Util.ExtractKeyValuesNew(Foamonary.GetFoamonary(" "), scrap, values, "");
             return values;
         }
 
         public override string GetRawContent()
         {
             StringBuilder sb = new StringBuilder();
-            Util.PrintOFDictionaryNew(Foamonary, 0, addSemis: false, ref sb, false);
+            Util.PrintOFDictionaryNew(Foamonary, 0, printAll: false, ref sb, false);
             return sb.ToString();
         }
 

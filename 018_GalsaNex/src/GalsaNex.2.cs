@@ -135,7 +135,7 @@ public static partial class WindComfortAssessment
         if (mean is null) return 0;
         var one = new[] { row };
         Span<int> count = stackalloc int[1], depth = stackalloc int[1];
-        bool needsGust = row.Reference != WindComfortReference.MeanSpeed;
+        bool needsGust = row.Reference != SpeedReference.HourlyMean;
         if (needsGust && gust is null)
             throw new ArgumentException($"Class {row.ClassLetter} tests a gust-derived speed, but no gust series was supplied.");
         if (hours is null)

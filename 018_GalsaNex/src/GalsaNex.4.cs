@@ -418,8 +418,8 @@ public static class LandCoverSurfaces
                 var surface = Tag("surface");
                 // The unpaved list is checked before the grass list; a surface outside both counts
                 // as paved, and so does a missing one.
-                family = surface is not null && UnpavedSurfaces.Contains(surface) ? LandCoverFamily.Unpaved
-                       : surface is not null && GrassSurfaces.Contains(surface) ? LandCoverFamily.Grass
+                family = surface is not null && UnpavedSurfaces.Contains(surface) ? LandCoverFamily.BareSoil
+                       : surface is not null && GrassSurfaces.Contains(surface) ? LandCoverFamily.GrassPark
                        : LandCoverFamily.Paved;
                 return true;
             }
@@ -489,14 +489,14 @@ public static class LandCoverSurfaces
     internal static readonly IReadOnlyList<string> ExcludedParkingKinds =
         new[] { "multi-storey", "underground", "rooftop", "carports", "garage_boxes" };
 
-    /// <summary>Parking surfaces whose family is <see cref="LandCoverFamily.Unpaved"/>.</summary>
+    /// <summary>Parking surfaces whose family is <see cref="LandCoverFamily.BareSoil"/>.</summary>
     internal static readonly IReadOnlyCollection<string> UnpavedSurfaces = new HashSet<string>(StringComparer.Ordinal)
     {
         "unpaved", "gravel", "fine_gravel", "compacted", "dirt", "earth", "ground", "mud",
         "sand", "pebblestone", "woodchips",
     };
 
-    /// <summary>Parking surfaces whose family is <see cref="LandCoverFamily.Grass"/>.</summary>
+    /// <summary>Parking surfaces whose family is <see cref="LandCoverFamily.GrassPark"/>.</summary>
     internal static readonly IReadOnlyCollection<string> GrassSurfaces =
         new HashSet<string>(StringComparer.Ordinal) { "grass", "grass_paver" };
 }

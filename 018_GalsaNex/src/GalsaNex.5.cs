@@ -167,7 +167,7 @@ public sealed record VentilationAssessment(double RoomVolumeM3, double SupplyFlo
         // The tag is appended only for the ventilation-referenced basis, and the indices are left
         // unchanged. The tag marks that these readings come out high, so they should not be
         // compared bare with other rows.
-        if (age.Reference == AgeMeetingTimeBasis.VentilationReferenced)
+        if (age.Reference == AgeReference.NominalTimeConstant)
             text += " (V/Q-referenced — reads high)";
         return text;
     }

@@ -106,7 +106,7 @@ namespace GalsaNex
                 // Non-compliant rather than competing with it.
                 var verdict = vAdj > 0.2 ? Ashrae55Outcome.ElevatedAirSpeed
                     : Math.Abs(fanger.Pmv) <= 0.5 && (tempDrPct is null || tempDrPct.Value <= 5) ? Ashrae55Outcome.Compliant
-                    : Ashrae55Outcome.NonCompliant;
+                    : Ashrae55Outcome.NotCompliant;
                 result.Add(new IndoorComfortPoint(fanger.Pmv, fanger.Ppd,
                     LocalDiscomfort.OperativeTemperatureIso(p.AirTempC, p.MeanRadiantTempC, p.AirSpeed), vAdj,
                     ti, tiConservative, dr, vertK, tempPmv, tempDrPct, tdb, adpi, iso, en, verdict,

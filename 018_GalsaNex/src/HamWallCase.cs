@@ -51,13 +51,13 @@ public sealed class HamWallCase : IRunnableCase, IEngineConfiguredCase, IUserExt
 
     /// <summary>The exterior surface climate (at x = 0).</summary>
     public HamClimate Outside { get; init; } = new(
-        Temperature: 273.15, Pressure: 488.44, RelativeHumidity: 25,
-        RainFlux: 1.8382e-7, RainHeat: 0, Albedo: 0, ReferenceTemperature: 283.15);
+        TemperatureK: 273.15, VapourPressure: 488.44, HeatTransferCoeff: 25,
+        VapourTransferCoeff: 1.8382e-7, RainFlux: 0, Radiation: 0, RainTemperatureK: 283.15);
 
     /// <summary>The interior surface climate (at x = L).</summary>
     public HamClimate Inside { get; init; } = new(
-        Temperature: 293.15, Pressure: 1402.7, RelativeHumidity: 8,
-        RainFlux: 5.8823e-8, RainHeat: 0, Albedo: 0, ReferenceTemperature: 283.15);
+        TemperatureK: 293.15, VapourPressure: 1402.7, HeatTransferCoeff: 8,
+        VapourTransferCoeff: 5.8823e-8, RainFlux: 0, Radiation: 0, RainTemperatureK: 283.15);
 
     /// <summary>Initial state of the whole wall.</summary>
     public double InitialTemperatureK { get; init; } = 298.15;
@@ -572,24 +572,24 @@ solvers
     public static HamWallCase HamstadBenchmark4(string name, string workDir)
     {
         var o = new HamClimate(
-            Temperature: 283.15, Pressure: 1150, RelativeHumidity: 25,
-            RainFlux: 2.0e-7, RainHeat: 0, Albedo: 0, ReferenceTemperature: 283.15)
+            TemperatureK: 283.15, VapourPressure: 1150, HeatTransferCoeff: 25,
+            VapourTransferCoeff: 2.0e-7, RainFlux: 0, Radiation: 0, RainTemperatureK: 283.15)
         {
-            TemperatureSchedule = HamSchedule.Staircase(120, 3600.0,
+            TemperatureSchedule = HamSchedule.Staircase(120, 3600.0, [
                 (0, 283.15), (6, 271.15), (22, 283.15), (72, 323.15), (78, 283.15),
-                (88, 323.15), (95, 283.15), (98, 323.15), (106, 283.15)),
-            RainFluxSchedule = HamSchedule.Staircase(120, 3600.0,
+                (88, 323.15), (95, 283.15), (98, 323.15), (106, 283.15)]),
+            RainFluxSchedule = HamSchedule.Staircase(120, 3600.0, [
                 (0, 0.0), (49, 5e-4), (55, 0), (62, 7e-4), (66, 0), (84, 5e-4), (88, 0),
-                (95, 8e-4), (98, 0), (106, 5e-4), (110, 0)),
+                (95, 8e-4), (98, 0), (106, 5e-4), (110, 0)]),
         };
         var i = new HamClimate(
-            Temperature: 293.15, Pressure: 1085, RelativeHumidity: 8,
-            RainFlux: 3.0e-8, RainHeat: 0, Albedo: 0, ReferenceTemperature: 283.15)
+            TemperatureK: 293.15, VapourPressure: 1085, HeatTransferCoeff: 8,
+            VapourTransferCoeff: 3.0e-8, RainFlux: 0, Radiation: 0, RainTemperatureK: 283.15)
         {
-            VapourPressureSchedule = HamSchedule.Staircase(120, 3600.0,
+            VapourPressureSchedule = HamSchedule.Staircase(120, 3600.0, [
                 (0, 1085), (1, 1235), (2, 1385), (3, 1535), (4, 1685), (5, 1835), (6, 1985),
                 (7, 2135), (8, 2285), (40, 2135), (41, 1985), (42, 1835), (43, 1685),
-                (44, 1535), (45, 1385), (46, 1235), (47, 1085), (48, 935)),
+                (44, 1535), (45, 1385), (46, 1235), (47, 1085), (48, 935)]),
         };
         // 120 hours, written every hour.
         return new HamWallCase(name, workDir)

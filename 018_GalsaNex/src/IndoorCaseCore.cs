@@ -205,7 +205,7 @@ public class IndoorCaseCore : Case, IRunnableCase, IEngineConfiguredCase, IProbe
             locationInMesh);
         // A seed outside the main air volume is only a warning when it was searched for, not
         // supplied.
-        ModLogs.AppendLine(Seed.InMainAir || Seed.Origin == AirSeedOrigin.Supplied
+        ModLogs.AppendLine(Seed.InMainAir || Seed.Origin == AirSeedOrigin.User
             ? Seed.Description
             : "WARNING: " + Seed.Description);
 
@@ -459,13 +459,13 @@ public class IndoorCaseCore : Case, IRunnableCase, IEngineConfiguredCase, IProbe
     protected override string ParaviewFileName => "Indoor.foam";
 
     /// <summary>
-    /// Every surface that passed through a repair here, with what was found. Empty under GeometryRepairMode.Never.
+    /// Every surface that passed through a repair here, with what was found. Empty under GeometryRepairMode.Off.
     /// </summary>
     public IReadOnlyList<SurfaceRepairOutcome> GeometryRepairs => _geometryRepairs;
 
     private STLMesh? RepairSurface(string name, STLMesh? mesh, GeometryRepairMode mode)
     {
-        if (mode == GeometryRepairMode.Never || mesh == null || mesh.Faces.Count == 0) return mesh;
+        if (mode == GeometryRepairMode.Off || mesh == null || mesh.Faces.Count == 0) return mesh;
         // Repair runs in Safe mode whatever non-Never mode was passed, with consistent orientation
         // and zero tolerance.
         var outcome = SurfaceRepairPass.Apply(name, mesh, GeometryRepairMode.Safe,
@@ -1182,8 +1182,8 @@ public class IndoorCaseCore : Case, IRunnableCase, IEngineConfiguredCase, IProbe
     /// </summary>
     private void AddAgeOfAir()
     {
-        var field = AgeOfAirFunctionObject.Field;
-        var schemesKey = AgeOfAirFunctionObject.SchemesKey;
+        var field = AgeOfAirFunctionObject.FieldName;
+        var schemesKey = AgeOfAirFunctionObject.SchemesField;
 
         if (!IsThermal)
         {
@@ -1250,7 +1250,7 @@ public class IndoorCaseCore : Case, IRunnableCase, IEngineConfiguredCase, IProbe
         get
         {
             var f = new List<string>();
-            if (AgeOfAir) f.Add(AgeOfAirFunctionObject.Field);
+            if (AgeOfAir) f.Add(AgeOfAirFunctionObject.FieldName);
             foreach (var field in DistinctScalarFields())
                 if (field != "T") f.Add(field);
             return f;
@@ -1293,7 +1293,7 @@ public class IndoorCaseCore : Case, IRunnableCase, IEngineConfiguredCase, IProbe
         {
             // age is averaged by the flux phi; every tracer by the flux that carries it.
             e = new Entry(fo, new EntryKey("functions", ExhaustFunctionObjects.ExhaustAverageFunctionName(field)),
-                ExhaustFunctionObjects.BuildExhaustAverage(field, "outlet", field == AgeOfAirFunctionObject.Field ? "phi" : volumetricFlux));
+                ExhaustFunctionObjects.BuildExhaustAverage(field, "outlet", field == AgeOfAirFunctionObject.FieldName ? "phi" : volumetricFlux));
             ModLogs.AppendLine(e.Modify(this));
         }
         ModLogs.AppendLine($"Added the carried flow (supplyFlow, exhaustFlow, sum of {volumetricFlux}, m3/s) and the flux-weighted exhaust mean of " +

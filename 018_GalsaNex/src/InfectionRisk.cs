@@ -82,7 +82,7 @@ namespace GalsaNex
             if (v > 0 && !double.IsInfinity(v))
                 return v;
             warning = string.Format(CultureInfo.InvariantCulture,
-                "Emitter Volume's last value is {0} — not a zone volume. 0 is an emitter zone that caught no cells (boxToCell selects by cell CENTRE: enlarge the box or refine the mesh); the case writes the meshed volume as " + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral") + ".", v);
+                "Emitter Volume's last value is {0} — not a zone volume. 0 is an emitter zone that caught no cells (boxToCell selects by cell CENTRE: enlarge the box or refine the mesh); the case writes the meshed volume as " + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0) + ".", v);
             return null;
         }
 
@@ -180,7 +180,7 @@ namespace GalsaNex
                     if (emitter is double zv && input.CaseEmitterVolumeM3 is double meshed
                         && meshed > 0 && Math.Abs(zv / meshed - 1.0) > EmitterVolumeMismatchTolerance)
                         Say(AssessmentLevel.Warning, string.Format(ci,
-                            "Emitter Volume {0:G6} m³ is not the case-written meshed zone volume {1:G6} m³ (" + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral") + "; {2:+0.#;-0.#} %): the rate is per m³ of the MESHED zone, so use the case's (the drawn box is not it — boxToCell selects by cell centre).",
+                            "Emitter Volume {0:G6} m³ is not the case-written meshed zone volume {1:G6} m³ (" + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0) + "; {2:+0.#;-0.#} %): the rate is per m³ of the MESHED zone, so use the case's (the drawn box is not it — boxToCell selects by cell centre).",
                             zv, meshed, 100.0 * (zv / meshed - 1.0)));
 
                     // The emitter counts only when both the rate and a usable volume are present.
@@ -192,7 +192,7 @@ namespace GalsaNex
                     bool volumeWired = input.EmitterVolumeM3 is { Count: > 0 };
                     if (input.EmitterRatePerS.HasValue != volumeWired)
                         Say(AssessmentLevel.Warning, input.EmitterRatePerS.HasValue
-                            ? "Emitter Rate is wired but Emitter Volume is not, so the emitter is not used: wire Read Results → " + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral") + " (the meshed zone volume, m³) into it."
+                            ? "Emitter Rate is wired but Emitter Volume is not, so the emitter is not used: wire Read Results → " + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0) + " (the meshed zone volume, m³) into it."
                             : "Emitter Volume is wired but Emitter Rate is not, so the emitter is not used: give the Viral Emitter's specific Injection Rate (1/s).");
 
                     flow = ResolveTracerFlow(input.CarriedFlowM3PerS, outdoorAir, exhaust.HasValue, emitterGiven);
@@ -219,7 +219,7 @@ namespace GalsaNex
                     else if (exhaust is double exhaustOnly)
                         scaling = TracerScaling.FromExhaust(exhaustOnly, flow.FlowLps);
                     else
-                        throw new ArgumentException("The spatial map needs a solved Exhaust Tracer with the Carried Flow (Read Results → " + ExhaustFunctionObjects.ExhaustAverageFunctionName("viral") + ", exhaustFlow), or the Viral Emitter's rate and meshed zone volume (" + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral") + "), to turn the tracer into quanta.");
+                        throw new ArgumentException("The spatial map needs a solved Exhaust Tracer with the Carried Flow (Read Results → " + ExhaustFunctionObjects.ExhaustAverageFunctionName("viral") + ", exhaustFlow), or the Viral Emitter's rate and meshed zone volume (" + ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0) + "), to turn the tracer into quanta.");
 
                     spatial = Spatial(points, scaling, input.Infectors, input.QuantaPerHourPerInfector,
                         input.BreathingRateM3PerHour, input.ExposureHours);
@@ -340,7 +340,7 @@ namespace GalsaNex
         public static string MassBalanceMessage(double ratio, TracerScalingBasis scaledBy, TracerFlow? flow)
         {
             var ci = CultureInfo.InvariantCulture;
-            var volumeName = ExhaustFunctionObjects.EmitterVolumeFunctionName("viral");
+            var volumeName = ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0);
             bool fromCase = flow != null && flow.FromCase;
             var flowName = fromCase ? "Carried Flow" : "Outdoor Air";
             var text = string.Format(ci, "Emitter cross-check {0:0.000}: Exhaust Tracer × {1} is {0:0.000} × the sum of Emitter Rate × Emitter Volume over all Viral Emitters. ", ratio, flowName);

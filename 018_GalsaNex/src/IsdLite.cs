@@ -141,7 +141,7 @@ public static class IsdLite
                 throw new InvalidDataException(string.Create(CultureInfo.InvariantCulture,
                     $"No ISD station within {request.MaxStationDistanceKm:0} km of {request.Latitude:0.###}, " +
                     $"{request.Longitude:0.###} covers at least half of {request.FirstYear}-{request.LastYear}. " +
-                    "Use ERA5, widen the distance or the years."));
+                    $"Use ERA5, widen the distance or the years."));
 
             foreach ((IsdStation s, double km, _) in candidates)
             {

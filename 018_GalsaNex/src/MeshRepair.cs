@@ -42,7 +42,7 @@ public static class MeshRepair
         if (options.RemoveDuplicates) work.RemoveDuplicates();
         // Orientation runs before hole filling, because the fill faces copy the winding of the
         // border edges and need a consistent border.
-        if (options.Orientation != MeshOrientation.None) work.Orient(options.Orientation == MeshOrientation.Outward);
+        if (options.Orientation != MeshOrientation.Keep) work.Orient(options.Orientation == MeshOrientation.Outward);
         // Loops shorter than three vertices cannot be triangulated, and a negative weld tolerance
         // is treated as zero for the flatness test.
         if (options.MaxHoleSize > 0) work.FillHoles(options.MaxHoleSize, System.Math.Max(3, options.MaxHoleEdges), System.Math.Max(options.WeldTolerance, 0d));

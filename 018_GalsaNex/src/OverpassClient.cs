@@ -232,6 +232,257 @@ public sealed class OverpassOptions
     public Func<double> NextJitter { get; init; } = static () => Random.Shared.NextDouble();
 }
 
+/// <summary>
+/// Client of the Overpass API: answers from the file cache while fresh, else asks the endpoints of
+/// <see cref="OverpassOptions.Endpoints"/> in turn, with back-off, one request of this install at a
+/// time, and identical concurrent queries sharing one fetch.
+/// </summary>
 public sealed class OverpassClient
 {
+    /// <summary>
+    /// Setting that replaces the endpoint rotation of <see cref="Shared"/> (one address, or several
+    /// separated by ';'), so the process-wide client can be pointed at a local Overpass.
+    /// </summary>
+    public const string EndpointsVariable = "GALREDOR_OVERPASS_URL";
+
+    static readonly Lazy<OverpassClient> _shared = new(() =>
+        new OverpassClient(Environment.GetEnvironmentVariable(EndpointsVariable) is { Length: > 0 } configured
+            ? new OverpassOptions { Endpoints = configured.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) }
+            : new OverpassOptions()));
+
+    /// <summary>The process-wide client.</summary>
+    public static OverpassClient Shared => _shared.Value;
+
+    readonly OverpassOptions _options;
+    readonly HttpClient _http;
+    // The shared slot: one outbound query of this client at a time.
+    readonly SemaphoreSlim _slot = new(1, 1);
+    readonly Dictionary<string, Task<OverpassResponse>> _running = new();
+    DateTimeOffset _lastRequestUtc = DateTimeOffset.MinValue;
+
+    public OverpassClient(OverpassOptions? options = null)
+    {
+        _options = options ?? new OverpassOptions();
+        Cache = new OverpassCache(_options.CacheDirectory, _options.CacheLifetime, _options.UtcNow,
+            _options.EmptyCacheLifetime);
+        _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        _http.DefaultRequestHeaders.UserAgent.TryParseAdd(_options.UserAgent);
+    }
+
+    public OverpassCache Cache { get; }
+
+    /// <summary>The cached reply to <paramref name="query"/>, or null when there is none (or only a
+    /// stale one and <paramref name="allowStale"/> is false).</summary>
+    public OverpassResponse? TryGetCached(string query, bool allowStale = false, bool emptyIsRoutine = false)
+    {
+        if (!Cache.TryRead(query, out var entry, emptyIsRoutine) || entry is null) return null;
+        if (entry.IsStale && !allowStale) return null;
+        return new OverpassResponse(entry.Json, entry.IsStale ? OverpassSource.StaleCache : OverpassSource.Cache,
+            entry.Path, 0, entry.WrittenUtc, []);
+    }
+
+    /// <summary>
+    /// The reply to <paramref name="query"/>: a fresh cached one unless <paramref name="forceRefresh"/>,
+    /// else fetched and cached. When every attempt fails, a stale cached reply is returned if there is
+    /// one; otherwise <see cref="OverpassException"/> is thrown. Unless <paramref name="emptyIsRoutine"/>,
+    /// an empty reply is checked against a second endpoint before it is believed.
+    /// </summary>
+    public async Task<OverpassResponse> FetchAsync(string query, bool forceRefresh = false,
+        CancellationToken cancellationToken = default, IProgress<OverpassProgress>? progress = null,
+        bool emptyIsRoutine = false)
+    {
+        if (!forceRefresh && TryGetCached(query, false, emptyIsRoutine) is { } cached) return cached;
+
+        Task<OverpassResponse> task;
+        bool joined;
+        lock (_running)
+        {
+            joined = _running.TryGetValue(query, out task!);
+            if (!joined)
+            {
+                task = FetchNetworkAsync(query, cancellationToken, progress, emptyIsRoutine);
+                _running[query] = task;
+            }
+        }
+        if (!joined)
+        {
+            try { return await task.ConfigureAwait(false); }
+            finally { lock (_running) _running.Remove(query); }
+        }
+        var r = await task.WaitAsync(cancellationToken).ConfigureAwait(false);
+        return new OverpassResponse(r.Json, r.Source, r.Endpoint, r.Attempts, r.RetrievedUtc, r.Notes,
+            r.EmptyConfirmed, true);
+    }
+
+    async Task<OverpassResponse> FetchNetworkAsync(string query, CancellationToken ct,
+        IProgress<OverpassProgress>? progress, bool emptyIsRoutine)
+    {
+        var o = _options;
+        DateTimeOffset start = o.UtcNow();
+        DateTimeOffset deadline = start + o.TotalTimeout;
+        int perEndpoint = Math.Max(1, o.MaxAttemptsPerEndpoint);
+        int budget = o.Endpoints.Count * perEndpoint;
+        var notes = new List<string>();
+        int attempts = 0;
+        string? emptyJson = null, emptyEndpoint = null;
+
+        if (_slot.CurrentCount == 0)
+            progress?.Report(new OverpassProgress(attempts + 1, budget, null, o.UtcNow() - start, null, isQueued: true));
+        await _slot.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            string? lastFailure = null;
+            for (int e = 0; e < o.Endpoints.Count; e++)
+            {
+                string endpoint = o.Endpoints[e];
+                string host = new Uri(endpoint).Host;
+                TimeSpan backoff = o.InitialBackoff;
+                for (int a = 0; a < perEndpoint; a++)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    if (o.UtcNow() >= deadline) goto exhausted;
+                    var sinceLast = o.UtcNow() - _lastRequestUtc;
+                    if (sinceLast < o.MinRequestInterval) await o.DelayAsync(o.MinRequestInterval - sinceLast, ct).ConfigureAwait(false);
+
+                    attempts++;
+                    progress?.Report(new OverpassProgress(attempts, budget, host, o.UtcNow() - start, lastFailure));
+                    _lastRequestUtc = o.UtcNow();
+                    TimeSpan? wait = null;
+                    try
+                    {
+                        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                        timeout.CancelAfter(o.RequestTimeout);
+                        using var content = new FormUrlEncodedContent([new KeyValuePair<string, string>("data", query)]);
+                        using var reply = await _http.PostAsync(endpoint, content, timeout.Token).ConfigureAwait(false);
+                        string body = await reply.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
+                        if (reply.IsSuccessStatusCode && body.TrimStart().StartsWith('{') && !HasRuntimeError(body))
+                        {
+                            if (IsEmptyResult(body) && !emptyIsRoutine)
+                            {
+                                // A second endpoint agreeing makes the empty reply authoritative.
+                                if (emptyJson is not null) return Done(body, endpoint, true);
+                                emptyJson = body; emptyEndpoint = endpoint;
+                                notes.Add($"{host}: empty reply; asking another endpoint to confirm.");
+                                break;
+                            }
+                            return Done(body, endpoint, false);
+                        }
+                        lastFailure = reply.IsSuccessStatusCode ? "unusable reply" : $"HTTP {(int)reply.StatusCode}";
+                        notes.Add($"{host}: {lastFailure}");
+                        if (!reply.IsSuccessStatusCode && !IsTransientStatus(reply.StatusCode)) break;
+                        if (reply.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                        {
+                            wait = reply.Headers.RetryAfter?.Delta;
+                            if (o.SlotAwareBackoff) wait = await SlotWaitAsync(endpoint, ct).ConfigureAwait(false) ?? wait;
+                            if (wait > o.MaxRetryAfter) wait = o.MaxRetryAfter;
+                        }
+                    }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                    {
+                        lastFailure = "timed out";
+                        notes.Add($"{host}: {lastFailure}");
+                    }
+                    catch (HttpRequestException ex)
+                    {
+                        lastFailure = ex.Message;
+                        notes.Add($"{host}: {lastFailure}");
+                    }
+
+                    if (a + 1 < perEndpoint)
+                    {
+                        var delay = wait ?? TimeSpan.FromTicks(Math.Min(o.MaxBackoff.Ticks,
+                            (long)(backoff.Ticks * (1 + o.NextJitter()))));
+                        var left = deadline - o.UtcNow();
+                        if (left <= TimeSpan.Zero) goto exhausted;
+                        await o.DelayAsync(delay < left ? delay : left, ct).ConfigureAwait(false);
+                        backoff += backoff;
+                    }
+                }
+            }
+        exhausted:
+            // An empty reply no other endpoint could check is still the best answer there is.
+            if (emptyJson is not null) return Done(emptyJson, emptyEndpoint!, false);
+            if (TryGetCached(query, true, emptyIsRoutine) is { } stale)
+            {
+                notes.Add("Every Overpass attempt failed; the cached reply is used.");
+                return new OverpassResponse(stale.Json, OverpassSource.StaleCache, stale.Endpoint, attempts,
+                    stale.RetrievedUtc, notes);
+            }
+            throw new OverpassException(
+                $"Overpass gave no usable reply after {attempts} attempt(s)" + (lastFailure is null ? "." : $"; last: {lastFailure}."),
+                attempts, notes);
+        }
+        finally
+        {
+            _slot.Release();
+        }
+
+        OverpassResponse Done(string json, string endpoint, bool emptyConfirmed)
+        {
+            Cache.Write(query, json);
+            return new OverpassResponse(json, OverpassSource.Network, endpoint, attempts, o.UtcNow(), notes, emptyConfirmed);
+        }
+    }
+
+    /// <summary>True when the reply is well-formed Overpass JSON whose element list is empty.</summary>
+    public static bool IsEmptyResult(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("elements", out var elements)
+                && elements.ValueKind == JsonValueKind.Array && elements.GetArrayLength() == 0;
+        }
+        catch (Exception) { return false; }
+    }
+
+    /// <summary>The OSM database state a reply states (<c>osm3s.timestamp_osm_base</c>), or null.</summary>
+    public static DateTimeOffset? TryReadDataTimestamp(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("osm3s", out var osm3s) && osm3s.ValueKind == JsonValueKind.Object
+                && osm3s.TryGetProperty("timestamp_osm_base", out var stamp) && stamp.ValueKind == JsonValueKind.String
+                && DateTimeOffset.TryParse(stamp.GetString(), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal, out var utc))
+                return utc.ToUniversalTime();
+        }
+        catch (Exception) { }
+        return null;
+    }
+
+    /// <summary>Statuses worth retrying: timeouts, rate limits and gateway or server overload.</summary>
+    public static bool IsTransientStatus(System.Net.HttpStatusCode status) =>
+        (int)status is 408 or 429 or 500 or 502 or 503 or 504;
+
+    /// <summary>Overpass reports a query it gave up on (timeout, out of memory) as a remark in a 200 reply.</summary>
+    static bool HasRuntimeError(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            return doc.RootElement.TryGetProperty("remark", out var remark) && remark.ValueKind == JsonValueKind.String
+                && remark.GetString()!.Contains("error", StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception) { return true; }
+    }
+
+    /// <summary>The wait the endpoint's status page names before a slot frees up, or null when it names none.</summary>
+    async Task<TimeSpan?> SlotWaitAsync(string endpoint, CancellationToken ct)
+    {
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(_options.StatusTimeout);
+            string statusUrl = endpoint[..(endpoint.LastIndexOf('/') + 1)] + "status";
+            string status = await _http.GetStringAsync(statusUrl, timeout.Token).ConfigureAwait(false);
+            if (status.Contains("slots available now", StringComparison.OrdinalIgnoreCase)) return TimeSpan.Zero;
+            var m = System.Text.RegularExpressions.Regex.Match(status, @"in (\d+) seconds");
+            return m.Success ? TimeSpan.FromSeconds(int.Parse(m.Groups[1].Value)) : null;
+        }
+        catch (Exception) when (!ct.IsCancellationRequested) { return null; }
+    }
 }

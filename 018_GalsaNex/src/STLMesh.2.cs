@@ -442,6 +442,17 @@ namespace GalsaNex
         }
 
         /// <summary>
+        /// Same as WriteDouble and WriteFloat, into a StringBuilder.
+        /// </summary>
+        private static void AppendFormattable<T>(StringBuilder sb, T value, Span<char> buffer) where T : ISpanFormattable
+        {
+            if (value.TryFormat(buffer, out int charsWritten, default, CultureInfo.InvariantCulture))
+                sb.Append(buffer.Slice(0, charsWritten));
+            else
+                sb.Append(value.ToString(null, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
         /// In-memory facet text for callers that need a string rather than a
         /// file. Allocates a StringBuilder sized to about 350 chars per triangle.
         /// </summary>

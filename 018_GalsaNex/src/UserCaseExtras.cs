@@ -128,9 +128,9 @@ namespace GalsaNex
             // here.
             foreach (Address location in snappyDicts ?? System.Array.Empty<Address>())
             {
-                // exactLocation: false lets the lookup accept a container that does not sit at
+                // useFileName: true lets the lookup accept a container that does not sit at
                 // exactly this address.
-                if (!target.TryGetFileContainer(location, out FileContainer fileContainer, out _, exactLocation: false) || fileContainer == null)
+                if (!target.TryGetFileContainer(location, out FileContainer fileContainer, out _, useFileName: true) || fileContainer == null)
                 {
                     log.AppendLine($"FAILED MODIFICATION: snappyHexMeshDict '{location}' was not found.");
                     continue;
@@ -185,7 +185,7 @@ namespace GalsaNex
                 MeshContainer mesh = new MeshContainer(region.StlAddress(), region.Mesh);
                 // An existing surface at that address is replaced in place, so writing again does
                 // not duplicate the file.
-                if (target.TryGetFileContainer(region.StlAddress(), out _, out int existing, exactLocation: false))
+                if (target.TryGetFileContainer(region.StlAddress(), out _, out int existing, useFileName: true))
                     target.ReplaceFileContainer(mesh, existing);
                 else
                     target.AddFileContainer(mesh);
@@ -218,7 +218,7 @@ namespace GalsaNex
 
             foreach (Address location in controlDicts)
             {
-                if (!target.TryGetFileContainer(location, out FileContainer fileContainer, out _, exactLocation: false) || fileContainer == null)
+                if (!target.TryGetFileContainer(location, out FileContainer fileContainer, out _, useFileName: true) || fileContainer == null)
                 {
                     log.AppendLine($"FAILED MODIFICATION: controlDict '{location}' was not found.");
                     continue;
@@ -267,7 +267,7 @@ namespace GalsaNex
 
             // An existing sidecar is replaced as a whole, so objects dropped since the last write
             // disappear from it.
-            if (target.TryGetFileContainer(location2, out _, out int existing, exactLocation: false))
+            if (target.TryGetFileContainer(location2, out _, out int existing, useFileName: true))
                 target.ReplaceFileContainer(container, existing);
             else
                 target.AddFileContainer(container);

@@ -26,7 +26,7 @@ public class VegetationRegion : Region
         this.Setting.AddEntry(new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "1", "sourceInfo", "set"), this.Name));
         this.Setting.AddEntry(new Entry(new Address(TopFolder.system, "air", "topoSetDict"), new EntryKey("actions", "1", "name"), this.Name));
 
-        Foamonary meshsettings = [];
+        Foamonary meshsettings = new();
         meshsettings.AddValue("type", "triSurfaceMesh");
         meshsettings.AddValue("file", $"\"{this.Name}.stl\"");
         this.Setting.AddEntry(new(new Address(TopFolder.system, "snappyHexMeshDict.air"), new EntryKey("geometry", this.Name), meshsettings));

@@ -58,10 +58,10 @@ public sealed record VentilationEffectivenessResult
     /// </summary>
     public double? AirChangesPerHour { get; init; }
 
-    public AgeOfAirIndices Age { get; init; } = new();
-    public ExhaustCheck Check { get; init; } = new();
+    public AgeOfAirIndices Age { get; init; }
+    public ExhaustCheck Check { get; init; }
     public bool Withheld { get; init; }
-    public ContaminantRemovalIndices Removal { get; init; } = new();
+    public ContaminantRemovalIndices Removal { get; init; }
 
     public string Summary { get; init; } = "";
 

@@ -95,11 +95,11 @@ public sealed class WaterSurfaceRegion
         // "R" keeps the doubles round-trippable, e.g. 0.08 stays 0.08.
         static string F(double value) => value.ToString("R", CultureInfo.InvariantCulture);
 
-        Foamist patches = [];
+        Foamist patches = new();
         patches.AddValue(Name);
 
         // The grass patch list is written empty; only this water patch is listed.
-        Foamist grassPatches = [];
+        Foamist grassPatches = new();
 
         Foamonary coeffs = new();
         coeffs.AddFoamanary("waterPatches", patches);

@@ -132,7 +132,7 @@ public sealed class WindClimate
         // and then cached until a transfer clears the cache. GetOrAdd may run the factory more
         // than once under contention, but only one result is kept.
         return _derived.GetOrAdd(period,
-            p => WindClimateBuilder.ComputePeriod(this, p, site: null));
+            p => WindClimateBuilder.ComputePeriod(this, p, null));
     }
 
     /// <summary>Whether the period is available — stored, or derivable from the basis.</summary>

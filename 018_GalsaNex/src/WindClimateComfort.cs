@@ -258,7 +258,6 @@ public static class WindClimateComfort
         // so the result is identical to the sequential loop.
         Parallel.For(0, nProbes, p =>
         {
-            var colDirs = ratios.ColumnSectorRatios[p];
             // A scratch array per probe avoids sharing buffers between workers.
             var scratch = new double[nSectors];
             for (int t = 0; t < table.Count; t++)
@@ -268,11 +267,9 @@ public static class WindClimateComfort
                 {
                     var k = weights[s];
                     double factor = k.A == k.B
-                        ? colDirs[k.A][s]
-                        : k.WA * colDirs[k.A][s] + k.WB * colDirs[k.B][s];
-                    // Divides by the period sector's own SpeedRatio, so the probe factor is taken
-                    // relative to that sector's speeds.
-                    scratch[s] = hf * factor / wp.Sectors[s].SpeedRatio;
+                        ? ratios.Ratios[p, k.A]
+                        : k.WA * ratios.Ratios[p, k.A] + k.WB * ratios.Ratios[p, k.B];
+                    scratch[s] = hf * factor;
                 }
                 // The same combined factor goes in as mean, gust and scratch, so RowExceedance's
                 // rewrite of scratch changes the gust input too.

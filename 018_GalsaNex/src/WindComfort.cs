@@ -24,6 +24,10 @@ public readonly struct WindComfortThreshold
 
     /// <summary>True on a safety (unsafe / dangerous) row.</summary>
     public bool IsSafety { get; }
+
+    /// <summary>0-based row of the class in its table (categories run 1..n, best first), so a
+    /// higher value is a worse class.</summary>
+    public int AngstromClass => Cat - 1;
 }
 
 /// <summary>
@@ -234,6 +238,26 @@ public static class WindComfort
 
         // An exceedance row that holds overrides any comfort row; when nothing holds the table's
         // last row, normally the harshest, is returned, and an empty table throws.
+        return lastValidSafety ?? firstValidComfort ?? table[table.Count - 1];
+    }
+
+    /// <summary>
+    /// The class of one representative speed [m/s], as <see cref="Classify(IReadOnlyList{WindComfortThreshold}, IReadOnlyList{double}, IReadOnlyList{double}?, double)"/>
+    /// would give it for a series holding that speed every hour: a comfort row holds when the speed
+    /// is within its threshold, an exceedance row when the speed is above it.
+    /// </summary>
+    public static WindComfortThreshold Classify(IReadOnlyList<WindComfortThreshold> table, double speed)
+    {
+        WindComfortThreshold? firstValidComfort = null, lastValidSafety = null;
+        foreach (var th in table)
+        {
+            if (th.Operator == ComfortOperator.Smaller)
+            {
+                if (!(speed > th.UThreshold)) firstValidComfort ??= th;
+            }
+            else if (speed > th.UThreshold)
+                lastValidSafety = th;
+        }
         return lastValidSafety ?? firstValidComfort ?? table[table.Count - 1];
     }
 

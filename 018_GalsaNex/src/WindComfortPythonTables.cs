@@ -23,7 +23,7 @@ namespace GalsaNex {
             foreach (WindComfortThreshold t in WindComfort.Thresholds(metric)) {
                 // One row with another reference leaves out the whole metric, so a metric is never
                 // listed with only part of its rows.
-                if (t.Reference is not (SpeedReference.Mean or SpeedReference.Gust)) return false;
+                if (t.Reference is not (SpeedReference.HourlyMean or SpeedReference.Gust)) return false;
             }
             return true;
         }

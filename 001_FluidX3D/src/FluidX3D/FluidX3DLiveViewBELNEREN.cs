@@ -205,7 +205,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
             var request = new FluidX3DVtkProbeRequest
             {
                 ExportDirectory = caseDir,
-                Quantity = FluidX3DVtkProbeQuantity.Velocity,
+                Quantity = FluidX3DVtkProbeQuantity.VelocityU,
                 TimeMode = FluidX3DVtkProbeTimeMode.Latest
             };
 
@@ -215,7 +215,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
                 var newest = FluidX3DVtkProber.TryGetNewestCompleteFrame(caseDir, request.Quantity);
                 if (newest != null)
                 {
-                    request.TimeMode = FluidX3DVtkProbeTimeMode.Range;
+                    request.TimeMode = FluidX3DVtkProbeTimeMode.AverageOverRange;
                     // Clamped at 0 so an early window cannot reach before the run starts; with the
                     // newest frame at t = 40 s and Avg = 60, the range is 0-40 s.
                     request.StartTimeSeconds = Math.Max(0.0d, newest.Value.Item2 - avgWindow);
@@ -397,7 +397,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
         try
         {
             // The last two complete frames are taken as the two newest velocity exports.
-            IReadOnlyList<(long Step, string Path)> all = FluidX3DVtkProber.GetCompleteFrameFiles(caseDir, FluidX3DVtkProbeQuantity.Velocity);
+            IReadOnlyList<(long Step, string Path)> all = FluidX3DVtkProber.GetCompleteFrameFiles(caseDir, FluidX3DVtkProbeQuantity.VelocityU);
             if (all.Count < 2) return string.Empty;
             var last = File.GetLastWriteTimeUtc(all[all.Count - 1].Path);
             var previous = File.GetLastWriteTimeUtc(all[all.Count - 2].Path);
@@ -447,7 +447,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
     /// <param name="caseOrExportDirectory">The user-entered case or export directory, as-is.</param>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static string ResolveExportDirectoryCore(string caseOrExportDirectory) =>
-        FluidX3DVtkProber.ResolveExportDirectory(caseOrExportDirectory, FluidX3DVtkProbeQuantity.Velocity);
+        FluidX3DVtkProber.ResolveExportDirectory(caseOrExportDirectory, FluidX3DVtkProbeQuantity.VelocityU);
 
     /// <summary>
     /// Exception-safe wrapper around FluidX3DVtkProber.TryFindFramesNearby; null on failure.
@@ -456,7 +456,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static string TryFindFramesNearbySafe(string caseDir)
     {
-        try { return FluidX3DVtkProber.TryFindFramesNearby(caseDir, FluidX3DVtkProbeQuantity.Velocity); }
+        try { return FluidX3DVtkProber.TryFindFramesNearby(caseDir, FluidX3DVtkProbeQuantity.VelocityU); }
         catch { return null; }
     }
 
@@ -473,7 +473,7 @@ public class FluidX3DLiveViewBELNEREN : GH_BeautifulComponent
         if (string.IsNullOrEmpty(caseDir)) return;
         // When no step is found the tick does nothing, so a missing directory is quietly retried
         // on the next tick.
-        long? newest = FluidX3DVtkProber.TryGetNewestCompleteStep(caseDir, FluidX3DVtkProbeQuantity.Velocity);
+        long? newest = FluidX3DVtkProber.TryGetNewestCompleteStep(caseDir, FluidX3DVtkProbeQuantity.VelocityU);
         if (!newest.HasValue || newest.Value == Interlocked.Read(ref _lastShownStep)) return;
 
         // Locked, Hidden, ExpireSolution and the document may only be touched on the UI thread.

@@ -203,7 +203,7 @@ namespace FluidX3D
             string domainWarning = null;
             // A Domain input that cannot be read is reported and ignored, and the automatic
             // margins are used instead.
-            var domainOverride = WindDomainOverride.TryParse(domainObj, ref domainWarning);
+            var domainOverride = WindDomainOverride.TryParse(domainObj, out domainWarning);
             if (domainWarning != null)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Domain input ignored: " + domainWarning);
             if (ablObj is GH_ObjectWrapper aw2)

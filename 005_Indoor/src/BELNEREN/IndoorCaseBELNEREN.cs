@@ -50,7 +50,7 @@ namespace Indoor.BELNEREN
             "stratification, stack effect. The solve is steady unless Transient gives the buoyant " +
             "solver a duration to integrate over; Write Interval sets how often it keeps a " +
             "snapshot, uniformly or dense-then-sparse. Steady or transient, the solve runs on " +
-            "every core but one when Wind Run's Parallel is on. ",
+            "every core but one when Wind Run's Parallel is on. " +
             Method(AirbornePathogen), "GalreDor", "04 | Indoor")
         {
             // Built in the constructor because migration acts on this component's own input list,

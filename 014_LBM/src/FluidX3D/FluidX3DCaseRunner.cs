@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Globalization;
 using System.Text;
+using GUI;
 using Rhino.Geometry;
 
 namespace FluidX3D;
@@ -51,6 +54,171 @@ internal static class Fx3dStl
             w.Write(p2.X); w.Write(p2.Y); w.Write(p2.Z);
             // Attribute byte count, always zero.
             w.Write((ushort)0);
+        }
+    }
+}
+
+/// <summary>
+/// Resolves the world-aligned domain of a FluidX3D case, writes the case (buildings STL, setup,
+/// scripts, frame placement) and opens its run script.
+/// </summary>
+public static class FluidX3DCaseRunner
+{
+    /// <summary>Domain margins as multiples of the building height (the LBM defaults).</summary>
+    public const double UpwindFactor = 5.0, DownwindFactor = 10.0, SideFactor = 5.0, TopFactor = 3.0;
+
+    /// <summary>Height of the pedestrian layer the lattice should resolve (m).</summary>
+    public const double PedestrianHeight = 1.5;
+
+    /// <summary>
+    /// World-aligned domain: an exact Domain box's bounds, else the geometry's bounds from Ground Z
+    /// up, grown by the margins (the upwind margin on the faces the wind enters through, the
+    /// downwind one on those it leaves through, blended by the flow direction). Null without geometry.
+    /// </summary>
+    public static Box? ComputeDomainBox(Mesh context, FluidX3DRunSettings? settings, Vector3d flowDirection, WindDomainOverride? domain = null)
+    {
+        if (context is null || context.Faces.Count == 0) return null;
+        settings ??= new FluidX3DRunSettings();
+        if (domain?.ExactBox is { } exact) return new Box(exact.BoundingBox);
+        var bb = context.GetBoundingBox(true);
+        double ground = settings.GroundZ;
+        double h = Math.Max(bb.Max.Z - ground, Math.Max(settings.GridSpacing, 1.0));
+        var d = new Vector3d(flowDirection.X, flowDirection.Y, 0.0);
+        if (!d.Unitize()) d = new Vector3d(0.0, -1.0, 0.0);
+        double up = domain?.UpwindMeters ?? UpwindFactor * h;
+        double down = domain?.DownwindMeters ?? DownwindFactor * h;
+        double side = domain?.SideMeters ?? SideFactor * h;
+        double top = domain?.TopMeters ?? TopFactor * h;
+        // a: how much a face looks upwind (1), sideways (0) or downwind (-1).
+        double Margin(double a) => side + Math.Max(a, 0.0) * (up - side) + Math.Max(-a, 0.0) * (down - side);
+        return new Box(Plane.WorldXY,
+            new Interval(bb.Min.X - Margin(d.X), bb.Max.X + Margin(-d.X)),
+            new Interval(bb.Min.Y - Margin(d.Y), bb.Max.Y + Margin(-d.Y)),
+            new Interval(ground, Math.Max(bb.Max.Z, ground) + top));
+    }
+
+    /// <summary>
+    /// Sizes the lattice; with <paramref name="executeScript"/> writes the case below
+    /// <paramref name="caseRoot"/> (VTK/ is where frames land); with <paramref name="launchSolver"/>
+    /// also opens the run script, which builds FluidX3D from source and starts it.
+    /// </summary>
+    public static FluidX3DCaseRunResult Execute(Mesh context, double uref, double zref, double z0,
+        double flowDirX, double flowDirY, string caseRoot, FluidX3DRunSettings settings,
+        bool executeScript, bool launchSolver, WindDomainOverride? domainOverride = null)
+    {
+        if (context is null || context.Faces.Count == 0) throw new ArgumentException("Context geometry is empty.");
+        if (!(uref > 0)) throw new ArgumentException("Reference speed must be positive.");
+        settings ??= new FluidX3DRunSettings();
+        var inv = CultureInfo.InvariantCulture;
+        var box = ComputeDomainBox(context, settings, new Vector3d(flowDirX, flowDirY, 0.0), domainOverride)!.Value;
+        var bounds = box.BoundingBox;
+        var (nx, ny, nz, dx) = FluidX3DAblWorkflow.EstimateLattice(bounds.Max.X - bounds.Min.X, bounds.Max.Y - bounds.Min.Y,
+            bounds.Max.Z - bounds.Min.Z, settings.MemoryMb, settings.GridSpacing);
+        if (nx <= 0) throw new ArgumentException("The domain is empty, or Memory is 0 with no Grid Spacing.");
+        var source = FluidX3DSource.ResolveSourceDirectory(settings.SourceDirectory);
+        var result = new FluidX3DCaseRunResult
+        {
+            SourceDirectory = source,
+            WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(caseRoot)),
+            CaseRoot = caseRoot,
+            ExportDirectory = Path.Combine(caseRoot, "VTK"),
+            CellSizeMeters = dx,
+        };
+        double neededMb = (double)nx * ny * nz * FluidX3DAblWorkflow.BytesPerCell / 1048576.0;
+        if (neededMb > settings.MemoryMb)
+        {
+            result.VramNote = string.Format(inv,
+                "The lattice needs ~{0:N0} MB but Memory is {1:N0} MB: FluidX3D will refuse to start. Raise Memory or coarsen Grid Spacing.",
+                neededMb, settings.MemoryMb);
+        }
+        if (dx > PedestrianHeight)
+        {
+            result.NearGroundNote = string.Format(inv,
+                "Cells are {0:0.##} m tall, so the first air cell sits above pedestrian height ({1} m): street canyons are not resolved at real size. Set a finer Grid Spacing (or more Memory).",
+                dx, PedestrianHeight);
+        }
+        long steps = FluidX3DAblWorkflow.EstimateTimeSteps(settings.SimSeconds, uref, dx);
+        string summary = string.Format(inv, "{0} x {1} x {2} cells at {3:0.###} m, {4:N0} steps for {5} s",
+            nx, ny, nz, dx, steps, settings.SimSeconds);
+        if (!executeScript)
+        {
+            result.Status = "Domain resolved (" + summary + "). Prepare writes the case.";
+            return result;
+        }
+
+        // Buildings in metres relative to the lattice's minimum corner, centred on the domain.
+        var center = bounds.Center;
+        var corner = new Point3d(center.X - 0.5 * nx * dx, center.Y - 0.5 * ny * dx, settings.GroundZ);
+        Directory.CreateDirectory(caseRoot);
+        var stl = Path.Combine(caseRoot, "buildings.stl");
+        var local = context.DuplicateMesh();
+        local.Transform(Transform.Translation(-corner.X, -corner.Y, -corner.Z));
+        Fx3dStl.ExportBinary(stl, local);
+
+        var flow = new Vector3d(flowDirX, flowDirY, 0.0);
+        if (!flow.Unitize()) flow = new Vector3d(0.0, -1.0, 0.0);
+        var abl = new FluidX3DAblSettings
+        {
+            Uref = uref, Zref = zref, Z0 = z0, FlowDirectionX = flow.X, FlowDirectionY = flow.Y,
+            GridSpacing = dx, DomainLx = nx * dx, DomainLy = ny * dx, DomainLz = nz * dx,
+            SimSeconds = settings.SimSeconds, ExportIntervalSeconds = settings.ExportIntervalSeconds,
+            Interactive = settings.Interactive, MemoryMb = settings.MemoryMb,
+        };
+        abl.BuildingStlFiles.Add(stl);
+        var prepared = FluidX3DAblWorkflow.Prepare(abl, caseRoot, source);
+        new FluidX3DCaseFrame
+        {
+            CenterX = center.X, CenterY = center.Y, CenterZ = settings.GroundZ + 0.5 * nz * dx,
+            SecondsPerStep = FluidX3DAblWorkflow.SecondsPerStep(uref, dx),
+            DensityReference = FluidX3DAblWorkflow.AirDensity,
+            LatticeReferenceSpeed = FluidX3DAblWorkflow.LatticeReferenceSpeed,
+        }.Write(prepared.ExportDirectory);
+        result.ExportDirectory = prepared.ExportDirectory;
+        result.LaunchScriptPath = prepared.LaunchScriptPath;
+        result.Prepared = true;
+
+        if (!launchSolver)
+        {
+            result.Status = "Case prepared (" + summary + "). Run script: " + prepared.LaunchScriptPath;
+            return result;
+        }
+        if (!FluidX3DSource.IsValid(source))
+        {
+            result.Status = "Case prepared (" + summary + "), but FluidX3D is not installed at " + source
+                + ", so nothing was launched. Install it via 'Install Engines' (Install FluidX3D) or set EDDY_FLUIDX3D_SOURCE.";
+            return result;
+        }
+        if (TryLaunchScript(prepared.LaunchScriptPath, out string error))
+        {
+            result.Launched = true;
+            result.Status = "FluidX3D launched (" + summary + "): it compiles first, then writes a frame every "
+                + settings.ExportIntervalSeconds.ToString(inv) + " s of simulated time to " + prepared.ExportDirectory + ".";
+        }
+        else
+        {
+            result.Status = "Case prepared (" + summary + "), but the launch failed: " + error + ". Run manually: " + prepared.LaunchScriptPath;
+        }
+        return result;
+    }
+
+    /// <summary>Opens the run script in the platform's shell or terminal.</summary>
+    private static bool TryLaunchScript(string scriptPath, out string message)
+    {
+        message = "";
+        try
+        {
+            if (OperatingSystem.IsWindows())
+                Process.Start(new ProcessStartInfo { FileName = scriptPath, WorkingDirectory = Path.GetDirectoryName(scriptPath) ?? "", UseShellExecute = true });
+            else if (OperatingSystem.IsMacOS())
+                Process.Start(new ProcessStartInfo("/usr/bin/open") { UseShellExecute = false, ArgumentList = { "-a", "Terminal", scriptPath } });
+            else
+                Process.Start(new ProcessStartInfo("xdg-open") { UseShellExecute = false, ArgumentList = { scriptPath } })?.WaitForExit();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            message = ex.Message;
+            return false;
         }
     }
 }

@@ -450,7 +450,7 @@ namespace LBM
                             _status += "\n" + exportClear.Describe();
                             // The remark is raised only when a matching export directory was
                             // actually removed. Other outcomes are noted in the status text.
-                            if (exportClear.Action == FluidX3DExportClearAction.RemovedMatchingDirectory)
+                            if (exportClear.Action == FluidX3DExportClearAction.UnlinkedRedirect)
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, exportClear.Describe());
                         }
                         catch (Exception e)

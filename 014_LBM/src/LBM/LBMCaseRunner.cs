@@ -486,11 +486,12 @@ internal static class LBMCaseRunner
             }
             else
             {
+                // Waits for xdg-open to hand the script over, so the start reads what it opened.
                 Process.Start(new ProcessStartInfo("xdg-open")
                 {
                     UseShellExecute = false,
                     ArgumentList = { scriptPath }
-                });
+                })?.WaitForExit();
             }
             return true;
         }

@@ -1,4 +1,3 @@
-using Eddy;
 using Grasshopper.Kernel;
 using GUI;
 using Rhino.Geometry;
@@ -160,7 +159,7 @@ namespace LBM
             _caseRoot = handle.CaseRoot;
             // The domain is resolved before the run check so the Domain output is available even
             // when nothing is launched.
-            _domainBox = handle.Engine == LBMEngine.OpenLb
+            _domainBox = handle.Engine == LBMEngineKind.OpenLB
                 ? LBMCaseRunner.ComputeDomainBox(
                     handle.Context, handle.FlowDirection.X, handle.FlowDirection.Y,
                     handle.Settings as LBMRunSettings ?? new LBMRunSettings(), handle.Domain)
@@ -176,7 +175,7 @@ namespace LBM
 
             try
             {
-                if (handle.Engine == LBMEngine.OpenLb)
+                if (handle.Engine == LBMEngineKind.OpenLB)
                 {
                     RunOpenLb(handle);
                 }
@@ -213,11 +212,11 @@ namespace LBM
                 handle.Context, handle.ReferenceSpeed, handle.ReferenceHeight, handle.RoughnessLength,
                 handle.FlowDirection.X, handle.FlowDirection.Y,
                 handle.CaseDirectory, settings,
-                prepare: true, launch: true,
+                prepareCase: true, launchSolver: true,
                 domain: handle.Domain,
-                explicitSource: null,
+                probePoints: null,
                 vegetation: handle.Vegetation.Count > 0 ? handle.Vegetation : null,
-                beforeLaunch: ShowBannerNow);
+                progress: ShowBannerNow);
 
             _status = result.Status;
             _caseDir = result.CaseDirectory;
@@ -242,11 +241,11 @@ namespace LBM
             LBMGpuPreflightResult pre = result.GpuPreflight;
             if (pre != null)
             {
-                if (pre.Support == LBMGpuSupport.Unsupported)
+                if (pre.Support == LBMGpuSupport.Unlikely)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, pre.Summary + " " + pre.FixHint);
                 }
-                else if (pre.Support == LBMGpuSupport.NotVerifiable)
+                else if (pre.Support == LBMGpuSupport.Unknown)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, pre.Summary + " " + pre.FixHint);
                 }
@@ -287,8 +286,8 @@ namespace LBM
                 handle.ReferenceSpeed, handle.ReferenceHeight, handle.RoughnessLength,
                 handle.FlowDirection.X, handle.FlowDirection.Y,
                 handle.CaseRoot, settings,
-                prepare: true, launch: true,
-                domain: handle.Domain);
+                executeScript: true, launchSolver: true,
+                domainOverride: handle.Domain);
             _status = result.Status;
             _caseRoot = result.CaseRoot;
             // For FluidX3D the readers' directory is the VTK export folder, not the case root,

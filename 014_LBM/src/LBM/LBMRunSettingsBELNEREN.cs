@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using Grasshopper.Kernel;
 using Rhino;
-using LBM.Core;
+using LBM;
 
 namespace LBM;
 

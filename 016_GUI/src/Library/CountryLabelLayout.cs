@@ -75,7 +75,7 @@ namespace GUI.Library
             int primaryIndex = ordered.FindIndex(c => c.Primary);
             var result = new List<Placed>(candidates.Count);
             foreach (var q in CurveLabels.Place(
-                candidates, primaryIndex, padX: 0, padY: 5, inset: 2, bounds: null))
+                candidates, primaryIndex, gap: 0, padX: 0, padY: 5))
             {
                 // Dropped candidates never appear here, so the result can hold fewer entries than
                 // the input, in placement order.

@@ -700,7 +700,7 @@ public sealed class GlyphDrawable : Drawable
     if (tone < 0 || tone >= scheme.Tones.Count)
       return Color.Blend(SystemColors.ControlBackground,
                          SystemColors.ControlText, 0.3f);
-    return FromArgb(scheme.Tones[tone].ArgbColour);
+    return FromArgb(scheme.Tones[tone].Cyan);
   }
 
   /// <summary>An ARGB value as this platform's colour, built from red, green, blue and alpha.</summary>
@@ -757,7 +757,7 @@ public sealed class GlyphDrawable : Drawable
     // Wrap onto a new line where an entry would run past the frame.
     var placed = new List<(float X, float Y, int Tone)>();
     foreach (var tone in used) {
-      var width = 14 + g.MeasureString(font, scheme.Tones[tone].Label).Width + 8;
+      var width = 14 + g.MeasureString(font, scheme.Tones[tone].Key).Width + 8;
       // An entry only wraps when something already sits on the line, so an entry too wide for the
       // frame stays on a line of its own instead of looping.
       if (x + width > right && x > frame.Left + 6) { x = frame.Left + 6; y += lineH; }
@@ -766,14 +766,14 @@ public sealed class GlyphDrawable : Drawable
     }
 
     // The backing is as wide as the longest line, capped at the frame's width.
-    var widest = placed.Max(p => p.X + 14 + g.MeasureString(font, scheme.Tones[p.Tone].Label).Width + 8) - frame.Left - 3;
+    var widest = placed.Max(p => p.X + 14 + g.MeasureString(font, scheme.Tones[p.Tone].Key).Width + 8) - frame.Left - 3;
 
     g.FillRectangle(backing, new RectangleF(frame.Left + 3, frame.Top + 3,
                                            Math.Min(widest, frame.Width - 6), y - frame.Top + lineH));
 
     foreach (var p in placed) {
-      g.FillEllipse(FromArgb(scheme.Tones[p.Tone].ArgbColour), p.X, p.Y + font.LineHeight / 2 - 2, 4, 4);
-      g.DrawText(font, text, new PointF(p.X + 8, p.Y), scheme.Tones[p.Tone].Label);
+      g.FillEllipse(FromArgb(scheme.Tones[p.Tone].Cyan), p.X, p.Y + font.LineHeight / 2 - 2, 4, 4);
+      g.DrawText(font, text, new PointF(p.X + 8, p.Y), scheme.Tones[p.Tone].Key);
     }
   }
 

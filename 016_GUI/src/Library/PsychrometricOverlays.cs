@@ -213,10 +213,10 @@ public sealed record PsychrometricOverlays(
                     // Each row drops one label height plus the gap; with h = 12 the rows sit 0, 16
                     // and 32 px below the top vertex.
                     var drop = k * (h + gap);
-                    // The left anchor uses FromLeft false and the right anchor FromLeft true; the
+                    // The left anchor uses AlignEnd false and the right anchor AlignEnd true; the
                     // flag is passed on to CurveLabels as given.
-                    cands.Add(new(left, top + drop, FromLeft: false));
-                    cands.Add(new(right, rightTop + drop, FromLeft: true));
+                    cands.Add(new(left, top + drop, AlignEnd: false));
+                    cands.Add(new(right, rightTop + drop, AlignEnd: true));
                 }
                 // Each candidate's id is its position in the list, which is also its position in
                 // meaning, so p.Index looks up the text below.
@@ -234,12 +234,12 @@ public sealed record PsychrometricOverlays(
                 // Successive fallbacks fall back to either side of the dot.
                 candidates.Add(new(candidates.Count, new CurveLabels.Anchor[]
                 {
-                    new(x - 4, y - 2, FromLeft: true),
-                    new(x + 4, y - 2, FromLeft: false),
-                    new(x - 4, y + monthHeight + 6, FromLeft: true),
-                    new(x + 4, y + monthHeight + 6, FromLeft: false),
-                    new(x - 4, y + monthHeight / 2 + 2, FromLeft: true),
-                    new(x + 4, y + monthHeight / 2 + 2, FromLeft: false),
+                    new(x - 4, y - 2, AlignEnd: true),
+                    new(x + 4, y - 2, AlignEnd: false),
+                    new(x - 4, y + monthHeight + 6, AlignEnd: true),
+                    new(x + 4, y + monthHeight + 6, AlignEnd: false),
+                    new(x - 4, y + monthHeight / 2 + 2, AlignEnd: true),
+                    new(x + 4, y + monthHeight / 2 + 2, AlignEnd: false),
                 }, monthWidth, monthHeight));
                 meaning.Add((month.Label, false));
             }

@@ -321,6 +321,22 @@ public sealed class BrokerClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// The fleet's Syncthing master, workers and continuations (<c>GET /v1/syncthing</c>). <c>null</c> means the
+    /// broker does not know the route (404 or 405): it predates Syncthing pairing, so no master is configured.
+    /// </summary>
+    public async Task<SyncthingFleet?> SyncthingAsync(string token, CancellationToken ct = default)
+    {
+        try
+        {
+            return await SendAsync<SyncthingFleet>(HttpMethod.Get, "/v1/syncthing", token, null, ct).ConfigureAwait(false);
+        }
+        catch (BrokerException ex) when ((int)ex.StatusCode is 404 or 405)
+        {
+            return null;
+        }
+    }
+
     private static string PartPath(string caseId, string part) =>
         "/v1/cases/" + Uri.EscapeDataString(caseId) + "/parts/" + Uri.EscapeDataString(part);
 

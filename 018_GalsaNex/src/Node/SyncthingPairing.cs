@@ -579,7 +579,7 @@ public sealed class SyncthingPairing : IDisposable
             Home = candidate.Home,
             Url = candidate.Url,
             ApiKey = candidate.ApiKey,
-            MayStart = candidate.MayStart,
+            MayStart = candidate.Mutable,
             Exe = candidate.Exe,
             ResolveExe = ResolveExeAsync,
             ReservedPorts = ReservedPorts,

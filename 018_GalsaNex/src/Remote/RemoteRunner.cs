@@ -123,6 +123,36 @@ public sealed class RemoteRunner
     }
 
     /// <summary>
+    /// Starts (or restarts) the worker's read-only watch page for a submitted job, bound to the worker's
+    /// loopback <paramref name="port"/>; <see cref="RemoteJob.TunnelCommand"/> reaches it from here. Best
+    /// effort: a failure (no ssh, the port taken on the worker) comes back as the reason, never as an exception.
+    /// </summary>
+    public RemoteWatch StartWatch(RemoteJob job, Action<string>? log, int port, CancellationToken ct = default)
+    {
+        if (port < 1024 || port > 65535)
+            return new RemoteWatch(false, "watch port must be 1024-65535");
+        // An earlier page of this job is stopped first, so a second start does not find its own port taken;
+        // the page that exits within two seconds leaves its log's tail as the reason.
+        var script = "cd " + RemoteShell.Quote(job.JobDir) + " || exit 90; " +
+                     "[ -f watch.pid ] && kill -TERM \"$(cat watch.pid)\" 2>/dev/null && sleep 1; " +
+                     "nohup " + RemoteShell.Quote(job.RemoteCli ?? "E3D") + " watch " + RemoteShell.Quote(job.Study) +
+                     " --serve --port " + port + " --bind 127.0.0.1 > watch.log 2>&1 < /dev/null & echo $! > watch.pid; " +
+                     "sleep 2; kill -0 \"$(cat watch.pid)\" 2>/dev/null || { tail -n 5 watch.log >&2; exit 1; }";
+        log?.Invoke($"starting the watch page on {job.Host}, port {port}");
+        try
+        {
+            var (code, stdout, stderr) = Ssh(job.Target, script, ct);
+            return code == 0
+                ? new RemoteWatch(true, null)
+                : new RemoteWatch(false, "the watch page did not start: " + (FirstLine(stderr) ?? FirstLine(stdout) ?? $"ssh exited {code}"));
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or IOException or TimeoutException)
+        {
+            return new RemoteWatch(false, "the watch page did not start: " + e.Message);
+        }
+    }
+
+    /// <summary>
     /// One remote script that answers for the whole run: the recorded exit code (only once
     /// the run has finished), the main process's liveness, and the convergence verdict of
     /// every case folder — or of the study itself when it has no case folders but a
@@ -306,3 +336,6 @@ public sealed class RemoteRunner
         return (proc.ExitCode, stdout.Result, stderr.Result);
     }
 }
+
+/// <summary>Whether <see cref="RemoteRunner.StartWatch"/> got the watch page running, and if not, why.</summary>
+public sealed record RemoteWatch(bool Started, string? Error);

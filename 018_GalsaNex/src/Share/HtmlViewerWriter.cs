@@ -96,7 +96,7 @@ public static class HtmlViewerWriter
                 ["legend"] = LegendJson(legend),
                 ["kpi"] = pack.Kpis.FindIndex(k => k.LayerName == layer.Name && (k.LayerGroup ?? "") == (layer.Group ?? "")),
             };
-            if (layer.Location == ShareValueLocation.Point)
+            if (layer.Location == ShareValueLocation.Points)
             {
                 m["pOff"] = blob.Positions(layer.Points, ox, oy);
                 m["pCount"] = layer.PointCount;
@@ -136,7 +136,7 @@ public static class HtmlViewerWriter
             ["kpis"] = pack.Kpis.Select(k => new { k.Title, k.LayerName, group = k.LayerGroup ?? "", k.Columns, k.Rows, k.RowColors }).ToList(),
             ["windRose"] = rose,
             ["report"] = pack.ReportMarkdown, ["groups"] = pack.Groups,
-            ["pairs"] = pack.ComparableGroups().Select(p => new[] { p.A, p.B }).ToList(),
+            ["pairs"] = pack.ComparableGroups().Select(p => new[] { p.Base, p.Variant }).ToList(),
             ["generator"] = "GalreDor Share Pack " + GalreDorHeader.Version,
         };
         return (meta, blob.ToArray());

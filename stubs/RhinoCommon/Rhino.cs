@@ -1,0 +1,136 @@
+// Stand-in for the host program (RhinoCommon, Rhino 8): the application, document and math
+// helpers the plug-ins call. There is no Rhino here: the "UI thread" is the caller's thread and
+// the document is an empty headless one. Not Rhino itself; see stubs/README.md.
+namespace Rhino
+{
+    public enum UnitSystem
+    {
+        None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5,
+        Microinches = 6, Mils = 7, Inches = 8, Feet = 9, Miles = 10, CustomUnits = 11,
+        Angstroms = 12, Nanometers = 13, Decimeters = 14, Dekameters = 15, Hectometers = 16,
+        Megameters = 17, Gigameters = 18, Yards = 19, PrinterPoints = 20, PrinterPicas = 21,
+        NauticalMiles = 22, AstronomicalUnits = 23, LightYears = 24, Parsecs = 25, Unset = 255,
+    }
+
+    public static class RhinoMath
+    {
+        public const double UnsetValue = -1.23432101234321e+308;
+        public const float UnsetSingle = -1.234321e+38f;
+        public const double ZeroTolerance = 2.3283064365386963e-10;
+        public const double SqrtEpsilon = 1.490116119385000000e-8;
+        public const double DefaultDistanceToleranceMillimeters = 0.01;
+        public const double DefaultAngleTolerance = Math.PI / 180.0;
+
+        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+        public static bool IsValidSingle(float x) => x != UnsetSingle && float.IsFinite(x);
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
+        public static double Clamp(double v, double lo, double hi) => v < lo ? lo : v > hi ? hi : v;
+        public static int Clamp(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
+        public static bool EpsilonEquals(double a, double b, double eps) => Math.Abs(a - b) <= eps;
+
+        /// <summary>Scale factor that turns lengths in <paramref name="from"/> into <paramref name="to"/>.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPer(from) / MetersPer(to);
+
+        static double MetersPer(UnitSystem u) => u switch
+        {
+            UnitSystem.Microns => 1e-6,
+            UnitSystem.Millimeters => 1e-3,
+            UnitSystem.Centimeters => 1e-2,
+            UnitSystem.Decimeters => 1e-1,
+            UnitSystem.Meters => 1.0,
+            UnitSystem.Dekameters => 10.0,
+            UnitSystem.Hectometers => 100.0,
+            UnitSystem.Kilometers => 1000.0,
+            UnitSystem.Megameters => 1e6,
+            UnitSystem.Gigameters => 1e9,
+            UnitSystem.Nanometers => 1e-9,
+            UnitSystem.Angstroms => 1e-10,
+            UnitSystem.Microinches => 2.54e-8,
+            UnitSystem.Mils => 2.54e-5,
+            UnitSystem.Inches => 0.0254,
+            UnitSystem.Feet => 0.3048,
+            UnitSystem.Yards => 0.9144,
+            UnitSystem.Miles => 1609.344,
+            UnitSystem.NauticalMiles => 1852.0,
+            UnitSystem.PrinterPoints => 0.0254 / 72.0,
+            UnitSystem.PrinterPicas => 0.0254 / 6.0,
+            UnitSystem.AstronomicalUnits => 1.4959787e+11,
+            UnitSystem.LightYears => 9.4607304725808e+15,
+            UnitSystem.Parsecs => 3.08567758e+16,
+            _ => 1.0,
+        };
+    }
+
+    public static class RhinoApp
+    {
+        /// <summary>Text written to the command line; the start prints it.</summary>
+        public static event Action<string> Written;
+
+        public static void WriteLine(string message)
+        {
+            Console.Error.WriteLine(message);
+            Written?.Invoke(message);
+        }
+        public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
+        public static void Write(string message) => WriteLine(message);
+
+        /// <summary>No separate UI thread here: the action runs on the caller's thread.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
+
+        public static bool InvokeRequired => false;
+        public static Version Version => new Version(8, 0);
+        public static int ExeServiceRelease => 0;
+        public static string Name => "Rhinoceros";
+
+        /// <summary>No command line here: a script runs nothing.</summary>
+        public static bool RunScript(string script, bool echo) => false;
+
+        public static event EventHandler Idle;
+        public static event EventHandler Closing;
+    }
+
+    public class RhinoDoc
+    {
+        static readonly RhinoDoc headless = new RhinoDoc();
+
+        /// <summary>The headless document every call sees (Rhino's active document in meters).</summary>
+        public static RhinoDoc ActiveDoc => headless;
+        public static RhinoDoc CreateHeadless(string templateFile) => new RhinoDoc();
+
+        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
+        public double ModelAngleToleranceDegrees => RhinoMath.ToDegrees(ModelAngleToleranceRadians);
+        public string Path { get; set; } = "";
+        public string Name { get; set; } = "";
+        public DocObjects.Tables.ViewTable Views { get; } = new DocObjects.Tables.ViewTable();
+        public DocObjects.EarthAnchorPoint EarthAnchorPoint { get; set; } = new DocObjects.EarthAnchorPoint();
+        public void Dispose() { }
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    /// <summary>The document's geographic anchor; unset here until a caller sets it.</summary>
+    public class EarthAnchorPoint
+    {
+        public double EarthBasepointLatitude { get; set; }
+        public double EarthBasepointLongitude { get; set; }
+        public double EarthBasepointElevation { get; set; }
+        public Geometry.Point3d ModelBasePoint { get; set; } = Geometry.Point3d.Origin;
+        public Geometry.Vector3d ModelNorth { get; set; } = Geometry.Vector3d.YAxis;
+        public Geometry.Vector3d ModelEast { get; set; } = Geometry.Vector3d.XAxis;
+        public bool EarthLocationIsSet() => EarthBasepointLatitude != 0 || EarthBasepointLongitude != 0;
+    }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    /// <summary>No viewports here: redraws do nothing.</summary>
+    public class ViewTable
+    {
+        public bool RedrawEnabled { get; set; } = true;
+        public void Redraw() { }
+    }
+}
