@@ -883,6 +883,9 @@ namespace Outdoor
         private static string TopoSetUtility(OpenFoamEngine engine) =>
             engine != OpenFoamEngine.OpenFoamWindows ? "topoSet" : "topoSet.exe";
 
+        /// <summary>Base name of the topoSet run script (TopoSet.sh / TopoSet_headless.bat ...).</summary>
+        private const string TopoSetScriptBase = "TopoSet";
+
         /// <summary>Remove runner files from earlier builds that wrote them into the mesh case.</summary>
         private static void DeleteLegacyTopoSetRunners(Case meshCase)
         {

@@ -573,7 +573,7 @@ namespace Outdoor.BELNEREN
 
         private static bool TryResolveFluidX3DQuantity(string fieldChoice, out FluidX3DVtkProbeQuantity quantity, out string error)
         {
-            quantity = FluidX3DVtkProbeQuantity.Velocity;
+            quantity = FluidX3DVtkProbeQuantity.VelocityU;
             error = null;
             var field = (fieldChoice ?? "").Trim();
             // Empty, "U" or any name containing "velocity" maps to velocity, and this test runs
@@ -582,19 +582,19 @@ namespace Outdoor.BELNEREN
                 || field.Equals("U", StringComparison.OrdinalIgnoreCase)
                 || field.IndexOf("velocity", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                quantity = FluidX3DVtkProbeQuantity.Velocity;
+                quantity = FluidX3DVtkProbeQuantity.VelocityU;
                 return true;
             }
             // This is a substring match, so "rho", "rhoMean" or "density" all select density.
             if (field.IndexOf("rho", StringComparison.OrdinalIgnoreCase) >= 0
                 || field.IndexOf("dens", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                quantity = FluidX3DVtkProbeQuantity.Density;
+                quantity = FluidX3DVtkProbeQuantity.DensityRho;
                 return true;
             }
             if (field.Equals("Cp", StringComparison.OrdinalIgnoreCase))
             {
-                quantity = FluidX3DVtkProbeQuantity.PressureCoefficient;
+                quantity = FluidX3DVtkProbeQuantity.PressureCoefficientCp;
                 return true;
             }
             error = $"FluidX3D results do not contain the field \"{field}\". "
@@ -624,7 +624,7 @@ namespace Outdoor.BELNEREN
             }
             if (text.Equals("all", StringComparison.OrdinalIgnoreCase))
             {
-                mode = FluidX3DVtkProbeTimeMode.AverageAll;
+                mode = FluidX3DVtkProbeTimeMode.AverageOverRange;
                 // "all" means every written time and has no window limits. Unlike avg, it leaves
                 // averageOnly false, so per-time values are emitted.
                 start = double.MinValue;
@@ -635,7 +635,7 @@ namespace Outdoor.BELNEREN
                 || text.StartsWith("average", StringComparison.OrdinalIgnoreCase)
                 || text.StartsWith("mean", StringComparison.OrdinalIgnoreCase))
             {
-                mode = FluidX3DVtkProbeTimeMode.AverageAll;
+                mode = FluidX3DVtkProbeTimeMode.AverageOverRange;
                 averageOnly = true;
                 int colon = text.IndexOf(':');
                 if (colon < 0)
@@ -663,7 +663,7 @@ namespace Outdoor.BELNEREN
             // A number selects the closest written time, not only an exact match.
             if (double.TryParse(text, System.Globalization.NumberStyles.Float, inv, out target))
             {
-                mode = FluidX3DVtkProbeTimeMode.TargetTime;
+                mode = FluidX3DVtkProbeTimeMode.ClosestPhysicalTime;
                 return true;
             }
             error = $"Could not read the Time input \"{spec}\". Use empty (latest written time), "
