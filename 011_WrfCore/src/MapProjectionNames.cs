@@ -12,7 +12,7 @@ public static class MapProjectionNames
     {
         MapProjectionType.Lambert => Lambert,
         MapProjectionType.Mercator => Mercator,
-        MapProjectionType.Polar => Polar,
+        MapProjectionType.PolarStereographic => Polar,
         MapProjectionType.LatLon => LatLon,
         _ => throw new ArgumentOutOfRangeException(nameof(type), type, "Unknown map projection."),
     };
@@ -32,7 +32,7 @@ public static class MapProjectionNames
                 type = MapProjectionType.Lambert;
                 return true;
             case Polar or "stere" or "2":
-                type = MapProjectionType.Polar;
+                type = MapProjectionType.PolarStereographic;
                 return true;
             case Mercator or "merc" or "3":
                 type = MapProjectionType.Mercator;

@@ -60,7 +60,7 @@ public sealed class NativeWindowsWrfEngine : IWrfEngine
             b.Append($"cd /d \"{dir}\"").Append(nl);
 
             var ranks = step.RanksFor(plan.Ranks);
-            var command = step.Parallelism == WrfParallelism.Serial
+            var command = step.Parallelism == WrfParallelism.NotParallel
                 ? $"\"{exe}\""
                 : $"{WrfPosixScript.Mpi(MpiLauncher, ranks)} \"{exe}\"";
 

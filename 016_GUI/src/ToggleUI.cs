@@ -4,7 +4,6 @@ using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Graphs;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.GUI;
 

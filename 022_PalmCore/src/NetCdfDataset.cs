@@ -1,5 +1,7 @@
 namespace Palm.Core;
 
+// PalmOutputKind stands twice: the build uses PalmOutput.cs's fuller copy; this repeat stays out.
+#if PALM_OUTPUT_KIND_REPEAT
 /// <summary>Kind of PALM output data.</summary>
 public enum PalmOutputKind
 {
@@ -15,6 +17,7 @@ public enum PalmOutputKind
     Profiles,                 // pr*
     Other,
 }
+#endif
 
 /// <summary>Surface-type category.</summary>
 public enum PalmSurfaceKind { Vegetation, Pavement, Water }

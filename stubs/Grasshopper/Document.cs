@@ -306,83 +306,86 @@ namespace Grasshopper.Kernel
         public static Brep ToBrep(object data) { Brep b = null; return ToBrep(data, ref b, GH_Conversion.Both) ? b : null; }
     }
 
-    public abstract class GH_ParamManager
+    public abstract partial class GH_Component
     {
-        protected readonly GH_Component owner;
-        protected GH_ParamManager(GH_Component owner) { this.owner = owner; }
-        protected abstract List<IGH_Param> List { get; }
-        protected abstract void Register(IGH_Param param);
-        public int ParamCount => List.Count;
-        public IGH_Param this[int index] => List[index];
-
-        protected int Add(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
+        public abstract class GH_ParamManager
         {
-            p.Name = name; p.NickName = nickname; p.Description = description; p.Access = access;
-            Register(p);
-            return List.Count - 1;
+            protected readonly GH_Component owner;
+            protected GH_ParamManager(GH_Component owner) { this.owner = owner; }
+            protected abstract List<IGH_Param> List { get; }
+            protected abstract void Register(IGH_Param param);
+            public int ParamCount => List.Count;
+            public IGH_Param this[int index] => List[index];
+
+            protected int Add(IGH_Param p, string name, string nickname, string description, GH_ParamAccess access)
+            {
+                p.Name = name; p.NickName = nickname; p.Description = description; p.Access = access;
+                Register(p);
+                return List.Count - 1;
+            }
+            protected int AddWithDefault<T>(GH_PersistentParam<T> p, string name, string nickname, string description, GH_ParamAccess access, IEnumerable<object> defaults) where T : class, IGH_Goo
+            {
+                int i = Add(p, name, nickname, description, access);
+                p.SetPersistentData(defaults.ToArray());
+                return i;
+            }
+
+            public int AddParameter(IGH_Param parameter) { Register(parameter); return List.Count - 1; }
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
+                => Add(parameter, name, nickname, description, access);
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Vector(), name, nickname, description, access);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Line(), name, nickname, description, access);
+            public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Circle(), name, nickname, description, access);
+            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Mesh(), name, nickname, description, access);
+            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(), name, nickname, description, access);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
+            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Surface(), name, nickname, description, access);
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Geometry(), name, nickname, description, access);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(), name, nickname, description, access);
+            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Interval(), name, nickname, description, access);
+            public int AddTimeParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Time(), name, nickname, description, access);
         }
-        protected int AddWithDefault<T>(GH_PersistentParam<T> p, string name, string nickname, string description, GH_ParamAccess access, IEnumerable<object> defaults) where T : class, IGH_Goo
+
+        public class GH_InputParamManager : GH_ParamManager
         {
-            int i = Add(p, name, nickname, description, access);
-            p.SetPersistentData(defaults.ToArray());
-            return i;
+            internal GH_InputParamManager(GH_Component owner) : base(owner) { }
+            protected override List<IGH_Param> List => owner.Params.Input;
+            protected override void Register(IGH_Param param) => owner.Params.RegisterInputParam(param);
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => AddWithDefault(new Param_Number(), name, nickname, description, access, new object[] { @default });
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<double> @default) => AddWithDefault(new Param_Number(), name, nickname, description, access, @default.Cast<object>());
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => AddWithDefault(new Param_Integer(), name, nickname, description, access, new object[] { @default });
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<int> @default) => AddWithDefault(new Param_Integer(), name, nickname, description, access, @default.Cast<object>());
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => AddWithDefault(new Param_String(), name, nickname, description, access, new object[] { @default });
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<string> @default) => AddWithDefault(new Param_String(), name, nickname, description, access, @default.Cast<object>());
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => AddWithDefault(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<bool> @default) => AddWithDefault(new Param_Boolean(), name, nickname, description, access, @default.Cast<object>());
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => AddWithDefault(new Param_Point(), name, nickname, description, access, new object[] { @default });
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => AddWithDefault(new Param_Vector(), name, nickname, description, access, new object[] { @default });
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default) => AddWithDefault(new Param_Plane(), name, nickname, description, access, new object[] { @default });
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => AddWithDefault(new Param_Colour(), name, nickname, description, access, new object[] { @default });
+            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access, Interval @default) => AddWithDefault(new Param_Interval(), name, nickname, description, access, new object[] { @default });
+            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access, Box @default) => AddWithDefault(new Param_Box(), name, nickname, description, access, new object[] { @default });
+
+            public void HideParameter(int index) { if (List[index] is IGH_PreviewObject p) p.Hidden = true; }
         }
 
-        public int AddParameter(IGH_Param parameter) { Register(parameter); return List.Count - 1; }
-        public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
-            => Add(parameter, name, nickname, description, access);
-
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access);
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
-        public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
-        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
-        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Vector(), name, nickname, description, access);
-        public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access);
-        public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Line(), name, nickname, description, access);
-        public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Circle(), name, nickname, description, access);
-        public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
-        public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Mesh(), name, nickname, description, access);
-        public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(), name, nickname, description, access);
-        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
-        public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Surface(), name, nickname, description, access);
-        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Geometry(), name, nickname, description, access);
-        public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(), name, nickname, description, access);
-        public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Interval(), name, nickname, description, access);
-        public int AddTimeParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Time(), name, nickname, description, access);
-    }
-
-    public class GH_InputParamManager : GH_ParamManager
-    {
-        internal GH_InputParamManager(GH_Component owner) : base(owner) { }
-        protected override List<IGH_Param> List => owner.Params.Input;
-        protected override void Register(IGH_Param param) => owner.Params.RegisterInputParam(param);
-
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => AddWithDefault(new Param_Number(), name, nickname, description, access, new object[] { @default });
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<double> @default) => AddWithDefault(new Param_Number(), name, nickname, description, access, @default.Cast<object>());
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => AddWithDefault(new Param_Integer(), name, nickname, description, access, new object[] { @default });
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<int> @default) => AddWithDefault(new Param_Integer(), name, nickname, description, access, @default.Cast<object>());
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => AddWithDefault(new Param_String(), name, nickname, description, access, new object[] { @default });
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<string> @default) => AddWithDefault(new Param_String(), name, nickname, description, access, @default.Cast<object>());
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => AddWithDefault(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<bool> @default) => AddWithDefault(new Param_Boolean(), name, nickname, description, access, @default.Cast<object>());
-        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => AddWithDefault(new Param_Point(), name, nickname, description, access, new object[] { @default });
-        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => AddWithDefault(new Param_Vector(), name, nickname, description, access, new object[] { @default });
-        public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default) => AddWithDefault(new Param_Plane(), name, nickname, description, access, new object[] { @default });
-        public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => AddWithDefault(new Param_Colour(), name, nickname, description, access, new object[] { @default });
-        public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access, Interval @default) => AddWithDefault(new Param_Interval(), name, nickname, description, access, new object[] { @default });
-        public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access, Box @default) => AddWithDefault(new Param_Box(), name, nickname, description, access, new object[] { @default });
-
-        public void HideParameter(int index) { if (List[index] is IGH_PreviewObject p) p.Hidden = true; }
-    }
-
-    public class GH_OutputParamManager : GH_ParamManager
-    {
-        internal GH_OutputParamManager(GH_Component owner) : base(owner) { }
-        protected override List<IGH_Param> List => owner.Params.Output;
-        protected override void Register(IGH_Param param) => owner.Params.RegisterOutputParam(param);
-        public void HideParameter(int index) { if (List[index] is IGH_PreviewObject p) p.Hidden = true; }
+        public class GH_OutputParamManager : GH_ParamManager
+        {
+            internal GH_OutputParamManager(GH_Component owner) : base(owner) { }
+            protected override List<IGH_Param> List => owner.Params.Output;
+            protected override void Register(IGH_Param param) => owner.Params.RegisterOutputParam(param);
+            public void HideParameter(int index) { if (List[index] is IGH_PreviewObject p) p.Hidden = true; }
+        }
     }
 
     /// <summary>Holds objects and the wires between them; a solution computes every expired object, sources first.</summary>

@@ -398,7 +398,7 @@ namespace Grasshopper.Kernel
         public bool Hidden { get; set; }
         public virtual Type Type => typeof(T);
         public virtual string TypeName => typeof(T).Name;
-        public GH_ParamKind Kind => Attributes?.Parent == null ? GH_ParamKind.floating : (Attributes.Parent.Owner is IGH_Component c && c.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output);
+        public GH_ParamKind Kind => Attributes?.Parent == null ? GH_ParamKind.floating : (Attributes.Parent.DocObject is IGH_Component c && c.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output);
 
         public int SourceCount => sources.Count;
         public IList<IGH_Param> Sources => sources;
@@ -407,7 +407,7 @@ namespace Grasshopper.Kernel
         IGH_Structure IGH_Param.VolatileData => m_data;
         public int VolatileDataCount => m_data.DataCount;
 
-        public override GH_Document OnPingDocument() => base.OnPingDocument() ?? (Attributes?.Parent?.Owner as GH_DocumentObject)?.OnPingDocument();
+        public override GH_Document OnPingDocument() => base.OnPingDocument() ?? (Attributes?.Parent?.DocObject as GH_DocumentObject)?.OnPingDocument();
 
         public void AddSource(IGH_Param source) => AddSource(source, sources.Count);
         public void AddSource(IGH_Param source, int index)
@@ -767,7 +767,7 @@ namespace Grasshopper.Kernel
     }
 
     /// <summary>A component: registers its inputs and outputs when created and solves over its inputs' data.</summary>
-    public abstract class GH_Component : GH_ActiveObject, IGH_Component, IGH_PreviewObject
+    public abstract partial class GH_Component : GH_ActiveObject, IGH_Component, IGH_PreviewObject
     {
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory)

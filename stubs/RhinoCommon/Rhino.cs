@@ -134,3 +134,13 @@ namespace Rhino.DocObjects.Tables
         public void Redraw() { }
     }
 }
+
+namespace Rhino.UI
+{
+    /// <summary>No Rhino window here: dialogs get no owner.</summary>
+    public static class RhinoEtoApp
+    {
+        public static Eto.Forms.Window MainWindow => null;
+        public static Eto.Forms.Window MainWindowForDocument(RhinoDoc doc) => null;
+    }
+}

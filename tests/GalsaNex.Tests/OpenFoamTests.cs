@@ -273,4 +273,41 @@ public sealed class OpenFoamTests : IDisposable
         Assert.True(wrap.EnclosedVoxelsFilled > 0);
         Assert.InRange(Math.Abs(wrap.Check.Volume), 8.0, 13.0);   // the box, grown by at most a cell
     }
+
+    private static bool Failed(string log) =>
+        log.Contains("FAILED", StringComparison.Ordinal) || log.Contains("was not found", StringComparison.Ordinal);
+
+    [Fact]
+    public void IndoorTemplateTakesEveryEntryOfTheCase()
+    {
+        var room = new Aabb(new Vec3(0, 0, 0), new Vec3(4, 3, 2.5));
+        var supply = new IndoorSupplyOpening(MeshPrimitives.Rectangle(new Vec3(1, 1, 2.5), new Vec3(0.5, 0, 0), new Vec3(0, 0.5, 0)), 0.05);
+        var outlet = MeshPrimitives.Rectangle(new Vec3(3, 2, 0), new Vec3(0.3, 0, 0), new Vec3(0, 0.3, 0));
+        var indoor = new IndoorCaseCore("room", _dir, room, 0.25, MeshPrimitives.Box(room), null, outlet, new Setting(),
+            ageOfAir: true, supplies: [supply]);
+
+        Assert.False(Failed(indoor.ModLogs.ToString()), indoor.ModLogs.ToString());
+        indoor.WriteCase();
+        string u = File.ReadAllText(Path.Combine(_dir, "room", "0", "U"));
+        Assert.Contains("volumetricFlowRate    0.05", u);
+        Assert.Contains("residuals", File.ReadAllText(Path.Combine(_dir, "room", "system", "controlDict")));
+    }
+
+    [Fact]
+    public void CampusTemplatesTakeEveryEntryOfTheCase()
+    {
+        STLMesh Box(double x0, double y0, double z0, double x1, double y1, double z1) =>
+            MeshPrimitives.Box(new Aabb(new Vec3(x0, y0, z0), new Vec3(x1, y1, z1)));
+        var campus = CampusDefaults.Build("campus", _dir, [5, 0, 0, 0, 0, 2], withTerrain: true,
+            name => name.StartsWith("Veg") ? Box(30, 0, 0, 35, 5, 5) : Box(0, 0, 0, 10, 10, 10),
+            terrainMesh: Box(-500, -500, -2, 500, 500, -1));
+
+        Assert.False(Failed(campus.ModLogs.ToString()), campus.ModLogs.ToString());
+        campus.WriteCase();
+        string caseDir = Path.Combine(_dir, "campus");
+        Assert.Contains("buildings_layer2", File.ReadAllText(Path.Combine(caseDir, "constant", "buildings", "transportProperties")));
+        Assert.Contains("(0 298.15)", File.ReadAllText(Path.Combine(caseDir, "0", "air", "Tambient")));
+        Assert.Contains(Path.Combine(Path.GetFullPath(caseDir), "UMCfoam.foam"),
+            File.ReadAllText(Path.Combine(caseDir, "main_scene.pvsm")));
+    }
 }

@@ -37,8 +37,9 @@ public sealed class GH_LBMCase : GH_Goo<LBMCaseHandle>
         return "null LBM case";
     }
 
-    public override bool CastTo<Q>(ref Q target)
+    public override bool CastTo<Q>(out Q target)
     {
+        target = default!;
         if (Value == null) { return false; }
 
         // The check asks whether Q can hold a string, so targets typed as object also receive the

@@ -201,11 +201,11 @@ public sealed record PsychrometricOverlays(
                 {
                     // The 1e-12 tolerance treats vertices that differ only by rounding as level,
                     // so the tie-break by X still applies.
-                    if (v.Y > anchor.Y || (Math.Abs(v.Y - anchor.Y) < 1e-12 && v.X < anchor.X)) anchor = v;
-                    if (v.Y > anchorRight.Y || (Math.Abs(v.Y - anchorRight.Y) < 1e-12 && v.X > anchorRight.X)) anchorRight = v;
+                    if (v.Humidity > anchor.Humidity || (Math.Abs(v.Humidity - anchor.Humidity) < 1e-12 && v.Temp < anchor.Temp)) anchor = v;
+                    if (v.Humidity > anchorRight.Humidity || (Math.Abs(v.Humidity - anchorRight.Humidity) < 1e-12 && v.Temp > anchorRight.Temp)) anchorRight = v;
                 }
-                var (left, top) = layout.At(anchor.X, anchor.Y);
-                var (right, rightTop) = layout.At(anchorRight.X, anchorRight.Y);
+                var (left, top) = layout.At(anchor.Temp, anchor.Humidity);
+                var (right, rightTop) = layout.At(anchorRight.Temp, anchorRight.Humidity);
 
                 var cands = new List<CurveLabels.Anchor>();
                 for (var k = 0; k < 3; k++)
@@ -247,7 +247,7 @@ public sealed record PsychrometricOverlays(
 
         // Place may leave out labels it cannot fit, so the result can be shorter than the
         // candidate list.
-        var placed = CurveLabels.Place(candidates);
+        var placed = CurveLabels.Place(candidates, -1);
 
         var result = new List<PlacedLabel>(candidates.Count);
         foreach (var p in placed)

@@ -5,7 +5,7 @@ namespace GalsaNex.Node;
 /// <see cref="BrokerClient"/> and <see cref="ICaseRunner"/> only. A broker that stops answering is waited out,
 /// with a growing wait, so a restarted broker finds the node still running.
 /// </summary>
-public sealed class NodeWorker
+public sealed partial class NodeWorker
 {
     /// <summary>Stopped on request.</summary>
     public const int ExitOk = 0;

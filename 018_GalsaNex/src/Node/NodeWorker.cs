@@ -148,3 +148,198 @@ public sealed class NodeWorkerIo {
   /// </summary>
   public Func<DateTimeOffset> Now { get; init; } = () => DateTimeOffset.UtcNow;
 }
+
+public sealed partial class NodeWorker {
+  /// <summary>
+  /// Leases one case at a time and solves it, until told to stop, a case shows this node cannot run
+  /// cases, a staged build takes over, or (without <see cref="NodeWorkerOptions.Stay"/>) the broker has
+  /// offered nothing for <see cref="NodeWorkerOptions.MaxIdlePolls"/> polls. Returns the exit code.
+  /// </summary>
+  public async Task<int> RunAsync(CancellationToken shutdown) {
+    _sweepStop = shutdown;
+    int idle = 0;
+    while (_stop == null && !shutdown.IsCancellationRequested) {
+      if (_o.MaxCases is int most && CasesCompleted >= most) break;
+      await DeliverUndelivered(shutdown).ConfigureAwait(false);
+
+      // An idle moment is a safe point for a build that is ready.
+      UpdateDecision update = await Update(shutdown).ConfigureAwait(false);
+      if (update.Ready && SwitchTo(update, "between cases")) { _stop = ExitUpdateStaged; break; }
+
+      string? refusal;
+      try { refusal = _o.Preflight?.Invoke(); }
+      catch (Exception ex) { refusal = ex.Message; }
+      if (refusal != null) {
+        _io.Err.WriteLine($"[error] this node cannot take a case: {refusal}");
+        return ExitNodeCannotRun;
+      }
+
+      LeasedCase[] offered;
+      try {
+        offered = update.Drain ? [] : await _client.LeaseAsync(_token, _o.WorkerId, 1, (int)_o.Lease.TotalSeconds, _o.Splits,
+          _o.Host ?? Environment.MachineName, _o.Cluster ?? "", _o.ResumeCaseIds?.Invoke(), shutdown, _o.Build, _o.Recipes)
+          .ConfigureAwait(false);
+      } catch (OperationCanceledException) when (shutdown.IsCancellationRequested) {
+        break;
+      } catch (BrokerException ex) when (ex.StatusCode is 401 or 403) {
+        _io.Err.WriteLine($"[error] the broker refused this node's credential ({ex.StatusCode}: {ex.Message}); pair it again with `E3D node pair`");
+        return ExitCredentialRefused;
+      } catch (Exception ex) {
+        string why = IsUnreachable(ex) ? $"the broker at {_client.BaseUrl} cannot be reached ({ex.Message})"
+          : $"the broker did not lease ({ex.Message})";
+        if (!_o.Stay && ++idle >= _o.MaxIdlePolls) {
+          _io.Err.WriteLine($"[error] {why}; stopping after {idle} tries");
+          return ExitBrokerUnreachable;
+        }
+        if (!await WaitOut(why, shutdown).ConfigureAwait(false)) break;
+        continue;
+      }
+      if (!_proven) {
+        _proven = true;
+        try { _o.Proven?.Invoke(); }
+        catch (Exception ex) { _io.Err.WriteLine($"[warn] could not mark this build as proven: {ex.Message}"); }
+      }
+      Recovered();
+
+      if (offered.Length == 0) {
+        if (!_saidIdle)
+          _io.Out.WriteLine(update.Drain ? $"[info] the broker asks this node to drain ({update.DrainReason ?? "no reason given"}); it takes no new case"
+            : $"[info] no case is waiting; asking again every {_o.IdleBackoff.TotalSeconds:0} s");
+        _saidIdle = true;
+        if (!_o.Stay && !update.Drain && ++idle >= _o.MaxIdlePolls) {
+          _io.Out.WriteLine($"[info] nothing was offered in {idle} polls; stopping");
+          break;
+        }
+        Sweep(force: false);
+        try { await _io.Delay(_o.IdleBackoff, shutdown).ConfigureAwait(false); }
+        catch (OperationCanceledException) { break; }
+        continue;
+      }
+      idle = 0;
+      _saidIdle = false;
+      foreach (LeasedCase leased in offered) await Solve(leased, shutdown).ConfigureAwait(false);
+      Sweep(force: false);
+    }
+    return _stop ?? ExitOk;
+  }
+
+  /// <summary>Runs one leased case under its heartbeat, watchdog and deadline, then settles it with the broker.</summary>
+  private async Task Solve(LeasedCase leased, CancellationToken shutdown) {
+    ForgetIdleSuspend(leased);
+    _io.Out.WriteLine($"[info] leased {leased.CaseId} (attempt {leased.Attempt})");
+    Watch(w => w.CaseStarted(leased));
+    using var settled = new CancellationTokenSource();
+    using var leaseLost = new CancellationTokenSource();
+    using var timedOut = new CancellationTokenSource();
+    using var yieldNow = new CancellationTokenSource();
+    using var running = CancellationTokenSource.CreateLinkedTokenSource(shutdown, leaseLost.Token, timedOut.Token, yieldNow.Token);
+    var clock = new BeatClock(_io.Now());
+    var outbox = new TelemetryOutbox(this, leased, shutdown);
+    string detail = "started";
+    var progress = new InlineProgress(line => {
+      if (line.StartsWith(NodeProgress.TelemetryPrefix, StringComparison.Ordinal)) outbox.Offer(line);
+      else detail = line;
+      Watch(w => w.Progress(line));
+    });
+    Task beat = Beat(leased, () => detail, leaseLost, settled.Token, yieldNow, clock);
+    Task watchdog = Watchdog(leased, clock, leaseLost, settled.Token);
+    Task deadline = Deadline(timedOut, settled.Token);
+    CaseResult? result = null;
+    Exception? failure = null;
+    try {
+      using (_o.KeepAwake?.Invoke(leased.CaseId))
+        result = await _runner.RunAsync(leased, progress, running.Token).ConfigureAwait(false);
+    } catch (Exception ex) {
+      failure = ex;
+    }
+    settled.Cancel();
+    await Quietly(beat).ConfigureAwait(false);
+    await Quietly(watchdog).ConfigureAwait(false);
+    await Quietly(deadline).ConfigureAwait(false);
+    await outbox.CloseAsync(!leaseLost.IsCancellationRequested, TimeSpan.FromSeconds(30)).ConfigureAwait(false);
+    Watch(w => w.CaseEnded(leased.CaseId));
+
+    if (failure == null && result != null) {
+      await Deliver(leased, result, shutdown).ConfigureAwait(false);
+      if (_yieldTarget != null && SwitchTo(UpdateDecision.None with { Ready = true, Target = _yieldTarget }, "after the case in flight"))
+        _stop = ExitUpdateStaged;
+      return;
+    }
+    if (shutdown.IsCancellationRequested) {
+      _io.Out.WriteLine($"[info] stopping: {leased.CaseId} goes back to the broker");
+      await ReleaseQuietly(leased, "node stopped").ConfigureAwait(false);
+      return;
+    }
+    if (clock.Stuck) return;                                       // the watchdog has said why
+    if (leaseLost.IsCancellationRequested) { LostIt(leased); return; }
+    if (yieldNow.IsCancellationRequested || failure is CaseYieldedException) {
+      await ReleaseQuietly(leased, $"paused for build {_yieldTarget}").ConfigureAwait(false);
+      if (SwitchTo(UpdateDecision.None with { Ready = true, Target = _yieldTarget }, $"{leased.CaseId} paused")) _stop = ExitUpdateStaged;
+      return;
+    }
+    if (timedOut.IsCancellationRequested) {
+      await Fail(leased, TimeoutMessage() + SuspendNote(), true, shutdown).ConfigureAwait(false);
+      return;
+    }
+    switch (failure) {
+      case NodeCapabilityException cap:
+        await GiveBackAndStop(leased, $"this node cannot serve '{cap.Recipe}' cases: {cap.Message}").ConfigureAwait(false);
+        return;
+      case MeshUnavailableException:
+        _io.Err.WriteLine($"[warn] {leased.CaseId}: {failure.Message}");
+        await ReleaseQuietly(leased, "mesh unavailable").ConfigureAwait(false);
+        return;
+    }
+    if (DiskSpace.IsFull(failure!, out string full)) {
+      await GiveBackAndStop(leased, $"the disk is full: {full}").ConfigureAwait(false);
+      return;
+    }
+    if (BrokenInstall.Describes(failure!, out string broken)) {
+      await GiveBackAndStop(leased, $"this node's install is not whole ({broken}); install it again").ConfigureAwait(false);
+      return;
+    }
+    await Fail(leased, failure!.Message + SuspendNote(), failure is not FatalCaseException, shutdown).ConfigureAwait(false);
+  }
+
+  /// <summary>
+  /// Hands a solved case in, retrying an outage up to <see cref="NodeWorkerOptions.CompletePatience"/>; what
+  /// still cannot be handed in is kept to deliver later.
+  /// </summary>
+  private async Task<Delivery> Deliver(LeasedCase leased, CaseResult result, CancellationToken shutdown) {
+    var metrics = result.Metrics?.ToDictionary(m => m.Key, m => m.Value) ?? new Dictionary<string, object?>();
+    using var patience = CancellationTokenSource.CreateLinkedTokenSource(shutdown);
+    patience.CancelAfter(_o.CompletePatience);
+    try {
+      await Retry(() => _client.CompleteAsync(_token, leased.LeaseId, leased.CaseId, result.ResultUri, result.Sha256, result.Bytes,
+        metrics, patience.Token), patience.Token, CompleteAttempts).ConfigureAwait(false);
+    } catch (BrokerException ex) when (ex.StatusCode == 409) {
+      LostIt(leased);
+      return Delivery.LeaseGone;
+    } catch (BrokerException ex) when (ex.StatusCode < 500) {
+      _io.Err.WriteLine($"[warn] the broker refused the result of {leased.CaseId} ({ex.StatusCode}: {ex.Message}); it stays in {result.ResultUri}");
+      return Delivery.LeaseGone;
+    } catch (Exception ex) when (IsTransient(ex) || ex is OperationCanceledException) {
+      if (!Keep(leased, result, metrics!)) return Delivery.LeaseGone;
+      _io.Err.WriteLine($"[warn] {leased.CaseId} is solved but the broker did not take it ({ex.Message}); kept to deliver later");
+      return Delivery.Kept;
+    }
+    CasesCompleted++;
+    _io.Out.WriteLine($"[info] delivered {leased.CaseId}");
+    try { _o.Delivered?.Invoke(leased, result); }
+    catch (Exception ex) { _io.Out.WriteLine($"[warn] after delivering {leased.CaseId}: {ex.Message}"); }
+    return Delivery.Done;
+  }
+
+  /// <summary>Reports a failed case, its error clipped to what the broker keeps.</summary>
+  private async Task Fail(LeasedCase leased, string error, bool retryable, CancellationToken shutdown) {
+    string clipped = ClipKeepingBothEnds(error, MaxErrorChars);
+    _io.Err.WriteLine($"[error] {leased.CaseId} failed{(retryable ? "" : ", and cannot be retried")}: {clipped}");
+    try {
+      await Retry(() => _client.FailAsync(_token, leased.LeaseId, clipped, retryable, shutdown), shutdown).ConfigureAwait(false);
+    } catch (BrokerException ex) when (ex.StatusCode == 409) {
+      LostIt(leased);
+    } catch (Exception ex) {
+      _io.Err.WriteLine($"[warn] could not report the failure of {leased.CaseId} ({ex.Message}); the lease will expire instead");
+    }
+  }
+}
