@@ -31,13 +31,13 @@ public sealed class EmbreeOcclusionTester : IOcclusionTester
         // Each three consecutive vertices form one triangle, and a trailing one or two vertices
         // are dropped by the integer division.
         int triangles = triangleVertices.Count / 3;
-        nint geometry = EmbreeOcclusion.Native.rtcNewGeometry(_device, (int)EmbreeOcclusion.GeometryType.Triangle);
+        nint geometry = EmbreeOcclusion.Native.rtcNewGeometry(_device, EmbreeOcclusion.Native.GeometryTypeTriangle);
         float* vertices = (float*)EmbreeOcclusion.Native.rtcSetNewGeometryBuffer(
-            geometry, (int)EmbreeOcclusion.BufferType.Vertex, 0,
-            (int)EmbreeOcclusion.Format.Float3, 3 * sizeof(float), (nuint)Math.Max(1, triangles * 3));
+            geometry, EmbreeOcclusion.Native.BufferTypeVertex, 0,
+            EmbreeOcclusion.Native.FormatFloat3, 3 * sizeof(float), (nuint)Math.Max(1, triangles * 3));
         uint* indices = (uint*)EmbreeOcclusion.Native.rtcSetNewGeometryBuffer(
-            geometry, (int)EmbreeOcclusion.BufferType.Index, 0,
-            (int)EmbreeOcclusion.Format.Uint3, 3 * sizeof(uint), (nuint)Math.Max(1, triangles));
+            geometry, EmbreeOcclusion.Native.BufferTypeIndex, 0,
+            EmbreeOcclusion.Native.FormatUint3, 3 * sizeof(uint), (nuint)Math.Max(1, triangles));
         for (int i = 0; i < triangles * 3; i++)
         {
             vertices[i * 3] = (float)triangleVertices[i].X;
@@ -58,6 +58,41 @@ public sealed class EmbreeOcclusionTester : IOcclusionTester
         // here does not free it.
         EmbreeOcclusion.Native.rtcReleaseGeometry(geometry);
         EmbreeOcclusion.Native.rtcCommitScene(_scene);
+    }
+
+    /// <summary>
+    /// One any-hit query through rtcOccluded1. The RTCRay (origin, tnear, direction, time, tfar,
+    /// mask, id, flags: 48 bytes) sits on a 16-byte aligned stack slot; Embree sets tfar to
+    /// -infinity when something is hit.
+    /// </summary>
+    unsafe bool Occluded1(Vec3 origin, Vec3 direction, double tfar, double epsilon)
+    {
+        byte* buffer = stackalloc byte[48 + 16];
+        float* ray = (float*)Align16(buffer);
+        ray[0] = (float)origin.X; ray[1] = (float)origin.Y; ray[2] = (float)origin.Z;
+        ray[3] = (float)epsilon;
+        ray[4] = (float)direction.X; ray[5] = (float)direction.Y; ray[6] = (float)direction.Z;
+        ray[7] = 0f;
+        ray[8] = (float)tfar;
+        ((uint*)ray)[9] = uint.MaxValue;
+        ((uint*)ray)[10] = 0;
+        ((uint*)ray)[11] = 0;
+        EmbreeOcclusion.Native.rtcOccluded1(_scene, ray, null);
+        return float.IsNegativeInfinity(ray[8]);
+    }
+
+    /// <inheritdoc/>
+    public bool HitsAlongRay(Vec3 origin, Vec3 direction)
+        => Occluded1(origin, direction, float.PositiveInfinity, 0.0001);
+
+    /// <inheritdoc/>
+    public bool Occluded(Vec3 from, Vec3 to)
+    {
+        // As in the managed tester: only geometry strictly between the two points counts.
+        Vec3 d = to - from;
+        double dist = d.Length;
+        if (dist <= 1e-12) return false;
+        return Occluded1(from, d.Unitized(), dist - 0.0001, 0.0001);
     }
 
     void ReleaseNative()

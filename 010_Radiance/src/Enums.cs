@@ -1,5 +1,3 @@
-using Radiance.ObjGeometry;
-
 namespace Radiance;
 
 /// <summary>
@@ -218,6 +216,8 @@ public enum RadiationSurfaceType : int
     Sky
 }
 
+// MrtQuality.cs declares this enum with its documentation; this repeat stays out of the build.
+#if MRTQUALITY_DUPLICATE
 /// <summary>
 /// Defines the quality level for logarithmic MRT calculations.
 /// </summary>
@@ -253,6 +253,8 @@ public enum MrtQuality
     /// </summary>
     Reference
 }
+
+#endif
 
 /// <summary>
 /// Defines the type of ESO report.

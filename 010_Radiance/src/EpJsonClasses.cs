@@ -78,3 +78,39 @@ public class EpFenestrationSurface
     [JsonProperty("view_factor_to_ground", NullValueHandling = NullValueHandling.Ignore)]
     public string ViewFactorToGround { get; set; } = "Autocalculate";
 }
+
+// --- BuildingSurface:Detailed ---
+/// <summary>
+/// An outdoor-facing surface of the thermal model's one zone. NumberOfVertices must equal the
+/// Vertices count; the builder sets both from the same array.
+/// </summary>
+public class EpBuildingSurface
+{
+    [JsonProperty("surface_type")]
+    public string SurfaceType { get; set; } = "Wall";
+
+    [JsonProperty("construction_name")]
+    public string ConstructionName { get; set; } = "DefaultConstruction";
+
+    /// <summary>The zone the template declares.</summary>
+    [JsonProperty("zone_name")]
+    public string ZoneName { get; set; } = "Zone";
+
+    [JsonProperty("outside_boundary_condition")]
+    public string OutsideBoundaryCondition { get; set; } = "Outdoors";
+
+    [JsonProperty("sun_exposure")]
+    public string SunExposure { get; set; } = "SunExposed";
+
+    [JsonProperty("wind_exposure")]
+    public string WindExposure { get; set; } = "WindExposed";
+
+    [JsonProperty("view_factor_to_ground")]
+    public string ViewFactorToGround { get; set; } = "Autocalculate";
+
+    [JsonProperty("number_of_vertices", NullValueHandling = NullValueHandling.Ignore)]
+    public int NumberOfVertices { get; set; }
+
+    [JsonProperty("vertices", NullValueHandling = NullValueHandling.Ignore)]
+    public List<EpVertex> Vertices { get; set; } = null!;
+}

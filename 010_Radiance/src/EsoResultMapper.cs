@@ -47,9 +47,9 @@ namespace Radiance
             int matched = 0;
             foreach (RadPolygon p in polys)
             {
-                // Only IN surfaces that have a name are considered, and the others keep their
-                // previous temperature.
-                if (p == null || p.SimulationType != SimulationType.IN || string.IsNullOrEmpty(p.SurfaceName))
+                // Only simulated surfaces (the ones EpJsonBuilder wrote) that have a name are
+                // considered, and the others keep their previous temperature.
+                if (p == null || p.SimulationType != SimulationType.Simulated || string.IsNullOrEmpty(p.SurfaceName))
                     continue;
 
                 // When several series share a zone, the earliest one in esoResults wins.

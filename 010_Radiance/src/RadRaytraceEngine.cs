@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using static System.Math;
-using static GalsaNex.Ray3D;
 using static Radiance.MrtSolver;
 
 namespace Radiance

@@ -301,20 +301,19 @@ public sealed class RadiationContainerEngine
         // can return fewer chunks; chunkRows then lines up with chunkCount.
         chunkCount = split.Length;
         LastChunkCount = chunkCount;
-        int[] chunkRows = Array.ConvertAll(split, r => r.rows);
+        int[] chunkRows = Array.ConvertAll(split, r => r.Count);
 
         var bashCommands = RadianceDdsSteps.Build(
-            epwName: "weather.epw",
-            name: "weather",
-            rows: sensorCount,
+            epwPath: "weather.epw",
+            weaName: "weather",
+            sensorCount: sensorCount,
             procCount: procCount,
-            reinhartCal: "Rad/output/reinsrc.cal",
-            reinhartCalContainer: _profile.ContainerRadianceLib + "/reinhart.cal",
-            emitUTCI: true,
+            reinsrcCal: "Rad/output/reinsrc.cal",
+            reinhartCal: _profile.ContainerRadianceLib + "/reinhart.cal",
             quality: quality,
-            skyReusable: skyReusable,
+            reuseSkyMatrices: skyReusable,
             chunkCount: chunkCount,
-            chunkRows: chunkRows,
+            sensorCounts: chunkRows,
             canopyVariants: canopyVariants);
 
         string output = RunInContainer(

@@ -29,7 +29,11 @@ public sealed class WrfMetFile
 /// </summary>
 public static class NomadsGfsClient
 {
-    public const string BaseUrl = "https://nomads.ncep.noaa.gov/pub/data/nccf/com/gfs/prod/";
+    /// <summary>Where the files are served. The setting GALREDOR_NOMADS_URL points it elsewhere.</summary>
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable("GALREDOR_NOMADS_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/') + "/"
+            : "https://nomads.ncep.noaa.gov/pub/data/nccf/com/gfs/prod/";
 
     /// <summary>The WPS variable table that matches GFS GRIB2 files.</summary>
     public const string Vtable = "Vtable.GFS";

@@ -51,7 +51,7 @@ namespace EvvaNor
                 "Vegetation library preset — archetypes and common urban species — that sets a typical leaf area density AND foliage drag coefficient for both engines (shown on the component banner). "
                 + "Custom uses the LAD input and Vegetation Properties Cd instead.",
                 this);
-            treeType.Binding = CustomTreeType;
+            treeType.Text = CustomTreeType;
             pManager.AddParameter(treeType);
             pManager[4].Optional = true;
             LibraryBrowser.Attach(this, treeType, VegetationLibrary.Catalog);

@@ -615,7 +615,7 @@ namespace Radiance
             var shadingMesh = new Rhino.Geometry.Mesh();
             foreach (var surface in surfaces)
             {
-                if (surface.Type == RadiationSurfaceType.Boundary) continue;
+                if (surface.Type == RadiationSurfaceType.Sky) continue;
                 if (surface.OcclusionMesh != null) shadingMesh.Append(surface.OcclusionMesh);
             }
             if (shadingMesh.Faces.Count == 0) return null;

@@ -243,8 +243,8 @@ namespace Radiance
             if (obstacle == null || obstacle.Vertices.Count == 0)
                 return (new List<RadPolygon>(), new Mesh());
             var domeMesh = BuildSkyDomeMesh(obstacle.GetBoundingBox(false), subdivisions);
-            var polys = MeshToPolygons(domeMesh, RadiationSurfaceType.SKY, "SKY",
-                                       SimulationType.Mrt, refl: 0.5);
+            var polys = MeshToPolygons(domeMesh, RadiationSurfaceType.Sky, "SKY",
+                                       SimulationType.Ambient, refl: 0.5);
             return (polys, domeMesh);
         }
 

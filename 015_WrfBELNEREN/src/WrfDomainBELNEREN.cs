@@ -42,6 +42,33 @@ public class WrfDomainBELNEREN : GH_BeautifulComponent
 
     public override string MinWidthText => "3 domains · 1.0–15.0 km · 25.2k cells";
 
+    protected override void RegisterInputParams(GH_InputParamManager pManager)
+    {
+        pManager.AddNumberParameter("Latitude", "Lat", "Centre of the innermost domain, decimal degrees.", GH_ParamAccess.item, 33.749);
+        pManager.AddNumberParameter("Longitude", "Lon", "Centre of the innermost domain, decimal degrees.", GH_ParamAccess.item, -84.388);
+        pManager.AddParameter(new GH_DropdownParam(new[] { "Lambert", "Mercator", "Polar", "Lat-Lon" }, "Projection", "Proj",
+            "The map projection every domain is laid out in. Lambert suits the mid-latitudes, Mercator the tropics, Polar the high latitudes.",
+            this, defaultValue: "Lambert"));
+        pManager.AddNumberParameter("Cell Size", "C", "Innermost cell size, metres (degrees for Lat-Lon).", GH_ParamAccess.item, 3000);
+        pManager.AddIntegerParameter("Grid X", "X", "Innermost domain cells west-east.", GH_ParamAccess.item, 100);
+        pManager.AddIntegerParameter("Grid Y", "Y", "Innermost domain cells south-north.", GH_ParamAccess.item, 100);
+        pManager.AddIntegerParameter("Nest Ratios", "R",
+            "One per parent domain, innermost first: how many times coarser each parent is than the domain inside it. Empty gives a single domain.",
+            GH_ParamAccess.list, new[] { DefaultNestRatio, DefaultNestRatio });
+        pManager[6].Optional = true;
+        pManager.AddIntegerParameter("Padding", "Pad",
+            $"Cells each parent adds on every side of the domain inside it, innermost first; a short list repeats its last value. Empty uses {DefaultNestPadding}.",
+            GH_ParamAccess.list);
+        pManager[7].Optional = true;
+        pManager.AddNumberParameter("True Latitude 1", "T1", "First true latitude (Lambert, Mercator, Polar).", GH_ParamAccess.item, 30);
+        pManager.AddNumberParameter("True Latitude 2", "T2", "Second true latitude (Lambert only).", GH_ParamAccess.item, 60);
+        pManager.AddNumberParameter("Standard Longitude", "SL", $"Central meridian. Unwired: {CustomStandLon}.", GH_ParamAccess.item);
+        pManager[10].Optional = true;
+        pManager.AddTextParameter("Geog Resolution", "G",
+            "geog_data_res per domain, innermost first; a short list repeats its last value. Empty uses 'lowres'.", GH_ParamAccess.list);
+        pManager[11].Optional = true;
+    }
+
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
     {
         pManager.AddGenericParameter("Project", "P", "The WRF project. Feed this to the WRF Namelist component.", GH_ParamAccess.item);

@@ -205,11 +205,11 @@ public class WrfGeoDataBELNEREN : GH_BeautifulComponent
                 // than wrapping it in an AggregateException.
                 downloader.DownloadAsync(item, folder, progress, token).GetAwaiter().GetResult();
             },
-            (ok, error) =>
+            (canceled, error) =>
             {
                 // This callback is the only place the finished-job message is set; a failure with
                 // no exception shows an empty reason.
-                _lastMessage = ok
+                _lastMessage = !canceled && error is null
                                ? $"Downloaded and extracted {item.Name}."
                                : $"Download failed: {error?.Message}";
             });

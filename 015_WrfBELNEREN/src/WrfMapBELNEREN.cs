@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using GUI;
-using GUI.Previews;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Display;

@@ -90,7 +90,7 @@ public class WrfMetDataBELNEREN : GH_BeautifulComponent
         pManager.AddParameter(new GH_DropdownParam(
             Sources, "Source", "Src",
             "Where to fetch from. NOMADS needs no account but keeps only about ten days; RDA "
-            + "has the archive and needs a free account.", this, selectedItem: SourceNomads));
+            + "has the archive and needs a free account.", this, defaultValue: SourceNomads));
         pManager[1].Optional = true;
 
         pManager.AddTextParameter("Start", "S",
@@ -104,7 +104,7 @@ public class WrfMetDataBELNEREN : GH_BeautifulComponent
         pManager.AddParameter(new GH_DropdownParam(
             Resolutions, "Resolution", "R",
             "GFS grid spacing. 0p25 is a quarter degree — the operational default and what you want "
-            + "unless the download is a problem.", this, selectedItem: "0p25"));
+            + "unless the download is a problem.", this, defaultValue: "0p25"));
         pManager[5].Optional = true;
 
         pManager.AddTextParameter("Credential", "Cr",
@@ -376,7 +376,7 @@ public class WrfMetDataBELNEREN : GH_BeautifulComponent
                 File.Move(partial, destination, overwrite: true);
                 _run.Log($"{file.FileName}: done");
             }
-        }, (ok, error) => _lastMessage = ok
+        }, (canceled, error) => _lastMessage = !canceled && error is null
             ? $"Downloaded {files.Count} GRIB file(s)."
             : $"Download failed: {error?.Message}");
     }

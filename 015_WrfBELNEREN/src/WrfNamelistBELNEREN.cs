@@ -230,6 +230,17 @@ public class WrfNamelistBELNEREN : GH_BeautifulComponent
                     // the file matches the Namelist output.
                     NamelistWriter.WriteToFile(WpsNamelistBuilder.Build(project), destination);
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Wrote {destination}");
+                    // namelist.input takes dx and the level counts from what geogrid and metgrid wrote.
+                    var wps = Path.Combine(workingDirectory, "run_wps");
+                    if (Directory.Exists(wps) && Directory.EnumerateFiles(wps, "met_em.d01.*").Any())
+                    {
+                        var input = Path.Combine(workingDirectory, "run_wrf", "namelist.input");
+                        NamelistWriter.WriteToFile(WrfNamelistBuilder.Build(project, WrfGeogridMetadata.Read(wps)), input);
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Wrote {input}");
+                    }
+                    else
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
+                            "run_wrf/namelist.input is written from geogrid's and metgrid's output: run the WPS half, then Write again.");
                 }
                 catch (Exception e)
                 {

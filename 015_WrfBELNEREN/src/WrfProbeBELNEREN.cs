@@ -107,7 +107,7 @@ public class WrfProbeBELNEREN : GH_BeautifulComponent
         {
             // Both the session case and a wired path go through ResolveWrfRun, so a case folder or
             // a run_wrf folder are accepted alike.
-            caseDirectory = WrfPaths.ResolveWrfRun(string.IsNullOrWhiteSpace(caseDirectory) ? WrfSession.CaseDirectory(this) : caseDirectory);
+            caseDirectory = WrfPaths.ResolveWrfRun(string.IsNullOrWhiteSpace(caseDirectory) ? WrfSession.CaseDirectory(this, string.Empty, string.Empty) : caseDirectory);
         }
         catch (ArgumentException e)
         {

@@ -94,7 +94,7 @@ public class WrfProgressBELNEREN : GH_BeautifulComponent
             {
                 // Throws ArgumentException when no session case can be resolved; the message is
                 // surfaced as the component error.
-                caseDirectory = WrfSession.CaseDirectory(this);
+                caseDirectory = WrfSession.CaseDirectory(this, string.Empty, string.Empty);
             }
             catch (ArgumentException e)
             {

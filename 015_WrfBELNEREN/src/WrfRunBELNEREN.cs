@@ -104,22 +104,22 @@ namespace Wrf.BELNEREN
             // Which Vtable.* to copy to Vtable, so the variables in the GRIB
             // files are decoded. A dropdown so the shipped table names need
             // no retyping.
-            pManager.AddParameter(new GH_DropdownParam(WrfVtables.All, "Vtable", "V", "The ungrib variable table for your meteorological product. The list is every table the shipped WPS carries; a table you added yourself can be typed or wired in. Vtable.GFS is what WRF Met Data downloads for.", this, "Vtable.GFS", exposure: GH_ParamAccess.item, addEmtpyString: false, mutable: true, addWrap: true, addFilter: true));
+            pManager.AddParameter(new GH_DropdownParam(WrfVtables.All, "Vtable", "V", "The ungrib variable table for your meteorological product. The list is every table the shipped WPS carries; a table you added yourself can be typed or wired in. Vtable.GFS is what WRF Met Data downloads for.", this, null, "Vtable.GFS", access: GH_ParamAccess.item, addEmptyString: false, allowAnyValue: true, addWrap: true, addFilter: true));
             pManager[4].Optional = true;
 
-            pManager.AddParameter(new GH_DropdownParam(Engines, "Engine", "E", "Which backend runs WRF. Auto picks the first that works here, preferring WSL. Native needs the WRF-CMake Windows build and MS-MPI. Container runs the published GalreDor image through Docker or Podman, and is the only backend on macOS.", this, EngineAuto, addWrap: true));
+            pManager.AddParameter(new GH_DropdownParam(Engines, "Engine", "E", "Which backend runs WRF. Auto picks the first that works here, preferring WSL. Native needs the WRF-CMake Windows build and MS-MPI. Container runs the published GalreDor image through Docker or Podman, and is the only backend on macOS.", this, null, EngineAuto, addWrap: true));
             pManager[5].Optional = true;
 
             // A dropdown rather than a free-text field: the published image
             // reference should not need retyping. The Auto entry is mapped to
             // an empty image in Solve, so the engine picks the image itself.
-            pManager.AddParameter(new GH_DropdownParam(Images, "Image", "Img", "Container image, when the engine is Container. Auto uses the published GalreDor image matching this machine's architecture; pull it from the GalreDor Setup window. A third-party image can be typed or wired in — one without GalreDor's version marker keeps the mount-the-host-distributions behaviour.", this, ImageAuto, exposure: GH_ParamAccess.item, addEmtpyString: false, mutable: true, addWrap: true, addFilter: true));
+            pManager.AddParameter(new GH_DropdownParam(Images, "Image", "Img", "Container image, when the engine is Container. Auto uses the published GalreDor image matching this machine's architecture; pull it from the GalreDor Setup window. A third-party image can be typed or wired in — one without GalreDor's version marker keeps the mount-the-host-distributions behaviour.", this, null, ImageAuto, access: GH_ParamAccess.item, addEmptyString: false, allowAnyValue: true, addWrap: true, addFilter: true));
             pManager[6].Optional = true;
 
             // MPI ranks for wrf.exe; every other step runs on a single rank.
             pManager.AddIntegerParameter("Ranks", "N", "MPI ranks for wrf.exe. Only wrf.exe uses more than one: ungrib has no MPI build, and geogrid, metgrid and real are pinned to a single rank because their netCDF-4 output is not reliable in parallel.", GH_ParamAccess.item, 4);
 
-            pManager.AddParameter(new GH_DropdownParam(Scopes, "Steps", "S", "Which half to run. WPS output does not change unless the domains or the met data do, so re-running the WRF half alone is the normal edit-and-retry loop.", this, ScopeAll, addWrap: true));
+            pManager.AddParameter(new GH_DropdownParam(Scopes, "Steps", "S", "Which half to run. WPS output does not change unless the domains or the met data do, so re-running the WRF half alone is the normal edit-and-retry loop.", this, null, ScopeAll, addWrap: true));
             pManager[8].Optional = true;
 
             pManager.AddParameter(new GH_ToggleParam("Run", "R", "Launch the run. The script is written and shown regardless.", this, false));
@@ -225,8 +225,8 @@ namespace Wrf.BELNEREN
 
             steps = scope switch
             {
-                ScopeWps => WrfSteps.Select(includeWps: true, includeWrf: false),
-                ScopeWrf => WrfSteps.Select(includeWps: false, includeWrf: true),
+                ScopeWps => WrfSteps.Select(wps: true, wrf: false),
+                ScopeWrf => WrfSteps.Select(wps: false, wrf: true),
                 _ => WrfSteps.All,
             };
 
@@ -462,7 +462,7 @@ namespace Wrf.BELNEREN
                     return WrfEngineFactory.Create(WrfEngineKind.Wsl, null, null, null);
 
                 case EngineNative:
-                    return WrfEngineFactory.Create(WrfEngineKind.Native, null, null, null);
+                    return WrfEngineFactory.Create(WrfEngineKind.NativeWindows, null, null, null);
 
                 case EngineContainer:
                     return WrfEngineFactory.Create(WrfEngineKind.Container, normalized, null, null);
@@ -484,7 +484,7 @@ namespace Wrf.BELNEREN
                             : trimmed.Equals("wsl", StringComparison.OrdinalIgnoreCase)
                                 ? WrfEngineFactory.Create(WrfEngineKind.Wsl, null, null, null)
                                 : trimmed.StartsWith("native", StringComparison.OrdinalIgnoreCase)
-                                    ? WrfEngineFactory.Create(WrfEngineKind.Native, null, null, null)
+                                    ? WrfEngineFactory.Create(WrfEngineKind.NativeWindows, null, null, null)
                                     : WrfEngineFactory.Create(null, normalized, null, null);
             }
         }

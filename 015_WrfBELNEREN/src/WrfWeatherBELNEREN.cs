@@ -43,7 +43,7 @@ public class WrfWeatherBELNEREN : GH_BeautifulComponent
     internal static readonly (string Label, CloudCoverMethod Method)[] CloudMethods =
     {
         ("Clearness index (Kasten-Czeplak)", CloudCoverMethod.ClearnessIndex),
-        ("WRF cloud fraction (needs CLDFRA)", CloudCoverMethod.WrfCloudFraction),
+        ("WRF cloud fraction (needs CLDFRA)", CloudCoverMethod.CloudFraction),
     };
 
     protected override void RegisterInputParams(GH_InputParamManager pManager)
@@ -149,7 +149,7 @@ public class WrfWeatherBELNEREN : GH_BeautifulComponent
             // The Case Folder wire resolves to the case folder, but a run_wrf path wired
             // here still works. Blank input falls through to the document's case.
             dir = WrfPaths.ResolveWrfRun(
-                string.IsNullOrWhiteSpace(dir) ? WrfSession.CaseDirectory(this) : dir);
+                string.IsNullOrWhiteSpace(dir) ? WrfSession.CaseDirectory(this, string.Empty, string.Empty) : dir);
         }
         catch (ArgumentException ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); return; }
         da.GetData(1, ref domain);

@@ -16,7 +16,23 @@ namespace GUI
             new ConcurrentDictionary<string, byte[]>(StringComparer.Ordinal);
 
         /// <summary>A new bitmap of the named icon, or null when there is none or it cannot be decoded.</summary>
-        public static Bitmap For(string name) => IconHelper.Decode(BytesFor(name));
+        public static Bitmap For(string name)
+        {
+            var bytes = BytesFor(name);
+            if (bytes == null) return null;
+            try
+            {
+                using var ms = new MemoryStream(bytes, false);
+                // Copied off the stream, which GDI+ would otherwise keep open.
+                using var image = new Bitmap(ms);
+                return new Bitmap(image);
+            }
+            catch (Exception)
+            {
+                // Bytes that do not decode, or no GDI+ on this machine: no icon.
+                return null;
+            }
+        }
 
         /// <summary>The PNG bytes of the named icon, or null when none is embedded.</summary>
         public static byte[] BytesFor(string name)

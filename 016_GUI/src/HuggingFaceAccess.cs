@@ -1,12 +1,11 @@
+// Stand-in for the Hugging Face sign-in service that gates the internal templates. A sign-in
+// service is not rebuilt here: this plain stand-in keeps the gate in force, so no session is ever
+// authorized and every access check refuses.
 using System.Threading.Tasks;
 
 namespace GUI
 {
-    /// <summary>
-    /// STAND-IN for the Hugging Face sign-in service that gates the internal templates. The service
-    /// cannot be had here, so this plain stand-in keeps the gate in force: no session is ever
-    /// authorized and every access check refuses.
-    /// </summary>
+    /// <summary>Whether this session may see the internal templates: never, here.</summary>
     public static class HuggingFaceAccess
     {
         public sealed record AccessResult(bool Authorized, string Message);

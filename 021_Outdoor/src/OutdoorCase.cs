@@ -14,7 +14,7 @@ namespace Outdoor
         public string CaseName => Name;
         public string CaseKind => "Outdoor";
         public Mesh? DisplayMesh => BuildingMesh;   // terrain-only cases show no preview (deliberate)
-        public Box? DomainBox => Domain;
+        public Box DomainBox => Domain;
 
         // ICheckableGeometry — the Check panel's survey; same terrain-only exclusion as DisplayMesh.
         Mesh? ICheckableGeometry.CheckBuildingMesh => BuildingMesh;

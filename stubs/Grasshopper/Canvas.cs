@@ -84,6 +84,26 @@ namespace Grasshopper.Kernel
     }
 }
 
+namespace Grasshopper.Kernel
+{
+    /// <summary>Fonts of the canvas, made when first asked for (GDI+ has no fonts on Linux).</summary>
+    public static class GH_FontServer
+    {
+        static Font standard, standardBold, small, smallAdjusted, large, console;
+        public static Font Standard => standard ??= new Font("Arial", 8f);
+        public static Font StandardBold => standardBold ??= new Font("Arial", 8f, FontStyle.Bold);
+        public static Font StandardAdjusted => Standard;
+        public static Font Small => small ??= new Font("Arial", 6f);
+        public static Font SmallAdjusted => smallAdjusted ??= new Font("Arial", 6f);
+        public static Font Large => large ??= new Font("Arial", 12f);
+        public static Font ConsoleSmall => console ??= new Font("Consolas", 8f);
+        public static int StringWidth(string text, Font font) => TextRenderer.MeasureText(text ?? "", font).Width;
+        public static SizeF MeasureString(string text, Font font) => TextRenderer.MeasureText(text ?? "", font);
+        public static Font NewFont(Font font, float size) => new Font(font.FontFamily, size, font.Style);
+        public static Font NewFont(Font font, FontStyle style) => new Font(font, style);
+    }
+}
+
 namespace Grasshopper.Kernel.Attributes
 {
     public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
@@ -240,28 +260,12 @@ namespace Grasshopper.GUI
         public Bitmap Diagram { get; set; }
     }
 
-    /// <summary>Fonts of the canvas, made when first asked for (GDI+ has no fonts on Linux).</summary>
-    public static class GH_FontServer
-    {
-        static Font standard, standardBold, small, smallAdjusted, large, console;
-        public static Font Standard => standard ??= new Font("Arial", 8f);
-        public static Font StandardBold => standardBold ??= new Font("Arial", 8f, FontStyle.Bold);
-        public static Font StandardAdjusted => Standard;
-        public static Font Small => small ??= new Font("Arial", 6f);
-        public static Font SmallAdjusted => smallAdjusted ??= new Font("Arial", 6f);
-        public static Font Large => large ??= new Font("Arial", 12f);
-        public static Font ConsoleSmall => console ??= new Font("Consolas", 8f);
-        public static int StringWidth(string text, Font font) => TextRenderer.MeasureText(text ?? "", font).Width;
-        public static SizeF MeasureString(string text, Font font) => TextRenderer.MeasureText(text ?? "", font);
-        public static Font NewFont(Font font, float size) => new Font(font.FontFamily, size, font.Style);
-        public static Font NewFont(Font font, FontStyle style) => new Font(font, style);
-    }
-
-    /// <summary>Standard art, made when first asked for.</summary>
+    /// <summary>Standard art, made when first asked for; null where GDI+ is missing (Linux).</summary>
     public static class GH_StandardIcons
     {
         static Bitmap blank;
-        public static Bitmap BlankParameterIcon_24x24 => blank ??= new Bitmap(24, 24);
+        public static Bitmap BlankParameterIcon_24x24 => blank ??= Blank();
+        static Bitmap Blank() { try { return new Bitmap(24, 24); } catch (Exception) { return null; } }
         public static Bitmap BlankObjectIcon_24x24 => BlankParameterIcon_24x24;
     }
 

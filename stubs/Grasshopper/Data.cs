@@ -75,6 +75,8 @@ namespace Grasshopper.Kernel.Data
         void Clear();
         string DataDescription(bool includeIndices, bool includePaths);
         void Flatten(GH_Path path = null);
+        /// <summary>The branches in path order.</summary>
+        IEnumerable<IList> StructureProxy { get; }
     }
 
     /// <summary>Branches of goo kept in path order.</summary>
@@ -119,6 +121,7 @@ namespace Grasshopper.Kernel.Data
             if (other == null) return;
             foreach (var kv in other.branches) EnsurePath(kv.Key).AddRange(kv.Value);
         }
+        public IEnumerable<IList> StructureProxy => branches.Values;
         public IList get_Branch(int index) => branches.Values[index];
         public IList get_Branch(GH_Path path) => branches.TryGetValue(path, out var b) ? b : null;
         public GH_Path get_Path(int index) => branches.Keys[index];
@@ -127,6 +130,8 @@ namespace Grasshopper.Kernel.Data
         public bool PathExists(GH_Path path) => branches.ContainsKey(path);
         public bool RemovePath(GH_Path path) => branches.Remove(path);
         public void Clear() => branches.Clear();
+        /// <summary>Empties every branch but keeps the paths.</summary>
+        public void ClearData() { foreach (var b in branches.Values) b.Clear(); }
         public GH_Structure<T> Duplicate() => new GH_Structure<T>(this, false);
         public GH_Structure<T> ShallowDuplicate() => new GH_Structure<T>(this, true);
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) => branches.Values.SelectMany(b => b).Where(d => !skipNulls || d != null).Cast<IGH_Goo>();

@@ -10,6 +10,8 @@ using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
+using Grasshopper.Kernel.Undo;
+using Grasshopper.Kernel.Undo.Actions;
 using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
@@ -334,25 +336,25 @@ namespace Grasshopper.Kernel
             public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
                 => Add(parameter, name, nickname, description, access);
 
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Number(), name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Integer(), name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_String(), name, nickname, description, access);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Boolean(), name, nickname, description, access);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(), name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(), name, nickname, description, access);
-            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Vector(), name, nickname, description, access);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(), name, nickname, description, access);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Line(), name, nickname, description, access);
-            public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Circle(), name, nickname, description, access);
-            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Box(), name, nickname, description, access);
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Mesh(), name, nickname, description, access);
-            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(), name, nickname, description, access);
-            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(), name, nickname, description, access);
-            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Surface(), name, nickname, description, access);
-            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Geometry(), name, nickname, description, access);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(), name, nickname, description, access);
-            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Interval(), name, nickname, description, access);
-            public int AddTimeParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Time(), name, nickname, description, access);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Number(), name, nickname, description, access);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Integer(), name, nickname, description, access);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_String(), name, nickname, description, access);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Boolean(), name, nickname, description, access);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(), name, nickname, description, access);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Point(), name, nickname, description, access);
+            public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Vector(), name, nickname, description, access);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Plane(), name, nickname, description, access);
+            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Line(), name, nickname, description, access);
+            public int AddCircleParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Circle(), name, nickname, description, access);
+            public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Box(), name, nickname, description, access);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Mesh(), name, nickname, description, access);
+            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(), name, nickname, description, access);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(), name, nickname, description, access);
+            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Surface(), name, nickname, description, access);
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Geometry(), name, nickname, description, access);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Colour(), name, nickname, description, access);
+            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Interval(), name, nickname, description, access);
+            public int AddTimeParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Time(), name, nickname, description, access);
         }
 
         public class GH_InputParamManager : GH_ParamManager
@@ -411,7 +413,12 @@ namespace Grasshopper.Kernel
         public string FilePath { get; set; }
         public bool IsFilePathDefined => !string.IsNullOrEmpty(FilePath);
         public string DisplayName => IsFilePathDefined ? Path.GetFileNameWithoutExtension(FilePath) : "unnamed";
-        public bool Modified { get; set; }
+        public bool IsModified { get; private set; }
+        public void Modified() => IsModified = true;
+        public GH_UndoUtility UndoUtil => new GH_UndoUtility(this);
+        /// <summary>How deep in nested solutions the document is: 0 when not solving.</summary>
+        public int SolutionDepth => solving ? 1 : 0;
+        public static bool IsEscapeKeyDown() => false;
         public Undo.GH_UndoServer UndoServer { get; } = new Undo.GH_UndoServer();
         public GH_DocumentContext Context { get; set; } = GH_DocumentContext.Loaded;
         /// <summary>True while a scheduled solution has not run yet.</summary>
@@ -450,7 +457,71 @@ namespace Grasshopper.Kernel
             if (update) NewSolution(false);
             return true;
         }
-        public void RemoveObjects(IEnumerable<IGH_DocumentObject> objs, bool update) { foreach (var o in objs.ToList()) RemoveObject(o, false); if (update) NewSolution(false); }
+        public int RemoveObjects(IEnumerable<IGH_DocumentObject> objs, bool update)
+        {
+            int n = objs.ToList().Count(o => RemoveObject(o, false));
+            if (update) NewSolution(false);
+            return n;
+        }
+
+        public void SelectAll() { foreach (var o in objects) o.Attributes.Selected = true; }
+        public void DeselectAll() { foreach (var o in objects) o.Attributes.Selected = false; }
+        public IEnumerable<IGH_DocumentObject> SelectedObjects() => objects.Where(o => o.Attributes.Selected).ToList();
+        /// <summary>Gives every object (and parameter) a new instance id.</summary>
+        public void MutateAllIds()
+        {
+            foreach (var o in objects)
+            {
+                o.NewInstanceGuid();
+                if (o is IGH_Component c) foreach (var p in c.Params) p.NewInstanceGuid();
+            }
+        }
+        /// <summary>The canvas region the objects cover (their attribute bounds, laid out first).</summary>
+        public RectangleF BoundingBox(bool includeTemporaryObjects)
+        {
+            RectangleF? box = null;
+            foreach (var o in objects)
+            {
+                o.Attributes.PerformLayout();
+                var b = o.Attributes.Bounds;
+                box = box == null ? b : RectangleF.Union(box.Value, b);
+            }
+            return box ?? RectangleF.Empty;
+        }
+        public void TranslateObjects(Size offset, bool selectedOnly)
+        {
+            foreach (var o in objects)
+            {
+                if (selectedOnly && !o.Attributes.Selected) continue;
+                var p = o.Attributes.Pivot;
+                o.Attributes.Pivot = new PointF(p.X + offset.Width, p.Y + offset.Height);
+                o.Attributes.ExpireLayout();
+            }
+        }
+        /// <summary>Moves every object of the other document into this one.</summary>
+        public bool MergeDocument(GH_Document other)
+        {
+            if (other == null) return false;
+            foreach (var o in other.objects.ToList())
+            {
+                other.objects.Remove(o);
+                AddObject(o, false);
+            }
+            return true;
+        }
+        /// <summary>The Rhino preview box of every previewed object.</summary>
+        public Rhino.Geometry.BoundingBox PreviewBoundingBox
+        {
+            get
+            {
+                var bb = Rhino.Geometry.BoundingBox.Empty;
+                foreach (var o in objects.OfType<IGH_PreviewObject>()) if (!o.Hidden) bb.Union(o.ClippingBox);
+                return bb;
+            }
+        }
+        public void ExpirePreview(bool redraw) { }
+        public bool Undo() { if (UndoServer.UndoCount == 0) return false; UndoServer.Undo(this); return true; }
+        public bool Redo() { if (UndoServer.RedoCount == 0) return false; UndoServer.Redo(this); return true; }
 
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly)
         {
@@ -593,6 +664,40 @@ namespace Grasshopper.Kernel
         }
     }
 
+    /// <summary>Builds undo records for the usual document edits.</summary>
+    public class GH_UndoUtility
+    {
+        readonly GH_Document document;
+        internal GH_UndoUtility(GH_Document document) { this.document = document; }
+
+        public GH_UndoRecord CreateAddObjectEvent(string name, IGH_DocumentObject obj) => new GH_UndoRecord(name, new GH_AddObjectAction(obj));
+        public GH_UndoRecord CreateAddObjectEvent(string name, IEnumerable<IGH_DocumentObject> objs)
+        {
+            var r = new GH_UndoRecord(name);
+            foreach (var o in objs) r.AddAction(new GH_AddObjectAction(o));
+            return r;
+        }
+        public GH_UndoRecord CreateRemoveObjectEvent(string name, IGH_DocumentObject obj) => new GH_UndoRecord(name, new GH_RemoveObjectAction(obj));
+        public GH_UndoRecord CreateRemoveObjectEvent(string name, IEnumerable<IGH_DocumentObject> objs)
+        {
+            var r = new GH_UndoRecord(name);
+            foreach (var o in objs) r.AddAction(new GH_RemoveObjectAction(o));
+            return r;
+        }
+        public GH_UndoRecord CreateWireEvent(string name, IGH_Param param) => new GH_UndoRecord(name, new GH_WireAction(param));
+        public GH_UndoRecord CreateGenericObjectEvent(string name, IGH_DocumentObject obj) => new GH_UndoRecord(name, new GH_GenericObjectAction(obj));
+        public Guid RecordEvent(GH_UndoRecord record)
+        {
+            if (record == null) return Guid.Empty;
+            document.UndoServer.PushUndoRecord(record);
+            return record.Guid;
+        }
+        public Guid RecordAddObjectEvent(string name, IGH_DocumentObject obj) => RecordEvent(CreateAddObjectEvent(name, obj));
+        public Guid RecordRemoveObjectEvent(string name, IGH_DocumentObject obj) => RecordEvent(CreateRemoveObjectEvent(name, obj));
+        public Guid RecordWireEvent(string name, IGH_Param param) => RecordEvent(CreateWireEvent(name, param));
+        public Guid RecordGenericObjectEvent(string name, IGH_DocumentObject obj) => RecordEvent(CreateGenericObjectEvent(name, obj));
+    }
+
     public class GH_SolutionEventArgs : EventArgs
     {
         public GH_SolutionEventArgs(GH_Document document) { Document = document; }
@@ -652,6 +757,7 @@ namespace Grasshopper.Kernel
         public virtual string Location => GetType().Assembly.Location;
     }
 
+    public enum GH_ObjectType { CompiledObject = 0, UserObject = 1 }
     public enum GH_LibraryLicense { unset = 0, opensource = 1, free = 2, commercial = 3, developer = 4 }
 
     public abstract class GH_AssemblyPriority
@@ -668,6 +774,7 @@ namespace Grasshopper.Kernel
         GH_Exposure Exposure { get; set; }
         bool Obsolete { get; }
         bool SDKCompliant { get; }
+        GH_ObjectType Kind { get; }
         Bitmap Icon { get; }
         string Location { get; }
         IGH_DocumentObject CreateInstance();
@@ -684,7 +791,6 @@ namespace Grasshopper.Kernel
             LibraryGuid = libraryGuid;
             Exposure = prototype.Exposure;
             Obsolete = prototype.Obsolete;
-            Icon = prototype.Icon_24x24;
         }
         public IGH_InstanceDescription Desc { get; }
         public Guid Guid { get; }
@@ -693,7 +799,9 @@ namespace Grasshopper.Kernel
         public GH_Exposure Exposure { get; set; }
         public bool Obsolete { get; }
         public bool SDKCompliant => true;
-        public Bitmap Icon { get; }
+        public GH_ObjectType Kind => GH_ObjectType.CompiledObject;
+        /// <summary>Made when asked for (plug-in icons need GDI+).</summary>
+        public Bitmap Icon => CreateInstance().Icon_24x24;
         public string Location => Type.Assembly.Location;
         public IGH_DocumentObject CreateInstance() => (IGH_DocumentObject)Activator.CreateInstance(Type);
     }

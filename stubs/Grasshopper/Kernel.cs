@@ -61,6 +61,8 @@ namespace Grasshopper.Kernel
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
         bool AppendMenuItems(ToolStripDropDown menu);
+        Guid RecordUndoEvent(string undoName);
+        Guid RecordUndoEvent(string undoName, Undo.IGH_UndoAction action);
         void NewInstanceGuid();
         void NewInstanceGuid(Guid uuid);
     }
@@ -77,6 +79,7 @@ namespace Grasshopper.Kernel
         void CollectData();
         void ComputeData();
         bool MutableNickName { get; set; }
+        bool DependsOn(IGH_ActiveObject potentialSource);
     }
 
     public interface IGH_PreviewObject
@@ -231,7 +234,7 @@ namespace Grasshopper.Kernel
             Menu_AppendObjectHelp(menu);
             return true;
         }
-        protected virtual void AppendAdditionalMenuItems(ToolStripDropDown menu) { }
+        public virtual void AppendAdditionalMenuItems(ToolStripDropDown menu) { }
         protected void Menu_AppendObjectName(ToolStripDropDown menu) { }
         protected void Menu_AppendObjectHelp(ToolStripDropDown menu) { }
         protected void Menu_AppendPreviewItem(ToolStripDropDown menu) { }
@@ -350,6 +353,28 @@ namespace Grasshopper.Kernel
         public void ClearRuntimeMessages() { lock (messages) messages.Clear(); }
 
         public virtual void ClearData() { ClearRuntimeMessages(); Phase = GH_SolutionPhase.Blank; }
+
+        /// <summary>True when data flows from the other object into this one through any chain of wires.</summary>
+        public bool DependsOn(IGH_ActiveObject potentialSource)
+        {
+            var seen = new HashSet<IGH_DocumentObject>();
+            var todo = new Stack<IGH_DocumentObject>();
+            todo.Push(this);
+            while (todo.Count > 0)
+            {
+                var o = todo.Pop();
+                if (!seen.Add(o)) continue;
+                var inputs = o is IGH_Component c ? c.Params.Input : o is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>();
+                foreach (var input in inputs)
+                    foreach (var src in input.Sources)
+                    {
+                        var top = src.Attributes?.GetTopLevel?.DocObject ?? src;
+                        if (ReferenceEquals(top, potentialSource) || ReferenceEquals(src, potentialSource)) return true;
+                        todo.Push(top);
+                    }
+            }
+            return false;
+        }
         public abstract void CollectData();
         public abstract void ComputeData();
 

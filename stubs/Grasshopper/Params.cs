@@ -26,6 +26,10 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_Integer() : base("Integer", "Int", "Contains a collection of integer numbers") { }
         public override Guid ComponentGuid => new Guid("2e3ab970-8545-46bb-836c-1c11e5610bce");
+        /// <summary>Named values offered for the input (value list in the parameter's menu).</summary>
+        public Dictionary<string, int> NamedValues { get; } = new Dictionary<string, int>();
+        public void AddNamedValue(string name, int value) => NamedValues[name] = value;
+        public bool HasNamedValues => NamedValues.Count > 0;
     }
     public class Param_String : GH_StandardParam<GH_String>
     {
@@ -283,6 +287,8 @@ namespace Grasshopper.Kernel.Undo
     /// <summary>The document's undo and redo stacks.</summary>
     public class GH_UndoServer
     {
+        public string FirstUndoName => undo.Count == 0 ? null : undo[^1].Name;
+        public string FirstRedoName => redo.Count == 0 ? null : redo[^1].Name;
         readonly List<GH_UndoRecord> undo = new List<GH_UndoRecord>(), redo = new List<GH_UndoRecord>();
         public int MaxRecords { get; set; } = 256;
         public int UndoCount => undo.Count;
@@ -308,6 +314,72 @@ namespace Grasshopper.Kernel.Undo
 
 namespace Grasshopper.Kernel.Undo.Actions
 {
+    /// <summary>Undo removes the added object; redo adds it back.</summary>
+    public class GH_AddObjectAction : GH_UndoAction
+    {
+        readonly IGH_DocumentObject obj;
+        public GH_AddObjectAction(IGH_DocumentObject obj) { this.obj = obj; }
+        public override bool ExpiresSolution => true;
+        protected override void Internal_Undo(GH_Document doc) => doc.RemoveObject(obj, false);
+        protected override void Internal_Redo(GH_Document doc) => doc.AddObject(obj, false);
+    }
+
+    /// <summary>Undo adds the removed object back with its wires; redo removes it again.</summary>
+    public class GH_RemoveObjectAction : GH_UndoAction
+    {
+        readonly IGH_DocumentObject obj;
+        readonly List<(IGH_Param target, IGH_Param source)> wires = new List<(IGH_Param, IGH_Param)>();
+        public GH_RemoveObjectAction(IGH_DocumentObject obj)
+        {
+            this.obj = obj;
+            var ps = obj is IGH_Component c ? c.Params.ToList() : obj is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>();
+            foreach (var p in ps)
+            {
+                foreach (var s in p.Sources) wires.Add((p, s));
+                foreach (var r in p.Recipients) wires.Add((r, p));
+            }
+        }
+        public override bool ExpiresSolution => true;
+        protected override void Internal_Undo(GH_Document doc)
+        {
+            doc.AddObject(obj, false);
+            foreach (var (t, s) in wires) t.AddSource(s);
+        }
+        protected override void Internal_Redo(GH_Document doc) => doc.RemoveObject(obj, false);
+    }
+
+    /// <summary>Keeps a parameter's sources as they were, to put back on undo.</summary>
+    public class GH_WireAction : GH_UndoAction
+    {
+        readonly IGH_Param param;
+        List<IGH_Param> sources;
+        public GH_WireAction(IGH_Param param) { this.param = param; sources = param.Sources.ToList(); }
+        public override bool ExpiresSolution => true;
+        protected override void Internal_Undo(GH_Document doc) => Swap();
+        protected override void Internal_Redo(GH_Document doc) => Swap();
+        void Swap()
+        {
+            var now = param.Sources.ToList();
+            param.RemoveAllSources();
+            foreach (var s in sources) param.AddSource(s);
+            sources = now;
+            param.ExpireSolution(false);
+        }
+    }
+
+    /// <summary>Keeps an object's archived state, to put back on undo.</summary>
+    public class GH_GenericObjectAction : GH_UndoAction
+    {
+        readonly IGH_DocumentObject obj;
+        GH_IO.Serialization.GH_LooseChunk state;
+        public GH_GenericObjectAction(IGH_DocumentObject obj) { this.obj = obj; state = Capture(); }
+        GH_IO.Serialization.GH_LooseChunk Capture() { var c = new GH_IO.Serialization.GH_LooseChunk("state"); obj.Write(c); return c; }
+        public override bool ExpiresSolution => true;
+        protected override void Internal_Undo(GH_Document doc) => Swap();
+        protected override void Internal_Redo(GH_Document doc) => Swap();
+        void Swap() { var now = Capture(); obj.Read(state); state = now; obj.ExpireSolution(false); }
+    }
+
     /// <summary>Keeps a parameter's persistent data as it was, to put back on undo.</summary>
     public class GH_PersistentDataAction<T> : GH_UndoAction where T : class, IGH_Goo
     {

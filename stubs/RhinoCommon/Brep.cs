@@ -1,78 +1,158 @@
 // Stand-in for the host program (RhinoCommon, Rhino 8): a Brep that is a box or wraps a mesh and
 // meshes to it, curves held as polylines, surfaces and extrusions as meshes, and the ray and curve
 // intersections the plug-ins call. No NURBS kernel here. Not Rhino itself; see stubs/README.md.
+using Rhino.DocObjects;
+
 namespace Rhino.Geometry
 {
     public enum PointContainment { Unset = 0, Inside = 1, Outside = 2, Coincident = 3 }
     public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
     public enum CurveKnotStyle { Uniform = 0, Chord = 1, ChordSquareRoot = 2, UniformPeriodic = 3, ChordPeriodic = 4, ChordSquareRootPeriodic = 5 }
 
-    /// <summary>A boundary representation held as a mesh (a box is meshed as its six sides).</summary>
+    /// <summary>
+    /// A boundary representation made of planar polygon faces: a box has six, a Brep made from a
+    /// mesh has one per mesh face (as the host's trimmed-triangle conversion does). It meshes to
+    /// its faces. No trimming or NURBS surfaces here.
+    /// </summary>
     public class Brep : GeometryBase
     {
-        Mesh mesh;
-        public Brep() { mesh = new Mesh(); }
-        Brep(Mesh mesh) { this.mesh = mesh; }
+        internal readonly List<Polyline> loops = new List<Polyline>();
+
+        public Brep() { }
+        internal Brep(IEnumerable<Polyline> faces) { foreach (var f in faces) AddLoop(f); }
+
+        internal void AddLoop(IEnumerable<Point3d> points)
+        {
+            var pl = new Polyline(points);
+            if (pl.Count > 0 && !pl.IsClosed) pl.Add(pl[0]);
+            if (pl.Count >= 4) loops.Add(pl);
+        }
 
         public override ObjectType ObjectType => ObjectType.Brep;
-        public override bool IsValid => mesh != null && mesh.Faces.Count > 0;
-        public bool IsSolid => mesh.IsClosed;
-        public bool IsSurface => Faces.Count == 1;
+        public override bool IsValid => loops.Count > 0;
+        public bool IsSolid => loops.Count > 0 && EdgeUse().Values.All(c => c == 2);
+        public bool IsSurface => loops.Count == 1;
         public Collections.BrepFaceList Faces => new Collections.BrepFaceList(this);
-        public Collections.BrepEdgeList Edges => new Collections.BrepEdgeList(mesh);
+        public Collections.BrepSurfaceList Surfaces => new Collections.BrepSurfaceList(this);
+        public Collections.BrepEdgeList Edges => new Collections.BrepEdgeList(EdgeUse().Keys.Select(k => new Line(k.Item1, k.Item2)));
 
-        internal Mesh ToMesh() => mesh?.DuplicateMesh();
+        /// <summary>How often each edge (as an unordered pair of end points) is used by a face.</summary>
+        Dictionary<(Point3d, Point3d), int> EdgeUse()
+        {
+            var use = new Dictionary<(Point3d, Point3d), int>();
+            foreach (var pl in loops)
+                for (int i = 0; i + 1 < pl.Count; i++)
+                {
+                    var a = pl[i]; var b = pl[i + 1];
+                    var k = a.CompareTo(b) <= 0 ? (a, b) : (b, a);
+                    use[k] = use.TryGetValue(k, out var c) ? c + 1 : 1;
+                }
+            return use;
+        }
+
+        /// <summary>The faces tessellated into one welded mesh.</summary>
+        internal Mesh ToMesh()
+        {
+            var m = new Mesh();
+            foreach (var pl in loops) m.Append(FaceMesh(pl));
+            m.Vertices.CombineIdentical(true, true);
+            m.Normals.ComputeNormals();
+            return m;
+        }
+
+        internal static Mesh FaceMesh(Polyline loop)
+        {
+            var pts = loop.Take(loop.Count - 1).ToList();
+            var m = new Mesh();
+            if (pts.Count == 3 || pts.Count == 4)
+            {
+                foreach (var p in pts) m.Vertices.Add(p);
+                if (pts.Count == 3) m.Faces.AddFace(0, 1, 2); else m.Faces.AddFace(0, 1, 2, 3);
+                return m;
+            }
+            var plane = FacePlane(loop);
+            return Mesh.CreateFromTessellation(pts, null, plane, false) ?? m;
+        }
+
+        /// <summary>The face's plane, its normal following the loop's winding (Newell's method).</summary>
+        internal static Plane FacePlane(Polyline loop)
+        {
+            var n = Vector3d.Zero;
+            var c = Vector3d.Zero;
+            int count = loop.Count - 1;
+            for (int i = 0; i < count; i++)
+            {
+                var a = loop[i]; var b = loop[i + 1];
+                n += new Vector3d((a.Y - b.Y) * (a.Z + b.Z), (a.Z - b.Z) * (a.X + b.X), (a.X - b.X) * (a.Y + b.Y));
+                c += (Vector3d)a;
+            }
+            var origin = (Point3d)(c / Math.Max(1, count));
+            var x = loop[1] - loop[0];
+            var plane = new Plane(origin, n);
+            if (!x.IsTiny() && !Vector3d.CrossProduct(x, n).IsTiny()) plane = new Plane(origin, x, Vector3d.CrossProduct(n, x));
+            return plane;
+        }
 
         public static Brep CreateFromBox(BoundingBox box) => box.IsValid ? CreateFromBox(new Box(box)) : null;
-        public static Brep CreateFromBox(Box box) => box.IsValid ? new Brep(Mesh.CreateFromBox(box, 1, 1, 1)) : null;
+        public static Brep CreateFromBox(Box box) => box.IsValid ? CreateFromBox(box.GetCorners()) : null;
         public static Brep CreateFromBox(IEnumerable<Point3d> corners)
         {
-            var c = corners.ToArray();
-            if (c.Length != 8) return null;
-            var m = new Mesh();
-            foreach (var p in c) m.Vertices.Add(p);
-            m.Faces.AddFace(0, 3, 2, 1); m.Faces.AddFace(4, 5, 6, 7);
-            m.Faces.AddFace(0, 1, 5, 4); m.Faces.AddFace(1, 2, 6, 5);
-            m.Faces.AddFace(2, 3, 7, 6); m.Faces.AddFace(3, 0, 4, 7);
-            m.Normals.ComputeNormals();
-            return new Brep(m);
+            var c = corners?.ToArray();
+            if (c == null || c.Length != 8) return null;
+            // Outward faces, counter-clockwise seen from outside (corners in the host's order).
+            return new Brep(new[]
+            {
+                new Polyline(new[] { c[0], c[3], c[2], c[1] }), new Polyline(new[] { c[4], c[5], c[6], c[7] }),
+                new Polyline(new[] { c[0], c[1], c[5], c[4] }), new Polyline(new[] { c[1], c[2], c[6], c[5] }),
+                new Polyline(new[] { c[2], c[3], c[7], c[6] }), new Polyline(new[] { c[3], c[0], c[4], c[7] }),
+            });
         }
-        public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles) => mesh == null ? null : new Brep(mesh.DuplicateMesh());
-        public static Brep CreateFromSurface(Surface surface) => surface == null ? null : new Brep(surface.ToMesh());
+        public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
+        {
+            if (mesh == null) return null;
+            var b = new Brep();
+            foreach (var f in mesh.Faces)
+            {
+                var v = mesh.Vertices;
+                if (f.IsTriangle) b.AddLoop(new[] { v.Point3dAt(f.A), v.Point3dAt(f.B), v.Point3dAt(f.C) });
+                else b.AddLoop(new[] { v.Point3dAt(f.A), v.Point3dAt(f.B), v.Point3dAt(f.C), v.Point3dAt(f.D) });
+            }
+            return b;
+        }
+        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
         public static Brep CreateFromSphere(Sphere sphere) => sphere.ToBrep();
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance)
         {
-            if (inputLoop == null || !inputLoop.TryGetPolyline(out var pl) || !pl.IsClosed) return null;
-            if (Plane.FitPlaneToPoints(pl, out var plane) != PlaneFitResult.Success) return null;
-            var m = Mesh.CreateFromTessellation(pl, null, plane, false);
-            return m == null ? null : new[] { new Brep(m) };
+            if (inputLoop == null || !inputLoop.TryGetPolyline(out var pl) || !pl.IsClosed || !inputLoop.IsPlanar(tolerance)) return null;
+            return new[] { new Brep(new[] { pl }) };
         }
+        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
+            => inputLoops.Select(c => CreatePlanarBreps(c, tolerance)).Where(b => b != null).SelectMany(b => b).ToArray();
         public static Brep[] JoinBreps(IEnumerable<Brep> breps, double tolerance)
         {
-            var m = new Mesh();
-            foreach (var b in breps) if (b?.mesh != null) m.Append(b.mesh);
-            m.Vertices.CombineIdentical(true, true);
-            return new[] { new Brep(m) };
+            var b = new Brep();
+            foreach (var x in breps) if (x != null) b.loops.AddRange(x.loops.Select(l => new Polyline(l)));
+            return new[] { b };
         }
 
-        public override BoundingBox GetBoundingBox(bool accurate) => mesh.GetBoundingBox(accurate);
-        public override bool Transform(Transform xform) => mesh.Transform(xform);
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(loops.SelectMany(l => l));
+        public override bool Transform(Transform xform) { foreach (var l in loops) l.Transform(xform); return true; }
         public override GeometryBase Duplicate() => DuplicateBrep();
-        public Brep DuplicateBrep() => new Brep(mesh.DuplicateMesh());
-        public double GetVolume() => mesh.Volume();
+        public Brep DuplicateBrep() => new Brep(loops.Select(l => new Polyline(l)));
+        public double GetVolume() => ToMesh().Volume();
         public double GetVolume(double relativeTolerance, double absoluteTolerance) => GetVolume();
-        public double GetArea() => mesh.Area();
-        public Point3d ClosestPoint(Point3d testPoint) => mesh.ClosestPoint(testPoint);
-        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn) => mesh.IsPointInside(point, tolerance, strictlyIn);
+        public double GetArea() => ToMesh().Area();
+        public Point3d ClosestPoint(Point3d testPoint) => ToMesh().ClosestPoint(testPoint);
+        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn) => ToMesh().IsPointInside(point, tolerance, strictlyIn);
+        /// <summary>Faces here are already single planar polygons: nothing to merge.</summary>
         public bool MergeCoplanarFaces(double tolerance) => false;
         public bool MergeCoplanarFaces(double tolerance, double angleTolerance) => false;
         public void Standardize() { }
-        public void Compact() => mesh.Compact();
-        public Brep[] Split(Brep cutter, double intersectionTolerance) => new[] { DuplicateBrep() };
-        public Curve[] DuplicateEdgeCurves() => Edges.Select(e => (Curve)e).ToArray();
-        public Curve[] DuplicateEdgeCurves(bool nakedOnly) => DuplicateEdgeCurves();
-        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner)
-            => (mesh.GetNakedEdges() ?? new Polyline[0]).Select(p => (Curve)new PolylineCurve(p)).ToArray();
+        public void Compact() { }
+        public Curve[] DuplicateEdgeCurves() => DuplicateEdgeCurves(false);
+        public Curve[] DuplicateEdgeCurves(bool nakedOnly)
+            => EdgeUse().Where(kv => !nakedOnly || kv.Value == 1).Select(kv => (Curve)new LineCurve(kv.Key.Item1, kv.Key.Item2)).ToArray();
+        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => DuplicateEdgeCurves(true);
     }
 
     /// <summary>A curve held as a polyline: lines, polylines and sampled circles.</summary>
@@ -233,94 +313,124 @@ namespace Rhino.Geometry
         public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points) => new NurbsCurve(points);
     }
 
-    /// <summary>A surface held as a mesh.</summary>
+    /// <summary>A surface: here a planar polygon (a Brep face) or a plane rectangle.</summary>
     public abstract class Surface : GeometryBase
     {
-        internal abstract Mesh ToMesh();
+        internal abstract Polyline Loop { get; }
+        internal virtual Mesh ToMesh() => Brep.FaceMesh(Loop);
         public override ObjectType ObjectType => ObjectType.Surface;
-        public bool IsSolid => ToMesh()?.IsClosed ?? false;
-        public override BoundingBox GetBoundingBox(bool accurate) => ToMesh()?.GetBoundingBox(accurate) ?? BoundingBox.Empty;
-        public Brep ToBrep() => Brep.CreateFromSurface(this);
+        public bool IsSolid => false;
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Loop);
+        public Brep ToBrep() => new Brep(new[] { new Polyline(Loop) });
+        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
+        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            plane = Brep.FacePlane(Loop);
+            var pl = plane;
+            return Loop.All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tolerance, 1e-9));
+        }
+        /// <summary>The parameter range along the face plane's X (direction 0) or Y (direction 1).</summary>
+        public Interval Domain(int direction)
+        {
+            var plane = Brep.FacePlane(Loop);
+            var values = Loop.Select(p => { plane.ClosestParameter(p, out var s, out var t); return direction == 0 ? s : t; }).ToList();
+            return new Interval(values.Min(), values.Max());
+        }
+        public Vector3d NormalAt(double u, double v) => Brep.FacePlane(Loop).Normal;
+        public Point3d PointAt(double u, double v) => Brep.FacePlane(Loop).PointAt(u, v);
     }
 
     public class PlaneSurface : Surface
     {
         Plane plane; Interval x, y;
         public PlaneSurface(Plane plane, Interval xExtents, Interval yExtents) { this.plane = plane; x = xExtents; y = yExtents; }
-        internal override Mesh ToMesh() => Mesh.CreateFromPlane(plane, x, y, 1, 1);
+        internal override Polyline Loop => new Rectangle3d(plane, x, y).ToPolyline();
         public override bool Transform(Transform xform) { plane.Transform(xform); return true; }
         public override GeometryBase Duplicate() => new PlaneSurface(plane, x, y);
     }
 
-    /// <summary>A planar outline pushed along a direction, held as its closed mesh.</summary>
-    public class Extrusion : Surface
+    /// <summary>A planar outline pushed along its plane's normal, held as its Brep.</summary>
+    public class Extrusion : GeometryBase
     {
-        Mesh mesh;
-        Extrusion(Mesh mesh) { this.mesh = mesh; }
+        readonly Brep brep;
+        Extrusion(Brep brep) { this.brep = brep; }
+        public override ObjectType ObjectType => ObjectType.Extrusion;
         public static Extrusion Create(Curve planarCurve, double height, bool cap)
         {
             if (planarCurve == null || !planarCurve.TryGetPolyline(out var pl) || !planarCurve.TryGetPlane(out var plane)) return null;
-            var m = new Mesh();
             var up = plane.ZAxis * height;
-            int n = pl.Count;
-            foreach (var p in pl) m.Vertices.Add(p);
-            foreach (var p in pl) m.Vertices.Add(p + up);
-            for (int i = 0; i + 1 < n; i++) m.Faces.AddFace(i, i + 1, n + i + 1, n + i);
+            var b = new Brep();
+            for (int i = 0; i + 1 < pl.Count; i++) b.AddLoop(new[] { pl[i], pl[i + 1], pl[i + 1] + up, pl[i] + up });
             if (cap && pl.IsClosed)
             {
-                var bottom = Mesh.CreateFromTessellation(pl, null, plane, false);
-                if (bottom != null)
-                {
-                    var top = bottom.DuplicateMesh(); top.Translate(up);
-                    bottom.Flip(true, true, true);
-                    m.Append(bottom); m.Append(top);
-                }
+                var bottom = new Polyline(pl); bottom.Reverse();
+                b.AddLoop(bottom);
+                b.AddLoop(pl.Select(p => p + up));
             }
-            m.Vertices.CombineIdentical(true, true);
-            m.Normals.ComputeNormals();
-            return new Extrusion(m);
+            return new Extrusion(b);
         }
-        internal override Mesh ToMesh() => mesh.DuplicateMesh();
-        public new Brep ToBrep() => Brep.CreateFromMesh(mesh, true);
+        public Brep ToBrep() => brep.DuplicateBrep();
         public Brep ToBrep(bool splitKinkyFaces) => ToBrep();
-        public override bool Transform(Transform xform) => mesh.Transform(xform);
-        public override GeometryBase Duplicate() => new Extrusion(mesh.DuplicateMesh());
+        public Mesh GetMesh(MeshType meshType) => brep.ToMesh();
+        public override BoundingBox GetBoundingBox(bool accurate) => brep.GetBoundingBox(accurate);
+        public override bool Transform(Transform xform) => brep.Transform(xform);
+        public override GeometryBase Duplicate() => new Extrusion(brep.DuplicateBrep());
     }
-}
 
-namespace Rhino.Geometry.Collections
-{
-    public class BrepFace
+    /// <summary>A face of a Brep: a planar polygon.</summary>
+    public class BrepFace : Surface
     {
         internal BrepFace(Brep brep, int index) { Brep = brep; FaceIndex = index; }
         public Brep Brep { get; }
         public int FaceIndex { get; }
-        public Brep DuplicateFace(bool duplicateMeshes) => Brep.DuplicateBrep();
+        internal override Polyline Loop => Brep.loops[FaceIndex];
+        public BrepLoop OuterLoop => new BrepLoop(Loop);
+        public override bool Transform(Transform xform) { Loop.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => DuplicateFace(false);
+        public Brep DuplicateFace(bool duplicateMeshes) => new Brep(new[] { new Polyline(Loop) });
+        /// <summary>Trimming a face by curves needs a surface kernel, which this stand-in lacks: no split (null).</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
     }
 
-    /// <summary>The Brep's faces: one face for the whole wrapped mesh.</summary>
-    public class BrepFaceList : List<BrepFace>
+    public class BrepLoop
     {
-        internal BrepFaceList(Brep brep) { if (brep.IsValid) Add(new BrepFace(brep, 0)); }
+        readonly Polyline loop;
+        internal BrepLoop(Polyline loop) { this.loop = loop; }
+        public Curve To3dCurve() => new PolylineCurve(loop);
     }
 
-    /// <summary>The Brep's edges: the mesh's edges as line curves.</summary>
+}
+
+namespace Rhino.Geometry.Collections
+{
+    public class BrepFaceList : IReadOnlyList<BrepFace>
+    {
+        readonly Brep brep;
+        internal BrepFaceList(Brep brep) { this.brep = brep; }
+        public int Count => brep.loops.Count;
+        public BrepFace this[int index] => new BrepFace(brep, index);
+        /// <summary>Planar polygon faces have no kinks to split.</summary>
+        public bool SplitKinkyFaces(double kinkTolerance, bool compact) => true;
+        public IEnumerator<BrepFace> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class BrepSurfaceList : IReadOnlyList<Surface>
+    {
+        readonly Brep brep;
+        internal BrepSurfaceList(Brep brep) { this.brep = brep; }
+        public int Count => brep.loops.Count;
+        public Surface this[int index] => new BrepFace(brep, index);
+        public IEnumerator<Surface> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>The Brep's edges as line curves.</summary>
     public class BrepEdgeList : List<LineCurve>
     {
-        internal BrepEdgeList(Mesh mesh)
-        {
-            if (mesh == null) return;
-            var seen = new HashSet<(int, int)>();
-            foreach (var f in mesh.Faces)
-            {
-                int n = f.IsTriangle ? 3 : 4;
-                for (int i = 0; i < n; i++)
-                {
-                    int a = f[i], b = f[(i + 1) % n];
-                    if (seen.Add(a < b ? (a, b) : (b, a))) Add(new LineCurve(mesh.Vertices.Point3dAt(a), mesh.Vertices.Point3dAt(b)));
-                }
-            }
-        }
+        internal BrepEdgeList(IEnumerable<Line> lines) { foreach (var l in lines) Add(new LineCurve(l)); }
     }
 }
 

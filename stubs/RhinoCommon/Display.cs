@@ -8,8 +8,9 @@ namespace Rhino.Display
     public enum ZBiasMode { Disabled = 0, TowardsCamera = 1, AwayFromCamera = 2 }
     public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, X = 3, RoundSimple = 4, RoundControlPoint = 5, RoundActivePoint = 6, Square = 7, Circle = 8, Triangle = 9, Heart = 10, Chevron = 11, Clover = 12, Tag = 13, Asterisk = 14, Pin = 15, ArrowTail = 16, ArrowTip = 17, Default = 0 }
 
-    public class DisplayMaterial
+    public class DisplayMaterial : IDisposable
     {
+        public void Dispose() { }
         public DisplayMaterial() { }
         public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
         public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }

@@ -3,11 +3,12 @@
 // Not Rhino itself; see stubs/README.md.
 using System.Collections;
 using System.Drawing;
+using Rhino.DocObjects;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public enum ObjectType { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 16, Mesh = 32, Extrusion = 1073741824, AnyObject = unchecked((int)0xFFFFFFFF) }
+    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
 
     public abstract class CommonObject : IDisposable
     {
@@ -317,7 +318,91 @@ namespace Rhino.Geometry
             return hits % 2 == 1;
         }
 
+        /// <summary>
+        /// A copy moved along the vertex normals; solidified, it is closed with the original
+        /// (reversed) and side walls along the naked edges.
+        /// </summary>
+        public Mesh Offset(double distance) => Offset(distance, false);
+        public Mesh Offset(double distance, bool solidify)
+        {
+            var src = DuplicateMesh();
+            src.Normals.ComputeNormals();
+            var off = src.DuplicateMesh();
+            for (int i = 0; i < off.Vertices.Count; i++)
+                off.Vertices.SetVertex(i, src.Vertices.Point3dAt(i) + (Vector3d)src.Normals[i] * distance);
+            if (!solidify) { off.Normals.ComputeNormals(); return off; }
+            var solid = new Mesh();
+            int n = src.Vertices.Count;
+            for (int i = 0; i < n; i++) solid.Vertices.Add(src.Vertices.Point3dAt(i));
+            for (int i = 0; i < n; i++) solid.Vertices.Add(off.Vertices.Point3dAt(i));
+            bool outward = distance > 0;
+            foreach (var f in src.Faces)
+            {
+                var top = new MeshFace(f.A + n, f.B + n, f.C + n, f.D + n);
+                var bottom = f;
+                solid.Faces.AddFace(outward ? top : top.Flip());
+                solid.Faces.AddFace(outward ? bottom.Flip() : bottom);
+            }
+            foreach (var kv in src.DirectedNakedEdges())
+            {
+                var (a, b) = kv;
+                var side = new MeshFace(a, b, b + n, a + n);
+                solid.Faces.AddFace(outward ? side : side.Flip());
+            }
+            solid.Normals.ComputeNormals();
+            return solid;
+        }
+
+        /// <summary>Naked edges in the direction their face runs them.</summary>
+        IEnumerable<(int, int)> DirectedNakedEdges()
+        {
+            var use = EdgeUse();
+            foreach (var f in Faces)
+            {
+                int k = f.IsTriangle ? 3 : 4;
+                for (int i = 0; i < k; i++)
+                {
+                    int a = f[i], b = f[(i + 1) % k];
+                    if (use[a < b ? (a, b) : (b, a)] == 1) yield return (a, b);
+                }
+            }
+        }
+
+        /// <summary>Faces stay as they are (no n-gons here): nothing is merged.</summary>
+        public int MergeAllCoplanarFaces(double tolerance) => 0;
+        public int MergeAllCoplanarFaces(double tolerance, double angleTolerance) => 0;
+
+        /// <summary>Collapses each face whose area is below lessThanArea and above greaterThanArea to its centre.</summary>
+        public int CollapseFacesByArea(double lessThanArea, double greaterThanArea)
+        {
+            int collapsed = 0;
+            var map = Enumerable.Range(0, Vertices.Count).ToArray();
+            int Find(int x) { while (map[x] != x) x = map[x] = map[map[x]]; return x; }
+            for (int i = 0; i < Faces.Count; i++)
+            {
+                double area = Faces.GetFaceArea(i);
+                if (!(area < lessThanArea && area > greaterThanArea)) continue;
+                var f = Faces[i];
+                var centre = Faces.GetFaceCenter(i);
+                int keep = Find(f.A);
+                foreach (var v in new[] { f.B, f.C, f.D }) map[Find(v)] = keep;
+                Vertices.SetVertex(keep, centre);
+                collapsed++;
+            }
+            if (collapsed == 0) return 0;
+            for (int i = 0; i < Faces.Count; i++)
+            {
+                var f = Faces[i];
+                Faces[i] = new MeshFace(Find(f.A), Find(f.B), Find(f.C), Find(f.D));
+            }
+            Faces.DeleteFaces(Enumerable.Range(0, Faces.Count).Where(i => !Faces[i].IsValid()).ToList(), true);
+            Normals.ComputeNormals();
+            return collapsed;
+        }
+
         public double Area() => Triangles().Sum(t => 0.5 * Vector3d.CrossProduct(t.b - t.a, t.c - t.a).Length);
+        /// <summary>Faces with an area below <paramref name="lessThanArea"/> are taken out (the
+        /// stand-in drops them rather than welding them to a point); returns how many.</summary>
         public double Volume() => Math.Abs(Triangles().Sum(t => ((Vector3d)t.a * Vector3d.CrossProduct((Vector3d)t.b, (Vector3d)t.c)) / 6.0));
 
         // --- constructors ---

@@ -90,7 +90,7 @@ namespace Rhino
         public static event EventHandler Closing;
     }
 
-    public class RhinoDoc
+    public class RhinoDoc : IDisposable
     {
         static readonly RhinoDoc headless = new RhinoDoc();
 
@@ -106,12 +106,25 @@ namespace Rhino
         public string Name { get; set; } = "";
         public DocObjects.Tables.ViewTable Views { get; } = new DocObjects.Tables.ViewTable();
         public DocObjects.EarthAnchorPoint EarthAnchorPoint { get; set; } = new DocObjects.EarthAnchorPoint();
+        public DocObjects.Tables.ObjectTable Objects { get; } = new DocObjects.Tables.ObjectTable();
         public void Dispose() { }
     }
 }
 
 namespace Rhino.DocObjects
 {
+    [Flags]
+    public enum ObjectType : uint { None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 16, Mesh = 32, Extrusion = 1073741824, AnyObject = 0xFFFFFFFF }
+
+    public class RhinoObject
+    {
+        internal RhinoObject(Geometry.GeometryBase geometry) { Geometry = geometry; }
+        public Guid Id { get; } = Guid.NewGuid();
+        public Geometry.GeometryBase Geometry { get; }
+        public ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
+        public bool IsSelected { get; internal set; }
+    }
+
     /// <summary>The document's geographic anchor; unset here until a caller sets it.</summary>
     public class EarthAnchorPoint
     {
@@ -127,6 +140,24 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects.Tables
 {
+    /// <summary>The document's objects: geometry added by the plug-ins, kept in memory.</summary>
+    public class ObjectTable : IEnumerable<RhinoObject>
+    {
+        readonly List<RhinoObject> objects = new List<RhinoObject>();
+        public int Count => objects.Count;
+        Guid Add(Geometry.GeometryBase g) { var o = new RhinoObject(g); objects.Add(o); return o.Id; }
+        public Guid AddMesh(Geometry.Mesh mesh) => Add(mesh);
+        public Guid AddBrep(Geometry.Brep brep) => Add(brep);
+        public Guid AddCurve(Geometry.Curve curve) => Add(curve);
+        public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id);
+        public IEnumerable<RhinoObject> GetObjectList(ObjectType filter) => objects.Where(o => (o.ObjectType & filter) != 0).ToList();
+        public bool Delete(Guid id, bool quiet) => objects.RemoveAll(o => o.Id == id) > 0;
+        public int Select(IEnumerable<Guid> ids) { int n = 0; foreach (var o in objects) if (ids.Contains(o.Id)) { o.IsSelected = true; n++; } return n; }
+        public int UnselectAll() { int n = objects.Count(o => o.IsSelected); foreach (var o in objects) o.IsSelected = false; return n; }
+        public IEnumerator<RhinoObject> GetEnumerator() => objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     /// <summary>No viewports here: redraws do nothing.</summary>
     public class ViewTable
     {

@@ -65,11 +65,15 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, fmt, *args):
         pass
 
-    def answer(self, status, body):
-        data = json.dumps(body).encode()
+    def answer(self, status, body, content_type="application/json", headers=()):
+        """Kept until the state is written, so a caller that has its answer finds the state it caused."""
+        self.reply = (status, body if isinstance(body, bytes) else json.dumps(body).encode(), content_type, headers)
+
+    def send(self):
+        status, data, content_type, headers = self.reply
         self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
+        for header in (("Content-Type", content_type), ("Content-Length", str(len(data))), ("Connection", "close")) + headers:
+            self.send_header(*header)
         self.end_headers()
         self.wfile.write(data)
 
@@ -103,24 +107,28 @@ class Handler(BaseHTTPRequestHandler):
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
         raw = self.body()
         with state(ROOT) as data:
-            if (method, url.path) == ("POST", "/v1/pair/start"):
-                return self.pair_start(data, json.loads(raw))
-            if (method, url.path) == ("POST", "/v1/pair/poll"):
-                return self.pair_poll(data, json.loads(raw))
-            name = self.node(data)
-            if name is None:
-                return self.answer(401, {"detail": "not a paired node's token"})
-            if parts[:2] == ["v1", "cases"] and len(parts) >= 5:
-                return self.case_route(data, name, method, parts[2:], query, raw)
-            body = json.loads(raw) if raw else {}
-            route = {("GET", "/v1/whoami"): self.whoami, ("GET", "/v1/node/release"): self.node_release,
-                     ("POST", "/v1/lease"): self.lease, ("POST", "/v1/heartbeat"): self.heartbeat,
-                     ("POST", "/v1/telemetry"): self.telemetry, ("POST", "/v1/parts"): self.parts,
-                     ("POST", "/v1/parts/wanted"): self.parts_wanted, ("POST", "/v1/complete"): self.complete,
-                     ("POST", "/v1/fail"): self.fail, ("POST", "/v1/release"): self.release}.get((method, url.path))
-            if route is None:
-                return self.answer(404, {"detail": "no such route"})
-            return route(data, name, body if method == "POST" else query)
+            self.dispatch(data, method, url, parts, query, raw)
+        self.send()
+
+    def dispatch(self, data, method, url, parts, query, raw):
+        if (method, url.path) == ("POST", "/v1/pair/start"):
+            return self.pair_start(data, json.loads(raw))
+        if (method, url.path) == ("POST", "/v1/pair/poll"):
+            return self.pair_poll(data, json.loads(raw))
+        name = self.node(data)
+        if name is None:
+            return self.answer(401, {"detail": "not a paired node's token"})
+        if parts[:2] == ["v1", "cases"] and len(parts) >= 5:
+            return self.case_route(data, name, method, parts[2:], query, raw)
+        body = json.loads(raw) if raw else {}
+        route = {("GET", "/v1/whoami"): self.whoami, ("GET", "/v1/node/release"): self.node_release,
+                 ("POST", "/v1/lease"): self.lease, ("POST", "/v1/heartbeat"): self.heartbeat,
+                 ("POST", "/v1/telemetry"): self.telemetry, ("POST", "/v1/parts"): self.parts,
+                 ("POST", "/v1/parts/wanted"): self.parts_wanted, ("POST", "/v1/complete"): self.complete,
+                 ("POST", "/v1/fail"): self.fail, ("POST", "/v1/release"): self.release}.get((method, url.path))
+        if route is None:
+            return self.answer(404, {"detail": "no such route"})
+        return route(data, name, body if method == "POST" else query)
 
     def pair_start(self, data, body):
         code = secrets.token_hex(2).upper() + "-" + secrets.token_hex(2).upper()
@@ -240,22 +248,14 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(404, {"detail": "the broker holds no such part"})
         with open(path, "rb") as f:
             content = f.read()
-        start = 0
-        ranged = (self.headers.get("Range") or "").startswith("bytes=")
-        if ranged:
-            start = int(self.headers["Range"][6:].split("-")[0])
-            if start >= len(content):
-                self.send_response(416)
-                self.send_header("Content-Length", "0")
-                self.end_headers()
-                return
-        self.send_response(206 if ranged else 200)
-        if ranged:
-            self.send_header("Content-Range", f"bytes {start}-{len(content) - 1}/{len(content)}")
-        self.send_header("Content-Type", "application/octet-stream")
-        self.send_header("Content-Length", str(len(content) - start))
-        self.end_headers()
-        self.wfile.write(content[start:])
+        asked = self.headers.get("Range") or ""
+        if not asked.startswith("bytes="):
+            return self.answer(200, content, "application/octet-stream")
+        start = int(asked[6:].split("-")[0])
+        if start >= len(content):
+            return self.answer(416, b"", "application/octet-stream")
+        self.answer(206, content[start:], "application/octet-stream",
+                    (("Content-Range", f"bytes {start}-{len(content) - 1}/{len(content)}"),))
 
 
 def queue(case_dir, spec):

@@ -16,6 +16,7 @@ using Palm.Library;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
+using Stormwater;
 using Stormwater.Core;
 
 namespace Palm.BELNEREN

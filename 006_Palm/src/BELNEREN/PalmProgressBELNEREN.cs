@@ -57,7 +57,7 @@ namespace Palm.BELNEREN
             da.GetData(0, ref caseDir);
             if (string.IsNullOrWhiteSpace(caseDir))
             {
-                try { caseDir = PalmSession.CaseDirectory(this); }
+                try { caseDir = PalmSession.CaseDirectory(this, null, string.Empty); }
                 catch (ArgumentException e)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, e.Message);

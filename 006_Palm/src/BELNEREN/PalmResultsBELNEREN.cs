@@ -53,7 +53,7 @@ namespace Palm.BELNEREN
             pManager.AddParameter(new GH_DropdownParam(Palm.Core.PalmVocabulary.CommonOutputVariables, "Variable", "V",
               "The PALM variable to read — pick from the catalog, type any name, or check the Variables output "
               + "for what the file actually offers. Empty picks the first biometeorology variable present, "
-              + "else the first variable.", this, variadic: true));
+              + "else the first variable.", this, allowAnyValue: true));
             pManager[2].Optional = true;
             pManager.AddIntegerParameter("Frame", "T",
               "Time frame index; -1 is the last frame written so far.", GH_ParamAccess.item, -1);
@@ -79,7 +79,7 @@ namespace Palm.BELNEREN
             da.GetData(0, ref caseDir);
             if (string.IsNullOrWhiteSpace(caseDir))
             {
-                try { caseDir = PalmSession.CaseDirectory(this); }
+                try { caseDir = PalmSession.CaseDirectory(this, null, string.Empty); }
                 catch (ArgumentException e)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, e.Message);
@@ -99,13 +99,13 @@ namespace Palm.BELNEREN
             PalmDomain domain = domainIn as PalmDomain ?? (domainIn as PalmDriverInfo)?.Domain;
 
             // Any File value other than Kinds[1], including typed text, selects the averaged kind.
-            var wanted = kind == Kinds[1] ? Palm.Core.PalmOutputKind.Xy : Palm.Core.PalmOutputKind.XyAveraged;
+            var wanted = kind == Kinds[1] ? Palm.Core.PalmOutputKind.CrossSectionXy : Palm.Core.PalmOutputKind.CrossSectionXyAveraged;
             var inOutput = Palm.Core.PalmOutput.Enumerate(caseDir);
             // If the wanted kind is absent, the other XY kind is used, so the file read may differ
             // from the File choice.
             var file = inOutput.FirstOrDefault(f => f.Kind == wanted)
-                ?? inOutput.FirstOrDefault(f => f.Kind == Palm.Core.PalmOutputKind.XyAveraged
-                  || f.Kind == Palm.Core.PalmOutputKind.Xy);
+                ?? inOutput.FirstOrDefault(f => f.Kind == Palm.Core.PalmOutputKind.CrossSectionXyAveraged
+                  || f.Kind == Palm.Core.PalmOutputKind.CrossSectionXy);
             if (file == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,

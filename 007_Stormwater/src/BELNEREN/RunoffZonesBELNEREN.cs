@@ -70,7 +70,7 @@ public class RunoffZonesBELNEREN : GH_BeautifulComponent
         pManager.AddParameter(new GH_DropdownParam(names, "Surface", "Surface",
             "A preset surface type. Choosing one fills in the Curve Number and Manning's n below; " +
             "override either by wiring it, or pick Custom and set both.",
-            this, dropDownItems: null, selectedItem: names[0]));
+            this, values: null, defaultValue: names[0]));
         LibraryBrowser.Attach(this, (GH_DropdownParam)pManager[pManager.ParamCount - 1],
             StormwaterCatalogs.Surfaces);
         // Optional so an unwired Surface falls back to the first preset rather than blocking the

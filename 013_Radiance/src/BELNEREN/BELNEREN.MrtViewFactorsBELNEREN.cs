@@ -8,8 +8,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using GalsaNex;
-using Radiance.Core;
-using Radiance.GUI;
+using GUI;
 using Rhino.Geometry;
 
 namespace Radiance.BELNEREN

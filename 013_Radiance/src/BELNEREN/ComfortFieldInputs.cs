@@ -197,7 +197,7 @@ namespace Radiance.BELNEREN
             if (inputs.MrtResult == null)                       // MrtResult rows are already Celsius
             {
                 var reading = MrtUnits.ClassifyField(probeCount, inputs.Field.HoursFor, inputs.Field.Value);
-                if (reading.Reading == MrtUnits.Reading.Conflicting)
+                if (reading.Reading == MrtUnits.Reading.Mixed)
                 {
                     owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, MrtUnits.MixedMessage("MRT", reading));
                     return false;
@@ -233,7 +233,7 @@ namespace Radiance.BELNEREN
                 System.Collections.Generic.IReadOnlyList<Vec3> sensors =
                     inputs.MrtResult?.Points != null && inputs.MrtResult.Points.Count == probeCount
                         ? inputs.MrtResult.Points : null;
-                switch (AnnualWindFieldAlignment.Align(inputs.WindField, sensors, probeCount, ref inputs._windMap))
+                switch (AnnualWindFieldAlignment.Align(inputs.WindField, sensors, probeCount, out inputs._windMap))
                 {
                     case AnnualWindFieldAlignment.Mode.Resampled:
                         owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,

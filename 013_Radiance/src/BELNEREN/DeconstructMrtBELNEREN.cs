@@ -97,8 +97,7 @@ public class DeconstructMrtBELNEREN : GH_BeautifulComponent
             new GH_DropdownParam(StatisticNames,
                 "Statistic", "Stat",
                 "Statistic used to color the preview mesh: Mean, Min, or Max over the selected HOY. Defaults to Mean.",
-                this, null, StatisticNames[0]),
-            GH_ParamAccess.item);
+                this, null, StatisticNames[0]));
         pManager[2].Optional = true;
         pManager.AddNumberParameter("Radius", "Radius", "Half-width of each colored square centered on an MRT probe point.", GH_ParamAccess.item, 0.75);
         pManager[3].Optional = true;

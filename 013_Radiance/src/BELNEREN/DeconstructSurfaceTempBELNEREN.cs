@@ -5,7 +5,6 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
-using GUI = global::GUI;
 
 namespace Radiance.BELNEREN
 {

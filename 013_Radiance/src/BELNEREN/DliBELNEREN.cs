@@ -17,7 +17,6 @@ using GalsaNex;
 
 using Rhino.Geometry;
 
-using Radiance.Core;
 
 #endregion
 

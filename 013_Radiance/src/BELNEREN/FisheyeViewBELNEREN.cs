@@ -54,14 +54,14 @@ public class FisheyeViewBELNEREN : GH_BeautifulComponent
             ["12", "24", "48", "90"], "Rings", "N",
             "Zenith rings of the fisheye grid (sectors are 4x this). More rings = crisper "
             + "silhouettes, more rays. Pick a preset or type/wire any number (clamped to 4-90).",
-            this, values: null, defaultValue: "24", limitToList: false));
+            this, values: null, defaultValue: "24", allowAnyValue: true));
         pManager[4].Optional = true;
         pManager.AddParameter(new GH_DropdownParam(
             ["Disk", "Dome"], "Display", "D",
             "How to draw the view: Disk (flat equal-angle fisheye — center zenith, rim horizon) or "
             + "Dome (the same cells on a 3D hemisphere of the given Radius over the plane, so each "
             + "patch sits in the actual direction the sensor sees it).",
-            this, values: null, defaultValue: "Disk", limitToList: true));
+            this, values: null, defaultValue: "Disk", allowAnyValue: false));
         pManager[5].Optional = true;
     }
 
@@ -155,19 +155,19 @@ public class FisheyeViewBELNEREN : GH_BeautifulComponent
             var dir = FisheyeGrid.CellDirection(z, f, rings, sectors);
             var ray = new Ray3d(origin, new Vector3d(dir.X, dir.Y, dir.Z));
 
-            var type = RadiationSurfaceType.SkyAirMass;
+            var type = RadiationSurfaceType.Sky;
             // The length check also covers a null mesh. hits[0] is the face hit by the ray and is
             // clamped so a face outside the typed range still maps to a type.
             if (faceType.Length > 0 && Intersection.MeshRay(mesh, ray, out var hits) >= 0 && hits is { Length: > 0 })
                 type = faceType[Math.Min(hits[0], faceType.Length - 1)];
 
-            cellSky[c] = type == RadiationSurfaceType.SkyAirMass;
+            cellSky[c] = type == RadiationSurfaceType.Sky;
             // Every type not listed here, roofs and walls included, is drawn as building.
             cellColor[c] = type switch
             {
-                RadiationSurfaceType.SkyAirMass => SkyColor,
+                RadiationSurfaceType.Sky => SkyColor,
                 RadiationSurfaceType.Ground => GroundColor,
-                RadiationSurfaceType.Vegetation or RadiationSurfaceType.VegetationMot => VegetationColor,
+                RadiationSurfaceType.Vegetation or RadiationSurfaceType.Tree => VegetationColor,
                 _ => BuildingColor
             };
         });

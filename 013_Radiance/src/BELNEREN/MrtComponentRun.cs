@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using Grasshopper.Kernel;
-using Radiance.Core.Utilities;
+using GUI;
 using Rhino;
 
 namespace Radiance.BELNEREN;

@@ -13,7 +13,6 @@ using Rhino.Display;
 using GalsaNex;
 using GUI;
 using GalreDorIcons = GUI.GalreDorIcons;
-using Radiance.Core;
 
 namespace Radiance.BELNEREN
 {

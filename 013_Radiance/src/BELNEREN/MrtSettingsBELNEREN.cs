@@ -51,7 +51,7 @@ namespace Radiance.BELNEREN
 
         // A wide Radiance Quality name and a run-period message size the component.
         public override string MinWidthText
-            => MrtQualityPresets.Name(MrtQuality.Super) + " · EnergyPlus Sep 30 – Sep 30";
+            => MrtQualityPresets.Name(MrtQuality.Reference) + " · EnergyPlus Sep 30 – Sep 30";
 
         public override Guid ComponentGuid => new Guid("D8C3B4E2-5F60-4172-BC33-3E4F5A6B7C82");
         public override GH_Exposure Exposure => GH_Exposure.primary;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using Radiance.Core;
 using GalsaNex;
 using GUI;
 
@@ -88,8 +87,8 @@ namespace Radiance.BELNEREN
                     "Run Radiance natively or via the bundled container image. Only relevant when MRT Settings " +
                     "enables Radiance Reflections.",
                     this,
-                    items: null, selected: "Native", grouped: false,
-                    forBool: null, displayTransform: s => s switch
+                    values: null, defaultValue: "Native", grouped: false,
+                    optionDescriptions: null, displayTransform: s => s switch
                     {
                         "Native" => "🖥 Native",
                         "Containerized" or "Docker" => "📦 Containerized",

@@ -84,7 +84,7 @@ namespace Radiance.BELNEREN {
                 "Type", "T",
                 "Surface type. Drives the default reflectance, the EnergyPlus construction, and the " +
                 "type-specific view-factor totals.",
-                this, defaultSelection: TypeNames[0]));
+                this, defaultValue: TypeNames[0]));
             pManager.AddBooleanParameter("Simulated", "S",
                       "True if the surface temperature is solved; false treats it as ambient.",
                       GH_ParamAccess.item, true);
@@ -169,7 +169,7 @@ namespace Radiance.BELNEREN {
             RadiationSurfaceMaterial material = materialInput as RadiationSurfaceMaterial;
             string materialError = null;
             if (material == null && materialInput is GalsaNex.Setting umf) {
-                if (!UmfMaterialAdapter.TryConvert(umf, ref material, ref materialError)) {
+                if (!UmfMaterialAdapter.TryConvert(umf, out material, out materialError)) {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, materialError);
                     return;
                 }
@@ -224,10 +224,10 @@ namespace Radiance.BELNEREN {
             }
             // Wired temperatures are setpoints; leaves at air temperature and unsimulated surfaces follow
             // the weather; everything else is simulated.
-            SimulationType simType = hasTemperatureTree      ? SimulationType.Setpoint
-                                   : canopy?.LeafTemperatureIsAir == true ? SimulationType.Weather
+            SimulationType simType = hasTemperatureTree      ? SimulationType.TemperatureInput
+                                   : canopy?.LeafTemperatureIsAir == true ? SimulationType.Ambient
                                    : simulated         ? SimulationType.Simulated
-                                   : SimulationType.Weather;
+                                   : SimulationType.Ambient;
 
             var polygons = new List<RadPolygon>();
             var mesh = new Mesh();
@@ -292,7 +292,7 @@ namespace Radiance.BELNEREN {
                 // Every polygon is forced to Setpoint here, overriding the SimulationType it was
                 // built with. temperatureValues has exactly one series per polygon.
                 for (int i = 0; i < polygons.Count; i++) {
-                    polygons[i].SimulationType = SimulationType.Setpoint;
+                    polygons[i].SimulationType = SimulationType.TemperatureInput;
                     polygons[i].TemperatureOverride = temperatureValues[i];
                 }
             }

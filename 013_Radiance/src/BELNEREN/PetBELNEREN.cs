@@ -430,7 +430,7 @@ namespace Radiance.BELNEREN
             // MRT given in Kelvin is shifted to °C with a warning; a reading
             // that cannot be placed on one scale is refused.
             var mrtReading = MrtUnits.Classify(mrt.Select(g => ComfortFieldInputs.TryNumber(g, out double v) ? v : double.NaN));
-            if (mrtReading.Reading == MrtUnits.Reading.Unusable)
+            if (mrtReading.Reading == MrtUnits.Reading.Mixed)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, MrtUnits.MixedMessage("MRT", mrtReading));
                 return;

@@ -4,7 +4,7 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using GalsaNex;
-using Radiance.GUI;
+using GUI;
 using Rhino.Geometry;
 using Point3d = Rhino.Geometry.Point3d;
 
@@ -139,7 +139,7 @@ namespace Radiance.BELNEREN
             pManager.AddNumberParameter ("Diffuse", "Dif", "Sky diffuse component, kWh/m².", GH_ParamAccess.list);
             pManager.AddNumberParameter ("Reflected", "Ref", "Ground-reflected component, kWh/m².", GH_ParamAccess.list);
             pManager.AddColourParameter ("Colors", "Col", "Colour ramp over the total.", GH_ParamAccess.list);
-            pManager.AddTextParameter ("Report", "R", "Totals, rays and the assumptions used.");
+            pManager.AddTextParameter ("Report", "R", "Totals, rays and the assumptions used.", GH_ParamAccess.item);
         }
 
         protected override void SolveInstance (IGH_DataAccess da)

@@ -8,7 +8,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using GUI;
 using GalsaNex;
-using Radiance.Core;
 using Rhino.Geometry;
 
 namespace Radiance.BELNEREN
@@ -144,7 +143,7 @@ namespace Radiance.BELNEREN
             Weather weather;
             try
             {
-                weather = new Weather(inputs.EpwPath, SolarSampleAt.Instant);
+                weather = new Weather(inputs.EpwPath, SolarSampleAt.IntervalEnd);
             }
             catch (Exception ex)
             {

@@ -195,7 +195,7 @@ namespace Radiance.BELNEREN
                 if (double.IsFinite(airList[h]) && double.IsFinite(humList[h]))
                 {
                     Utci.PrecomputeHourlyBounds(airList[h], humList[h],
-                        ref tdb_minus, ref tdb_plus);
+                        out tdb_minus, out tdb_plus);
                     hourly[h] = UtciHourly.ForHour(tdb_minus, tdb_plus);
                     validWeather[h] = true;
                 }
@@ -343,7 +343,7 @@ namespace Radiance.BELNEREN
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, MrtUnits.MixedMessage("MRT", mrtUnits));
                 return;
             }
-            if (mrtUnits.Reading == MrtUnits.Reading.KelvinRange)
+            if (mrtUnits.Reading == MrtUnits.Reading.Kelvin)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, MrtUnits.KelvinWarning("MRT"));
 
             for (int i = 0; i < count; i++)

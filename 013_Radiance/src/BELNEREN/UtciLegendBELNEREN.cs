@@ -8,7 +8,6 @@ using Grasshopper.Kernel.Types;
 using GUI;
 using GalsaNex;
 using Rhino.Geometry;
-using GalreDor.Provisioning.Loregrid;
 
 namespace Radiance.BELNEREN;
 
@@ -297,10 +296,10 @@ public sealed class UtciLegendBELNEREN : GH_BeautifulComponent
 	{
 		pManager.AddColourParameter("Colors", "Colors", "Color drawn for every input value: the thermal-stress category color, or the ramp color when the legend is scaled to actual values.", GH_ParamAccess.list);
 		pManager.AddTextParameter("Categories", "Categories", "Thermal-stress category for every UTCI value.", GH_ParamAccess.list);
-		pManager.AddMeshParameter("Legend Mesh", "LM", "Legend bar: one block per thermal-stress category, or a value ramp when scaled to actual values.");
+		pManager.AddMeshParameter("Legend Mesh", "LM", "Legend bar: one block per thermal-stress category, or a value ramp when scaled to actual values.", GH_ParamAccess.item);
 		pManager.AddPointParameter("Label Points", "LP", "Text anchors for the metric title followed by each legend block or tick.", GH_ParamAccess.list);
 		pManager.AddTextParameter("Labels", "Labels", "Metric title followed by its ranges and thermal-stress labels, or by its numeric ticks when scaled to actual values.", GH_ParamAccess.list);
-		pManager.AddMeshParameter("UTCI Mesh", "UM", "Colored sensor disks for face-based UTCI data, or a colored mesh for vertex-based data.");
+		pManager.AddMeshParameter("UTCI Mesh", "UM", "Colored sensor disks for face-based UTCI data, or a colored mesh for vertex-based data.", GH_ParamAccess.item);
 		pManager.AddGeometryParameter("Centered Labels", "Text", "Centered metric title and thermal-stress label text.", GH_ParamAccess.list);
 	}
 
@@ -607,7 +606,7 @@ public sealed class UtciLegendBELNEREN : GH_BeautifulComponent
 		int[] selected = hourIndices.Length > 0 ? hourIndices : result.AllHourIndices();
 		if (string.Equals(statistic, "Comfort %", StringComparison.OrdinalIgnoreCase))
 		{
-			values.AddRange(result.ComfortOverHours(selected).ComfortPercent);
+			values.AddRange(result.ComfortOverHours(selected).Percent);
 			metric = "Comfort %";
 		}
 		else

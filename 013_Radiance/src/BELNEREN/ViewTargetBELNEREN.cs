@@ -88,7 +88,7 @@ namespace Radiance.BELNEREN
                                     "area. More samples resolve partial views more " +
                                     "finely; cost is linear per observer.",
                 access            : GH_ParamAccess.item,
-                defaultValue      : 64);
+                @default          : 64);
 
             pManager.AddNumberParameter(
                 name              : "Offset",
@@ -96,7 +96,7 @@ namespace Radiance.BELNEREN
                 description       : "Clearance around ray endpoints, so observers and " +
                                     "samples sitting ON geometry do not block themselves.",
                 access            : GH_ParamAccess.item,
-                defaultValue      : 0.01);
+                @default          : 0.01);
 
             pManager.AddNumberParameter(
                 name              : "Max Distance",
@@ -108,14 +108,14 @@ namespace Radiance.BELNEREN
             pManager[5].Optional = true;
 
             pManager.AddParameter(new GH_DropdownParam(
-                pNames        : SunShared.RampNames,
+                options       : SunShared.RampNames,
                 name          : "Color Scheme",
                 nickname      : "Ramp",
                 description   : "Colour ramp for the Colors output. Viridis is " +
                                 "perceptually uniform and colourblind-safe (use it in a " +
                                 "figure); Grayscale suits a monochrome print.",
                 parent        : this,
-                initial       : SunShared.RampNames[0]));
+                defaultValue  : SunShared.RampNames[0]));
             pManager[6].Optional = true;
         }
 

@@ -81,7 +81,7 @@ namespace Radiance.BELNEREN
                 description : "Distance to lift each point along its normal before " +
                               "tracing, so the plane it sits on does not occlude itself.",
                 access      : GH_ParamAccess.item,
-                defaultValue: 0.01);
+                @default: 0.01);
 
             pManager.AddIntegerParameter(
                 name        : "Sky Bands",
@@ -92,7 +92,7 @@ namespace Radiance.BELNEREN
                               "already sits within 0.02 points of the analytic answer " +
                               "for an open plane.",
                 access      : GH_ParamAccess.item,
-                defaultValue: 24);
+                @default: 24);
         }
 
         protected override void RegisterOutputParams(
@@ -130,9 +130,9 @@ namespace Radiance.BELNEREN
             // three gets red, which is the lowest band.
             return VscThresholds.Classify(vsc) switch
             {
-                VscBand.AboveGuideline    => System.Drawing.Color.FromArgb( 60, 160,  90),
-                VscBand.MeetsGuideline    => System.Drawing.Color.FromArgb(240, 200,  70),
-                VscBand.BelowRecommended  => System.Drawing.Color.FromArgb(230, 130,  50),
+                VscBand.Conventional      => System.Drawing.Color.FromArgb( 60, 160,  90),
+                VscBand.SpecialMeasures   => System.Drawing.Color.FromArgb(240, 200,  70),
+                VscBand.VeryDifficult     => System.Drawing.Color.FromArgb(230, 130,  50),
                 _                         => System.Drawing.Color.FromArgb(200,  60,  60),
             };
         }

@@ -67,11 +67,11 @@ namespace Radiance.Library
                 title: "Radiance quality presets",
                 columns: new[]
                 {
-                    new LibraryColumn("Bounces -ab", "", "0", width: 100),
-                    new LibraryColumn("Divisions -ad", "", "0", width: 110),
-                    new LibraryColumn("Limit -lw", "", "0.#####", width: 100),
-                    new LibraryColumn("Sun -ad", "", "0", width: 90),
-                    new LibraryColumn("Departure", "%", "0.#", width: 100)
+                    new LibraryColumn("Bounces -ab", "", "0", Width: 100),
+                    new LibraryColumn("Divisions -ad", "", "0", Width: 110),
+                    new LibraryColumn("Limit -lw", "", "0.#####", Width: 100),
+                    new LibraryColumn("Sun -ad", "", "0", Width: 90),
+                    new LibraryColumn("Departure", "%", "0.#", Width: 100)
                 },
                 entries: entries);
         }

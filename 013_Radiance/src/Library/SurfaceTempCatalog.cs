@@ -62,10 +62,10 @@ namespace Radiance.Library
             /// </summary>
             public IReadOnlyList<LibraryColumn> Columns { get; } = new[]
             {
-                new LibraryColumn("Layers", "", "0", width: 70),
-                new LibraryColumn("Thickness", "mm", "0", width: 100),
-                new LibraryColumn("U", "W/m²K", "0.00", width: 100),
-                new LibraryColumn("Absorptivity", "", "0.00", width: 110)
+                new LibraryColumn("Layers", "", "0", Width: 70),
+                new LibraryColumn("Thickness", "mm", "0", Width: 100),
+                new LibraryColumn("U", "W/m²K", "0.00", Width: 100),
+                new LibraryColumn("Absorptivity", "", "0.00", Width: 110)
             };
 
             public IReadOnlyList<LibraryEntry> Entries { get; } =
@@ -96,7 +96,7 @@ namespace Radiance.Library
                                 a.Absorptivity
                             },
                             layers,
-                            new LibraryGlyph(GlyphKind.Layers),
+                            new LibraryGlyph(GlyphKind.Section),
                             DisplayName(name));
                     })
                     .ToList();

@@ -218,7 +218,7 @@ namespace Radiance.ML
                 {
                     // Parse failures surface as an error here, before the dialog opens, rather
                     // than failing inside the background task.
-                    weather = new Weather(epwPath, SolarSampleAt.Start);
+                    weather = new Weather(epwPath, SolarSampleAt.IntervalMidpoint);
                 }
                 catch (Exception e)
                 {

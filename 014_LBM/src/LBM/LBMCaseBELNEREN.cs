@@ -587,7 +587,7 @@ namespace LBM
             Message = text;
             // The display is expired so the banner redraws during a long write, not only after the
             // solve.
-            OnDisplayExpired(expire: true);
+            OnDisplayExpired(true);
         }
 
         // Vegetation preview (crown meshes with their Cd×LAD) — green crowns, shade by drag,

@@ -49,10 +49,10 @@ namespace Outdoor.BELNEREN
                 options: engines,
                 name: "Engine", nickname: "E",
                 description: "OpenFOAM execution engine.",
-                container: this,
-                options_desc: null,
-                value: engineDefault,
-                itemFormatter: s => s switch
+                parent: this,
+                values: null,
+                defaultValue: engineDefault,
+                displayTransform: s => s switch
                 {
                     "BlueCFD" => "🌀 BlueCFD",
                     "WSL" => "🐧 WSL",

@@ -57,7 +57,7 @@ public sealed class ClimatePsychrometrics : IPsychrometricSource {
             return HasContent(entry.Path) ? PsychrometricReadiness.Ready : PsychrometricReadiness.Unavailable;
         return HasContent(CachedEpw(entry, _cacheDir()))
             ? PsychrometricReadiness.Ready
-            : PsychrometricReadiness.FetchRequired;
+            : PsychrometricReadiness.Fetchable;
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class ClimatePsychrometrics : IPsychrometricSource {
             if (!entry.IsRemote) return null;
             // Download progress is reported as the stage, with a text bar where the fraction is known.
             Progress<ClimateDownloadProgress> onProgress = new(p => progress?.Report(
-                double.IsNaN(p.Fraction) ? p.Stage : ProgressBar.Text(p.Stage, p.Fraction, width: 14)));
+                double.IsNaN(p.Fraction) ? p.Stage : ProgressBar.Text(p.Stage, p.Fraction, cells: 14)));
             // Waited on synchronously, since this member is not async; a failed download gives a
             // null result and falls to the null return below.
             path = ClimateDownloader.EnsureAsync(entry, _cacheDir(), Client, onProgress, token)

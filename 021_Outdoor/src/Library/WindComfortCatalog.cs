@@ -115,7 +115,7 @@ public static class WindComfortCatalog {
                         comfort.Count > 0 ? comfort.Max(t => t.TimeFraction) * 100 : double.NaN,
                         safety.Count > 0 ? safety.Min(t => t.UThreshold) : double.NaN,
                     },
-                    glyph: new LibraryGlyph(GlyphKind.Bars, CrownShape.Cone, bars: bars)));
+                    glyph: new LibraryGlyph(GlyphKind.Bars, CrownShape.Conical, bars: bars)));
             }
 
             return entries;

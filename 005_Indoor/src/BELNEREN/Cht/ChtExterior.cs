@@ -29,7 +29,7 @@ namespace Indoor.BELNEREN.Cht
             pManager.AddParameter(new GH_DropdownParam(
                 ChtBoundaryKinds.Labels, "Type", "T",
                 "What the solids facing this volume see: a convective film, a fixed surface temperature, or adiabatic.",
-                this, defaultText: ChtBoundaryKinds.Labels[2]));
+                this, defaultValue: ChtBoundaryKinds.Labels[2]));
             pManager.AddNumberParameter("Temperature", "C",
                 "Ambient air temperature (Convective) or surface temperature (Fixed), in °C.", GH_ParamAccess.item, 0);
             pManager.AddNumberParameter("Heat Transfer Coefficient", "h",

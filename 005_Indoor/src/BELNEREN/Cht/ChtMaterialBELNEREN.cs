@@ -23,7 +23,7 @@ namespace Indoor.BELNEREN.Cht
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
             pManager.AddParameter(new GH_DropdownParam(ChtMaterialLibrary.Names, "Material", "M",
-                "Material from the catalog.", this, defaultText: ChtMaterialLibrary.Names[0]));
+                "Material from the catalog.", this, defaultValue: ChtMaterialLibrary.Names[0]));
             LibraryBrowser.Attach(this, (GH_DropdownParam)pManager[0], ChtMaterialCatalog.Catalog);
             pManager.AddNumberParameter("Conductivity", "k",
                 "Thermal conductivity λ (W/m·K). Unwired: the catalog value.", GH_ParamAccess.item);

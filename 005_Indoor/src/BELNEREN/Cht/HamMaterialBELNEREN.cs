@@ -25,7 +25,7 @@ public class HamMaterialBELNEREN : GH_BeautifulComponent
 
     public override Guid ComponentGuid => new("3C6F1A48-9D25-4E73-B0A1-6F82D5C4E937");
 
-    public override GH_Exposure Exposure => DevExposure.Preview();
+    public override GH_Exposure Exposure => DevExposure.Preview(GH_Exposure.primary);
 
     protected override Bitmap? Icon => GalreDorIcons.For(Name);
 
@@ -34,7 +34,7 @@ public class HamMaterialBELNEREN : GH_BeautifulComponent
         pManager.AddParameter(new GH_DropdownParam(
             GalsaNex.HamMaterialLibrary.Names, "Model", "M",
             "hamFoam buildingMaterialModel — the moisture retention and permeability curves. Compiled into the solver image; only these names exist.",
-            this, defaultItem: "Hamstad5Brick"));
+            this, defaultValue: "Hamstad5Brick"));
         LibraryBrowser.Attach(this, (GH_DropdownParam)pManager[0],
             Indoor.Library.HamMaterialCatalog.Catalog);
 

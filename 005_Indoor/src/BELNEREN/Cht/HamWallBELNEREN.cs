@@ -24,7 +24,7 @@ public class HamWallBELNEREN : GH_BeautifulComponent
 
     public override Guid ComponentGuid => new("B25D7E93-4A16-4F58-8C31-2E9A6B04D7F1");
 
-    public override GH_Exposure Exposure => DevExposure.Preview();
+    public override GH_Exposure Exposure => DevExposure.Preview(GH_Exposure.primary);
 
     protected override Bitmap? Icon => GalreDorIcons.For(Name);
 

@@ -88,7 +88,7 @@ namespace EvvaNor.BELNEREN.Building
                 "Select a material from the list.",
                 this,
                 options, materialNames[0],
-                label: LabelFor));
+                displayTransform: LabelFor));
             // Assumes the dropdown is input 0, so it must stay the first parameter registered.
             LibraryBrowser.Attach(this, (GH_DropdownParam)pManager[0], UmfMaterialCatalog.Catalog);
 

@@ -6,7 +6,7 @@ using Rhino.Geometry;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using EvvaNor.GUI;
+using GUI;
 using EvvaNor.Properties;
 
 namespace EvvaNor.BELNEREN.Obsolete

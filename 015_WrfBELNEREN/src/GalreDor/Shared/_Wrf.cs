@@ -18,7 +18,7 @@ namespace GalreDor.Shared
             GUI.WidgetParamProxies.Register();
 
             GUI.Analytics.TabUsage.Install();
-            return GH_LoadingInstruction.Continue;
+            return GH_LoadingInstruction.Proceed;
         }
     }
 }
@@ -97,10 +97,10 @@ namespace Wrf.Library
         {
             switch (m)
             {
-                case SolarSplitMethod.EstimatedFromGlobal: return
+                case SolarSplitMethod.Erbs: return
                     "Split global horizontal irradiance into beam and diffuse with the Erbs " +
                     "clearness-index correlation — works from SWDOWN alone.";
-                case SolarSplitMethod.ModelDiagnostics: return
+                case SolarSplitMethod.WrfDiagnostics: return
                     "Take beam and diffuse straight from WRF's own radiation diagnostics; needs " +
                     "SWDDNI and SWDDIF in the wrfout.";
                 case SolarSplitMethod.AllDiffuse: return
@@ -114,10 +114,10 @@ namespace Wrf.Library
         {
             switch (m)
             {
-                case CloudCoverMethod.KastenCzeplak: return
+                case CloudCoverMethod.ClearnessIndex: return
                     "Invert the Kasten-Czeplak global-irradiance relation to a cloud fraction from " +
                     "SWDOWN and sun position.";
-                case CloudCoverMethod.UsingWRFOutput: return
+                case CloudCoverMethod.CloudFraction: return
                     "Column-maximum cloud fraction from WRF's CLDFRA field; needs it in the wrfout.";
                 default: return "";
             }
