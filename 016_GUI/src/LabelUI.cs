@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Grasshopper.GUI;
+using Grasshopper.Kernel;
 
 namespace GUI
 {

@@ -332,7 +332,7 @@ namespace Grasshopper.Kernel.Undo.Actions
         public GH_RemoveObjectAction(IGH_DocumentObject obj)
         {
             this.obj = obj;
-            var ps = obj is IGH_Component c ? c.Params.ToList() : obj is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>();
+            var ps = obj is IGH_Component c ? c.Params.ToList() : obj is IGH_Param single ? new List<IGH_Param> { single } : new List<IGH_Param>();
             foreach (var p in ps)
             {
                 foreach (var s in p.Sources) wires.Add((p, s));
