@@ -1321,6 +1321,6 @@ internal static class PelnovexCanvasEditor
         return document.Objects.OfType<GH_Component>()
             .FirstOrDefault(component => component.Params.Input.Contains(parameter)
                 || component.Params.Output.Contains(parameter))
-            ?? parameter;
+            ?? (IGH_ActiveObject)parameter;
     }
 }

@@ -70,7 +70,7 @@ public sealed class PalmCasePreview
         double x1 = x0 + wx, y1 = y0 + wy, top = z0 + h, xc = x0 + wx / 2, yc = y0 + wy / 2, zc = z0 + h / 2;
         double span = Math.Max(wx, wy), pad = span * 0.08;
 
-        p.DomainBox = new Box(new Plane(new Point3d(x0, y0, z0), Vector3d.ZAxis), new Interval(0, wx), new Interval(0, wy), new Interval(0, h));
+        p.DomainBox = new Box(new Plane(new Point3d(x0, y0, z0), Vector3d.XAxis, Vector3d.YAxis), new Interval(0, wx), new Interval(0, wy), new Interval(0, h));
         var box = new BoundingBox(x0, y0, z0, x1, y1, top);
         p.Creases.AddRange(box.GetEdges());
 

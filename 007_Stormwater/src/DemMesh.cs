@@ -143,8 +143,8 @@ public static class DemMesh
     public static Color HazardColor(HazardBand band) => band switch
     {
         HazardBand.Low => Color.FromArgb(255, 241, 160),
-        HazardBand.Significant => Color.FromArgb(253, 190, 96),
-        HazardBand.High => Color.FromArgb(232, 116, 62),
+        HazardBand.Moderate => Color.FromArgb(253, 190, 96),
+        HazardBand.Significant => Color.FromArgb(232, 116, 62),
         HazardBand.Extreme => Color.FromArgb(178, 34, 52),
         _ => Color.FromArgb(226, 232, 238),
     };

@@ -81,9 +81,14 @@ namespace Radiance
         public static string RadianceFolderName
             => IsWindows ? RadianceWindowsFolderName : (IsArm64 ? RadianceMacOSArm64FolderName : RadianceMacOSFolderName);
 
+        /// <summary>Host the engine releases are downloaded from; GALREDOR_GITHUB_URL points it at
+        /// a local replacement.</summary>
+        public static string ReleaseHost
+            => Environment.GetEnvironmentVariable("GALREDOR_GITHUB_URL") is { Length: > 0 } url ? url.Trim().TrimEnd('/') : "https://github.com";
+
         /// <summary>Release asset URL for the pinned Radiance build.</summary>
         public static string RadianceDownloadUrl
-            => $"https://github.com/LBNL-ETA/Radiance/releases/download/{RadianceReleaseTag}/{RadianceArchiveName}";
+            => $"{ReleaseHost}/LBNL-ETA/Radiance/releases/download/{RadianceReleaseTag}/{RadianceArchiveName}";
 
         /// <summary>EnergyPlus installer filename for this platform and the
         /// pinned version/build.</summary>
@@ -103,7 +108,7 @@ namespace Radiance
 
         /// <summary>GitHub release asset URL for the pinned EnergyPlus installer.</summary>
         public static string EnergyPlusDownloadUrl
-            => $"https://github.com/NREL/EnergyPlus/releases/download/v{EnergyPlusVersion}/{EnergyPlusInstallerName}";
+            => $"{ReleaseHost}/NREL/EnergyPlus/releases/download/v{EnergyPlusVersion}/{EnergyPlusInstallerName}";
 
         #endregion
 

@@ -380,10 +380,13 @@ namespace Grasshopper.Kernel
 
         public override void ExpireSolution(bool recompute)
         {
+            // Expired while its own solve runs (a callback that ran at once): computed again after.
+            if (Phase == GH_SolutionPhase.Computing) ExpiredWhileComputing = true;
             Phase = GH_SolutionPhase.Blank;
             ExpireDownStreamObjects();
             base.ExpireSolution(recompute);
         }
+        internal bool ExpiredWhileComputing { get; set; }
         protected virtual void ExpireDownStreamObjects() { }
 
         public override bool Write(GH_IWriter writer)
@@ -422,7 +425,17 @@ namespace Grasshopper.Kernel
         public GH_ParamWireDisplay WireDisplay { get; set; }
         public bool Hidden { get; set; }
         public virtual Type Type => typeof(T);
-        public virtual string TypeName => typeof(T).Name;
+        /// <summary>The data type's own name ("Number", "Text"), as the goo gives it.</summary>
+        public virtual string TypeName
+        {
+            get
+            {
+                if (typeof(T) == typeof(IGH_Goo)) return "Generic Data";
+                if (typeof(T) == typeof(IGH_GeometricGoo)) return "Geometry";
+                try { return typeof(T).IsAbstract ? typeof(T).Name : ((T)Activator.CreateInstance(typeof(T))).TypeName; }
+                catch (MissingMethodException) { return typeof(T).Name; }
+            }
+        }
         public GH_ParamKind Kind => Attributes?.Parent == null ? GH_ParamKind.floating : (Attributes.Parent.DocObject is IGH_Component c && c.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output);
 
         public int SourceCount => sources.Count;
@@ -546,6 +559,9 @@ namespace Grasshopper.Kernel
 
         protected override void ExpireDownStreamObjects()
         {
+            // A component's input that changes (a value picked from its menu) expires the component.
+            if (Attributes?.GetTopLevel?.DocObject is IGH_Component component && component.Params.Input.Contains(this)
+                && component.Phase != GH_SolutionPhase.Blank) component.ExpireSolution(false);
             foreach (var r in recipients)
             {
                 var owner = r.Attributes?.GetTopLevel?.DocObject as IGH_ActiveObject ?? r;
@@ -753,9 +769,18 @@ namespace Grasshopper.Kernel
             Link(param);
             return true;
         }
+        /// <summary>False while the component's constructor registers its parameters: they are linked after.</summary>
+        internal bool Constructed { get; set; }
+
         void Link(IGH_Param param)
         {
-            if (param.Attributes == null || param.Attributes.Parent != Owner.Attributes)
+            if (Constructed) LinkToOwner(param);
+        }
+
+        /// <summary>Gives a floating parameter attributes that hang off the component's.</summary>
+        internal void LinkToOwner(IGH_Param param)
+        {
+            if (param.Attributes == null || param.Attributes.Parent == null)
                 param.Attributes = new GH_LinkedParamAttributes(param, Owner.Attributes);
         }
         public bool UnregisterInputParameter(IGH_Param param) => UnregisterInputParameter(param, true);
@@ -806,6 +831,8 @@ namespace Grasshopper.Kernel
             Params = new GH_ComponentParamServer(this);
             RegisterInputParams(new GH_InputParamManager(this));
             RegisterOutputParams(new GH_OutputParamManager(this));
+            Params.Constructed = true;
+            foreach (var p in Params) Params.LinkToOwner(p);
         }
 
         public GH_ComponentParamServer Params { get; private set; }
@@ -851,6 +878,7 @@ namespace Grasshopper.Kernel
         {
             if (Phase == GH_SolutionPhase.Computed) return;
             var started = DateTime.UtcNow;
+            ExpiredWhileComputing = false;
             ClearRuntimeMessages();
             foreach (var p in Params.Output) p.ClearData();
             CollectData();
@@ -883,6 +911,7 @@ namespace Grasshopper.Kernel
             foreach (var p in Params.Output) if (p is IGH_ActiveObject a) a.Phase = GH_SolutionPhase.Computed;
             ProcessorTime = DateTime.UtcNow - started;
             Phase = RuntimeMessageLevel == GH_RuntimeMessageLevel.Error ? GH_SolutionPhase.Failed : GH_SolutionPhase.Computed;
+            if (ExpiredWhileComputing) { ExpiredWhileComputing = false; Phase = GH_SolutionPhase.Blank; }
         }
 
         protected override void ExpireDownStreamObjects()

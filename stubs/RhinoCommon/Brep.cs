@@ -379,6 +379,49 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new Extrusion(brep.DuplicateBrep());
     }
 
+    public enum SilhouetteType { None = 0, Projecting = 1, TangentProjects = 2, Tangent = 4, Crease = 8, Boundary = 16, DraftCurve = 32 }
+
+    /// <summary>
+    /// An outline of geometry seen along a direction: the edges bounding its faces that turn
+    /// towards the viewer (the other side's faces where none do), joined into curves.
+    /// </summary>
+    public class Silhouette
+    {
+        public Curve Curve { get; private set; }
+        public SilhouetteType SilhouetteType { get; private set; }
+
+        public static Silhouette[] Compute(GeometryBase geometry, SilhouetteType silhouetteType,
+            Vector3d parallelCameraDirection, double tolerance, double angleToleranceRadians)
+        {
+            Mesh mesh = geometry switch
+            {
+                Mesh m => m,
+                Brep b => b.ToMesh(),
+                Extrusion e => e.GetMesh(MeshType.Render),
+                Surface s => s.ToMesh(),
+                _ => null,
+            };
+            if (mesh == null) return Array.Empty<Silhouette>();
+            var front = new Dictionary<(Point3d, Point3d), int>();
+            var back = new Dictionary<(Point3d, Point3d), int>();
+            foreach (var (a, b, c, _) in mesh.Triangles())
+            {
+                double facing = Vector3d.CrossProduct(b - a, c - a) * parallelCameraDirection;
+                if (Math.Abs(facing) <= 1e-12) continue;
+                var use = facing < 0 ? front : back;
+                foreach (var (p, q) in new[] { (a, b), (b, c), (c, a) })
+                {
+                    var k = p.CompareTo(q) <= 0 ? (p, q) : (q, p);
+                    use[k] = use.TryGetValue(k, out var n) ? n + 1 : 1;
+                }
+            }
+            var edges = (front.Count > 0 ? front : back).Where(kv => kv.Value == 1)
+                .Select(kv => (Curve)new LineCurve(kv.Key.Item1, kv.Key.Item2));
+            return Curve.JoinCurves(edges, Math.Max(tolerance, 1e-9))
+                .Select(curve => new Silhouette { Curve = curve, SilhouetteType = SilhouetteType.Boundary }).ToArray();
+        }
+    }
+
     /// <summary>A face of a Brep: a planar polygon.</summary>
     public class BrepFace : Surface
     {

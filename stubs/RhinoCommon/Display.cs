@@ -50,6 +50,29 @@ namespace Rhino.Display
         public Vector3d CameraDirection => -Vector3d.ZAxis;
         public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit) { pixelsPerUnit = 1; return true; }
         public Size Size => new Size(800, 600);
+        public string Name => "Perspective";
+        public void PushViewProjection() { }
+        public bool PopViewProjection() => true;
+        public bool ZoomBoundingBox(BoundingBox box) => true;
+    }
+
+    /// <summary>A view; none is ever open here (ViewTable lists none).</summary>
+    public class RhinoView
+    {
+        public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
+        public void Redraw() { }
+    }
+
+    /// <summary>Captures nothing: there is no viewport to draw.</summary>
+    public class ViewCapture
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public bool DrawGrid { get; set; }
+        public bool DrawAxes { get; set; }
+        public bool DrawGridAxes { get; set; }
+        public bool TransparentBackground { get; set; }
+        public Bitmap CaptureToBitmap(RhinoView view) => null;
     }
 
     /// <summary>Draws nothing: there is no viewport.</summary>

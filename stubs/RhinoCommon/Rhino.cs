@@ -163,6 +163,9 @@ namespace Rhino.DocObjects.Tables
     {
         public bool RedrawEnabled { get; set; } = true;
         public void Redraw() { }
+        public Display.RhinoView ActiveView => null;
+        public Display.RhinoView Find(string mainViewportName, bool compareCaseSensitive) => null;
+        public Display.RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) => System.Array.Empty<Display.RhinoView>();
     }
 }
 

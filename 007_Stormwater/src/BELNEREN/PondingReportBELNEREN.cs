@@ -143,7 +143,7 @@ public class PondingReportBELNEREN : GH_BeautifulComponent
         {
             // The result of TryCellAt is not checked; the InBounds test below guards the elevation
             // lookup instead.
-            dem.TryCellAt(row.CentreX, row.CentreY, ref column, ref rowIndex);
+            dem.TryCellAt(row.CentreX, row.CentreY, out column, out rowIndex);
 
             // Lift the point off the ground by the depth it reached, so it sits at the water surface rather than the soil under it.
             double surface = dem.InBounds(column, rowIndex)

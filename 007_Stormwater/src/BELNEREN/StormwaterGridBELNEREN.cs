@@ -183,7 +183,7 @@ namespace Stormwater.BELNEREN
             // Everything wired here is one terrain, so branches are flattened
             // rather than refused: wiring a list of curves or a tree of meshes
             // should not need a Merge component in front of it.
-            List<Triangle> triangles = RhinoGeometry.ToTriangles(terrainGoo, debug: null);
+            List<Triangle> triangles = RhinoGeometry.ToTriangles(terrainGoo, meshing: null);
             if (triangles.Count == 0)
             {
                 Error("The terrain produced no triangles. A Brep or surface is meshed automatically; " +
@@ -366,7 +366,7 @@ namespace Stormwater.BELNEREN
                 // sense when the curve was drawn with its z right.
                 result.Add(new Breakline(
                     vertices,
-                    Math.Abs(offset) < 1e-12 ? BreaklineMode.SetToCurve : BreaklineMode.OffsetCurve,
+                    Math.Abs(offset) < 1e-12 ? BreaklineMode.Elevation : BreaklineMode.Offset,
                     offset,
                     0.0));
             }
@@ -382,7 +382,7 @@ namespace Stormwater.BELNEREN
             if (Params.Input[6] is not GH_DropdownParam drop) return BuildingMode.Walls;
 
             foreach (string value in drop.SelectedValues)
-                if (value == BuildingModes[1]) return BuildingMode.DrainToGrade;
+                if (value == BuildingModes[1]) return BuildingMode.RoofToGrade;
             return BuildingMode.Walls;
         }
     }

@@ -97,7 +97,7 @@ namespace Stormwater.BELNEREN
             {
                 // The bands are listed most severe first, so the most severe band sits at the
                 // bottom of the stack.
-                HazardBand[] bands = { HazardBand.Greater90, HazardBand.Depth31to200, HazardBand.Depth7to31, HazardBand.Depth1to7 };
+                HazardBand[] bands = { HazardBand.Extreme, HazardBand.Significant, HazardBand.Moderate, HazardBand.Low };
                 for (int i = 0; i < bands.Length; i++)
                 {
                     meshes.Add(Swatch(plane, size, i, DemMesh.HazardColor(bands[i])));

@@ -15,15 +15,15 @@ public static partial class StormwaterCatalogs
     {
         // The comparison scale lists every preset's curve number, so each entry is shown against
         // all the others.
-        var scale = RunoffZonesBELNEREN.Presets.Select(p => (p.Surface, p.CurveNumber, "CN " + p.CurveNumber.ToString("0", CultureInfo.InvariantCulture))).ToList();
+        var scale = RunoffZonesBELNEREN.Presets.Select(p => (p.Label, p.CurveNumber, "CN " + p.CurveNumber.ToString("0", CultureInfo.InvariantCulture))).ToList();
         var entries = RunoffZonesBELNEREN.Presets.Select(p => new LibraryEntry(
-            p.Surface,
+            p.Label,
             p.CurveNumber >= 95 ? "Impervious" : p.CurveNumber >= 75 ? "Semi-pervious" : "Pervious",
             $"Curve number {p.CurveNumber:0} for hydrologic soil group B; Manning n {p.Roughness:0.###} for the surface flow solver.",
             "SCS-CN (USDA TR-55, Table 2-2) for soil group B; Manning n from Chow (1959) / FHWA HEC-15.",
             new object[] { p.CurveNumber, p.Roughness, InitialAbstractionMm(p.CurveNumber) },
             null,
-            SimpleCatalog.Scale(scale, p.Surface, 100),
+            SimpleCatalog.Scale(scale, p.Label, 100),
             null));
 
         return new SimpleCatalog("Runoff surfaces",

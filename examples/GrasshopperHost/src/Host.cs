@@ -23,6 +23,9 @@ public sealed class Host
     public IReadOnlyList<GH_AssemblyInfo> Libraries => libraries;
     public IReadOnlyList<IGH_ObjectProxy> Objects => proxies;
 
+    /// <summary>Windows Forms comes from Mono here: the resolver is in place before any plug-in type loads.</summary>
+    static Host() => Grasshopper.StandIn.MonoWindowsForms.Install();
+
     public Host(IEnumerable<Assembly> assemblies)
     {
         foreach (var assembly in assemblies) Load(assembly);
@@ -37,7 +40,8 @@ public sealed class Host
         {
             if (!ReferencesGrasshopper(file)) continue;
             var assembly = LoadAssembly(file);
-            if (assembly != null && Types(assembly).Any(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t) && !t.IsAbstract))
+            // A plug-in needs no GH_AssemblyInfo (013 has none): one with a component loads too.
+            if (assembly != null && Types(assembly).Any(t => (typeof(GH_AssemblyInfo).IsAssignableFrom(t) || typeof(GH_Component).IsAssignableFrom(t)) && !t.IsAbstract))
                 found.Add(assembly);
         }
         return new Host(found);

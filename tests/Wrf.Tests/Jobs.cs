@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
+using GrasshopperHost;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Wrf.Tests;
+
+/// <summary>Runs definitions through the start's own code path with the WRF plug-in loaded; the engines'
+/// stand-ins come first on PATH, and the web services' replacements are started on 127.0.0.1.</summary>
+static class Jobs
+{
+    public static string Root { get; } = FindRoot();
+    public static string Stubs => Path.Combine(Root, "stubs");
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Grasshopper.StandIn.MonoWindowsForms.Install();
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    static string FindRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
+
+    static readonly Lazy<Host> TheHost = new(() => new Host(new[] { typeof(WrfInfo).Assembly }));
+
+    /// <summary>Builds and solves a definition: components as (id, name, inputs).</summary>
+    public static Run Solve(params (string Id, string Name, object Inputs)[] components) =>
+        Run.FromJson(TheHost.Value, JsonSerializer.Serialize(new { components = components.Select(c => new { id = c.Id, name = c.Name, inputs = c.Inputs }) }), ".");
+
+    public static IGH_Component Component(this Run run, string id) => (IGH_Component)run.Objects[id];
+
+    public static List<object> Items(this Run run, string id, string output) =>
+        run.Component(id).Params.Output.First(p => p.Name == output).VolatileData.AllData(true)
+            .Select(g => g is GH_ObjectWrapper w ? w.Value : g.ScriptVariable()).ToList();
+
+    public static T Item<T>(this Run run, string id, string output) => run.Items(id, output).OfType<T>().Single();
+
+    public static string Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
+        string.Join("\n", run.Component(id).RuntimeMessages(level));
+
+    /// <summary>Turns a component's toggle on, as a click on its dot does, and lets the solution settle.</summary>
+    public static void Toggle(this Run run, string id, string input)
+    {
+        ((GUI.GH_ToggleParam)run.Component(id).Params.Input.First(p => p.Name == input)).SetToggle(true);
+        run.Settle(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Solves a component again (as a later solution does) once <paramref name="until"/> holds.</summary>
+    public static void Resolve(this Run run, string id, Func<bool>? until = null, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (until != null && !until() && DateTime.UtcNow < end) Thread.Sleep(50);
+        run.Component(id).ExpireSolution(true);
+        run.Settle(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Starts a replacement web service from stubs/services and points its setting at it.</summary>
+    public static IDisposable Service(string script, string setting)
+    {
+        var process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Stubs, "services", script) }, RedirectStandardOutput = true })!;
+        var port = process.StandardOutput.ReadLine()!.Split(' ')[^1];
+        Environment.SetEnvironmentVariable(setting, "http://127.0.0.1:" + port + "/");
+        return new Stop(process);
+    }
+
+    sealed class Stop(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+}
