@@ -12,6 +12,26 @@ namespace Indoor
     public class IndoorCase : GalsaNex.IndoorCaseCore, GUI.ICaseInfo
     {
         /// <summary>
+        /// A room case from Rhino geometry: the room Brep with its inlet and outlet surfaces is
+        /// meshed by BuildGeometry (named walls become their own patches) and handed on.
+        /// </summary>
+        public IndoorCase(string name, string workDir, Brep room, double cellSize,
+            IReadOnlyList<Brep> inlets, IReadOnlyList<Brep> outlets,
+            Setting setting, IReadOnlyList<IndoorMomentumSink> sinks,
+            IReadOnlyList<GalsaNex.IndoorMomentumSource> momentumSources,
+            IReadOnlyList<GalsaNex.IndoorScalarSource> scalarSources,
+            double? wallTemp = null, IReadOnlyList<IndoorWall> walls = null, bool ageOfAir = false,
+            double? inletTemperature = null, GalsaNex.IndoorTransient transient = null,
+            Point3d? locationInMesh = null, GeometryRepairMode repairGeometry = GeometryRepairMode.Safe,
+            IReadOnlyList<double> inletFlows = null, double? initialTemperature = null)
+            : this(name, workDir, room, cellSize, setting, sinks, momentumSources, scalarSources,
+                wallTemp, BuildGeometry(room, cellSize, inlets, outlets, walls), ageOfAir, inletTemperature,
+                transient, locationInMesh is { } p ? new Vec3(p.X, p.Y, p.Z) : null,
+                repairGeometry, inletFlows, initialTemperature)
+        {
+        }
+
+        /// <summary>
         /// Private, so a case is built only from inside this class; the room Brep is kept for
         /// display while the solver gets the meshed RoomSurfaces.
         /// </summary>
@@ -29,8 +49,8 @@ namespace Indoor
                 inletFlowRates != null ? null : geom.MergedInlet, geom.Outlet,
                 setting, ConvertSinks(sinks), momentumSources, scalarSources, wallTemperature,
                 geom.WallPatches, ageOfAir, inletTemperature,
-                GalsaNex.IndoorCaseCore.IndoorSchemeOrder.Default,
-                GalsaNex.IndoorCaseCore.IndoorThermalWallFunction.Auto,
+                GalsaNex.IndoorCaseCore.IndoorSchemeOrder.FirstOrder,
+                GalsaNex.IndoorCaseCore.IndoorThermalWallFunction.Standard,
                 transient, locationInMesh,
                 false,
                 geometryRepair,
@@ -87,7 +107,7 @@ namespace Indoor
                 get
                 {
                     var merged = new GalsaNex.STLMesh(
-                        GalsaNex.StlFormat.Ascii, new List<double[]>(), new List<int[]>());
+                        GalsaNex.StlFormat.ASCII, new List<double[]>(), new List<int[]>());
                     foreach (var inlet in Inlets) { merged.Append(inlet); }
                     return merged;
                 }
@@ -482,7 +502,7 @@ namespace Indoor
                 var f = faces[i];
                 tList.Add(new[] { f.A, f.B, f.C });
             }
-            return new GalsaNex.STLMesh(GalsaNex.StlFormat.Ascii, vList, tList);
+            return new GalsaNex.STLMesh(GalsaNex.StlFormat.ASCII, vList, tList);
         }
     }
 }

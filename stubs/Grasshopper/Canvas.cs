@@ -155,8 +155,21 @@ namespace Grasshopper.GUI.Canvas
         public const int ZoomFadeLow = 50;
         public const int ZoomFadeMedium = 100;
         public const int ZoomFadeHigh = 150;
+        GH_Viewport viewport;
         public GH_Document Document { get; set; }
-        public GH_Viewport Viewport { get; } = new GH_Viewport();
+        public GH_Viewport Viewport => viewport ??= new GH_Viewport();
+
+        /// <summary>
+        /// A canvas that shows the document, for the start to make active. It is made without its
+        /// window: a Windows Forms control's constructor needs GDI+, which this machine lacks. It
+        /// draws nothing; Invalidate and Refresh do nothing on it.
+        /// </summary>
+        public static GH_Canvas Showing(GH_Document document)
+        {
+            var canvas = (GH_Canvas)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(GH_Canvas));
+            canvas.Document = document;
+            return canvas;
+        }
         public bool IsDocument => Document != null;
         public Bitmap GenerateHiResImageTile(GH_Viewport viewport, Color background) => null;
         public event EventHandler CanvasPrePaintObjects;

@@ -130,7 +130,8 @@ public class JobTests : IDisposable
               { "id": "field", "name": "LBM Field", "inputs": { "Case": "@run.Case" } } ] }
             """);
         var report = run.Report();
-        Assert.Contains(((IGH_ActiveObject)run.Objects["run"]).RuntimeMessages(GH_RuntimeMessageLevel.Remark), m => m.Contains("lists no NVIDIA runtime"));
+        // The log keeps the preflight verdict (the remark goes with the solve that reset Run).
+        Assert.Contains("GPU preflight: The docker daemon lists no NVIDIA runtime", ((GH_String)Output(run, "run", "Logs").Single()).Value);
         Assert.True(File.Exists(Path.Combine(_dir, "Gpu1", "results", "RAN_ON_CPU.txt")), report);
         Assert.EndsWith("Complete · CPU", ((IGH_Component)run.Objects["field"]).Message);
     }

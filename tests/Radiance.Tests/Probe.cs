@@ -19,5 +19,7 @@ public class Probe(ITestOutputHelper o)
         var wait = Environment.GetEnvironmentVariable("PROBE_WAIT");
         if (wait != null) foreach (var w in wait.Split(',')) { var p = w.Split('.'); run.WaitFor(p[0], p[1]); }
         o.WriteLine(run.Report());
+        var ins = Environment.GetEnvironmentVariable("PROBE_INPUTS");
+        if (ins != null) foreach (var p in run.Component(ins).Params.Input) o.WriteLine($"IN {p.Name}: {string.Join(" | ", p.VolatileData.AllData(false).Select(g => g?.ToString()))}");
     }
 }

@@ -8,6 +8,7 @@ using Xunit;
 namespace Setup.Tests;
 
 /// <summary>The setup catalogue: detection through the stand-ins, and install jobs to their result.</summary>
+[Collection("machine")]
 public class CatalogTests
 {
     [Fact]
@@ -43,7 +44,7 @@ public class CatalogTests
     [Fact]
     public async Task Radiance_install_downloads_through_the_replacement_and_is_detected()
     {
-        var data = Directory.CreateTempSubdirectory("setup-downloads-").FullName;
+        var data = Path.Combine(Machine.Home, "downloads");
         var release = Path.Combine(data, "LBNL-ETA", "Radiance", "releases", "download", ToolPaths.RadianceReleaseTag);
         Directory.CreateDirectory(release);
         using (var zip = ZipFile.Open(Path.Combine(release, ToolPaths.RadianceArchiveName), ZipArchiveMode.Create))

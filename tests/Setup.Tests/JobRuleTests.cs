@@ -5,6 +5,7 @@ using Xunit;
 namespace Setup.Tests;
 
 /// <summary>The rules installs run under: the install lock, and terms accepted before anything runs unattended.</summary>
+[Collection("machine")]
 public class JobRuleTests
 {
     private static SetupOption Quick(string title) =>
@@ -33,7 +34,7 @@ public class JobRuleTests
     [Fact]
     public async Task FluidX3D_runs_unattended_only_after_its_terms_are_acknowledged()
     {
-        var repo = Directory.CreateTempSubdirectory("fluidx3d-repo-").FullName;
+        var repo = Path.Combine(Machine.Home, "fluidx3d-repo-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(repo, "src"));
         foreach (var file in new[] { "setup.cpp", "defines.hpp", "lbm.hpp" })
             File.WriteAllText(Path.Combine(repo, "src", file), "// " + file + "\n");

@@ -75,3 +75,12 @@ static class Machine
         return output;
     }
 }
+
+/// <summary>Removes the test machine's home folder once every test has run.</summary>
+public sealed class MachineCleanup : IDisposable
+{
+    public void Dispose() => Directory.Delete(Machine.Home, true);
+}
+
+[CollectionDefinition("machine")]
+public sealed class MachineCollection : ICollectionFixture<MachineCleanup>;

@@ -131,6 +131,21 @@ public class JobTests
     }
 
     [Fact]
+    public void RoofsDrainToGradeRouteTheRoofRain()
+    {
+        const string grid = """
+            { "id": "%ID%", "name": "Stormwater Grid", "inputs": { "Terrain": {"mesh": "slope.obj"}, "Cell Size": 2,
+              "Buildings": {"box": [10, 10, 0, 16, 18, 6]} }%CLICKS% }
+            """;
+        var run = Jobs.Run("{ \"components\": [ " + grid.Replace("%ID%", "walls").Replace("%CLICKS%", "") + ", "
+            + grid.Replace("%ID%", "roofs").Replace("%CLICKS%", ", \"clicks\": [ {\"input\": \"Buildings Are\", \"item\": \"Roofs drain to grade\"} ]") + " ] }");
+
+        Assert.Empty(run.Problems);
+        Assert.Null(((StormwaterGrid)run.Items("walls", "Grid")[0]).RoofRouting);
+        Assert.NotNull(((StormwaterGrid)run.Items("roofs", "Grid")[0]).RoofRouting);
+    }
+
+    [Fact]
     public void CancelRunStopsARunInFlight()
     {
         var run = Jobs.Run("""

@@ -43,9 +43,9 @@ static class Jobs
         string.Join("\n", run.Component(id).RuntimeMessages(level));
 
     /// <summary>Turns a component's toggle on, as a click on its dot does, and lets the solution settle.</summary>
-    public static void Toggle(this Run run, string id, string input)
+    public static void Toggle(this Run run, string id, string input, bool on = true)
     {
-        ((GUI.GH_ToggleParam)run.Component(id).Params.Input.First(p => p.Name == input)).SetToggle(true);
+        ((GUI.GH_ToggleParam)run.Component(id).Params.Input.First(p => p.Name == input)).SetToggle(on);
         run.Settle(TimeSpan.FromSeconds(10));
     }
 

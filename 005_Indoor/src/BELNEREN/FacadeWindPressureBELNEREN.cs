@@ -64,7 +64,7 @@ namespace Indoor.BELNEREN
             pManager.AddNumberParameter("Building Height", "h", "Building height (m).", GH_ParamAccess.item, 10);
             pManager.AddNumberParameter("Building Depth", "d", "Plan dimension along the wind (m). h/d must be <= 5.", GH_ParamAccess.item, 10);
             pManager.AddNumberParameter("Opening Area", "A", "Loaded area of the opening (m2).", GH_ParamAccess.item, 1.5);
-            pManager.AddIntegerParameter("Zone", "Z", "Facade zone: 0 A, 1 B, 2 C (side bands from the windward corner), 3 D (windward), 4 E (leeward).", GH_ParamAccess.item, (int)GalsaNex.FacadeZone.Windward);
+            pManager.AddIntegerParameter("Zone", "Z", "Facade zone: 0 A, 1 B, 2 C (side bands from the windward corner), 3 D (windward), 4 E (leeward).", GH_ParamAccess.item, (int)GalsaNex.FacadeZone.D);
             pManager.AddIntegerParameter("Terrain", "T", "Terrain category: 0 sea, 1 open flat, 2 low vegetation, 3 suburban, 4 urban.", GH_ParamAccess.item, (int)GalsaNex.TerrainCategory.Suburban);
             // Names the zone instead of a wired integer.
             pManager.AddParameter(new GH_DropdownParam(
@@ -102,7 +102,7 @@ namespace Indoor.BELNEREN
             // These locals repeat the registered defaults, so an unset optional input still yields
             // the same result as the parameter default.
             double vb = 25, height = 5, buildingHeight = 10, buildingDepth = 10, area = 1.5;
-            int zone = (int)GalsaNex.FacadeZone.Windward, terrain = (int)GalsaNex.TerrainCategory.Suburban;
+            int zone = (int)GalsaNex.FacadeZone.D, terrain = (int)GalsaNex.TerrainCategory.Suburban;
             string zoneLabel = CustomZone, terrainLabel = CustomTerrain;
             da.GetData(0, ref vb);
             da.GetData(1, ref height);

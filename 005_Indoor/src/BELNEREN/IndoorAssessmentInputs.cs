@@ -118,8 +118,8 @@ namespace Indoor.BELNEREN
         /// Maps a <see cref="GalsaNex.AssessmentLevel"/> to a Grasshopper message level.
         /// </summary>
         public static GH_RuntimeMessageLevel Level(GalsaNex.AssessmentLevel level) =>
-            level == GalsaNex.AssessmentLevel.Caution ? GH_RuntimeMessageLevel.Warning :
-            level == GalsaNex.AssessmentLevel.Fail ? GH_RuntimeMessageLevel.Error :
+            level == GalsaNex.AssessmentLevel.Warning ? GH_RuntimeMessageLevel.Warning :
+            level == GalsaNex.AssessmentLevel.Error ? GH_RuntimeMessageLevel.Error :
             GH_RuntimeMessageLevel.Remark;
 
         /// <summary>

@@ -228,7 +228,7 @@ namespace Indoor.BELNEREN
                 ExhaustFunctionObjects.ExhaustAverageFunctionName("CO2") + ", " +
                 ExhaustFunctionObjects.ExhaustAverageFunctionName("viral") + ", per m³ of air) " +
                 "and the MESHED volume of its zone (" +
-                ExhaustFunctionObjects.EmitterVolumeFunctionName("viral") +
+                ExhaustFunctionObjects.EmitterVolumeFunctionName("viral", 0) +
                 ", m³ — Infection Risk's Emitter Volume), with or without this. " +
                 "Optional; default is off.",
                 GH_ParamAccess.item, false);
@@ -589,7 +589,7 @@ namespace Indoor.BELNEREN
                                         averageInletC,
                                         transient: transient,
                                         locationInMesh: userLocationInMesh,
-                                        repairGeometry: _repairGeometry ? GeometryRepairMode.Repair : GeometryRepairMode.AsIs,
+                                        repairGeometry: _repairGeometry ? GeometryRepairMode.Safe : GeometryRepairMode.Off,
                                         inletFlows: inletFlows,
                                         tInitK)
                 {
@@ -621,21 +621,21 @@ namespace Indoor.BELNEREN
                     $"{engine} engine is not available: {engineRefusal} Select another engine via the Engine input.");
             switch (indoor.Seed.Origin)
             {
-                case AirSeedOrigin.RoomCenter:
+                case AirSeedOrigin.Centre:
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, indoor.Seed.Description);
                     break;
-                case AirSeedOrigin.MainAir:
+                case AirSeedOrigin.Searched:
                 {
                     // A main-air seed warns only when it ended up outside the main air volume.
                     if (indoor.Seed.InMainAir) break;
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, indoor.Seed.Description);
                     break;
                 }
-                case AirSeedOrigin.Forced:
+                case AirSeedOrigin.User:
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, indoor.Seed.Description);
                     break;
                 // No remark here; the opening and mesh findings below carry the report.
-                case AirSeedOrigin.NotDetermined: break;   // the check report stands alone
+                case AirSeedOrigin.Unverified: break;   // the check report stands alone
             }
             // The mesh check's findings.
             foreach (var check in indoor.MeshRegionProblems())
@@ -644,15 +644,14 @@ namespace Indoor.BELNEREN
             // other findings, warnings become errors and notes warnings.
             var openingFindings = indoor.OpeningAreaFindings();
             // Only the first refusal is reported.
-            var openingRefusal = openingFindings.FirstOrDefault(f => f.Level == Refused);
+            var openingRefusal = openingFindings.FirstOrDefault(f => f.Level == Stale);
             if (openingRefusal != null)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     "Mesh on disk: " + openingRefusal.Message);
-            // Levels are raised by one step: an opening Warning becomes a component Error and a
-            // Note becomes a Warning.
+            // An opening Failure becomes a component Error and an opening Warning a Warning.
             foreach (var finding in openingFindings
-                         .Where(f => f.Level == Note || f.Level == Warning))
-                AddRuntimeMessage(finding.Level == Warning
+                         .Where(f => f.Level == OpeningAreaCheck.Level.Warning || f.Level == Failure))
+                AddRuntimeMessage(finding.Level == Failure
                         ? GH_RuntimeMessageLevel.Error
                         : GH_RuntimeMessageLevel.Warning,
                     "Mesh on disk: " + finding.Message);

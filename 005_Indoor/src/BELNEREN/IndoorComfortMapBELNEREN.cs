@@ -143,19 +143,19 @@ namespace Indoor.BELNEREN
             bool vertical = head.Count > 0 && ankle.Count > 0;
 
             var inputs = Enumerable.Range(0, n).Select(i => new IndoorComfortPointInput(
-                AirTemperatureC: ta[i],
+                AirTempC: ta[i],
                 AirSpeed: u[i],
-                RadiantTemperatureC: tr[i],
-                RelativeHumidityPercent: rhList[i],
+                MeanRadiantTempC: tr[i],
+                RelativeHumidityPct: rhList[i],
                 TurbulentKineticEnergy: k.Count > 0 ? k[i] : null,
-                HeadTemperatureC: vertical ? head[i] : null,
-                AnkleTemperatureC: vertical ? ankle[i] : null)).ToList();
+                HeadTempC: vertical ? head[i] : null,
+                AnkleTempC: vertical ? ankle[i] : null)).ToList();
 
             var settings = new IndoorComfortSettings(
                 MetabolicRateMet: met,
                 ClothingClo: clo,
-                Posture: string.Equals(posture, Standing, StringComparison.OrdinalIgnoreCase) || (posture ?? "").StartsWith("Stand", StringComparison.OrdinalIgnoreCase) ? Posture.Standing : Posture.Seated,
-                ControlTemperatureC: tcWired && !double.IsNaN(tc) ? tc : null);
+                Posture: string.Equals(posture, Standing, StringComparison.OrdinalIgnoreCase) || (posture ?? "").StartsWith("Stand", StringComparison.OrdinalIgnoreCase) ? Posture.Standing : Posture.Sitting,
+                ControlTempC: tcWired && !double.IsNaN(tc) ? tc : null);
 
             IndoorComfortMap map;
             // Only ArgumentException becomes an error message here; any other exception from the

@@ -140,9 +140,7 @@ namespace Indoor.BELNEREN
         // BreathingOccupant is used as a nullable value type here, so the pattern variable is a
         // copy; setting the rate on it changes only this local value, never the upstream
         // component's occupant.
-        var resolved = o;
-        resolved.BreathsPerMinute = rate;
-        occupant = resolved;
+        occupant = o with { BreathsPerMinute = rate };
       }
       // Only checked without an occupant, since with one the exhaled CO2 is derived and the
       // Exhaled CO2 input is ignored.

@@ -29,14 +29,14 @@ namespace Indoor.Library
             // Groups by met: under 1.5 is Sedentary, under 2.5 Light, otherwise Exercise. Heat is
             // met × 58.2, so 1.2 met gives about 69.8 W/m².
             var entries = presets.Select(p => new LibraryEntry(
-                name: p.Name,
-                group: p.Met < 1.5 ? "Sedentary" : p.Met < 2.5 ? "Light" : "Exercise",
-                note: "Metabolic rate as tabulated by Persily & de Jonge (2017); CO2 generation follows " +
+                Key: p.Name,
+                Group: p.Met < 1.5 ? "Sedentary" : p.Met < 2.5 ? "Light" : "Exercise",
+                Note: "Metabolic rate as tabulated by Persily & de Jonge (2017); CO2 generation follows " +
                       "from met, age, sex and body size on the component.",
-                source: "Persily, A. & de Jonge, L. (2017) Carbon dioxide generation rates for building " +
+                Source: "Persily, A. & de Jonge, L. (2017) Carbon dioxide generation rates for building " +
                         "occupants. Indoor Air 27(5):868-879; ASHRAE 55 met anchors.",
-                values: new object[] { p.Met, p.Met * WattsPerSquareMetrePerMet },
-                glyph: SimpleCatalog.Scale(scale, p.Name, 4.5)));
+                Cells: new object[] { p.Met, p.Met * WattsPerSquareMetrePerMet },
+                Glyph: SimpleCatalog.Scale(scale, p.Name, 4.5)));
 
             return new SimpleCatalog("Occupant activities", new[]
             {

@@ -23,15 +23,15 @@ namespace Indoor.Library
             // Each category carries its L/s and cfm per person in the order of the two columns
             // below, and its Name is used as the page key.
             var entries = Ashrae241.Table51.Select(s => new LibraryEntry(
-                name: s.Label,
-                group: s.Group,
-                note: "Minimum equivalent clean airflow per person in the breathing zone in " +
+                Key: s.Name,
+                Group: s.Group,
+                Note: "Minimum equivalent clean airflow per person in the breathing zone in " +
                       "Infection Risk Mitigation Mode. Doubled where the space involves group " +
                       "vocalization above conversational level (§5.1.3).",
-                source: "ANSI/ASHRAE Standard 241-2023, Control of Infectious Aerosols, Table 5-1.",
-                values: new object[] { s.LpsPerPerson, s.CfmPerPerson },
-                glyph: SimpleCatalog.Scale(scale, s.Label, 45.0),
-                page: s.Name));
+                Source: "ANSI/ASHRAE Standard 241-2023, Control of Infectious Aerosols, Table 5-1.",
+                Cells: new object[] { s.LpsPerPerson, s.CfmPerPerson },
+                Glyph: SimpleCatalog.Scale(scale, s.Label, 45.0),
+                Name: s.Label));
 
             return new SimpleCatalog("ASHRAE 241 occupancy categories", new[]
             {

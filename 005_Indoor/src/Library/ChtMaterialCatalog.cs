@@ -55,13 +55,13 @@ namespace Indoor.Library
                     // NaN rather than an exception.
                     var m = ChtMaterialLibrary.Get(name);
                     return new LibraryEntry(
-                        name: name,
-                        group: ChtMaterialCatalog.GroupFor(name),
-                        note: "Constant isotropic solid for OpenFOAM 12 heSolidThermo " +
+                        Key: name,
+                        Group: ChtMaterialCatalog.GroupFor(name),
+                        Note: "Constant isotropic solid for OpenFOAM 12 heSolidThermo " +
                               "(constIsoSolid / eConst / rhoConst).",
-                        source: "ISO 10456:2007 design values; Incropera & DeWitt Table A.3; " +
+                        Source: "ISO 10456:2007 design values; Incropera & DeWitt Table A.3; " +
                                 "CIBSE Guide A.",
-                        values: new object[]
+                        Cells: new object[]
                         {
                             m.Conductivity, m.Density, m.SpecificHeat,
                             m.Conductivity / (m.Density * m.SpecificHeat) * 1e6,   // mm²/s

@@ -33,16 +33,16 @@ namespace Indoor.Library
                     // component.
                     bool seeded = HamMaterialLibrary.TrySeed(model, out var h);
                     return new LibraryEntry(
-                        name: model,
-                        group: seeded ? "Seeded (HAMSTAD)" : "Curves only",
-                        note: seeded
+                        Key: model,
+                        Group: seeded ? "Seeded (HAMSTAD)" : "Curves only",
+                        Note: seeded
                             ? "Retention and permeability curves compiled into hamFoam; storage " +
                               "properties from the HAMSTAD tutorial case."
                             : "Retention and permeability curves compiled into hamFoam; supply " +
                               "ρ, c and λ1 on the component.",
-                        source: "hamFoam buildingMaterialModel at the pinned image commit; " +
+                        Source: "hamFoam buildingMaterialModel at the pinned image commit; " +
                                 "HAMSTAD benchmarks 4 and 5 (hamFoam-tutorials).",
-                        values: seeded
+                        Cells: seeded
                             ? new object[] { h.Density, h.SpecificHeat, h.Lambda1, h.Lambda2 }
                             : new object[] { double.NaN, double.NaN, double.NaN, double.NaN });
                 }).ToList();

@@ -9,6 +9,9 @@ namespace Indoor.Library
     /// as tiles with a note for each.</summary>
     public static class HamPresetCatalog
     {
+        /// <summary>The scenarios: a wall from the inputs (HamWallCase), or HamWallCase.HamstadBenchmark4 / 5.</summary>
+        public static readonly string[] Presets = { "Custom", "HAMSTAD 4 (response analysis)", "HAMSTAD 5 (inside insulation)" };
+
         /// <summary>
         /// There are no value columns, so each entry carries an empty values array. The group
         /// relies on the "HAMSTAD" name prefix, a case-sensitive ordinal match.
@@ -16,16 +19,16 @@ namespace Indoor.Library
         public static ILibraryCatalog Catalog { get; } = new SimpleCatalog(
             "HAM case presets",
             new LibraryColumn[0],
-            Indoor.BELNEREN.Cht.HamCaseBELNEREN.Presets.Select(p => new LibraryEntry(
-                name: p,
-                group: p.StartsWith("HAMSTAD") ? "Benchmark" : "Custom",
-                note: Note(p),
-                source: "HAMSTAD (Hagentoft et al. 2004) benchmark package; hamFoam-tutorials " +
+            Presets.Select(p => new LibraryEntry(
+                Key: p,
+                Group: p.StartsWith("HAMSTAD") ? "Benchmark" : "Custom",
+                Note: Note(p),
+                Source: "HAMSTAD (Hagentoft et al. 2004) benchmark package; hamFoam-tutorials " +
                         "at the pinned image commit.",
-                values: new object[0])));
+                Cells: new object[0])));
 
         /// <summary>
-        /// Notes are matched on the exact preset strings; a renamed preset in HamCaseBELNEREN.Presets
+        /// Notes are matched on the exact preset strings; a renamed preset in Presets
         /// silently gets an empty note.
         /// </summary>
         private static string Note(string p) => p switch

@@ -164,8 +164,8 @@ namespace Indoor.BELNEREN.Cht
             }
             // Nothing driving a temperature difference leaves the whole assembly relaxing up
             // to a uniform field.
-            if (boundaries.Count(b => b.Kind != BoundaryKind.None)
-                + extreriors.Count(e => e.Kind != BoundaryKind.None) < 2)
+            if (boundaries.Count(b => b.Kind != ChtBoundaryKind.Adiabatic)
+                + extreriors.Count(e => e.Kind != ChtBoundaryKind.Adiabatic) < 2)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     "Fewer than two non-adiabatic boundaries or exteriors — with nothing driving a " +
                     "temperature difference the assembly just relaxes to a uniform field.");

@@ -59,7 +59,7 @@ namespace Indoor.BELNEREN.Cht
             string kind, double temperatureC, double h)
         {
             ChtBoundaryKind k = default;
-            if (!ChtBoundaryKinds.TryResolve(kind, ref k))
+            if (!ChtBoundaryKinds.TryResolve(kind, out k))
                 throw new ArgumentException($"Unknown type '{kind}'. Valid: {string.Join(", ", ChtBoundaryKinds.Labels)}.");
             return new ChtExteriorSpec(name, geometry, inside, k, temperatureC + 273.15, h);
         }
@@ -102,7 +102,7 @@ namespace Indoor.BELNEREN.Cht
                 // The message shows the temperature in °C as entered, not the kelvin value stored
                 // in the spec.
                 Message = spec.Kind == ChtBoundaryKind.Adiabatic ? "adiabatic" :
-                          spec.Kind == ChtBoundaryKind.Fixed ? $"{tempC:G4} °C surface" :
+                          spec.Kind == ChtBoundaryKind.FixedTemperature ? $"{tempC:G4} °C surface" :
                           $"{tempC:G4} °C · h {h:G4}";
                 da.SetData(0, new GH_ObjectWrapper(spec));
                 da.SetData(1, insidePt);

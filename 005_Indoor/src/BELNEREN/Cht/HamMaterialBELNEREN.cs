@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using GUI;
 using GUI.Library;
 using Indoor.Library;

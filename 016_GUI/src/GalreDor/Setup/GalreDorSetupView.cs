@@ -221,8 +221,8 @@ public sealed class GalreDorSetupView : Panel
             return;
         }
 
-        capability.Job = SetupJob.Start(capability.Id, option);
-        _host.Log("GalreDor setup: " + option.Title + " started.");
+        var job = capability.Job = SetupJob.Start(capability.Id, option);
+        _host.Log("GalreDor setup: " + (job.IsFinished ? job.Result?.Summary : option.Title + " started."));
         _selectedId = capability.Id;
         Rebuild();
     }
@@ -262,6 +262,7 @@ public sealed class GalreDorSetupView : Panel
         {
             if (capability.Job is not { } job)
             {
+                Update(capability);
                 continue;
             }
 
