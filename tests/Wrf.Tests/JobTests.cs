@@ -75,6 +75,7 @@ public class JobTests : IDisposable
     [Fact]
     public void AFailingStepStopsTheRunAndProgressSaysWhich()
     {
+        Directory.CreateDirectory(Case);
         var run = Jobs.Solve(
             ("run", "WRF Run", new Dictionary<string, object>
             {
