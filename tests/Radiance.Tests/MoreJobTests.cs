@@ -1,0 +1,96 @@
+using System.Windows.Forms;
+using GalsaNex;
+using Grasshopper;
+using GrasshopperHost;
+using Xunit;
+using static Radiance.Tests.Jobs;
+
+// The host stand-in keeps process-wide state (component server, scheduled solutions).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Radiance.Tests;
+
+/// <summary>The all-in-one MRT, tree canopies, the surface-temperature solve, UTCI from a weather
+/// file, and the start loading the plug-in.</summary>
+public class MoreJobTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("radiance-more-").FullName;
+    readonly string _epw;
+
+    public MoreJobTests() => _epw = TestEpw.Write(_dir).Replace('\\', '/');
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void MrtAllInOneRaycastsAndATreeCrownShadesTheProbeBehindIt()
+    {
+        // A crown south of probe 0 (the noon sun passes through it); probe 1 is in the open.
+        var run = Run($$"""
+            { "components": [
+              { "id": "sen", "name": "MRT Sensors", "inputs": { "Sensors": [{{P(5, -5, 0)}}, {{P(5, -30, 0)}}], "Normal": [{{P(0, 0, 1)}}] } },
+              { "id": "bld", "name": "MRT Surface", "inputs": { "Geometry": {{Box(0, 0, 0, 10, 10, 10)}}, "Type": "Building" } },
+              { "id": "ts", "name": "Tree Settings", "inputs": { "Evergreen": true } },
+              { "id": "tr", "name": "MRT Surface", "inputs": { "Geometry": {{Box(-5, -12, 3, 15, -7, 9)}}, "Type": "Tree", "Material": "@ts.Material" } },
+              { "id": "set", "name": "MRT Settings", "inputs": { "Radiance Reflections": false, "EnergyPlus Surfaces": false } },
+              { "id": "all", "name": "MRT", "inputs": { "Working Directory": "{{_dir.Replace('\\', '/')}}", "Surfaces": ["@bld.Surface", "@tr.Surface"],
+                "Sensors": "@sen.Sensors", "EPW": "{{_epw}}", "Settings": "@set.Settings", "Run": true }, "clicks": ["Show sky dome"] } ] }
+            """, _dir);
+        run.WaitFor("all", "Result");
+        Assert.Equal("Tree · 6 faces · τ 0.03", run.Component("tr").Message);
+        var mrt = run.Item<MrtResult>("all", "Result");
+        Assert.True(mrt.AnnualByProbe[1][3996] > mrt.AnnualByProbe[0][3996] + 5);
+        Assert.NotNull(run.Item<Rhino.Geometry.Mesh>("all", "Sky Dome"));
+    }
+
+    [Fact]
+    public void ALegacyTreeSurfaceIsAnOpaqueCrown()
+    {
+        var run = Run($$"""
+            { "components": [ { "id": "tr", "name": "MRT Surface", "inputs": { "Geometry": {{Box(-5, -12, 3, 15, -7, 9)}}, "Type": "Tree" },
+              "clicks": ["Opaque tree canopy (legacy)"] } ] }
+            """, _dir);
+        Assert.Null(run.Item<MrtSurface>("tr", "Surface").Canopy);
+        Assert.Equal("Tree · 6 faces", run.Component("tr").Message);
+    }
+
+    [Fact]
+    public void SurfaceTempSolvesTheYearForTheMaterialAndDeconstructReadsTheHour()
+    {
+        // A west wall and the roof of the box.
+        var run = Run($$"""
+            { "components": [
+              { "id": "mat", "name": "SurfaceTemp Material", "inputs": { "MaterialList": "concrete_roof" } },
+              { "id": "st", "name": "SurfaceTemp (FFT)", "inputs": { "Points": [{{P(0, 5, 5)}}, {{P(5, 5, 10)}}], "Vectors": [{{P(-1, 0, 0)}}, {{P(0, 0, 1)}}],
+                "EPW": "{{_epw}}", "Material": "@mat.Material", "Run": true }, "clicks": ["Save results in file"] },
+              { "id": "dst", "name": "Deconstruct SurfaceTemp", "inputs": { "Result": "@st.Result", "HOY": [3997] } } ] }
+            """, _dir);
+        var result = run.Item<SurfaceTempResult>("st", "Result");
+        Assert.Equal((2, 8760, "concrete_roof"), (result.PointCount, result.HourCount, result.MaterialName));
+        var noon = run.Numbers("dst", "Mean");
+        var weather = new Weather(_epw);
+        Assert.True(noon[1] > noon[0] && noon[1] > weather.DryBulbTemp[3996] + 10);
+        Assert.Equal(weather.DryBulbTemp.Average(), result.AnnualByPoint[0].Average(), 0);
+        var save = Menus.Of(run.Objects["st"]).Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Save results in file");
+        Assert.False(save.Checked);
+    }
+
+    [Fact]
+    public void UtciFromTheWeatherFileAlone()
+    {
+        var run = Run($$"""{ "components": [ { "id": "uw", "name": "UTCI (Weather)", "inputs": { "EPW": "{{_epw}}" } } ] }""", _dir);
+        var utci = run.Numbers("uw", "UTCI");
+        Assert.Equal(8760, utci.Length);
+        Assert.Equal(utci.Count(u => u >= 9 && u <= 26), run.Numbers("uw", "Comfort Hours").Single());
+    }
+
+    [Fact]
+    public void TheStartLoadsThePlugInWithoutAnAssemblyInfoAndRunsItsPriorities()
+    {
+        var host = Host.FromFolder(AppContext.BaseDirectory);
+        string list = host.List();
+        Assert.Contains("GalreDor > 06 | MRT > MRT View Factors", list);
+        Assert.Contains("GalreDor > 05 | Sun · Shadow · Daylight > Sun Hours", list);
+        // GalreDor.Shared.WidgetParamPriority registers the shared widget parameters.
+        Assert.Contains(Instances.ComponentServer.ObjectProxies, p => p.Desc.Name == "Dropdown");
+    }
+}
