@@ -8,7 +8,7 @@ namespace Radiance;
 /// Builds one committed triangle scene from a flat vertex list. Owns the device and scene handles
 /// and releases them once, through Dispose or the finalizer.
 /// </summary>
-public sealed class EmbreeOcclusionTester : IOcclusionTester
+public sealed class EmbreeOcclusionTester : IOcclusionTester, IDisposable
 {
     nint _device;
     nint _scene;

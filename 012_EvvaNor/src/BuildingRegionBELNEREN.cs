@@ -167,7 +167,7 @@ namespace EvvaNor {
             if (buildTemp.HasValue) {
                 // 22 °C becomes about 295.15 K, written into a time-value pair at time 0.
                 var tRoomKelvin = MaterialHelper.CelsiusToKelvinString(buildTemp.Value);
-                var tRoomEntry = new Entry(new Address(TopFolder.zero, name, "T_room.dat"),
+                var tRoomEntry = new Entry(new Address(TopFolder.Zero, name, "T_room.dat"),
                                            new EntryKey("0"), "(0   " + tRoomKelvin + ")", false);
                 zoneSetting.AddEntry(tRoomEntry);
             }

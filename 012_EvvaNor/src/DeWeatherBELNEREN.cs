@@ -77,11 +77,11 @@ namespace EvvaNor
             // built at registration and outputs rebuilt later would differ in type.
             switch (series.Kind)
             {
-                case WeatherSeriesKind.Indices:
+                case WeatherSeriesKind.Integer:
                     pManager.AddIntegerParameter(series.Name, series.NickName, series.Description, access);
                     break;
-                case WeatherSeriesKind.Labels:
-                case WeatherSeriesKind.Item:
+                case WeatherSeriesKind.Text:
+                case WeatherSeriesKind.TextItem:
                     pManager.AddTextParameter(series.Name, series.NickName, series.Description, access);
                     break;
                 default:
@@ -97,10 +97,10 @@ namespace EvvaNor
             GH_ParamAccess access = series.IsItem ? GH_ParamAccess.item : GH_ParamAccess.list;
             switch (series.Kind)
             {
-                case WeatherSeriesKind.Indices:
+                case WeatherSeriesKind.Integer:
                     param = new Param_Integer(); break;
-                case WeatherSeriesKind.Labels:
-                case WeatherSeriesKind.Item:
+                case WeatherSeriesKind.Text:
+                case WeatherSeriesKind.TextItem:
                     param = new Param_String(); break;
                 default:
                     param = new Param_Number(); break;
@@ -151,16 +151,16 @@ namespace EvvaNor
                 if (series == null) continue;
                 switch (series.Kind)
                 {
-                    case WeatherSeriesKind.Indices:
+                    case WeatherSeriesKind.Integer:
                         DA.SetDataList(i, series.GetIntegers(weather));
                         break;
-                    case WeatherSeriesKind.Labels:
+                    case WeatherSeriesKind.Text:
                         DA.SetDataList(i, series.GetTexts(weather));
                         break;
-                    case WeatherSeriesKind.Item:
+                    case WeatherSeriesKind.TextItem:
                     // Scalar series have no socket kind of their own and are added as number
                     // outputs, but they carry a single value.
-                    case WeatherSeriesKind.Scalar:
+                    case WeatherSeriesKind.NumberItem:
                         DA.SetData(i, series.GetItem(weather));
                         break;
                     default:

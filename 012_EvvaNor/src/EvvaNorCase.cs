@@ -56,7 +56,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
     };
 
     // Gets or sets the OpenFOAM engine mode.
-    public OpenFoamEngine Engine { get; set; } = OperatingSystem.IsWindows() ? OpenFoamEngine.BlueCFD : OpenFoamEngine.Container;
+    public OpenFoamEngine Engine { get; set; } = OperatingSystem.IsWindows() ? OpenFoamEngine.BlueCFD : OpenFoamEngine.Containerized;
 
     /// <summary>
     /// The engine instances are shared statics from OpenFoamEngines, so every case uses the same
@@ -205,7 +205,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             {
                 OpenFoamEngine.BlueCFD => (IOpenFoamEngine)BlueCfd,
                 OpenFoamEngine.WSL => Wsl,
-                OpenFoamEngine.Container => Container,
+                OpenFoamEngine.Containerized => Container,
                 _ => throw new ArgumentOutOfRangeException(nameof(Engine)),
             };
             // Decomposed probing runs with one rank per processor directory in the plan. Root
@@ -799,7 +799,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
         {
             OpenFoamEngine.BlueCFD => (IOpenFoamEngine)BlueCfd,
             OpenFoamEngine.WSL => (IOpenFoamEngine)Wsl,
-            OpenFoamEngine.Container => (IOpenFoamEngine)Container,
+            OpenFoamEngine.Containerized => (IOpenFoamEngine)Container,
             _ => throw new ArgumentOutOfRangeException(nameof(Engine))
         };
 
@@ -826,12 +826,12 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
         // GUI-driven meshing: keep the Docker window open afterwards so the
         // user (and the GUI's debugging dialog) can inspect the result.
         var commands = new List<string>(Container.GetEnvPreamble(ctx));
-        foreach (var step in base.GetMeshingSteps(parallel, includeTerrainExtraction: false, mpiVariant: "mpirun"))
+        foreach (var step in base.GetMeshingSteps(parallel, includeTerrainExtraction: false, mpiLauncher: "mpirun"))
         {
             commands.AddRange(step.Commands);
         }
 
-        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "MESHING", headless: false));
+        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Containerized, "MESHING", headless: false));
         log.AppendLine(Container.RunInteractive(ctx, commands, "Meshing.sh"));
         return log.ToString();
     }
@@ -922,7 +922,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
             IOpenFoamEngine engine = Engine == OpenFoamEngine.WSL ? Wsl : Container;
 
             cmds = new List<string>(engine.GetEnvPreamble(ctx));
-            foreach (var step in base.GetMeshAndSimulateSteps(parallel, mpiVariant: "mpirun"))
+            foreach (var step in base.GetMeshAndSimulateSteps(parallel, mpiLauncher: "mpirun"))
             {
                 cmds.AddRange(step.Commands);
             }
@@ -939,12 +939,12 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
         var ctx = ContainerRunContext(parallel);
 
         var commands = new List<string>(Container.GetEnvPreamble(ctx));
-        foreach (var step in GetSimulationSteps(parallel, withMonitor: true, mpiVariant: "mpirun"))
+        foreach (var step in GetSimulationSteps(parallel, includeReconstruct: true, mpiLauncher: "mpirun"))
         {
             commands.AddRange(step.Commands);
         }
 
-        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Container, "SIMULATION", headless: false));
+        commands.Add(ScriptConventions.DoneLine(OpenFoamEngine.Containerized, "SIMULATION", headless: false));
         return Container.RunInteractive(ctx, commands, "Running.sh");
     }
 
@@ -960,7 +960,7 @@ public class EvvaNorCase : EvvaNorCaseCore, IProbeTarget, IEngineConfiguredCase,
     {
         var cmds = new List<string>(Wsl.GetEnvPreamble(EngineContext));
 
-        foreach (var step in GetMeshingSteps(parallel, includeTerrainExtraction, mpiVariant: "mpirun"))
+        foreach (var step in GetMeshingSteps(parallel, includeTerrainExtraction, mpiLauncher: "mpirun"))
         {
             cmds.AddRange(step.Commands);
         }

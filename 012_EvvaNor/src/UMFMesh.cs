@@ -353,7 +353,7 @@ namespace EvvaNor
                 }
 
                 // Add points
-                if (isPointsSection && GalsaNex.Util.TryParseVector(line, ref x, ref y, ref z))
+                if (isPointsSection && GalsaNex.Util.TryParseVector(line, out x, out y, out z))
                 {
                     vertices.Add(new Point3d(x, y, z));
                 }

@@ -26,10 +26,10 @@ namespace EvvaNor
             {
                 case StlFormat.Unknown:
                     return false;
-                case StlFormat.AsciiStl:
+                case StlFormat.ASCII:
                     mesh = STLReadASCII(filePath);
                     return true;
-                case StlFormat.BinaryStl:
+                case StlFormat.Binary:
                     mesh = STLReadBinary(filePath);
                     return true;
             }
@@ -195,7 +195,7 @@ namespace EvvaNor
                 });
             }
 
-            STLMesh stlMesh = new STLMesh(StlFormat.AsciiStl, vertices, faces);
+            STLMesh stlMesh = new STLMesh(StlFormat.ASCII, vertices, faces);
 
             return stlMesh;
         }

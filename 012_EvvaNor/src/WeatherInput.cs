@@ -52,7 +52,7 @@ namespace EvvaNor
             {
                 // Any parse failure is turned into an error string, so callers only ever see a
                 // bool and a message, never an exception.
-                weather = new Weather(epwPath, SolarSampleAt.CellCenter);
+                weather = new Weather(epwPath, SolarSampleAt.IntervalMidpoint);
                 return true;
             }
             catch (Exception ex)

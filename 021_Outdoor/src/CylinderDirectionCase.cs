@@ -31,7 +31,7 @@ public class CylinderDirectionCase : OutdoorDirectionCase
         foreach (var container in GetFileContainers())
         {
             var address = container.Address;
-            if (address.TopFolder != TopFolder.initial || container.Foamonary == null)
+            if (address.TopFolder != TopFolder.Zero || container.Foamonary == null)
                 continue;
             if (!container.Foamonary.TryGetFoamonary("boundaryField", out var boundaryField) ||
                 !boundaryField.TryGetFoamonary("inlet", out var inletCondition) ||

@@ -82,8 +82,8 @@ namespace Outdoor
             // write the refinement STL
             _meshGenerator.CreateRefinementMesh(Refinement, "refinementBox");
 
-            Address buildingBoxAddress = new Address(TopFolder.System, "blockMeshDict");
-            Address buildingMeshAddress = new Address(TopFolder.System, "snappyHexMeshDict");
+            Address buildingBoxAddress = new Address(TopFolder.system, "blockMeshDict");
+            Address buildingMeshAddress = new Address(TopFolder.system, "snappyHexMeshDict");
             List<Entry> entries = new List<Entry> {
                 new Entry(buildingBoxAddress, new EntryKey("vertices"), Cylinder.BuildVertices()),
                 new Entry(buildingBoxAddress, new EntryKey("blocks"), Cylinder.BuildBlocks()),
@@ -110,7 +110,7 @@ namespace Outdoor
             _meshGenerator.CalculateProportionalRefinementLevels(buildings, buildingBounds, cellSize);
 
             // enable snapping in the snappyHexMesh dictionary
-            if (TryGetFileContainer(new Address(TopFolder.System, "snappyHexMeshDict"), out FileContainer container,
+            if (TryGetFileContainer(new Address(TopFolder.system, "snappyHexMeshDict"), out FileContainer container,
                 out int containerIndex, showErrorMessage: false))
             {
                 container.Foamonary.AddValue("snap", "true");
@@ -310,7 +310,7 @@ namespace Outdoor
                 STLMesh groundStl = GalreDorUtil.RhinoMeshToSTLMesh(groundMesh ?? Cylinder.GroundMesh);
                 if (groundStl != null)
                     AddFileContainer(new MeshContainer(
-                        new Address(TopFolder.Constant, new[] { "triSurface" }, "ground"), groundStl));
+                        new Address(TopFolder.constant, new[] { "triSurface" }, "ground"), groundStl));
                 else
                     ModLogs.AppendLine("WARNING: Ground STL conversion failed");
             }
@@ -320,7 +320,7 @@ namespace Outdoor
                 if (perimStl != null)
                 {
                     AddFileContainer(new MeshContainer(
-                        new Address(TopFolder.Constant, new[] { "triSurface" }, "ground_perim"), perimStl));
+                        new Address(TopFolder.constant, new[] { "triSurface" }, "ground_perim"), perimStl));
                     // This is set only on a successful conversion, because the final ground
                     // replacement relies on it.
                     _perimSurfaceKept = true;

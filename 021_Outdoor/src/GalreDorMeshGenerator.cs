@@ -104,7 +104,7 @@ namespace Outdoor
                     if (groundPerimMesh != null)
                     {
                         _case.AddFileContainer(new MeshContainer(
-                            new Address(topFolder: TopFolder.Constant, path: new[] { "triSurface" }, fileName: "ground_perim"),
+                            new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: "ground_perim"),
                             groundPerimMesh));
                         _modLogs.AppendLine("Ground perimeter STL created successfully");
                         GroundPerimeterWritten = true;
@@ -117,7 +117,7 @@ namespace Outdoor
                     if (groundMeshStl != null)
                     {
                         _case.AddFileContainer(new MeshContainer(
-                            new Address(topFolder: TopFolder.Constant, path: new[] { "triSurface" }, fileName: "ground"),
+                            new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: "ground"),
                             groundMeshStl));
                         _modLogs.AppendLine("Ground STL created successfully");
                         GroundSurfaceWritten = true;
@@ -265,7 +265,7 @@ namespace Outdoor
                 }
 
                 _case.AddFileContainer(new MeshContainer(
-                    new Address(topFolder: TopFolder.Constant, path: new[] { "triSurface" }, fileName: patch.SurfaceName),
+                    new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: patch.SurfaceName),
                     stl));
                 emitted.Add(patch);
             }
@@ -396,8 +396,8 @@ namespace Outdoor
             lmInside.Z = refinement.Z.Max - 1;
 
             // Add entries to the list
-            Address meshGenerationAddress = new Address(topFolder: TopFolder.System, fileName: "blockMeshDict");
-            Address snappyHexMeshAddress = new Address(topFolder: TopFolder.System, fileName: "snappyHexMeshDict");
+            Address meshGenerationAddress = new Address(topFolder: TopFolder.system, fileName: "blockMeshDict");
+            Address snappyHexMeshAddress = new Address(topFolder: TopFolder.system, fileName: "snappyHexMeshDict");
 
             Entry verticesEntry = new Entry(meshGenerationAddress, new EntryKey("vertices"), verticesDefinition);
             Entry blocksEntry = new Entry(meshGenerationAddress, new EntryKey("blocks"), blockDefinition);
@@ -439,7 +439,7 @@ namespace Outdoor
             // The container is added even when conversion failed, so a null mesh can reach the
             // case; the log line above records the result.
             _case.AddFileContainer(new MeshContainer(
-                new Address(topFolder: TopFolder.Constant, path: new[] { "triSurface" }, fileName: boxName),
+                new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: boxName),
                 stlRefinementMesh));
 
             _modLogs.AppendLine($"Refinement box MeshContainer added to FileContainers");
@@ -534,7 +534,7 @@ namespace Outdoor
                 yCell = System.Math.Max(1, (int)System.Math.Ceiling((y.Max - y.Min) / cellSize));
                 zCell = System.Math.Max(1, (int)System.Math.Ceiling((z.Max - z.Min) / cellSize));
 
-                Address blockMeshAddress = new Address(topFolder: TopFolder.System, fileName: "blockMeshDict");
+                Address blockMeshAddress = new Address(topFolder: TopFolder.system, fileName: "blockMeshDict");
 
                 // Cell counts (replaces the stale values in the template blockMeshDict)
                 Foamist hexDefinition = new Foamist();
@@ -604,7 +604,7 @@ namespace Outdoor
         private bool IsAdaptiveGradingEnabled()
         {
             FileContainer blockMesh = _case.GetFileContainers().Find(
-                fc => fc.Address.FileName == "blockMeshDict" && fc.Address.TopFolder == TopFolder.System);
+                fc => fc.Address.FileName == "blockMeshDict" && fc.Address.TopFolder == TopFolder.system);
             // Adaptive grading is switched off only by an explicit "false" in any letter case; a
             // missing file, a missing key or any other value keeps it on.
             return blockMesh == null
@@ -623,7 +623,7 @@ namespace Outdoor
             try
             {
                 FileContainer blockMesh = _case.GetFileContainers().Find(
-                    fc => fc.Address.FileName == "blockMeshDict" && fc.Address.TopFolder == TopFolder.System);
+                    fc => fc.Address.FileName == "blockMeshDict" && fc.Address.TopFolder == TopFolder.system);
                 if (blockMesh != null)
                 {
                     // Each strength is parsed on its own with the invariant culture; an unparsable

@@ -1,4 +1,3 @@
-using GalreDor.Provisioning;
 using GalsaNex;
 using Rhino.Collections;
 using Rhino.Geometry;

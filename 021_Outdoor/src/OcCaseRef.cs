@@ -110,9 +110,9 @@ namespace Outdoor
             // Only when the setting supplies its own momentumTransport are the top-level
             // simulationType, RAS and LES keys dropped from the container.
             if (setting is not null && setting.Entries.Any(e =>
-                    e.Address.TopFolder == TopFolder.Constant && e.Address.FileName == "momentumTransport")
+                    e.Address.TopFolder == TopFolder.constant && e.Address.FileName == "momentumTransport")
                 && TryGetFileContainer(
-                    new Address(TopFolder.Constant, "momentumTransport"), out FileContainer mtFc, out _))
+                    new Address(TopFolder.constant, "momentumTransport"), out FileContainer mtFc, out _))
             {
                 mtFc.Foamonary.Remove("simulationType");
                 mtFc.Foamonary.Remove("RAS");
@@ -195,7 +195,7 @@ namespace Outdoor
             Setting setting, Vector3d flowDir, ABLParameters abl, double maxBuildingHeight)
         {
             if (!TryGetFileContainer(
-                    new Address(TopFolder.System, "controlDict"), out FileContainer controlDict, out _))
+                    new Address(TopFolder.system, "controlDict"), out FileContainer controlDict, out _))
                 return;
             if (!controlDict.Foamonary.TryGetText("cpCoefficient", out string cpKey))
                 return;
@@ -218,7 +218,7 @@ namespace Outdoor
             var cp = PressureCoefficient.Build((dir.X, dir.Y, dir.Z), refSpeed, writeInterval);
 
             new Entry(
-                new Address(TopFolder.System, "controlDict"),
+                new Address(TopFolder.system, "controlDict"),
                 new EntryKey("functions", "pressureCoefficients"),
                 cp
             ).Modify(this);
@@ -227,7 +227,7 @@ namespace Outdoor
             controlDict.AddNote(GalreDorCitations.Note(GalreDorCitations.FacadeCp));
             
             // also keep a standalone system/Cp dict for reference
-            var cpFile = new DictionaryContainer(new Address(TopFolder.System, "Cp"),
+            var cpFile = new DictionaryContainer(new Address(TopFolder.system, "Cp"),
                 PressureCoefficient.Build((dir.X, dir.Y, dir.Z), refSpeed, writeInterval));
             cpFile.AddNote(GalreDorCitations.Note(GalreDorCitations.FacadeCp));
             AddFileContainer(cpFile);
@@ -256,7 +256,7 @@ namespace Outdoor
         private void FilterToSolverFiles()
         {
             _fileContainers = _fileContainers
-                .Where(fc => fc.Address.TopFolder != TopFolder.System
+                .Where(fc => fc.Address.TopFolder != TopFolder.system
                              || !MeshingOnlyFiles.Contains(fc.Address.FileName))
                 .ToList();
         }

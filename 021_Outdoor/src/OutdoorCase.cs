@@ -300,14 +300,14 @@ namespace Outdoor
                 };
 
             // The turbulence model (k-epsilon vs k-omega-SST) — a result condition like roughness.
-            if (firstDirection is not null && firstDirection.TryGetFileContainer(new Address(TopFolder.Constant, "momentumTransport"), out var transportFile, out _)
+            if (firstDirection is not null && firstDirection.TryGetFileContainer(new Address(TopFolder.constant, "momentumTransport"), out var transportFile, out _)
                 && transportFile!.Foamonary is { } transport && transport.TryGetFoamonary("RAS", out global::GalsaNex.Foamonary? ras)
                 && ras!.TryGetText("model", out string? turbModel))
                 m.TurbulenceModel = turbModel?.Trim();
 
             // The numerics configuration as the controlDict records it. A study that carries none keeps
             // NumericsLevel and NumericsWeights null.
-            if (firstDirection is not null && firstDirection.TryGetFileContainer(new Address(TopFolder.System, "controlDict"), out var controlFile, out _)
+            if (firstDirection is not null && firstDirection.TryGetFileContainer(new Address(TopFolder.system, "controlDict"), out var controlFile, out _)
                 && controlFile!.Foamonary is { } control)
             {
                 // A non-integer level is skipped, leaving NumericsLevel null.
@@ -366,7 +366,7 @@ namespace Outdoor
         /// How a direction case's polyMesh is provisioned per engine: one mode for the Windows engine, the other for the rest.
         /// </summary>
         private static PolyMeshProvisionMode ProvisionModeFor(OpenFoamEngine engine) =>
-            engine != OpenFoamEngine.OpenFoamWindows ? PolyMeshProvisionMode.Symlink : PolyMeshProvisionMode.Junction;
+            engine != OpenFoamEngine.BlueCFD ? PolyMeshProvisionMode.Symlink : PolyMeshProvisionMode.Junction;
 
         /// <summary>
         /// The direct-launch wrapper a parallel run uses, as the engine resolves it (may be null).
@@ -395,7 +395,7 @@ namespace Outdoor
 
         public static int GetNumberOfCpus(Case caseInstance)
         {
-            Address decomposeParDictAddress = new(TopFolder.System, "decomposeParDict");
+            Address decomposeParDictAddress = new(TopFolder.system, "decomposeParDict");
             if (caseInstance.TryGetFileContainer(decomposeParDictAddress, out var decompFile, out int _) == false)
                 throw new Exception($"decomposeParDict was not found in case '{caseInstance.Name}'");
             if (!decompFile!.Foamonary.TryGetText("numberOfSubdomains", out string? subdomainText))
@@ -407,7 +407,7 @@ namespace Outdoor
 
         private static bool PotentialFoamEnabled(Case caseInstance)
         {
-            if (caseInstance.TryGetFileContainer(new Address(TopFolder.System, "controlDict"), out var controlFile, out _)
+            if (caseInstance.TryGetFileContainer(new Address(TopFolder.system, "controlDict"), out var controlFile, out _)
                 && controlFile!.Foamonary.TryGetText("potentialFoamInit", out string? value))
                 return string.Equals(value?.Trim(), "yes", StringComparison.OrdinalIgnoreCase);
             return false;
@@ -427,7 +427,7 @@ namespace Outdoor
         private static SimpleWindSteps.WindWarmup? BuildWarmup(Case caseInstance, NumericsProfile? path,
             double warmupScale)
         {
-            if (!caseInstance.TryGetFileContainer(new Address(TopFolder.System, "controlDict"), out var controlFile, out _))
+            if (!caseInstance.TryGetFileContainer(new Address(TopFolder.system, "controlDict"), out var controlFile, out _))
                 return null;
             var d = controlFile!.Foamonary;
             if (!d.TryGetText("warmupIterations", out string? iterationsText) || !int.TryParse(iterationsText?.Trim(), out int iterations) || iterations <= 0)
@@ -511,7 +511,7 @@ namespace Outdoor
         /// <summary>The controlDict's requested mesh-quality preset for one case — <c>auto</c> when the key is absent.</summary>
         private static string MeshQualityPresetMode(Case caseInstance)
         {
-            if (caseInstance.TryGetFileContainer(new Address(TopFolder.System, "controlDict"), out var controlFile, out _)
+            if (caseInstance.TryGetFileContainer(new Address(TopFolder.system, "controlDict"), out var controlFile, out _)
                 && controlFile!.Foamonary.TryGetText("meshQualityPreset", out string? value) && !string.IsNullOrWhiteSpace(value))
                 return value.Trim();
             return "auto";
@@ -523,7 +523,7 @@ namespace Outdoor
         /// </summary>
         private static NumericsProfile ConfiguredNumerics(Case caseInstance)
         {
-            if (!caseInstance.TryGetFileContainer(new Address(TopFolder.System, "controlDict"), out var controlFile, out _))
+            if (!caseInstance.TryGetFileContainer(new Address(TopFolder.system, "controlDict"), out var controlFile, out _))
                 return NumericsProfile.ForLevel(4);
             var foamonary = controlFile!.Foamonary;
             NumericsWeights weights = default;
@@ -597,7 +597,7 @@ namespace Outdoor
         /// carries none.
         /// </summary>
         private static string? TargetLaplacian(Case caseInstance) =>
-            caseInstance.TryGetFileContainer(new Address(TopFolder.System, "fvSchemes"), out var schemes, out _) &&
+            caseInstance.TryGetFileContainer(new Address(TopFolder.system, "fvSchemes"), out var schemes, out _) &&
             schemes!.Foamonary.TryGetFoamonary("laplacianSchemes", out var laplacian) && laplacian is not null &&
             laplacian.TryGetText("default", out string? text) && !string.IsNullOrWhiteSpace(text)
                 ? text.Trim()
@@ -616,7 +616,7 @@ namespace Outdoor
         /// Engine-appropriate case-header echo: a bare line in Windows batch, quoted in the shell scripts.
         /// </summary>
         private static string CaseHeaderEcho(OpenFoamEngine engine, string name) =>
-            engine != OpenFoamEngine.OpenFoamWindows ? $"echo \"=== {name} ===\"" : $"echo === {name} ===";
+            engine != OpenFoamEngine.BlueCFD ? $"echo \"=== {name} ===\"" : $"echo === {name} ===";
 
         /// <summary>
         /// Check that a generated case is on disk before a run references it.
@@ -708,7 +708,7 @@ namespace Outdoor
 
         private static void ApplyCpuCount(Case caseInstance, int cpus)
         {
-            var decompAddress = new Address(TopFolder.System, "decomposeParDict");
+            var decompAddress = new Address(TopFolder.system, "decomposeParDict");
             // Updates the in-memory entry and then rewrites the file, so the solver's
             // decomposition matches the count passed to the steps.
             new Entry(decompAddress, new EntryKey("numberOfSubdomains"), cpus.ToString()).Modify(caseInstance);
@@ -881,7 +881,7 @@ namespace Outdoor
 
         /// <summary>The executable name for 'topoSet', engine-appropriate.</summary>
         private static string TopoSetUtility(OpenFoamEngine engine) =>
-            engine != OpenFoamEngine.OpenFoamWindows ? "topoSet" : "topoSet.exe";
+            engine != OpenFoamEngine.BlueCFD ? "topoSet" : "topoSet.exe";
 
         /// <summary>Base name of the topoSet run script (TopoSet.sh / TopoSet_headless.bat ...).</summary>
         private const string TopoSetScriptBase = "TopoSet";
@@ -916,7 +916,7 @@ namespace Outdoor
         {
             // Only Windows hosts with a non-Windows engine get a junction here; other combinations
             // provision the link inside the run scripts.
-            if (!OperatingSystem.IsWindows() || engine == OpenFoamEngine.OpenFoamWindows) return;
+            if (!OperatingSystem.IsWindows() || engine == OpenFoamEngine.BlueCFD) return;
             PolyMeshJunction.Ensure(directionCase.CaseDir, Path.Combine(StudyDir, directionCase.MeshCaseName), out _);
         }
 
@@ -941,7 +941,7 @@ namespace Outdoor
         /// Write generated OpenFOAM run scripts into the study's <c>Scripts</c> folder so the case can be
         /// inspected and run later from a shell, without executing anything in the app.
         ///
-        /// Windows (<see cref="OpenFoamEngine.OpenFoamWindows"/>) gets .bat scripts; the other engines get
+        /// Windows (<see cref="OpenFoamEngine.BlueCFD"/>) gets .bat scripts; the other engines get
         /// equivalent shell scripts. Nothing is executed here.
         /// </summary>
         public string WriteRunScripts(bool parallel, int? cpuCount = null, string probeName = "probes")
@@ -1011,7 +1011,7 @@ namespace Outdoor
                 }
             }
 
-            if (Engine == OpenFoamEngine.OpenFoamWindows)
+            if (Engine == OpenFoamEngine.BlueCFD)
             {
                 string junctionScript = Path.Combine(scriptDir, "00_LinkPolyMesh.bat");
                 File.WriteAllText(junctionScript, BuildLinkPolyMeshBat());
@@ -1080,7 +1080,7 @@ namespace Outdoor
                              "probes"))    // generic base for the completion list; script writes use actual names
                     scriptNames.Add(ScriptName(Engine, scriptBase));
 
-            if (engine == OpenFoamEngine.OpenFoamWindows)
+            if (engine == OpenFoamEngine.BlueCFD)
             {
                 var sb = new StringBuilder();
                 sb.AppendLine("@echo off");
@@ -1156,15 +1156,15 @@ namespace Outdoor
             var envCtx = ContextFor(directionCase);
             var cmds = new List<string>(GetEngine(Engine).GetEnvPreamble(envCtx));
             // Outside the Windows engine the script provisions the case's polyMesh itself.
-            if (engine != OpenFoamEngine.OpenFoamWindows)
+            if (engine != OpenFoamEngine.BlueCFD)
                 cmds.AddRange(SimpleWindSteps.GetPolyMeshProvisionCommands(ProvisionModeFor(engine), directionCase.MeshCaseName));
             // No probe dictionary means no post step was requested — report it instead of running.
-            cmds.Add(engine == OpenFoamEngine.OpenFoamWindows
+            cmds.Add(engine == OpenFoamEngine.BlueCFD
                 ? $"if not exist \"system\\{probeName}\" (echo No probe dictionary system\\{probeName} in this case. Add points with the Probe component in Grasshopper and re-run Write Run Scripts. & exit /b 0)"
                 : $"[ -f \"system/{probeName}\" ] || {{ echo \"No probe dictionary system/{probeName} in this case. Add points with the Probe component in Grasshopper and re-run Write Run Scripts.\"; exit 0; }}");
 
             // Stop with a message when no solved timestep above 0 exists.
-            if (engine == OpenFoamEngine.OpenFoamWindows)
+            if (engine == OpenFoamEngine.BlueCFD)
             {
                 cmds.Add("set \"EDDY_HAS_RESULT=\"");
                 // Folder names starting 1-9 or "0." match positive times and never the bare 0
@@ -1184,8 +1184,8 @@ namespace Outdoor
 
         private string ChangeDirectoryCommand(OpenFoamEngine engine, Case caseInstance) => engine switch
         {
-            OpenFoamEngine.OpenFoamWindows => $"cd \"{caseInstance.CaseDir}\"",
-            OpenFoamEngine.BashWsl => $"cd '{WslEngine.ToWslPath(caseInstance.CaseDir)}'",
+            OpenFoamEngine.BlueCFD => $"cd \"{caseInstance.CaseDir}\"",
+            OpenFoamEngine.WSL => $"cd '{WslEngine.ToWslPath(caseInstance.CaseDir)}'",
             _ => $"cd /case/{caseInstance.Name}",
         };
 
@@ -1277,7 +1277,7 @@ namespace Outdoor
         #endregion
 
         /// <summary>Detected default — Windows engine on Windows, the container engine elsewhere.</summary>
-        public static OpenFoamEngine DefaultEngine => OperatingSystem.IsWindows() ? OpenFoamEngine.OpenFoamWindows : OpenFoamEngine.SingularityLinux;
+        public static OpenFoamEngine DefaultEngine => OperatingSystem.IsWindows() ? OpenFoamEngine.BlueCFD : OpenFoamEngine.Containerized;
 
         #region IStreamlineTarget (typed streamlines generator + post-processing)
 
@@ -1423,7 +1423,7 @@ namespace Outdoor
                 var cp = source;
                 cp.Remove("calcTotal"); cp.AddValue("calcTotal", "false");
                 cp.Remove("result"); cp.AddValue("result", "Cp");
-                new DictionaryContainer(new Address(TopFolder.System, "Cp"), cp).Write(caseDir);
+                new DictionaryContainer(new Address(TopFolder.system, "Cp"), cp).Write(caseDir);
                 return File.Exists(cpPath);
             }
             catch { return false; }

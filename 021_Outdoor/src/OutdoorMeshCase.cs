@@ -196,7 +196,7 @@ namespace Outdoor
             _meshGenerator.CalculateProportionalRefinementLevels(buildings, buildingBbox, cellSize);
 
             // Enable the snap step.
-            if (TryGetFileContainer(new Address(TopFolder.System, "snappyHexMeshDict"), out FileContainer sm, out _, false))
+            if (TryGetFileContainer(new Address(TopFolder.system, "snappyHexMeshDict"), out FileContainer sm, out _, false))
                 sm.Foamonary.AddValue("snap", "true");
 
             // Apply all entries. Explicit setting entries (e.g. building.level from the
@@ -221,7 +221,7 @@ namespace Outdoor
             // never overrides the user's value.
             if (!settingHadBuildingLevel)
             {
-                Entry buildingLevel = new Entry(new Address(TopFolder.System, "snappyHexMeshDict", false),
+                Entry buildingLevel = new Entry(new Address(TopFolder.system, "snappyHexMeshDict", false),
                     new EntryKey("castellatedMeshControls", "refinementSurfaces", "building", "level"),
                     $"({BuildingRefinementLevel} {BuildingRefinementLevel})", false);
                 ModLogs.AppendLine(buildingLevel.Modify(this));
@@ -270,7 +270,7 @@ namespace Outdoor
                 return;
             }
 
-            AddFileContainer(new MeshContainer(new Address(TopFolder.Constant, new[] { "triSurface" }, "building"), outcome.Mesh));
+            AddFileContainer(new MeshContainer(new Address(TopFolder.constant, new[] { "triSurface" }, "building"), outcome.Mesh));
         }
 
         internal TerrainFloor.Coverage TerrainCoverage { get; private set; }
@@ -372,7 +372,7 @@ namespace Outdoor
             // This keeps only the listed system files. Constant files and any other system files
             // from the default set are dropped.
             _fileContainers = _fileContainers
-                .Where(fc => fc.Address.TopFolder == TopFolder.System &&
+                .Where(fc => fc.Address.TopFolder == TopFolder.system &&
                              MeshingSystemFiles.Contains(fc.Address.FileName))
                 .ToList();
         }
@@ -603,7 +603,7 @@ namespace Outdoor
                 return;
             }
 
-            AddFileContainer(new MeshContainer(new Address(TopFolder.Constant, new[] { "triSurface" }, boxName), stlMesh));
+            AddFileContainer(new MeshContainer(new Address(TopFolder.constant, new[] { "triSurface" }, boxName), stlMesh));
         }
 
         /// <summary>
@@ -631,8 +631,8 @@ namespace Outdoor
             // buildings, trees and terrain in the refinement box.
             locationInMesh.Z = (refinement.BoundingBox.Max.Z + domain.BoundingBox.Max.Z) / 2;
 
-            Address blockMesh = new Address(TopFolder.System, "blockMeshDict", false);
-            Address snappyMesh = new Address(TopFolder.System, "snappyHexMeshDict", false);
+            Address blockMesh = new Address(TopFolder.system, "blockMeshDict", false);
+            Address snappyMesh = new Address(TopFolder.system, "snappyHexMeshDict", false);
             entries.Add(new Entry(blockMesh, new EntryKey("vertices"), verticesList, false));
             entries.AddRange(new List<Entry> {
                 new Entry(snappyMesh, new EntryKey("geometry", "refinementBox", "type"), "closedTriSurfaceMesh", false),
@@ -664,7 +664,7 @@ namespace Outdoor
                 }
 
                 // Add tree mesh STL
-                AddFileContainer(new MeshContainer(new Address(TopFolder.Constant, new[] { "triSurface" }, $"Tree_{i}"), treeMesh));
+                AddFileContainer(new MeshContainer(new Address(TopFolder.constant, new[] { "triSurface" }, $"Tree_{i}"), treeMesh));
 
                 // Add tree cell zone via topoSetDict. Outside point: domain center,
                 // one unit below the domain top.
@@ -710,7 +710,7 @@ namespace Outdoor
                 // The zone name comes from PollutantScalars, so the direction cases that use the
                 // same index find the same zone.
                 string zone = GalsaNex.PollutantScalars.ZoneName(i);
-                AddFileContainer(new MeshContainer(new Address(TopFolder.Constant, new[] { "triSurface" }, zone), sourceMesh));
+                AddFileContainer(new MeshContainer(new Address(TopFolder.constant, new[] { "triSurface" }, zone), sourceMesh));
 
                 // Same outside point as the trees.
                 Point3d outsidePoint = Domain.Center;
@@ -731,7 +731,7 @@ namespace Outdoor
 
             // Add to system directory (topoSetDict lives in system/)
             AddFileContainer(new DictionaryContainer(
-                new Address(TopFolder.System, "topoSetDict", false),
+                new Address(TopFolder.system, "topoSetDict", false),
                 topoSetDict));
 
             // The counts are the inputs, including any trees or sources skipped above.

@@ -59,7 +59,7 @@ namespace Outdoor
             // Read the wind direction written into the case (dictionary values
             // are plain, space-separated text).
             if (!_case.TryGetFileContainer(
-                    new Address(TopFolder.Number_0_, "ABLConditions"),
+                    new Address(TopFolder.Zero, "ABLConditions"),
                     out FileContainer? ablConditions,
                     out _,
                     trailingDot: false)
@@ -137,7 +137,7 @@ namespace Outdoor
             double z0 = 1.0;
 
             if (_case.TryGetFileContainer(
-                    new Address(TopFolder.Number_0_, "ABLConditions"),
+                    new Address(TopFolder.Zero, "ABLConditions"),
                     out FileContainer? ablConditions,
                     out _,
                     trailingDot: false))

@@ -678,6 +678,33 @@ namespace Rhino.Geometry
         public Brep ToBrep() => Brep.CreateFromMesh(Mesh.CreateFromSphere(this, 24, 16), true);
     }
 
+    /// <summary>Point search structure (a plain list scanned per query here).</summary>
+    public class RTree
+    {
+        readonly List<(Point3d P, int Id)> items = new();
+        public int Count => items.Count;
+        public bool Insert(Point3d point, int elementId) { items.Add((point, elementId)); return true; }
+        public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback)
+        {
+            double r2 = sphere.Radius * sphere.Radius;
+            foreach (var (p, id) in items)
+            {
+                if (p.DistanceToSquared(sphere.Center) > r2) continue;
+                var a = new RTreeEventArgs(id);
+                callback(this, a);
+                if (a.Cancel) break;
+            }
+            return true;
+        }
+    }
+
+    public class RTreeEventArgs : EventArgs
+    {
+        public RTreeEventArgs(int id) { Id = id; }
+        public int Id { get; }
+        public bool Cancel { get; set; }
+    }
+
     public struct Rectangle3d
     {
         public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }

@@ -98,14 +98,16 @@ public class JobTests : IDisposable
         string caseDirectory = Path.Combine(_root, "blocks");
         Directory.CreateDirectory(Path.Combine(PalmCasePaths.TmpDirectory(caseDirectory), "galredor.1"));
 
-        var refused = Solve(CaseDefinition(", \"Clear\": true"));
-        Assert.Contains(Messages(refused, "case", GH_RuntimeMessageLevel.Error), m => m.StartsWith("A run looks active"));
+        // The reset of the Clear toggle re-solves the case, so the messages of the clear itself do
+        // not outlive it: what stays on disk tells.
+        Solve(CaseDefinition(", \"Clear\": true"));
+        Assert.True(Directory.Exists(PalmCasePaths.TmpDirectory(caseDirectory)));
         Assert.True(File.Exists(PalmCasePaths.NamelistPath(caseDirectory)));
 
         foreach (var entry in new DirectoryInfo(PalmCasePaths.TmpDirectory(caseDirectory)).EnumerateFileSystemInfos("*", SearchOption.AllDirectories).Append(new DirectoryInfo(PalmCasePaths.TmpDirectory(caseDirectory))))
             entry.LastWriteTimeUtc = DateTime.UtcNow.AddHours(-1);
         var cleared = Solve(CaseDefinition(", \"Clear\": true"));
-        Assert.Contains(Messages(cleared, "case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("cleared JOBS/, tmp/"));
+        Assert.False(Directory.Exists(PalmCasePaths.TmpDirectory(caseDirectory)));
         Assert.False(Directory.Exists(Path.Combine(caseDirectory, "JOBS")));
         Assert.Empty(Output(cleared, "case", "Driver"));
     }

@@ -1,5 +1,6 @@
-using System.Windows.Forms;
 using GalsaNex;
+using GH_IO;
+using GH_IO.Serialization;
 using Grasshopper;
 using GrasshopperHost;
 using Xunit;
@@ -61,7 +62,7 @@ public class MoreJobTests : IDisposable
             { "components": [
               { "id": "mat", "name": "SurfaceTemp Material", "inputs": { "MaterialList": "concrete_roof" } },
               { "id": "st", "name": "SurfaceTemp (FFT)", "inputs": { "Points": [{{P(0, 5, 5)}}, {{P(5, 5, 10)}}], "Vectors": [{{P(-1, 0, 0)}}, {{P(0, 0, 1)}}],
-                "EPW": "{{_epw}}", "Material": "@mat.Material", "Run": true }, "clicks": ["Save results in file"] },
+                "EPW": "{{_epw}}", "Material": "@mat.Material", "Run": true } },
               { "id": "dst", "name": "Deconstruct SurfaceTemp", "inputs": { "Result": "@st.Result", "HOY": [3997] } } ] }
             """, _dir);
         var result = run.Item<SurfaceTempResult>("st", "Result");
@@ -69,9 +70,19 @@ public class MoreJobTests : IDisposable
         var noon = run.Numbers("dst", "Mean");
         var weather = new Weather(_epw);
         Assert.True(noon[1] > noon[0] && noon[1] > weather.DryBulbTemp[3996] + 10);
-        Assert.Equal(weather.DryBulbTemp.Average(), result.AnnualByPoint[0].Average(), 0);
-        var save = Menus.Of(run.Objects["st"]).Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Save results in file");
-        Assert.False(save.Checked);
+        // Over the year the wall sits between the outdoor air and the 22 °C indoors.
+        Assert.InRange(result.AnnualByPoint[0].Average(), weather.DryBulbTemp.Average(), 22);
+        // The solved year is saved with the document until the menu turns that off.
+        string Saved()
+        {
+            var archive = new GH_Archive();
+            archive.CreateNewRoot(true);
+            archive.AppendObject((GH_ISerializable)run.Objects["st"], "st");
+            return archive.Serialize_Xml();
+        }
+        Assert.Contains("SurfaceTempCacheBlob", Saved());
+        Assert.True(Menus.Click(run.Objects["st"], "Save results in file"));
+        Assert.DoesNotContain("SurfaceTempCacheBlob", Saved());
     }
 
     [Fact]

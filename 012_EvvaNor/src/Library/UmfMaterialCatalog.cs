@@ -64,12 +64,12 @@ namespace EvvaNor.Library
             /// Built once per process from Defaults and shared by every filtered catalog.
             /// </summary>
             private static readonly List<LibraryEntry> All = Defaults.Select(kv => new LibraryEntry(
-                key: kv.Key,
-                group: GroupFor(kv.Key),
-                basis: "urbanMicroclimateFoam buildingMaterialModel; λ = λ1 + w·λ2.",
-                sources: "Defaults of the former per-material components; HAMSTAD benchmark cases; urbanMicroclimateFoam tutorials.",
-                values: new object[] { kv.Value.Rho, kv.Value.Cap, kv.Value.Lambda1, kv.Value.Lambda2 },
-                presetName: BuildingMaterialBELNEREN.LabelFor(kv.Key))).ToList();
+                Key: kv.Key,
+                Group: GroupFor(kv.Key),
+                Note: "urbanMicroclimateFoam buildingMaterialModel; λ = λ1 + w·λ2.",
+                Source: "Defaults of the former per-material components; HAMSTAD benchmark cases; urbanMicroclimateFoam tutorials.",
+                Cells: new object[] { kv.Value.Rho, kv.Value.Cap, kv.Value.Lambda1, kv.Value.Lambda2 },
+                Name: BuildingMaterialBELNEREN.LabelFor(kv.Key))).ToList();
         }
     }
 }

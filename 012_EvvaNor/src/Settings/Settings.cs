@@ -9,19 +9,14 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.XPath;
 using Grasshopper;
-using Grasshopper.Drawing;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using MIConvexHull;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
-using Rhino.Render.Sun;
-using Rhino.Runtime;
-using Rhino.Runtime.Code.Testing;
 
 namespace EvvaNor.Settings
 {    

@@ -206,21 +206,21 @@ namespace Outdoor.BELNEREN
             // direction used for flowDir.
             double inlet = speedInput.Count > 0 ? speedInput[0] : 5;
 
-            var addr = new Address(TopFolder.system1, "ABLConditions");
+            var addr = new Address(TopFolder.Zero, "ABLConditions");
             // Turbulence energy/dissipation/omega are initial conditions, so
             // they also live in the 0/initialConditions dictionary.
-            Address addrInitial = new Address(TopFolder.system1, "initialConditions");
+            Address addrInitial = new Address(TopFolder.Zero, "initialConditions");
             // Every ABL key goes into both dictionaries, so the ABLConditions and
             // initialConditions values cannot drift apart.
             void AddBoth(string key, string value)
             {
-                settings.AddEntry(new Entry(addr, new EntryKey(key), value, useDoubleQuote: false));
-                settings.AddEntry(new Entry(addrInitial, new EntryKey(key), value, useDoubleQuote: false));
+                settings.AddEntry(new Entry(addr, new EntryKey(key), value));
+                settings.AddEntry(new Entry(addrInitial, new EntryKey(key), value));
             }
             void AddBothNum(string key, double value)
             {
-                settings.AddEntry(new Entry(addr, new EntryKey(key), value, useDoubleQuote: false));
-                settings.AddEntry(new Entry(addrInitial, new EntryKey(key), value, useDoubleQuote: false));
+                settings.AddEntry(new Entry(addr, new EntryKey(key), value));
+                settings.AddEntry(new Entry(addrInitial, new EntryKey(key), value));
             }
 
             // flowDir reads the FIRST direction: one Air Region represents one
@@ -327,11 +327,11 @@ namespace Outdoor.BELNEREN
             // k, epsilon and omega go only into initialConditions because the inlet patch uses the
             // atmBoundaryLayer profiles.
             if (DA.GetData(5, ref turbulentKE))
-                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentKE"), turbulentKE, useDoubleQuote: false));
+                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentKE"), turbulentKE));
             if (DA.GetData(6, ref turbulentEpsilon))
-                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentEpsilon"), turbulentEpsilon, useDoubleQuote: false));
+                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentEpsilon"), turbulentEpsilon));
             if (DA.GetData(7, ref turbulentOmega))
-                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentOmega"), turbulentOmega, useDoubleQuote: false));
+                settings.AddEntry(new Entry(addrInitial, new EntryKey("turbulentOmega"), turbulentOmega));
 
             var output = new OutdoorBoundaryConditions(settings, directions, speeds)
             {

@@ -2143,7 +2143,7 @@ print('Direction weights computed')");
                     try
                     {
                         var d = new GalsaNex.DictionaryContainer(
-                            new GalsaNex.Address(GalsaNex.TopFolder.CASE, "fvModels"), File.ReadAllText(fv));
+                            new GalsaNex.Address(GalsaNex.TopFolder.root, "fvModels"), File.ReadAllText(fv));
                         if (d.Foamonary == null) continue;
                         foreach (var kv in d.Foamonary.content)
                         {

@@ -9,7 +9,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using GUI;
 using GalsaNex;
-using Outdoor.BELNEREN.Helpers;
 using Outdoor.Properties;
 using Rhino.Geometry;
 

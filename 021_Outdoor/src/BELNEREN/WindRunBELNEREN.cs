@@ -134,7 +134,7 @@ namespace Outdoor.BELNEREN
 
             // Parallel container runs are checked for a working MPI first. The smoke launch is
             // skipped once a container has really run mpirun in this process.
-            if (target.Engine == OpenFoamEngine.Container && parallel)
+            if (target.Engine == OpenFoamEngine.Containerized && parallel)
             {
                 bool aboutToRun = meshing || running || runAll;
                 // At least two processes are asked of the MPI check even if fewer CPUs are
@@ -142,7 +142,7 @@ namespace Outdoor.BELNEREN
                 int procs = Math.Max(2, target.PlannedCpus(parallel));
 
                 var pre = MpiPreflight.Check(
-                    OpenFoamEngine.Container, procs,
+                    OpenFoamEngine.Containerized, procs,
                     captureOutput: false,
                     new MpiPreflight.MachineProbe(System.IO.Path.GetTempPath()),
                     smokeLaunch: aboutToRun && !_mpiLaunchProven);

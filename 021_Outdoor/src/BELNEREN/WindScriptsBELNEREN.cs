@@ -8,17 +8,10 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using GH_IO.Serialization;
 using GUI;
-using Palm.Core.Projects;
 using Palm.Core;
-using Palm.Core.Geometry;
 using Rhino.Geometry.Intersect;
-using Palm.Core.Modify.Topology;
-using Palm.Core.Geometry.Analysis;
-using Palm.Core.Vegetation.PalmLAD;
-using Palm.Core.Finnish;
 using Rhino.Display;
 using System.Linq.Expressions;
-using GalreDor.Provisioning;
 using Newtonsoft.Json;
 using Grasshopper.Kernel.Types;
 using Outdoor.Properties;
@@ -190,7 +183,7 @@ namespace Outdoor.BELNEREN
                 }
 
                 // This is a warning, not an error: the scripts are still written.
-                if (oc.Engine == OpenFoamEngine.BlueCfd && BlueCfdConfig.CoreDirHasSpaces)
+                if (oc.Engine == OpenFoamEngine.BlueCFD && BlueCfdConfig.CoreDirHasSpaces)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                         BlueCfdConfig.SpacesInPathWarning);
 

@@ -31,6 +31,8 @@ public sealed class Run
     public static Run FromJson(Host host, string json, string baseDirectory)
     {
         var run = new Run();
+        // The document being run is the one on the canvas, as when it is opened in Grasshopper.
+        Grasshopper.Instances.ActiveCanvas = Grasshopper.GUI.Canvas.GH_Canvas.Showing(run.Document);
         using var doc = JsonDocument.Parse(json);
         var components = doc.RootElement.GetProperty("components").EnumerateArray().ToList();
         foreach (var c in components)

@@ -28,6 +28,8 @@ public sealed class Host
 
     public Host(IEnumerable<Assembly> assemblies)
     {
+        // Grasshopper's own objects (number, panel, slider, toggle, value list...) are in its server too.
+        Load(typeof(GH_Document).Assembly);
         foreach (var assembly in assemblies) Load(assembly);
     }
 

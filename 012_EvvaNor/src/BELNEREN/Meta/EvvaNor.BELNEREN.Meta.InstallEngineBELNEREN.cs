@@ -16,6 +16,7 @@ using GUI;
 using GalsaNex;
 using Radiance;
 using LBM;
+using GalreDor.Setup.Engines;
 namespace EvvaNor.BELNEREN.Meta
 {
     public class InstallEngineBELNEREN : GH_BeautifulComponent, IGH_VariableParameterComponent
@@ -106,7 +107,7 @@ namespace EvvaNor.BELNEREN.Meta
                 bool distroInstalled = distro != null;
                 bool umfInstalled = distroInstalled
                     && GalsaNex.Util.CheckOF12InstalledWSL(out probeOutput)
-                    && GalsaNex.Util.CheckUMFInstalledWSL(ref probeOutput);
+                    && GalsaNex.Util.CheckUMFInstalledWSL(out probeOutput);
                 if (!distroInstalled)
                     desired.Add(("Install WSL", "WSL", "Install WSL with Ubuntu-24.04."));
                 else
@@ -286,7 +287,7 @@ namespace EvvaNor.BELNEREN.Meta
                     : $"WSL{GetEngineHint(1)}: Found ({wslDistroName})");
                 if (wslDistroName != null)
                 {
-                    bool umfPresent = of12Exists && Util.CheckUMFInstalledWSL(ref wslCheckOutput);
+                    bool umfPresent = of12Exists && Util.CheckUMFInstalledWSL(out wslCheckOutput);
                     log.AppendLine($"  OpenFOAM 12: {(of12Exists ? "Found" : "Not Found")}");
                     log.AppendLine($"  UMF Solver: {(umfPresent ? "Found" : "Not Found")}");
                 }

@@ -12,7 +12,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Newtonsoft.Json;
 using RhinoCore = Rhino.RhinoApp;
-using EvvaNor.Template;
 using GUI;
 using EvvaNor.Settings;
 using System.Text.RegularExpressions;

@@ -1,7 +1,6 @@
 using System;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using Provisioning;
 using EvvaNor.BELNEREN;
 
 namespace EvvaNor.BELNEREN.Obsolete

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using Grasshopper.Kernel;
 using EvvaNor.Properties;
-using EvvaNor.Core;
 using GUI;
 
 namespace EvvaNor.BELNEREN.Simulation

@@ -1,4 +1,3 @@
-using GH_DV;
 using GH_IO.Serialization;
 using GUI;
 using Grasshopper.Kernel;

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pelnovex.Core.UMF.Utilities;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using GUI;
 using GalsaNex;
-using EvvaNor.Core;
-using EvvaNor.Core.Validation;
-using Provisioning.Engines;
 using Rhino.Geometry;
 
 namespace EvvaNor.BELNEREN.Terrain
@@ -205,9 +201,9 @@ namespace EvvaNor.BELNEREN.Terrain
 
             // The interior, the terrain_to_air face and the bottom face all start at the same
             // uniform temperature.
-            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Case, "terrain", "Ts"), new EntryKey("internalField"), $"uniform {initialTemperatureKelvin}", false));
-            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Case, "terrain", "Ts"), new EntryKey("boundaryField", "terrain_to_air", "value"), $"uniform {initialTemperatureKelvin}", false));
-            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Case, "terrain", "Ts"), new EntryKey("boundaryField", "bottom", "value"), $"uniform {initialTemperatureKelvin}", false));
+            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Zero, "terrain", "Ts"), new EntryKey("internalField"), $"uniform {initialTemperatureKelvin}", false));
+            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Zero, "terrain", "Ts"), new EntryKey("boundaryField", "terrain_to_air", "value"), $"uniform {initialTemperatureKelvin}", false));
+            terrainRegion.AddEntry(new Entry(new Address(TopFolder.Zero, "terrain", "Ts"), new EntryKey("boundaryField", "bottom", "value"), $"uniform {initialTemperatureKelvin}", false));
 
             terrainRegion.AddSetting(meshingSetts);
 

@@ -1,15 +1,12 @@
 using System;
 using System.Drawing;
 using Grasshopper.Kernel;
-using EvvaNor.Core;
 using GUI;
 using Rhino.Geometry;
 using Grasshopper.Kernel.Types;
 using System.Collections.Generic;
 using GH_IO.Serialization;
 using GalsaNex;
-using UMFCMP.Utils;
-using Pelnovex.Core.UMF.Utilities;
 
 
 namespace EvvaNor.BELNEREN.Terrain

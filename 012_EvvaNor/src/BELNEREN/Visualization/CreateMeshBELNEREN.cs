@@ -4,7 +4,6 @@ using GalsaNex;
 using EvvaNor.Settings;
 using Rhino.Display;
 using Rhino.Geometry;
-using Rhino.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
