@@ -104,4 +104,16 @@ public class MoreJobTests : IDisposable
         // GalreDor.Shared.WidgetParamPriority registers the shared widget parameters.
         Assert.Contains(Instances.ComponentServer.ObjectProxies, p => p.Desc.Name == "Dropdown");
     }
+
+    [Fact]
+    public void TheSetupComponentsSeeTheCatalogueAndTheEngineStandIns()
+    {
+        var run = Run("""{ "components": [ { "id": "s", "name": "GalreDor Setup" }, { "id": "ie", "name": "Install Engines" } ] }""", _dir);
+        // SetupCatalogPriority registered the catalogue when the host loaded the plug-in.
+        Assert.Matches(@"^Ready — \d+ capabilities", run.Text("s", "Status"));
+        // Radiance and EnergyPlus are found where ToolPaths points (the stand-ins).
+        string logs = run.Text("ie", "Logs");
+        Assert.DoesNotContain("Radiance", logs);
+        Assert.DoesNotContain("EnergyPlus", logs);
+    }
 }
