@@ -105,9 +105,9 @@ public static class WrfPosixScript
 
             // WPS and WRF exit 0 even when they fail, so the completion line is the only signal.
             b.Append($"if ! grep -qs \"{step.SuccessMarkers[0]}\" \"{step.LogFile}\" \"{step.StdoutLog}\"; then\n");
-            b.Append($"  echo \"ERROR: {step.Name} did not report success. WRF and WPS exit 0 even when\"\n");
-            b.Append("  echo \"       they fail, so the completion line in the log is the only reliable\"\n");
-            b.Append($"  echo \"       signal - and it is not in {step.LogFile} or {step.StdoutLog}.\" | tee -a \"{step.StdoutLog}\"\n");
+            b.Append($"  {{ echo \"ERROR: {step.Name} did not report success. WRF and WPS exit 0 even when\"\n");
+            b.Append("    echo \"       they fail, so the completion line in the log is the only reliable\"\n");
+            b.Append($"    echo \"       signal - and it is not in {step.LogFile} or {step.StdoutLog}.\"; }} | tee -a \"{step.StdoutLog}\"\n");
             b.Append($"  exit {64 + step.Order}\n");
             b.Append("fi\n");
             b.Append($"echo '   {step.Name} OK'\n\n");

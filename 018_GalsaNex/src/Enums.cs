@@ -393,6 +393,8 @@ public enum WindRecordSource
     Isd,
     Epw,
     Csv,
+    /// <summary>The City of London's own wind table (its guidelines' Annex A), built locally.</summary>
+    AnnexA,
 }
 
 public enum WindSignificance

@@ -33,7 +33,7 @@ namespace Outdoor
             _wrapCellSize = wrapCellSize;
             Last = SurfaceRepairPass.Apply(
                 "building", GalreDorUtil.RhinoMeshToSTLMesh(buildings), Mode,
-                MeshOrientation.Viewport, wrapCellSize);
+                MeshOrientation.Keep, wrapCellSize);
             return Last;
         }
 

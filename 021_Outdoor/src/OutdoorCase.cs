@@ -315,7 +315,7 @@ namespace Outdoor
                     m.NumericsLevel = levelNumber;
                 NumericsWeights parsed = default;
                 if (control.TryGetText("numericsWeights", out string? weights)
-                    && NumericsWeights.TryParse(weights, ref parsed))
+                    && NumericsWeights.TryParse(weights, out parsed))
                     m.NumericsWeights = parsed.ToString();
                 // Run conventions: the warm-up step and the pedestrian height.
                 m.WarmupEnabled = control.TryGetText("warmupIterations", out _);
@@ -366,7 +366,7 @@ namespace Outdoor
         /// How a direction case's polyMesh is provisioned per engine: one mode for the Windows engine, the other for the rest.
         /// </summary>
         private static PolyMeshProvisionMode ProvisionModeFor(OpenFoamEngine engine) =>
-            engine != OpenFoamEngine.BlueCFD ? PolyMeshProvisionMode.Symlink : PolyMeshProvisionMode.Junction;
+            engine != OpenFoamEngine.BlueCFD ? PolyMeshProvisionMode.Symlink : PolyMeshProvisionMode.Copy;
 
         /// <summary>
         /// The direct-launch wrapper a parallel run uses, as the engine resolves it (may be null).
@@ -440,7 +440,7 @@ namespace Outdoor
             _ = int.TryParse(numericsLevelText?.Trim(), out int numericsLevel);
             NumericsWeights warmupNumericsWeights = default;
             NumericsWeights? warmupIntendedWeights = d.TryGetText("warmupNumericsWeights", out string? warmupWeightsText)
-                && NumericsWeights.TryParse(warmupWeightsText, ref warmupNumericsWeights)
+                && NumericsWeights.TryParse(warmupWeightsText, out warmupNumericsWeights)
                     ? warmupNumericsWeights
                     : (NumericsWeights?)null;
             // An explicit profile from the mesh-quality plan wins over the controlDict's own
@@ -497,7 +497,7 @@ namespace Outdoor
             }
 
             // With the tier Off no profile is built, so the case keeps its own numerics.
-            var path = tier == MeshQualityTier.Off ? null : MeshQualityNumerics.ProfileFor(tier, configuredNumerics);
+            var path = tier == MeshQualityTier.None ? null : MeshQualityNumerics.ProfileFor(tier, configuredNumerics);
             var rung = MeshQualityNumerics.RungFor(tier);
             string describe = MeshQualityNumerics.Describe(verdict, tier, requestedMode, configuredNumerics);
             return new MeshQualityPlan(directionCase.MeshCaseName, verdict, requestedMode, tier, path, rung, warning + describe);
@@ -527,7 +527,7 @@ namespace Outdoor
                 return NumericsProfile.ForLevel(4);
             var foamonary = controlFile!.Foamonary;
             NumericsWeights weights = default;
-            if (foamonary.TryGetText("numericsWeights", out string? text) && NumericsWeights.TryParse(text, ref weights))
+            if (foamonary.TryGetText("numericsWeights", out string? text) && NumericsWeights.TryParse(text, out weights))
                 return NumericsProfile.ForWeights(weights);
             return foamonary.TryGetText("numericsLevel", out string? levelText) && int.TryParse(levelText?.Trim(), out int level)
                 ? NumericsProfile.ForLevel(level)
@@ -548,7 +548,7 @@ namespace Outdoor
             // resolves to the Off tier.
             if (plan.Mode != "off")
                 MeshQualityNumerics.WriteRecord(directionCase.CaseDir, plan.Verdict, plan.Tier, plan.Mode);
-            if (plan.Tier == MeshQualityTier.Off)
+            if (plan.Tier == MeshQualityTier.None)
             {
                 warmup = BuildWarmup(directionCase);
                 return;
@@ -1313,7 +1313,7 @@ namespace Outdoor
             global::GalsaNex.DecomposedProbePlan? decomposed = null;
             string? decomposedAdvice = null;
             if (DecomposedProbing.ShouldProbeDecomposed(caseDir, time))
-                DecomposedProbing.TryPlan(caseDir, region, fields, time, ref decomposed, ref decomposedAdvice);
+                DecomposedProbing.TryPlan(caseDir, region, fields, time, out decomposed, out decomposedAdvice);
 
             // Without a decomposed plan the case itself must hold a solved time above 0.
             if (decomposed is null && !HasPositiveResultTime(caseDir))
@@ -1326,7 +1326,7 @@ namespace Outdoor
             int probeCpus = 0;
             // The probe runs serially or in parallel only without a decomposed plan; probeCpus is
             // set by ShouldRunParallel.
-            bool parallel = decomposed is null && ProbeFunctionObject.ShouldRunParallel(caseDir, points.Count, time, ref probeCpus);
+            bool parallel = decomposed is null && ProbeFunctionObject.ShouldRunParallel(caseDir, points.Count, time, out probeCpus);
             var ctx = new EngineRunContext(caseDir, OpenFoamInstallProfile.SimpleWind)
             {
                 MountDir = studyDir, Cpus = decomposed?.Ranks ?? (parallel ? probeCpus : 0)

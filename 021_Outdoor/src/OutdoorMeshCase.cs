@@ -255,7 +255,7 @@ namespace Outdoor
             }
 
             // Without a caller-supplied preparation the constructor stays self-sufficient.
-            prep ??= new BuildingSurfacePrep(GeometryRepairMode.Repair);
+            prep ??= new BuildingSurfacePrep(GeometryRepairMode.Safe);
             // The wrap cell size comes from the setting and the background cell size.
             SurfaceRepairOutcome outcome = prep.Prepare(buildings, BuildingSurfacePrep.WrapCellSize(setting, cellSize));
             BuildingRepair = outcome;

@@ -307,6 +307,12 @@ namespace Rhino.Geometry
         public Line Line => new Line(Points[0], Points[Points.Count - 1]);
     }
 
+    /// <summary>A circle as a curve (a closed 64-segment polyline here).</summary>
+    public class ArcCurve : Curve
+    {
+        public ArcCurve(Circle circle) { Points = circle.ToNurbsCurve().Points; }
+    }
+
     public class NurbsCurve : Curve
     {
         public NurbsCurve(IEnumerable<Point3d> points) { Points = new Polyline(points); }

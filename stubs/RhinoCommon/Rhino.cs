@@ -126,8 +126,9 @@ namespace Rhino.DocObjects
     }
 
     /// <summary>The document's geographic anchor; unset here until a caller sets it.</summary>
-    public class EarthAnchorPoint
+    public class EarthAnchorPoint : IDisposable
     {
+        public void Dispose() { }
         public double EarthBasepointLatitude { get; set; }
         public double EarthBasepointLongitude { get; set; }
         public double EarthBasepointElevation { get; set; }

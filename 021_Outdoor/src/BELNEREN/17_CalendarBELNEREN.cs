@@ -108,7 +108,7 @@ internal sealed class CalendarAttributes : GH_ComponentAttributes {
             break;
         }
         // A fresh menu is built on every click so its check marks reflect the current selection.
-        Outdoor.GUI.CanvasMenu.DisposeOnClose(menu).Show(sender, e.ControlLocation);
+        GUI.CanvasMenu.DisposeOnClose(menu).Show(sender, e.ControlLocation);
         return GH_ObjectResponse.Handled;
     }
 
@@ -211,7 +211,7 @@ public class CalendarBELNEREN : GH_Component {
 
     protected override Bitmap Icon {
         get {
-            Bitmap icon = Outdoor.GUI.GalreDorIcons.For(Name);
+            Bitmap icon = GUI.GalreDorIcons.For(Name);
             if (icon != null) {
                 return icon;
             }

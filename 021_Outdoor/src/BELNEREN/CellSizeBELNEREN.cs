@@ -17,7 +17,7 @@ namespace Outdoor.BELNEREN {
 		
 		protected override Bitmap Icon {
 			get {
-				Bitmap _icon = Outdoor.GUI.GalreDorIcons.For(Name);
+				Bitmap _icon = GUI.GalreDorIcons.For(Name);
 				if (_icon != null) return _icon;
 				byte[] _data = Properties.Resources.Eddy_resizeMesh;
 				if (_data == null) return null;

@@ -502,7 +502,7 @@ namespace Outdoor.BELNEREN
         {
             // A fresh anchor read, disposed here, independent of the one Solve holds.
             using Rhino.DocObjects.EarthAnchorPoint? anchorNow = Rhino.RhinoDoc.ActiveDoc?.EarthAnchorPoint;
-            (double? existsOutside, double? existsReadyToCalculateGreenSite) = ResolveSite(_wiredLat, _wiredLon, anchorNow);
+            (double? existsOutside, double? existsReadyToCalculateGreenSite, _) = ResolveSite(_wiredLat, _wiredLon, anchorNow);
             // Resolved the same way Solve does, from the stored wired values and a fresh anchor
             // read, so the comparison sees exactly what EmitSite would publish.
             return Published(existsOutside, existsReadyToCalculateGreenSite);

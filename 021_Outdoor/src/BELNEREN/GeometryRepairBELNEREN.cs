@@ -129,7 +129,7 @@ public class GeometryRepairBELNEREN : GH_BeautifulComponent {
 				// The negated comparison also rejects NaN. Cell size is only checked when a wrap
 				// is requested.
 				if (wrap > 0 && !(cell > 0)) { Error ("Wrap Cell Size must be positive.") ; return ; }
-				var input = new STLMesh (StlFormat.So_Binary, new List<double []> (), new List<int []> ()) ;
+				var input = new STLMesh (StlFormat.Binary, new List<double []> (), new List<int []> ()) ;
 				foreach (var m in meshes) input.Append (GalreDorUtil.RhinoMeshToSTLMesh (m)) ;
 				var options = new MeshRepairOptions { WeldTolerance = Math.Max (0.0, tolerance), MaxHoleSize = Math.Max (0.0, hole), MinShellSize = Math.Max (0.0, minPiece) } ;
 				// These locals are what the worker captures. Smoothing passes are clamped to
@@ -206,7 +206,7 @@ public class GeometryRepairBELNEREN : GH_BeautifulComponent {
 		Mesh? bad = null ;
 		// The full input vertex list is passed on, and ToRhino keeps only the vertices these faces
 		// use.
-		if (badIndices.Count > 0) bad = ToRhino (new STLMesh (StlFormat.So_Binary, input.Vertices, badIndices.Select (i => input.Faces [i]).ToList ())) ;
+		if (badIndices.Count > 0) bad = ToRhino (new STLMesh (StlFormat.Binary, input.Vertices, badIndices.Select (i => input.Faces [i]).ToList ())) ;
 		var faces = result.Faces ;
 		// Watertight comes first, then open edges; a closed mesh that still fails the check is
 		// reported as not manifold.

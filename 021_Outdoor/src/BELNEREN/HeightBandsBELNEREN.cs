@@ -123,7 +123,7 @@ namespace Outdoor.BELNEREN
             // Invariant formatting with "0.#" gives labels such as "L3 < 4 m"; 2.45 prints as
             // "2.5".
             Message = string.Join(" · ", region.Bands.Select(b =>
-                string.Create(CultureInfo.InvariantCulture, $"L{b.Level} < {b.Height:0.#} m")));
+                string.Create(CultureInfo.InvariantCulture, $"L{b.Level} < {b.Distance:0.#} m")));
 
             (_, int finestLevel) = region.Bands[0];
             // Warns only for fine bands on large disks. Each level multiplies the cell count per
@@ -131,7 +131,7 @@ namespace Outdoor.BELNEREN
             if (finestLevel >= 3 && radius >= 300)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
-                    $"Level {finestLevel} within {region.Bands[0].Height:0.#} m over a {radius:0} m disk refines the whole "
+                    $"Level {finestLevel} within {region.Bands[0].Distance:0.#} m over a {radius:0} m disk refines the whole "
                     + $"pedestrian layer {Math.Pow(8, finestLevel):0}× — check the cell count on the mesh case.");
             }
         }

@@ -9,6 +9,7 @@ using Eto.Forms;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
 using Rhino;
 
 namespace Outdoor.BELNEREN

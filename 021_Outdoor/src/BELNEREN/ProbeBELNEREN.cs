@@ -334,7 +334,7 @@ namespace Outdoor.BELNEREN
                 {
                     try
                     {
-                        caseItem.RunProbe(caseDirs[ci], probeRegion, probeName, pts, fieldNames, InterpolationScheme.Cell, probeTimeSpec);
+                        caseItem.RunProbe(caseDirs[ci], probeRegion, probeName, pts, fieldNames, InterpolationScheme.cell, probeTimeSpec);
                         kicked++;
                     }
                     catch (Exception ex)
@@ -366,7 +366,7 @@ namespace Outdoor.BELNEREN
                     }
                     try
                     {
-                        ProbeFunctionObject.Write(caseDir, probeName, fieldNames, locations, InterpolationScheme.Cell);
+                        ProbeFunctionObject.Write(caseDir, probeName, fieldNames, locations, InterpolationScheme.cell);
                         if (_bakeTimeHistory)
                         {
                             BakeTimeHistory(caseDir, probeName, fieldNames, locations);
@@ -399,16 +399,16 @@ namespace Outdoor.BELNEREN
                     bool parsed;
                     if (readAll)
                     {
-                        parsed = ProbeParsing.TryParseAllProbeFiles(caseDirs[ci], probeName, probeRegion, fieldNames[fi], ref data, emptyFiles);
+                        parsed = ProbeParsing.TryParseAllProbeFiles(caseDirs[ci], probeName, probeRegion, fieldNames[fi], out data, emptyFiles);
                     }
                     else if (probeTargeted)
                     {
                         parsed = false;
-                        if (ProbeParsing.TryFindProbeFileAtTime(caseDirs[ci], probeName, probeRegion, fieldNames[fi], probeTimeSpec, ref probeFile))
+                        if (ProbeParsing.TryFindProbeFileAtTime(caseDirs[ci], probeName, probeRegion, fieldNames[fi], probeTimeSpec, out probeFile))
                         {
                             try
                             {
-                                parsed = ProbeParsing.TryParseProbeFile(probeFile, ref data);
+                                parsed = ProbeParsing.TryParseProbeFile(probeFile, out data);
                             }
                             catch (FormatException)
                             {
@@ -422,7 +422,7 @@ namespace Outdoor.BELNEREN
                     }
                     else
                     {
-                        parsed = ProbeParsing.TryParseLatestProbeFile(caseDirs[ci], probeName, probeRegion, fieldNames[fi], ref data, emptyFiles);
+                        parsed = ProbeParsing.TryParseLatestProbeFile(caseDirs[ci], probeName, probeRegion, fieldNames[fi], out data, emptyFiles);
                     }
                     if (!parsed)
                     {
@@ -983,11 +983,11 @@ namespace Outdoor.BELNEREN
                     bool found;
                     if (string.IsNullOrEmpty(_probeWaitTime))
                     {
-                        found = ProbeParsing.TryFindProbeFile(caseDir, _probeWaitName, _probeWaitRegion, field, ref file);
+                        found = ProbeParsing.TryFindProbeFile(caseDir, _probeWaitName, _probeWaitRegion, field, out file);
                     }
                     else
                     {
-                        found = ProbeParsing.TryFindProbeFileAtTime(caseDir, _probeWaitName, _probeWaitRegion, field, _probeWaitTime, ref file);
+                        found = ProbeParsing.TryFindProbeFileAtTime(caseDir, _probeWaitName, _probeWaitRegion, field, _probeWaitTime, out file);
                     }
                     // Every case and field pair must have a fresh file. A single missing or stale
                     // file keeps the poll waiting.

@@ -158,7 +158,7 @@ namespace Outdoor.BELNEREN
                 {
                     // merge is passed by ref across cases, so each case's Merge and log line
                     // describe the merge just done for that case.
-                    result.Table = RestartMerge.Tables(slices, ref merge);
+                    result.Table = RestartMerge.Tables(slices, out merge);
                     result.Merge = merge;
                     result.SliceLabel = slices.Count == 1 ? "1 slice" : $"{slices.Count} slices stitched (start times {string.Join(", ", merge.StartTimes.Select(t => t.ToString("0.###", CultureInfo.InvariantCulture)))})";
                     var why = merge.Describe();

@@ -219,7 +219,7 @@ namespace Outdoor.BELNEREN
             DA.GetData("Formats", ref formatText);
             string formatWarning = null;
             // An unreadable Formats text stops the build with the parser's own message.
-            if (!IO.TryParseFormats(formatText, ref formats, ref formatWarning)) throw new ArgumentException(formatWarning);
+            if (!IO.TryParseFormats(formatText, out formats, out formatWarning)) throw new ArgumentException(formatWarning);
 
             // A blank or whitespace title falls back to the default, because the title also names
             // the files.

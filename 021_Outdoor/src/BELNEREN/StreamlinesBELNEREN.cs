@@ -198,9 +198,9 @@ namespace Outdoor.BELNEREN
 
             StreamlineDirection direction = dirName switch
             {
-                "Forward" => StreamlineDirection.Forward,
-                "Backward" => StreamlineDirection.Backward,
-                _ => StreamlineDirection.TwoSided
+                "Forward" => StreamlineDirection.forward,
+                "Backward" => StreamlineDirection.backward,
+                _ => StreamlineDirection.both
             };
 
             Foamonary dict = BuildSeedDict(seedLine, seedPoints, seedCount, fields, direction, out string dictError);

@@ -278,7 +278,7 @@ namespace Outdoor.BELNEREN
             // Optional: planning authority → CFD compliance checklist.
             string authorityName = WindAuthorities.Labels[0];
             da.GetData(8, ref authorityName);
-            if (!WindAuthorities.TryResolve(authorityName, ref authority))
+            if (!WindAuthorities.TryResolve(authorityName, out authority))
             {
                 Warning($"Unknown authority '{authorityName}' — pick one of: " +
                         string.Join(", ", WindAuthorities.Labels) + ".");
@@ -399,7 +399,7 @@ namespace Outdoor.BELNEREN
             {
                 if (string.IsNullOrWhiteSpace(metricText)) return summary;
                 WindComfortMetric resolved = default;
-                if (!WindComfortMetrics.TryResolve(metricText, ref resolved))
+                if (!WindComfortMetrics.TryResolve(metricText, out resolved))
                 {
                     Warning($"Unknown comfort metric '{metricText}' — expected one of " +
                             string.Join(", ", WindComfortMetrics.Labels) +

@@ -145,7 +145,7 @@ namespace Outdoor.BELNEREN
                 "EN 1991-1-4 category the SOURCE speeds stand for. II (open country) for ERA5 — ECMWF brings its " +
                 "10 m wind down with a short-grass roughness of 0.03 m — and for a WMO-sited anemometer. Change " +
                 "it when the station is known to stand elsewhere.",
-                this, null, WindClimateTransfer.LabelOf(TerrainCategory.II), null, false, null, null, false, false, GH_ParamAccess.item, true, true, false));
+                this, null, WindClimateTransfer.LabelOf(TerrainCategory.LowVegetation), null, false, null, null, false, false, GH_ParamAccess.item, true, true, false));
 
             pManager.AddParameter(new GH_DropdownParam(SiteTerrainOptions, "Site Terrain", "SiteTerr",
                 "EN 1991-1-4 category around the SITE: every speed is transferred by " +
@@ -228,7 +228,7 @@ namespace Outdoor.BELNEREN
             string station = null;
             var sectors = 36;
             var calm = 0.5;
-            var siteLabel = WindClimateTransfer.LabelOf(TerrainCategory.II);
+            var siteLabel = WindClimateTransfer.LabelOf(TerrainCategory.LowVegetation);
             var noTransfer = NoTransfer;
             var zref = 10.0;
             var doFetch = false;
@@ -347,7 +347,7 @@ namespace Outdoor.BELNEREN
                     StationId = string.IsNullOrWhiteSpace(station) ? null : station.Trim(),
                 };
 
-                if (request.Source is WindRecordSource.ERA5 or WindRecordSource.Isd)
+                if (request.Source is WindRecordSource.Era5 or WindRecordSource.Isd)
                 {
                     if (!hasLat || !hasLon)
                     { AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Give Latitude and Longitude (or a Wind Conditions record / EPW path in Location)."); return; }
@@ -428,7 +428,7 @@ namespace Outdoor.BELNEREN
                 // because fitting also happens off the canvas.
                 if (!cached && !fire) // ⇒ this source downloads at least one year
                 {
-                    var label = request.Source == WindRecordSource.ERA5
+                    var label = request.Source == WindRecordSource.Era5
                         ? $"ERA5 {request.FirstYear}-{request.LastYear} from Open-Meteo"
                         : $"ISD {request.FirstYear}-{request.LastYear} from NOAA";
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Press Fetch to download {label} (years already cached are reused).");
@@ -514,7 +514,7 @@ namespace Outdoor.BELNEREN
         {
             // All list outputs and the rose describe the full-year period; the seasons appear only
             // in the Report.
-            var annual = climate.For(AnnualPeriod.FullYear);
+            var annual = climate.For(AnnualPeriod.Year);
             da.SetData(0, climate);
             da.SetDataList(1, annual.Sectors.Select(s => s.Direction));
             da.SetDataList(2, annual.Sectors.Select(s => 100.0 * s.Probability));
@@ -522,17 +522,17 @@ namespace Outdoor.BELNEREN
             da.SetDataList(3, annual.Sectors.Select(s => s.WeibullC ?? double.NaN));
             da.SetDataList(4, annual.Sectors.Select(s => s.WeibullK ?? double.NaN));
             da.SetData(5, 100.0 * annual.CalmFraction);
-            da.SetData(6, climate.SectorTableMarkdown(AnnualPeriod.FullYear));
+            da.SetData(6, climate.SectorTableMarkdown(AnnualPeriod.Year));
 
             var report = new StringBuilder(climate.ToMarkdown(true));
             report.AppendLine("## Is the record long enough?");
             report.AppendLine();
-            foreach (var line in WindClimateBootstrap.RecordStatements(climate, WindComfort.Thresholds(WindComfortMetric.Iso_Lawson_ms)))
+            foreach (var line in WindClimateBootstrap.RecordStatements(climate, WindComfort.Thresholds(WindComfortMetric.Lawson2001)))
                 report.AppendLine("- " + line);
 
             da.SetData(7, report.ToString());
 
-            var (bands, frequencies) = climate.RoseFrequencies(AnnualPeriod.FullYear, null);
+            var (bands, frequencies) = climate.RoseFrequencies(AnnualPeriod.Year, null);
             var tree = new GH_Structure<GH_Number>();
             // Each sector becomes one branch {i}, holding one frequency per speed band in the
             // order of Rose Bands.
@@ -573,7 +573,7 @@ namespace Outdoor.BELNEREN
 
             switch (text.ToLowerInvariant())
             {
-                case "era5" or "open-meteo" or "openmeteo": return (int)WindRecordSource.ERA5;
+                case "era5" or "open-meteo" or "openmeteo": return (int)WindRecordSource.Era5;
                 case "isd" or "noaa" or "station": return (int)WindRecordSource.Isd;
                 case "epw": return (int)WindRecordSource.Epw;
                 case "csv": return (int)WindRecordSource.Csv;

@@ -194,7 +194,7 @@ namespace Outdoor.BELNEREN
 
             // A season-ruled criteria without an explicit period pick means a per-season table — so the exceedance is
             // evaluated against each season's OWN climate, never the annual one.
-            if (!worstSeason && period == AnnualPeriod.Year && criteria.SeasonRule == ComfortSeasonRule.SeasonalWorstCase)
+            if (!worstSeason && period == AnnualPeriod.Year && criteria.SeasonRule == ComfortSeasonRule.WorstSeason)
             {
                 worstSeason = true;
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,

@@ -22,7 +22,7 @@ namespace Outdoor.BELNEREN
         /// <summary>
         /// City Lawson is the default because the significance grading follows its tables.
         /// </summary>
-        private static readonly string DefaultMetric = WindComfortMetrics.Label(WindComfortMetric.CityLawsonLondon);
+        private static readonly string DefaultMetric = WindComfortMetrics.Label(WindComfortMetric.CityOfLondon);
         private static readonly Color NotCompared = Color.FromArgb(255, 235, 235, 235);
 
         public WindComfortCompareBELNEREN()
@@ -224,11 +224,11 @@ namespace Outdoor.BELNEREN
         {
             switch (s)
             {
-                case WindSignificance.MajorModerateBeneficial: return Color.FromArgb(255, 26, 150, 65);
-                case WindSignificance.Beneficial: return Color.FromArgb(255, 166, 217, 106);
+                case WindSignificance.MajorBeneficial: return Color.FromArgb(255, 26, 150, 65);
+                case WindSignificance.ModerateBeneficial: return Color.FromArgb(255, 166, 217, 106);
                 case WindSignificance.Negligible: return Color.FromArgb(255, 220, 220, 220);
-                case WindSignificance.ModerateMajorAdverse: return Color.FromArgb(255, 253, 174, 97);
-                case WindSignificance.Adverse: return Color.FromArgb(255, 215, 25, 28);
+                case WindSignificance.ModerateAdverse: return Color.FromArgb(255, 253, 174, 97);
+                case WindSignificance.MajorAdverse: return Color.FromArgb(255, 215, 25, 28);
                 case WindSignificance.NotCovered: return Color.FromArgb(255, 171, 164, 209);
                 default: return Color.FromArgb(255, 245, 245, 245);
             }

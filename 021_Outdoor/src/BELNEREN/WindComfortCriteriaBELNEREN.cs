@@ -222,7 +222,7 @@ namespace Outdoor.BELNEREN
 							$"{string.Join(", ", ComfortOperators.Labels)}.");
 				}
 				else
-					op = seed.HasValue ? seed.Value.Operator : ComfortOperator.LessThan;
+					op = seed.HasValue ? seed.Value.Operator : ComfortOperator.Smaller;
 				SpeedReference reference;
 				if (i < references.Count && !string.IsNullOrWhiteSpace(references[i]))
 				{

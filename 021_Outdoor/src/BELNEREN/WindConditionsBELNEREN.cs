@@ -70,7 +70,7 @@ namespace Outdoor.BELNEREN
                 this, null, NoTransfer));
             pManager.AddParameter(new GH_DropdownParam(StationTerrainOptions, "Station Terrain", "StTerr",
                 "EN 1991-1-4 Table 4.1 terrain category around the STATION's anemometer. WMO exposure is open country — category II — which is the default and the right answer for nearly every airport TMY. Only read when Site Terrain is set.",
-                this, null, WindClimateTransfer.LabelOf(TerrainCategory.II)));
+                this, null, WindClimateTransfer.LabelOf(TerrainCategory.LowVegetation)));
             pManager.AddNumberParameter("Reference Height", "Zref",
                 "Height (m) the transfer is evaluated at — the ABL reference height, 10 m for a standard anemometer.",
                 GH_ParamAccess.item, 10.0);
@@ -112,7 +112,7 @@ namespace Outdoor.BELNEREN
             int sectors = 16, solveSectors = 0;
             double calm = 0.5;
             string siteTerrain = NoTransfer;
-            string stationTerrain = WindClimateTransfer.LabelOf(TerrainCategory.II);
+            string stationTerrain = WindClimateTransfer.LabelOf(TerrainCategory.LowVegetation);
             double zRef = 10.0;
             DA.GetData(1, ref sectors);
             DA.GetData(2, ref solveSectors);

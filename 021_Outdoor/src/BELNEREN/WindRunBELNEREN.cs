@@ -149,7 +149,7 @@ namespace Outdoor.BELNEREN
 
                 // The flag is set only when a smoke launch actually produced output and passed. A
                 // pass without a launch does not count as proven.
-                if (pre.Status == MpiStatus.Passed && pre.SmokeOutput != null) _mpiLaunchProven = true;
+                if (pre.Status == MpiStatus.Ok && pre.SmokeOutput != null) _mpiLaunchProven = true;
 
                 if (!pre.Passed)
                 {
@@ -175,13 +175,13 @@ namespace Outdoor.BELNEREN
 
                 // The Run Case button's Preflight preset, per case directory: Error for the blockers,
                 // Warning/Remark for the rest, each message carrying its own fix.
-                ReportPreflight(target, (running || runAll) ? CasePreflight.Stage.BeforeSolve
-                                                            : CasePreflight.Stage.BeforeMeshing);
+                ReportPreflight(target, (running || runAll) ? CasePreflight.Stage.Solving
+                                                            : CasePreflight.Stage.Meshing);
 
                 string solverProblem = null;
                 // If the solver is missing, only the simulate stages are cancelled. Meshing, when
                 // requested, still goes ahead below.
-                if ((running || runAll) && !target.IsSolverInstalled(ref solverProblem))
+                if ((running || runAll) && !target.IsSolverInstalled(out solverProblem))
                 {
                     Error(solverProblem);
                     running = false; runAll = false;
@@ -290,7 +290,7 @@ namespace Outdoor.BELNEREN
                         var plan = study.MeshQualityPlanFor(dir);
                         // An "off" tier with a fresh verdict changes nothing and is not reported.
                         // A stale verdict is always reported, as a warning.
-                        if (plan.Tier != MeshQualityTier.off || plan.Verdict.Stale)
+                        if (plan.Tier != MeshQualityTier.None || plan.Verdict.Stale)
                             AddRuntimeMessage(plan.Verdict.Stale ? GH_RuntimeMessageLevel.Warning : GH_RuntimeMessageLevel.Remark,
                                 $"Simulate ({meshCase.Name}): {plan.Banner}");
                     }
@@ -305,14 +305,14 @@ namespace Outdoor.BELNEREN
             var seen = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
             foreach (var (mesh, plan) in study.AppliedMeshQualityPresets)
             {
-                if (plan.Tier == MeshQualityTier.off && !plan.Verdict.Stale) continue;
+                if (plan.Tier == MeshQualityTier.None && !plan.Verdict.Stale) continue;
                 // A preset is USED BY ALL its directions — name them once instead of once per direction.
                 var message = $"numerics preset ({plan.MeshName}): {plan.Banner}";
                 // Directions that share a mesh produce the same message, so the set lets it be
                 // printed only once.
                 if (!seen.Add(message)) continue;
                 AddRuntimeMessage(plan.Verdict.Stale ? GH_RuntimeMessageLevel.Warning : GH_RuntimeMessageLevel.Remark,
-                    message + (plan.Tier == MeshQualityTier.off ? ""
+                    message + (plan.Tier == MeshQualityTier.None ? ""
                         : " Set Run Settings › Mesh Quality Preset to 'off' to keep the configured path."));
             }
         }

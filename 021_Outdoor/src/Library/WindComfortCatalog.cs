@@ -123,20 +123,20 @@ public static class WindComfortCatalog {
 
         private static string RefTag(SpeedReference r) => r switch {
             SpeedReference.Gust => " gust",
-            SpeedReference.MeanGem => " mean|GEM",
-            SpeedReference.Gem => " GEM",
-            SpeedReference.EffGust => " eff. gust",
-            SpeedReference.Ews => " EWS",
+            SpeedReference.MeanAndGemWorse => " mean|GEM",
+            SpeedReference.MaxMeanGem => " GEM",
+            SpeedReference.EffectiveGust => " eff. gust",
+            SpeedReference.EquivalentWindSpeed => " EWS",
             _ => "",
         };
 
         /// <summary>
-        /// LessEqual prints as "&lt;" as it stands, and any operator not named here prints as
+        /// Smaller prints as "&lt;", and any operator not named here prints as
         /// "&gt;".
         /// </summary>
         private static string Op(ComfortOperator op) => op switch {
-            ComfortOperator.GreaterEqual => "≥",
-            ComfortOperator.LessEqual => "<",
+            ComfortOperator.GreaterOrEqual => "≥",
+            ComfortOperator.Smaller => "<",
             _ => ">",
         };
 

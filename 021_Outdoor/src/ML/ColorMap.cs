@@ -163,4 +163,32 @@ namespace Outdoor.ML
             return Convert.ToInt32(Math.Round(start + (end - start) * fraction));
         }
     }
+
+    // Inferno colormap: 5 key stops, black → purple → red → orange → pale yellow
+    public static class InfernoColormap
+    {
+        private static readonly Color[] Stops = new Color[]
+        {
+            Color.FromArgb(0,     0,   4),   // 0.00  black
+            Color.FromArgb(87,   16, 110),   // 0.25  purple
+            Color.FromArgb(188,  55,  84),   // 0.50  red
+            Color.FromArgb(249, 142,   9),   // 0.75  orange
+            Color.FromArgb(252, 255, 164),   // 1.00  pale yellow
+        };
+
+        /// <summary>Maps a value in [0, 1] to a colour on the five-stop scale, as <see cref="ViridisColormap"/> does.</summary>
+        public static Color GetColor(double value)
+        {
+            if (!double.IsFinite(value)) value = 0.0;
+            double scaled = Math.Max(0.0, Math.Min(1.0, value)) * (Stops.Length - 1);
+            int lo = (int)Math.Floor(scaled);
+            int hi = Math.Min(Stops.Length - 1, lo + 1);
+            double frac = scaled - lo;
+            Color a = Stops[lo], b = Stops[hi];
+            return Color.FromArgb(
+                Convert.ToInt32(Math.Round(a.R + (b.R - a.R) * frac)),
+                Convert.ToInt32(Math.Round(a.G + (b.G - a.G) * frac)),
+                Convert.ToInt32(Math.Round(a.B + (b.B - a.B) * frac)));
+        }
+    }
 }
