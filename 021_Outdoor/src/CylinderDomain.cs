@@ -61,16 +61,16 @@ namespace Outdoor
             }
 
             Sizing = GalsaNex.CylinderDomainSizing.Size(
-                buildingBaseZ: bboxB.Min.Z,
-                buildingExtentX: bboxB.Max.X - bboxB.Min.X,
-                buildingExtentY: bboxB.Max.Y - bboxB.Min.Y,
-                buildingHeight: BuildingHeight,
-                terrainBaseZ: terrainBase,
+                buildingMinZ: bboxB.Min.Z,
+                dimX: bboxB.Max.X - bboxB.Min.X,
+                dimY: bboxB.Max.Y - bboxB.Min.Y,
+                dimZ: BuildingHeight,
+                noTerrainFloor: terrainBase,
                 terrainWithin: terrainWithin,
                 coreBlockSize: coreBlockSize,
-                overrideInnerHalf: sizeInnerRect,
-                overrideRadius: sizeOuterCirc,
-                overrideHeight: sizeHeight,
+                sizeInnerRect: sizeInnerRect,
+                sizeOuterCirc: sizeOuterCirc,
+                sizeHeight: sizeHeight,
                 radialMultiplier: radialMultiplier);
 
             CenterGround = new Point3d(centreX, centreY, Sizing.Floor);

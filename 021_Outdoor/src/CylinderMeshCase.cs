@@ -75,7 +75,7 @@ namespace Outdoor
 
             // compute a refinement box around the building + neighbourhood for cellSize refinement
             Refinement = CreateRefinementBox(buildings, trees, terrain, OutdoorPlane,
-                stepMultiplier, ReadWakeFactorFromSetting(setting), fitXY: true, fitZToCore: true);
+                stepMultiplier, ReadWakeFactorFromSetting(setting), symmetric: true, terrainSetsFootprint: false);
             // bound the catch-all cellSize refinement box to the cylinder
             Refinement = ClampRefinementToCylinder(Refinement, Cylinder);
 
@@ -111,7 +111,7 @@ namespace Outdoor
 
             // enable snapping in the snappyHexMesh dictionary
             if (TryGetFileContainer(new Address(TopFolder.system, "snappyHexMeshDict"), out FileContainer container,
-                out int containerIndex, showErrorMessage: false))
+                out int containerIndex))
             {
                 container.Foamonary.AddValue("snap", "true");
             }
@@ -124,7 +124,7 @@ namespace Outdoor
 
             // attach the GalreDor paper citation to the cylinder blockMesh dictionary header
             if (TryGetFileContainer(buildingBoxAddress, out FileContainer blockMeshContainer,
-                out int blockMeshContainerIndex, showErrorMessage: false))
+                out int blockMeshContainerIndex))
             {
                 blockMeshContainer.AddNote(GalreDorCitations.Note(GalreDorCitations.CylindricalMeshing));
             }

@@ -104,7 +104,7 @@ namespace Outdoor
                     if (groundPerimMesh != null)
                     {
                         _case.AddFileContainer(new MeshContainer(
-                            new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: "ground_perim"),
+                            new Address(topFolder: TopFolder.constant, middleFolders: new[] { "triSurface" }, fileName: "ground_perim"),
                             groundPerimMesh));
                         _modLogs.AppendLine("Ground perimeter STL created successfully");
                         GroundPerimeterWritten = true;
@@ -117,7 +117,7 @@ namespace Outdoor
                     if (groundMeshStl != null)
                     {
                         _case.AddFileContainer(new MeshContainer(
-                            new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: "ground"),
+                            new Address(topFolder: TopFolder.constant, middleFolders: new[] { "triSurface" }, fileName: "ground"),
                             groundMeshStl));
                         _modLogs.AppendLine("Ground STL created successfully");
                         GroundSurfaceWritten = true;
@@ -265,7 +265,7 @@ namespace Outdoor
                 }
 
                 _case.AddFileContainer(new MeshContainer(
-                    new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: patch.SurfaceName),
+                    new Address(topFolder: TopFolder.constant, middleFolders: new[] { "triSurface" }, fileName: patch.SurfaceName),
                     stl));
                 emitted.Add(patch);
             }
@@ -439,7 +439,7 @@ namespace Outdoor
             // The container is added even when conversion failed, so a null mesh can reach the
             // case; the log line above records the result.
             _case.AddFileContainer(new MeshContainer(
-                new Address(topFolder: TopFolder.constant, path: new[] { "triSurface" }, fileName: boxName),
+                new Address(topFolder: TopFolder.constant, middleFolders: new[] { "triSurface" }, fileName: boxName),
                 stlRefinementMesh));
 
             _modLogs.AppendLine($"Refinement box MeshContainer added to FileContainers");

@@ -641,7 +641,7 @@ namespace Outdoor
         /// <summary>
         /// Leaves one core free, with at least one subdomain even on a single-core machine.
         /// </summary>
-        public static int AutoSubdomainCount() => Math.Max(1, Node.MachineCores.Available() - 1);
+        public static int AutoSubdomainCount() => Math.Max(1, GalsaNex.Node.MachineCores.Available() - 1);
 
         /// <summary>
         /// Estimated cell count from the current mesh settings (before running). 0 if it cannot be estimated.

@@ -233,7 +233,7 @@ namespace Outdoor
             // Ground roughness surface from the roughness patches (written last).
             GroundRoughness.ReplaceGroundSurface(this, groundZonePatches, ModLogs,
                 _meshGenerator.GroundSurfaceWritten && groundZonePatches != null && groundZonePatches.Count > 0,
-                useOpenPerimeterPath: !_meshGenerator.GroundPerimeterWritten);
+                removeGroundPerimSurface: !_meshGenerator.GroundPerimeterWritten);
         }
 
         /// <summary>Outcome of the building surface preparation.</summary>
@@ -510,7 +510,7 @@ namespace Outdoor
             if (z <= 0) z = bldHeight * 5;
             if (bottom <= 0) bottom = bldHeight * 5;
 
-            Box box = new Box(refinement);
+            Box box = refinement;
 
             Point3d[] domainCorners = box.GetCorners();
             Vector3d zMaxOffset = Vector3d.ZAxis * bottom;

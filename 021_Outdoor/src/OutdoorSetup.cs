@@ -61,8 +61,7 @@ namespace Outdoor
             if (!_case.TryGetFileContainer(
                     new Address(TopFolder.Zero, "ABLConditions"),
                     out FileContainer? ablConditions,
-                    out _,
-                    trailingDot: false)
+                    out _)
                 || !ablConditions!.Foamonary.TryGetText("flowDir", out string flowDirText))
             {
                 Vector3d fallback = DirectionDegreesToFlowVector(0.0);
@@ -139,8 +138,7 @@ namespace Outdoor
             if (_case.TryGetFileContainer(
                     new Address(TopFolder.Zero, "ABLConditions"),
                     out FileContainer? ablConditions,
-                    out _,
-                    trailingDot: false))
+                    out _))
             {
                 if (ablConditions!.Foamonary.TryGetText("Uref", out string urefText)
                     && TryParseDictNumber(urefText, out double urefParsed))

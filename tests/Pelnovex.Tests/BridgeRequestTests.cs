@@ -31,6 +31,9 @@ public class BridgeRequestTests : IDisposable
     [Fact]
     public void ConnectParametersWiresOnceAndRefusesToDropAnExistingSource()
     {
+        var heartbeat = JObject.Parse(File.ReadAllText(Path.Combine(_canvas.Root, "bridge.json")));
+        Assert.Equal("GalreDor-Dev/GalreDor-Templates", (string)heartbeat["templateRepository"]!);
+        Assert.Equal(3, (int)heartbeat["canvasContext"]!["objectCount"]!);
         var index = JObject.Parse(File.ReadAllText(Path.Combine(_canvas.Root, "canvas-index.json")));
         string slider = (string)index["entries"]!.Single(e => (string)e["name"]! == "Number Slider")["instanceId"]!;
         string panel = (string)index["entries"]!.Single(e => (string)e["name"]! == "Panel")["instanceId"]!;

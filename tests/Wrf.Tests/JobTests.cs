@@ -48,12 +48,11 @@ public class JobTests : IDisposable
 
         // Fetch the GRIB files from the NOMADS replacement, then launch the run through the stand-ins.
         run.Toggle("met", "Fetch");
-        run.Resolve("met", () => Directory.Exists(Path.Combine(Case, "grib")) && Directory.GetFiles(Path.Combine(Case, "grib"), "gfs.*").Count(f => !f.EndsWith(".partial")) == 3);
+        run.Resolve("met", () => run.Items("met", "Status").Contains("Downloaded 3 GRIB file(s)."));
         Assert.Contains("Already downloaded: 3 of 3", run.Items("met", "Status"));
         run.Toggle("run", "Run");
         Assert.Contains("wsl.exe -- bash", run.Item<string>("run", "Command"));
-        run.Resolve("run", () => File.Exists(Path.Combine(Case, "run_wrf", "rsl.error.0001")) && File.ReadAllText(Path.Combine(Case, "run_wrf", "rsl.error.0000")).Contains("SUCCESS COMPLETE WRF"));
-        run.Resolve("run", () => run.Items("run", "Status").Contains("Last run: completed"), 10);
+        run.Resolve("run", () => run.Items("run", "Status").Any(s => ((string)s).StartsWith("Last run")));
         Assert.Contains("Last run: completed", run.Items("run", "Status"));
         Assert.True(File.Exists(Path.Combine(Case, "run_wps", "FILE:2024-01-15_12")));
 
@@ -93,13 +92,32 @@ public class JobTests : IDisposable
         project.GeogDataResolutions.Add("lowres");
         WpsNamelistBuilder.Build(project).WriteToFile(Path.Combine(Case, "run_wps", "namelist.wps"));
         run.Toggle("run", "Run");
-        run.Resolve("run", () => File.Exists(Path.Combine(Case, "run_wps", "02_ungrib.stdout.log")) && File.ReadAllText(Path.Combine(Case, "run_wps", "02_ungrib.stdout.log")).Contains("did not report"));
-        run.Resolve("run", () => run.Items("run", "Status").Any(s => ((string)s).StartsWith("Last run")), 10);
+        run.Resolve("run", () => run.Items("run", "Status").Any(s => ((string)s).StartsWith("Last run")));
 
         Assert.Contains("Last run: FAILED with exit 66 — step 2 did not report success", run.Items("run", "Status"));
         Assert.Equal("failed", run.Item<string>("progress", "Phase"));
         Assert.Contains("ungrib did not report success", run.Item<string>("progress", "Status"));
         Assert.Contains("Data not found: 2024-01-15_00:00:00", File.ReadAllText(Path.Combine(Case, "run_wps", "ungrib.log")));
+    }
+
+    [Fact]
+    public void ContainerEngineRunsTheWrfHalfInTheImage()
+    {
+        var start = new DateTime(2024, 1, 15);
+        WrfFiles.Wps(Path.Combine(Case, "run_wps"), start);
+        var project = new WrfProject { MetDataset = new MetDatasetSpec(start, start.AddHours(6), 21600) };
+        project.SetDomains(MapProjectionType.Lambert, 3000, 3000, 20, 20, new LonLat(WrfFiles.Lon, WrfFiles.Lat), 30, 60, WrfFiles.Lon, Array.Empty<WrfDomain>());
+        WrfNamelistBuilder.Build(project, WrfGeogridMetadata.Read(Path.Combine(Case, "run_wps"))).WriteToFile(Path.Combine(Case, "run_wrf", "namelist.input"));
+
+        var run = Jobs.Solve(("run", "WRF Run", new Dictionary<string, object>
+        {
+            ["Working Directory"] = Case, ["WRF Distribution"] = Path.Combine(Jobs.Stubs, "bin", "wrf", "WRF"), ["WPS Distribution"] = "",
+            ["Engine"] = "Container (Docker/Podman)", ["Steps"] = "WRF only (real, wrf) — reuses existing met_em", ["Ranks"] = 3, ["Run"] = true,
+        }));
+        Assert.StartsWith($"docker run --rm -v {Case}:/case -v ", run.Item<string>("run", "Command"));
+        run.Resolve("run", () => run.Items("run", "Status").Any(s => ((string)s).StartsWith("Last run")));
+        Assert.Contains("Last run: completed", run.Items("run", "Status"));
+        Assert.Contains("Timing for main: time 2024-01-15_06:00:00", File.ReadAllText(Path.Combine(Case, "run_wrf", "rsl.error.0002")));
     }
 
     [Fact]
@@ -112,7 +130,7 @@ public class JobTests : IDisposable
         }));
         Assert.Equal(new object[] { "gfs.2023060100.gfs.t00z.pgrb2.0p25.f000", "gfs.2023060100.gfs.t00z.pgrb2.0p25.f006" }, run.Items("met", "Files"));
         run.Toggle("met", "Fetch");
-        run.Resolve("met", () => false, 2);
+        run.Resolve("met", () => run.Items("met", "Status").Any(s => ((string)s).StartsWith("Download failed:")));
         Assert.Contains(run.Items("met", "Status"), s => ((string)s).StartsWith("Download failed:") && ((string)s).Contains("HTTP 404"));
         Assert.Empty(Directory.GetFiles(Path.Combine(_root, "grib")));
     }
@@ -130,9 +148,10 @@ public class JobTests : IDisposable
         Assert.Contains("Download geog_low_res_mandatory (209 MB) to fix this.", run.Items("geo", "Status"));
 
         run.Toggle("geo", "Fetch");
-        run.Resolve("geo", () => File.Exists(Path.Combine(geog, "topo_gmted2010_5m", "index")) && !Directory.GetFiles(geog).Any());
+        run.Resolve("geo", () => run.Items("geo", "Status").Any(s => ((string)s).StartsWith("Downloaded") || ((string)s).StartsWith("Download failed")));
         Assert.True(run.Item<bool>("geo", "Ready"));
         Assert.Contains("Downloaded and extracted geog_low_res_mandatory.", run.Items("geo", "Status"));
+        Assert.Empty(Directory.GetFiles(geog));
     }
 
     [Fact]

@@ -49,13 +49,17 @@ static class Jobs
         run.Settle(TimeSpan.FromSeconds(10));
     }
 
-    /// <summary>Solves a component again (as a later solution does) once <paramref name="until"/> holds.</summary>
+    /// <summary>Solves a component again (as a later solution does), over and over until <paramref name="until"/> holds.</summary>
     public static void Resolve(this Run run, string id, Func<bool>? until = null, int seconds = 60)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (until != null && !until() && DateTime.UtcNow < end) Thread.Sleep(50);
-        run.Component(id).ExpireSolution(true);
-        run.Settle(TimeSpan.FromSeconds(10));
+        while (true)
+        {
+            run.Component(id).ExpireSolution(true);
+            run.Settle(TimeSpan.FromSeconds(10));
+            if (until == null || until() || DateTime.UtcNow > end) return;
+            Thread.Sleep(50);
+        }
     }
 
     /// <summary>Starts a replacement web service from stubs/services and points its setting at it.</summary>

@@ -101,7 +101,7 @@ namespace Outdoor.BELNEREN
                 Warning("The source mesh is not closed — surfaceToCell needs a watertight volume to decide " +
                     "inside from outside; the zone may come out empty.");
 
-            var sanitized = PollutantScalars.SanitizeSpecies(species);
+            var sanitized = PollutantScalars.SanitizeSpecies(species, null);
             // The remark appears only when sanitising changes more than surrounding whitespace.
             if (!string.Equals(sanitized, (species ?? "").Trim(), StringComparison.Ordinal))
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,

@@ -1194,7 +1194,7 @@ namespace Outdoor.BELNEREN
                 return;
             }
             string functionText = ProbeFunctionObject.BuildInlineFunctionText(
-                probeName, fields, locations);
+                probeName, fields, locations, InterpolationScheme.cell);
             // The function is merged under probeName, and the whole controlDict is rewritten.
             File.WriteAllText(controlDict,
                 ControlDictFunctions.WithFunction(File.ReadAllText(controlDict), probeName, functionText));

@@ -207,7 +207,7 @@ public class RemoteRunBELNEREN : GH_BeautifulComponent
             _run.Start(
                 ct =>
                 {
-                    var submitted = new RemoteRunner().Submit(studyDir, target, runArgs, log, ct);
+                    var submitted = new RemoteRunner().Submit(studyDir, target, runArgs, log: log, ct: ct);
                     if (watchPort > 0)
                     {
                         // Best effort and re-run by the poll, so a tunnel that fails here
@@ -316,7 +316,7 @@ public class RemoteRunBELNEREN : GH_BeautifulComponent
     {
         if (_status is null) return "No status";
         // A verdict of 0 is the only one counted as converged.
-        var converged = _status.Cases.Count(c => c.Verdict == 0);
+        var converged = _status.Cases.Count(c => c.Code == 0);
         var tally = _status.Cases.Count > 0 ? $" · {converged}/{_status.Cases.Count} converged" : "";
         var ago = $" · polled {(int)(DateTime.UtcNow - _polledUtc).TotalSeconds} s ago";
         // Only a Running state shows the poll age, since finished verdicts are not re-polled.
@@ -330,7 +330,7 @@ public class RemoteRunBELNEREN : GH_BeautifulComponent
         da.SetData(0, _status?.State.ToString() ?? (job is null ? "none" : "unknown"));
         da.SetDataList(1, _status is null
             ? Enumerable.Empty<string>()
-            : _status.Cases.Select(c => $"{c.Direction}: {RemoteStatus.CaseVerdict(c.Verdict)}"));
+            : _status.Cases.Select(c => $"{c.Case}: {RemoteStatus.CaseVerdict(c.Code)}"));
         var log = new List<string>();
         if (!string.IsNullOrWhiteSpace(_status?.LogTail))
             log.AddRange(_status.LogTail.Split('\n'));

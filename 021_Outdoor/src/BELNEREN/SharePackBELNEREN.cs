@@ -249,7 +249,7 @@ namespace Outdoor.BELNEREN
             }
 
             if (studyDir != null)
-                foreach (var warning in ShareStudy.ApplyStudy(pack, studyDir, preferEmbedded: true))
+                foreach (var warning in ShareStudy.ApplyStudy(pack, studyDir))
                     notes.Add("Study: " + warning);
 
             // An explicit Folder takes precedence over the study folder; with neither, nothing can

@@ -39,8 +39,7 @@ namespace Outdoor.BELNEREN
 		{
 			pManager.AddParameter(new GH_DropdownParam(PresetNames, "Preset", "Preset", description:
 				"Optional shipped criterion to start from. Its rows are used wherever the lists below are empty, and " +
-				"echoed on the Table output so they can be copied and edited.", parent: this), "Preset", "Preset",
-				GH_ParamAccess.item);
+				"echoed on the Table output so they can be copied and edited.", parent: this));
 			LibraryBrowser.Attach(this, (GH_DropdownParam)pManager[0], WindComfortCatalog.Catalog);
 			pManager.AddTextParameter("Name", "Name", "Name of the criterion, shown on the comfort component's banner " +
 				"and in reports.", GH_ParamAccess.item, "Custom");

@@ -86,8 +86,7 @@ namespace Outdoor.BELNEREN
                     this,
                     null,
                     MappingNames[0]
-                ),
-                GH_ParamAccess.item
+                )
             );
             pManager.AddPointParameter(
                 "Points",
@@ -104,8 +103,7 @@ namespace Outdoor.BELNEREN
                     this,
                     null,
                     FactorModeNames[1]
-                ),
-                GH_ParamAccess.item
+                )
             );
             pManager.AddGenericParameter(
                 "TKE",
@@ -466,7 +464,7 @@ namespace Outdoor.BELNEREN
             // The per-probe speed ratios need no EPW, only direction counts
             // that agree.
             if (consistent)
-                DA.SetData(4, WindSpeedRatios.FromProbeSpeeds(speeds, refSpeeds, bc.WindDirections, refHeight, z0, gustK: kProbe, gustG: gustG, probePoints: probePoints));
+                DA.SetData(4, WindSpeedRatios.FromProbeSpeeds(speeds, refSpeeds, bc.WindDirections, refHeight, z0, tke: kProbe, peakFactor: gustG, points: probePoints));
 
             string mapping = interpolate ? "interpolated" : "nearest";
             string shape = canAnnual

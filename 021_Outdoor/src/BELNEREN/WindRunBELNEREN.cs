@@ -143,9 +143,9 @@ namespace Outdoor.BELNEREN
 
                 var pre = MpiPreflight.Check(
                     OpenFoamEngine.Containerized, procs,
-                    captureOutput: false,
+                    skip: false,
                     new MpiPreflight.MachineProbe(System.IO.Path.GetTempPath()),
-                    smokeLaunch: aboutToRun && !_mpiLaunchProven);
+                    smoke: aboutToRun && !_mpiLaunchProven);
 
                 // The flag is set only when a smoke launch actually produced output and passed. A
                 // pass without a launch does not count as proven.
@@ -204,7 +204,7 @@ namespace Outdoor.BELNEREN
                             outputs.AppendLine(target.RunMeshing(parallel));
                         }
                         if (meshingZones && caseObj is OutdoorCase zc)
-                            outputs.AppendLine(zc.RunTopoSet(captureOutput: false, timeoutSeconds: 30));
+                            outputs.AppendLine(zc.RunTopoSet(headless: false, timeoutMinutes: 30));
                         if (running)
                         {
                             _running = true;

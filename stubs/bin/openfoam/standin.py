@@ -1,0 +1,670 @@
+#!/usr/bin/env python3
+"""Stand-in for OpenFOAM 12 with urbanMicroclimateFoam (the image the container engine runs): one
+script answering by the name it is called under (the files beside it link here). No CFD: the meshing
+tools build plain meshes sized from the case's dictionaries and write real polyMesh files, and the
+solver steps through the controlDict's times writing logs, residuals and time folders.
+  blockMesh            the block of system/blockMeshDict as a hex grid, its boundary patches
+  snappyHexMesh        removes the cells whose centres lie inside the closed refinement surfaces
+                       (their faces become the surface's patch; a surface with a cellZone makes a zone)
+  extrudeMesh          constructFrom surface: prism layers under the STL (inward with flipNormals);
+                       constructFrom mesh: layers added outside sourcePatches, cellSet addedCells
+  createPatch          merges the listed patches into the new one
+  topoSet              cellSet/cellZoneSet actions with boxToCell, cellToCell, setToCellZone
+  checkMesh            counts, cell types, volumes, non-orthogonality, as checkMesh reports them
+  foamToSurface        the boundary faces as OBJ
+  urbanMicroclimateFoam  time steps of system/controlDict: log, residuals, fields at write times
+Others (surfaceFeatures, changeDictionary, setFields, faceAgglomerate, viewFactorsGen,
+solarRayTracingGen, decomposePar, reconstructPar, postProcess) only log. -region R reads
+constant/R/polyMesh and system/R/<dict>."""
+import math, os, re, struct, sys
+
+TOOL = os.path.basename(sys.argv[0])
+ARGS = sys.argv[1:]
+
+
+def arg(name, default=None):
+    return ARGS[ARGS.index(name) + 1] if name in ARGS else default
+
+
+REGION = arg("-region")
+
+
+def banner():
+    print("/*---------------------------------------------------------------------------*\\")
+    print("  =========                 |")
+    print("  \\\\      /  F ield         | OpenFOAM: The Open Source CFD Toolbox (stand-in)")
+    print("   \\\\    /   O peration     | Website:  https://openfoam.org")
+    print("    \\\\  /    A nd           | Version:  12")
+    print("     \\\\/     M anipulation  |")
+    print("\\*---------------------------------------------------------------------------*/")
+    print("Build  : 12-standin")
+    print("Exec   : " + " ".join([TOOL] + ARGS))
+    print("Case   : " + os.getcwd())
+    print("nProcs : 1\n")
+
+
+# --- dictionaries --------------------------------------------------------------------------
+
+def tokens(text):
+    text = re.sub(r"/\*.*?\*/", " ", text, flags=re.S)
+    text = re.sub(r"//[^\n]*", " ", text)
+    text = "\n".join(l for l in text.split("\n") if not l.lstrip().startswith("#"))
+    return re.findall(r'"[^"]*"|[{}();]|[^\s{}();"]+', text)
+
+
+def atom(t):
+    if t.startswith('"'):
+        return t[1:-1]
+    try:
+        return int(t)
+    except ValueError:
+        try:
+            return float(t)
+        except ValueError:
+            return t
+
+
+def parse_item(tk, i):
+    if tk[i] == "(":
+        items, i = [], i + 1
+        while tk[i] != ")":
+            item, i = parse_item(tk, i)
+            items.append(item)
+        return items, i + 1
+    if tk[i] == "{":
+        return parse_dict(tk, i + 1)
+    return atom(tk[i]), i + 1
+
+
+def parse_dict(tk, i):
+    d = {}
+    while i < len(tk) and tk[i] != "}":
+        key, i = tk[i], i + 1
+        if tk[i] == "{":
+            d[key], i = parse_dict(tk, i + 1)
+            continue
+        items = []
+        while tk[i] not in (";", "}"):
+            item, i = parse_item(tk, i)
+            items.append(item)
+        if tk[i] == ";":
+            i += 1
+        d[key] = items[0] if len(items) == 1 else items
+    return d, i + 1
+
+
+def read_dict(path):
+    return parse_dict(tokens(open(path).read()) + ["}"], 0)[0]
+
+
+def system_dict(name):
+    path = arg("-dict") or os.path.join("system", REGION, name) if REGION else arg("-dict") or os.path.join("system", name)
+    return read_dict(path)
+
+
+def mesh_dir(region=None):
+    return os.path.join("constant", region, "polyMesh") if region else os.path.join("constant", "polyMesh")
+
+
+# --- polyMesh ------------------------------------------------------------------------------
+
+def header(cls, location, obj, note=None):
+    extra = f'    note        "{note}";\n' if note else ""
+    return ("FoamFile\n{\n    format      ascii;\n" f"    class       {cls};\n{extra}"
+            f'    location    "{location}";\n    object      {obj};\n}}\n\n')
+
+
+def body(path):
+    text = open(path).read()
+    m = re.search(r"FoamFile\s*\{.*?\}", text, re.S)
+    return re.sub(r"//[^\n]*", "", text[m.end():] if m else text)
+
+
+def read_mesh(d):
+    num = r"[-+\d.eE]+"
+    points = [tuple(map(float, p)) for p in re.findall(rf"\(\s*({num})\s+({num})\s+({num})\s*\)", body(os.path.join(d, "points")))]
+    faces = [tuple(int(v) for v in f.split()) for f in re.findall(r"\d+\s*\(([^()]*)\)", body(os.path.join(d, "faces")))]
+    owner = [int(v) for v in re.findall(r"-?\d+", body(os.path.join(d, "owner")))[1:]]
+    neighbour = [int(v) for v in re.findall(r"-?\d+", body(os.path.join(d, "neighbour")))[1:]]
+    b = tokens(body(os.path.join(d, "boundary")))
+    items, _ = parse_item(b, b.index("("))
+    patches = [(items[k], items[k + 1]) for k in range(0, len(items), 2)]
+    ncells = max(owner + neighbour) + 1 if owner else 0
+    cells = [[] for _ in range(ncells)]
+    patch_of = {}
+    for f, face in enumerate(faces):
+        cells[owner[f]].append(face)
+        if f < len(neighbour):
+            cells[neighbour[f]].append(tuple(reversed(face)))
+    for name, info in patches:
+        for f in range(info["startFace"], info["startFace"] + info["nFaces"]):
+            patch_of[tuple(sorted(faces[f]))] = name
+    types = {name: info.get("type", "patch") for name, info in patches}
+    return points, cells, patch_of, types, [name for name, _ in patches]
+
+
+def centre(points, ids):
+    n = len(ids)
+    return tuple(sum(points[i][a] for i in ids) / n for a in range(3))
+
+
+def sub(a, b): return (a[0] - b[0], a[1] - b[1], a[2] - b[2])
+def dot(a, b): return a[0] * b[0] + a[1] * b[1] + a[2] * b[2]
+def cross(a, b): return (a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0])
+def norm(a): return math.sqrt(dot(a, a))
+
+
+def area(points, face):
+    c = centre(points, face)
+    s = (0.0, 0.0, 0.0)
+    for k in range(len(face)):
+        t = cross(sub(points[face[k]], c), sub(points[face[(k + 1) % len(face)]], c))
+        s = (s[0] + t[0] / 2, s[1] + t[1] / 2, s[2] + t[2] / 2)
+    return s
+
+
+def cell_centre(points, cell):
+    return centre(points, sorted({i for f in cell for i in f}))
+
+
+def build(points, cells, patch_of, types, order):
+    """Faces of the cells (each face outward of its cell, fixed from the geometry), internal faces
+    first in upper-triangular order, then the boundary faces patch by patch."""
+    seen, internal = {}, []
+    for c, cell in enumerate(cells):
+        cc = cell_centre(points, cell)
+        for face in cell:
+            if dot(area(points, face), sub(centre(points, face), cc)) < 0:
+                face = tuple(reversed(face))
+            key = tuple(sorted(face))
+            if key in seen:
+                o, f = seen.pop(key)
+                internal.append((o, c, f))
+            else:
+                seen[key] = (c, face)
+    internal.sort(key=lambda t: (t[0], t[1]))
+    groups = {name: [] for name in order}
+    for key, (c, face) in seen.items():
+        groups.setdefault(patch_of(c, key), []).append((c, face))
+    faces = [f for _, _, f in internal]
+    owner = [o for o, _, _ in internal]
+    neighbour = [n for _, n, _ in internal]
+    patches = []
+    for name, members in groups.items():
+        members.sort()
+        patches.append((name, types.get(name, "patch"), len(members), len(faces)))
+        faces += [f for _, f in members]
+        owner += [c for c, _ in members]
+    return points, faces, owner, neighbour, patches
+
+
+def write_mesh(d, mesh, zones=None):
+    points, faces, owner, neighbour, patches = mesh
+    os.makedirs(d, exist_ok=True)
+    loc = d.replace(os.sep, "/")
+    note = f"nPoints:{len(points)}  nCells:{max(owner) + 1 if owner else 0}  nFaces:{len(faces)}  nInternalFaces:{len(neighbour)}"
+    with open(os.path.join(d, "points"), "w") as f:
+        f.write(header("vectorField", loc, "points") + f"{len(points)}\n(\n")
+        f.writelines(f"({p[0]:.9g} {p[1]:.9g} {p[2]:.9g})\n" for p in points)
+        f.write(")\n")
+    with open(os.path.join(d, "faces"), "w") as f:
+        f.write(header("faceList", loc, "faces") + f"{len(faces)}\n(\n")
+        f.writelines(f"{len(x)}({' '.join(map(str, x))})\n" for x in faces)
+        f.write(")\n")
+    for name, values in (("owner", owner), ("neighbour", neighbour)):
+        with open(os.path.join(d, name), "w") as f:
+            f.write(header("labelList", loc, name, note) + f"{len(values)}\n(\n")
+            f.writelines(f"{v}\n" for v in values)
+            f.write(")\n")
+    with open(os.path.join(d, "boundary"), "w") as f:
+        f.write(header("polyBoundaryMesh", loc, "boundary") + f"{len(patches)}\n(\n")
+        for name, kind, n, start in patches:
+            f.write(f"    {name}\n    {{\n        type            {kind};\n        nFaces          {n};\n        startFace       {start};\n    }}\n")
+        f.write(")\n")
+    if zones is not None:
+        write_zones(d, zones)
+
+
+def write_zones(d, zones):
+    with open(os.path.join(d, "cellZones"), "w") as f:
+        f.write(header("regIOobject", d.replace(os.sep, "/"), "cellZones") + f"{len(zones)}\n(\n")
+        for name, ids in zones.items():
+            f.write(f"{name}\n{{\n    type cellZone;\ncellLabels      List<label> {len(ids)}\n(\n")
+            f.writelines(f"{i}\n" for i in sorted(ids))
+            f.write(")\n;\n}\n\n")
+        f.write(")\n")
+
+
+def write_set(d, name, ids):
+    os.makedirs(os.path.join(d, "sets"), exist_ok=True)
+    with open(os.path.join(d, "sets", name), "w") as f:
+        f.write(header("cellSet", d.replace(os.sep, "/") + "/sets", name) + f"{len(ids)}\n(\n")
+        f.writelines(f"{i}\n" for i in sorted(ids))
+        f.write(")\n")
+
+
+def read_set(d, name):
+    path = os.path.join(d, "sets", name)
+    return set(int(v) for v in re.findall(r"-?\d+", body(path))[1:]) if os.path.exists(path) else set()
+
+
+def read_zones(d):
+    path = os.path.join(d, "cellZones")
+    zones = {}
+    if os.path.exists(path):
+        for name, ids in re.findall(r"(\w+)\s*\{\s*type cellZone;\s*cellLabels\s+List<label>\s+\d+\s*\(([^)]*)\)", body(path)):
+            zones[name] = set(int(v) for v in ids.split())
+    return zones
+
+
+# --- surfaces ------------------------------------------------------------------------------
+
+def read_stl(path):
+    data = open(path, "rb").read()
+    tris = []
+    if len(data) >= 84 and 84 + 50 * struct.unpack("<I", data[80:84])[0] == len(data):
+        for k in range(struct.unpack("<I", data[80:84])[0]):
+            v = struct.unpack("<12f", data[84 + 50 * k:84 + 50 * k + 48])
+            tris.append((v[3:6], v[6:9], v[9:12]))
+    else:
+        vs = [tuple(map(float, m)) for m in re.findall(r"vertex\s+(\S+)\s+(\S+)\s+(\S+)", data.decode("ascii", "replace"))]
+        tris = [tuple(vs[k:k + 3]) for k in range(0, len(vs) - 2, 3)]
+    return tris
+
+
+def weld(tris):
+    index, points, faces = {}, [], []
+    for t in tris:
+        ids = []
+        for p in t:
+            key = tuple(round(c, 6) for c in p)
+            if key not in index:
+                index[key] = len(points)
+                points.append(tuple(map(float, p)))
+            ids.append(index[key])
+        if len(set(ids)) == 3:
+            faces.append(tuple(ids))
+    return points, faces
+
+
+def closed(faces):
+    edges = {}
+    for f in faces:
+        for k in range(3):
+            e = tuple(sorted((f[k], f[(k + 1) % 3])))
+            edges[e] = edges.get(e, 0) + 1
+    return bool(edges) and all(n == 2 for n in edges.values())
+
+
+def inside(p, tris):
+    """Ray parity along a slightly tilted direction."""
+    d = (1.0, 0.000123, 0.000457)
+    hits = 0
+    for a, b, c in tris:
+        e1, e2 = sub(b, a), sub(c, a)
+        h = cross(d, e2)
+        det = dot(e1, h)
+        if abs(det) < 1e-12:
+            continue
+        s = sub(p, a)
+        u = dot(s, h) / det
+        if u < 0 or u > 1:
+            continue
+        q = cross(s, e1)
+        v = dot(d, q) / det
+        if v < 0 or u + v > 1:
+            continue
+        if dot(e2, q) / det > 0:
+            hits += 1
+    return hits % 2 == 1
+
+
+# --- tools ---------------------------------------------------------------------------------
+
+HEX_SIDES = [(0, 4, 7, 3), (1, 2, 6, 5), (0, 1, 5, 4), (3, 7, 6, 2), (0, 3, 2, 1), (4, 5, 6, 7)]
+
+
+def block_mesh():
+    d = read_dict(os.path.join("system", "blockMeshDict"))
+    scale = float(d.get("convertToMeters", d.get("scale", 1)))
+    corners = [tuple(float(c) * scale for c in v) for v in d["vertices"]]
+    blk = d["blocks"]
+    ids, (nx, ny, nz) = blk[1], blk[2]
+    v = [corners[i] for i in ids]
+
+    def at(u, s, w):
+        lo = [v[0][a] * (1 - u) * (1 - s) + v[1][a] * u * (1 - s) + v[2][a] * u * s + v[3][a] * (1 - u) * s for a in range(3)]
+        hi = [v[4][a] * (1 - u) * (1 - s) + v[5][a] * u * (1 - s) + v[6][a] * u * s + v[7][a] * (1 - u) * s for a in range(3)]
+        return tuple(lo[a] * (1 - w) + hi[a] * w for a in range(3))
+
+    points = [at(i / nx, j / ny, k / nz) for k in range(nz + 1) for j in range(ny + 1) for i in range(nx + 1)]
+    pid = lambda i, j, k: i + (nx + 1) * (j + (ny + 1) * k)
+    cells, where = [], []
+    for k in range(nz):
+        for j in range(ny):
+            for i in range(nx):
+                c = [pid(i, j, k), pid(i + 1, j, k), pid(i + 1, j + 1, k), pid(i, j + 1, k),
+                     pid(i, j, k + 1), pid(i + 1, j, k + 1), pid(i + 1, j + 1, k + 1), pid(i, j + 1, k + 1)]
+                cells.append([tuple(c[s] for s in side) for side in HEX_SIDES])
+                where.append((i, j, k))
+    sides, types = {}, {}
+    bnd = d.get("boundary", [])
+    for n in range(0, len(bnd), 2):
+        name, info = bnd[n], bnd[n + 1]
+        types[name] = info.get("type", "patch")
+        for f in info.get("faces", []):
+            for s, side in enumerate(HEX_SIDES):
+                if set(ids[x] for x in side) == set(f):
+                    sides[s] = name
+    order = [bnd[n] for n in range(0, len(bnd), 2)]
+
+    def patch_of(c, key):
+        i, j, k = where[c]
+        bounds = [i == 0, i == nx - 1, j == 0, j == ny - 1, k == 0, k == nz - 1]
+        for s, side in enumerate(HEX_SIDES):
+            cell = cells[c][s]
+            if bounds[s] and tuple(sorted(cell)) == key:
+                return sides.get(s, "defaultFaces")
+        return "defaultFaces"
+
+    write_mesh(mesh_dir(), build(points, cells, patch_of, types, order))
+    print(f"Writing polyMesh\n\nMesh Information\n  boundingBox: {points[0]} {points[-1]}\n  nPoints: {len(points)}\n  nCells: {len(cells)}")
+
+
+def snappy_hex_mesh():
+    d = system_dict("snappyHexMeshDict")
+    points, cells, patch_of, types, order = read_mesh(mesh_dir(REGION))
+    geometry = d.get("geometry", {})
+    surfaces = d.get("castellatedMeshControls", {}).get("refinementSurfaces", {}) or {}
+    centres = [cell_centre(points, c) for c in cells]
+    keep, zones, cut = set(range(len(cells))), {}, {}
+    for name, ref in surfaces.items():
+        geo = geometry.get(name) or next((g for g in geometry.values() if isinstance(g, dict) and g.get("name") == name), None)
+        path = os.path.join("constant", "triSurface", str((geo or {}).get("file", name + ".stl")))
+        if not os.path.exists(path):
+            print(f"--> FOAM Warning : surface {path} not found, skipped")
+            continue
+        tris = read_stl(path)
+        if not closed(weld(tris)[1]):
+            print(f"Surface {name} is not closed: no cells removed for it")
+            continue
+        inner = {c for c in keep if inside(centres[c], tris)}
+        if isinstance(ref, dict) and "cellZone" in ref:
+            zones[ref["cellZone"]] = inner
+        else:
+            for c in inner:
+                cut[c] = name
+            keep -= inner
+            types[name] = (ref.get("patchInfo", {}) if isinstance(ref, dict) else {}).get("type", "wall")
+            order.append(name)
+        print(f"Surface {name}: {len(inner)} cells inside")
+    renumber = {old: new for new, old in enumerate(sorted(keep))}
+    kept = [cells[c] for c in sorted(keep)]
+    inverse = sorted(keep)
+    owner_faces = {}
+    for c, cell in enumerate(cells):
+        for face in cell:
+            owner_faces.setdefault(tuple(sorted(face)), []).append(c)
+
+    def new_patch(c, key):
+        if key in patch_of:
+            return patch_of[key]
+        other = [x for x in owner_faces[key] if x != inverse[c]]
+        return cut.get(other[0], "defaultFaces") if other else "defaultFaces"
+
+    zones = {z: {renumber[c] for c in ids if c in renumber} for z, ids in zones.items()}
+    write_mesh(mesh_dir(REGION), build(points, kept, new_patch, types, order), zones or None)
+    print(f"Snapped mesh : cells:{len(kept)}\nFinished meshing without any errors")
+
+
+def extrude_mesh():
+    d = read_dict(os.path.join("system", "extrudeMeshDict"))
+    layers = int(d.get("nLayers", 1))
+    thickness = float(d.get("linearNormalCoeffs", {}).get("thickness", 0.1))
+    flip = str(d.get("flipNormals", "false")).lower() in ("true", "yes", "on")
+    step = thickness / layers
+    if d.get("constructFrom") == "surface":
+        base, faces = weld(read_stl(str(d["surface"])))
+        sign = -1 if flip else 1
+        faces_of, cells_src, old_patch, old_types, order = {}, [], {}, {}, []
+        start, existing = base, []
+    else:
+        points, cells_src, old_patch, old_types, order = read_mesh(mesh_dir())
+        sources = d.get("sourcePatches", [])
+        sources = sources if isinstance(sources, list) else [sources]
+        faces = [k for k, n in old_patch.items() if n in sources]
+        # the stored boundary faces point out of the mesh: orient them by their owner cells
+        outward = {}
+        for cell in cells_src:
+            for f in cell:
+                if tuple(sorted(f)) in faces:
+                    outward[tuple(sorted(f))] = f
+        faces = [outward[k] for k in faces]
+        base, sign = points, 1
+    normals = {}
+    for f in faces:
+        n = area(base, f)
+        for i in f:
+            normals[i] = tuple(a + b for a, b in zip(normals.get(i, (0, 0, 0)), n))
+    points = list(base)
+    layer_id = {}
+    for i, n in normals.items():
+        u = tuple(sign * c / (norm(n) or 1) for c in n)
+        layer_id[(i, 0)] = i
+        for L in range(1, layers + 1):
+            layer_id[(i, L)] = len(points)
+            points.append(tuple(base[i][a] + u[a] * step * L for a in range(3)))
+    cells = list(cells_src)
+    first = len(cells)
+    bottom, top = set(), set()
+    for f in faces:
+        for L in range(layers):
+            lo = tuple(layer_id[(i, L)] for i in f)
+            hi = tuple(layer_id[(i, L + 1)] for i in f)
+            sides = [(lo[k], lo[(k + 1) % len(f)], hi[(k + 1) % len(f)], hi[k]) for k in range(len(f))]
+            cells.append([lo, hi] + sides)
+            if L == 0:
+                bottom.add(tuple(sorted(lo)))
+            if L == layers - 1:
+                top.add(tuple(sorted(hi)))
+    exposed = d.get("exposedPatchName", "originalPatch")
+
+    def patch_of(c, key):
+        if c < first:
+            return old_patch.get(key, "defaultFaces")
+        if key in top:
+            return exposed if d.get("constructFrom") != "surface" else "otherSide"
+        if key in bottom:
+            return "originalPatch"
+        return "sides"
+
+    types = dict(old_types)
+    order = list(order) + [n for n in ("originalPatch", "otherSide", "sides", exposed) if n not in order]
+    mesh = build(points, cells, patch_of, types, order)
+    # patches left without faces are dropped, as extrudeMesh writes only those it uses
+    mesh = mesh[:4] + ([p for p in mesh[4] if p[2] > 0],)
+    write_mesh(mesh_dir(), mesh)
+    if d.get("constructFrom") != "surface":
+        write_set(mesh_dir(), "addedCells", range(first, len(cells)))
+    print(f"Extruded {len(faces)} faces into {layers} layers of {step:g}: {len(cells) - first} cells added")
+
+
+def create_patch():
+    d = system_dict("createPatchDict")
+    points, cells, patch_of, types, order = read_mesh(mesh_dir(REGION))
+    rename = {}
+    for p in d.get("patches", []):
+        srcs = p.get("patches", [])
+        for s in srcs if isinstance(srcs, list) else [srcs]:
+            rename[s] = p["name"]
+        types[p["name"]] = p.get("patchInfo", {}).get("type", "patch")
+        order.append(p["name"])
+    mesh = build(points, cells, lambda c, k: rename.get(patch_of.get(k), patch_of.get(k, "defaultFaces")), types, order)
+    zones = read_zones(mesh_dir(REGION))
+    write_mesh(mesh_dir(REGION), mesh[:4] + ([p for p in mesh[4] if p[2] > 0],), zones or None)
+    print(f"Patches: {', '.join(p[0] for p in mesh[4] if p[2] > 0)}")
+
+
+def topo_set():
+    d = system_dict("topoSetDict")
+    md = mesh_dir(REGION)
+    points, cells, _, _, _ = read_mesh(md)
+    centres = [cell_centre(points, c) for c in cells]
+    zones = read_zones(md)
+    sets = {}
+    for a in d.get("actions", []):
+        name, kind, action, source = a["name"], a["type"], a["action"], a.get("source")
+        info = a.get("sourceInfo", a)
+        if source == "boxToCell":
+            boxes = info.get("box") or info.get("boxes")
+            boxes = [boxes] if boxes and not isinstance(boxes[0][0], list) else boxes
+            found = {c for c, p in enumerate(centres) if any(all(b[0][x] <= p[x] <= b[1][x] for x in range(3)) for b in boxes)}
+        elif source in ("cellToCell", "setToCellZone"):
+            s = info.get("set")
+            found = sets.get(s) if s in sets else read_set(md, s)
+        else:
+            print(f"    Skipping {source}: not in this stand-in")
+            continue
+        if kind == "cellZoneSet":
+            current = zones.get(name, set())
+            zones[name] = found if action == "new" else current | found if action == "add" else current - found
+        else:
+            current = sets.get(name, read_set(md, name))
+            sets[name] = found if action == "new" else current | found if action == "add" else current - found if action == "delete" else current & found
+        print(f"    Applying source {source}\n    {kind} {name} now size {len((zones if kind == 'cellZoneSet' else sets)[name])}")
+    for name, ids in sets.items():
+        write_set(md, name, ids)
+    if zones:
+        write_zones(md, zones)
+
+
+def check_mesh():
+    md = mesh_dir(REGION)
+    points, cells, patch_of, types, order = read_mesh(md)
+    faces = {}
+    for c, cell in enumerate(cells):
+        for f in cell:
+            faces.setdefault(tuple(sorted(f)), []).append((c, f))
+    vols, hexes, prisms = [], 0, 0
+    centres = [cell_centre(points, c) for c in cells]
+    for c, cell in enumerate(cells):
+        v = sum(dot(centre(points, f), area(points, f)) for f in cell) / 3
+        vols.append(v)
+        if len(cell) == 6 and all(len(f) == 4 for f in cell):
+            hexes += 1
+        elif len(cell) == 5 and sorted(len(f) for f in cell) == [3, 3, 4, 4, 4]:
+            prisms += 1
+    nonortho, internal = [], 0
+    for key, owners in faces.items():
+        if len(owners) == 2:
+            internal += 1
+            (o, f), (n, _) = owners
+            s, dv = area(points, f), sub(centres[n], centres[o])
+            cosine = dot(s, dv) / ((norm(s) * norm(dv)) or 1)
+            nonortho.append(math.degrees(math.acos(max(-1.0, min(1.0, abs(cosine))))))
+    lo = tuple(min(p[a] for p in points) for a in range(3))
+    hi = tuple(max(p[a] for p in points) for a in range(3))
+    negative = sum(1 for v in vols if v <= 0)
+    zones = read_zones(md)
+    print("Create time\n\nCreate mesh for time = 0\n\nTime = 0\n\nMesh stats")
+    print(f"    points:           {len(points)}\n    faces:            {len(faces)}\n    internal faces:   {internal}")
+    print(f"    cells:            {len(cells)}\n    faces per cell:   {sum(len(c) for c in cells) / max(1, len(cells)):.6g}")
+    print(f"    boundary patches: {len(order)}\n    point zones:      0\n    face zones:       0\n    cell zones:       {len(zones)}\n")
+    print("Overall number of cells of each type:")
+    print(f"    hexahedra:     {hexes}\n    prisms:        {prisms}\n    wedges:        0\n    pyramids:      0\n    tet wedges:    0\n    tetrahedra:    0\n    polyhedra:     {len(cells) - hexes - prisms}\n")
+    print("Checking topology...\n    Boundary definition OK.\n    Cell to face addressing OK.\n    Point usage OK.\n    Upper triangular ordering OK.\n    Face vertices OK.")
+    print(f"    Number of regions: 1 (OK).\n\nChecking patch topology for multiply connected surfaces...\n    Patch               Faces    Points")
+    counts = {}
+    for key, name in patch_of.items():
+        counts[name] = counts.get(name, 0) + 1
+    for name in order:
+        print(f"    {name:<20}{counts.get(name, 0):<9}")
+    print(f"\nChecking geometry...\n    Overall domain bounding box ({lo[0]:g} {lo[1]:g} {lo[2]:g}) ({hi[0]:g} {hi[1]:g} {hi[2]:g})")
+    print(f"    Min volume = {min(vols, default=0):g}. Max volume = {max(vols, default=0):g}.  Total volume = {sum(vols):g}.  Cell volumes OK." if not negative else
+          f"***Zero or negative cell volume detected.  Minimum negative volume: {min(vols):g}, Number of negative volume cells: {negative}")
+    mx = max(nonortho, default=0.0)
+    print(f"    Mesh non-orthogonality Max: {mx:.6g} average: {sum(nonortho) / max(1, len(nonortho)):.6g}\n    Non-orthogonality check OK.")
+    print("    Face pyramids OK.\n    Max skewness = 0 OK.\n")
+    print("Mesh OK.\n" if not negative else "Failed 1 mesh checks.\n")
+    print("End")
+
+
+def foam_to_surface():
+    target = [a for a in ARGS if not a.startswith("-") and a != REGION][-1]
+    points, cells, patch_of, _, _ = read_mesh(mesh_dir(REGION))
+    os.makedirs(os.path.dirname(target) or ".", exist_ok=True)
+    with open(target, "w") as f:
+        f.writelines(f"v {p[0]:.9g} {p[1]:.9g} {p[2]:.9g}\n" for p in points)
+        for cell in cells:
+            for face in cell:
+                if tuple(sorted(face)) in patch_of:
+                    f.write("f " + " ".join(str(i + 1) for i in face) + "\n")
+    print(f"Writing {target}")
+
+
+def field_as_list(text, n):
+    def expand(m):
+        value = m.group(1).strip()
+        kind = "vector" if value.startswith("(") else "scalar"
+        return f"internalField   nonuniform List<{kind}> {n}\n(\n" + (value + "\n") * n + ")\n;"
+    return re.sub(r"internalField\s+uniform\s+([^;]+);", expand, text, count=1)
+
+
+def solver():
+    d = read_dict(os.path.join("system", "controlDict"))
+    t0, t1 = float(d.get("startTime", 0)), float(d.get("endTime", 1))
+    dt, interval = float(d.get("deltaT", 1)), float(d.get("writeInterval", 1))
+    regions = sorted(r for r in os.listdir("constant") if os.path.isdir(os.path.join("constant", r, "polyMesh")))
+    sizes = {r: len(read_mesh(mesh_dir(r))[1]) for r in regions}
+    residuals = {n: f for n, f in (d.get("functions") or {}).items() if isinstance(f, dict) and f.get("type") == "residuals"}
+    logs = {}
+    for name, f in residuals.items():
+        folder = os.path.join("postProcessing", name, f"{t0:g}")
+        os.makedirs(folder, exist_ok=True)
+        fields = f.get("fields", [])
+        logs[name] = (open(os.path.join(folder, "residuals.dat"), "w"), fields if isinstance(fields, list) else [fields])
+        logs[name][0].write("# Residuals\n# Time " + " ".join(logs[name][1]) + "\n")
+    print("Create time\n")
+    for r in regions:
+        print(f"Create mesh for region {r} for time = {t0:g}")
+    print("\nStarting time loop\n")
+    step, t = 0, t0
+    while t < t1 - 1e-9:
+        step += 1
+        t = t0 + step * dt
+        r = math.exp(-step / 50.0)
+        print(f"Time = {t:g}s\n")
+        for region in regions:
+            print(f"Solving for {'fluid' if region == 'air' else 'solid'} region {region}")
+            for field in (("Ux", "Uy", "Uz", "T", "w", "p_rgh") if region == "air" else ("Ts", "pc")):
+                print(f"DILUPBiCGStab:  Solving for {field}, Initial residual = {r:.6g}, Final residual = {r * 1e-3:.6g}, No Iterations 2")
+        for name, (f, fields) in logs.items():
+            f.write(f"{t:g} " + " ".join(f"{r:.6g}" for _ in fields) + "\n")
+        print(f"ExecutionTime = {step * 0.01:.2f} s  ClockTime = {step // 100} s\n")
+        if abs(t / interval - round(t / interval)) < 1e-9 or t >= t1 - 1e-9:
+            for region in regions:
+                src = os.path.join(f"{t0:g}", region)
+                dst = os.path.join(f"{t:g}", region)
+                os.makedirs(dst, exist_ok=True)
+                for field in sorted(os.listdir(src)) if os.path.isdir(src) else []:
+                    if os.path.isfile(os.path.join(src, field)):
+                        with open(os.path.join(src, field)) as fi, open(os.path.join(dst, field), "w") as fo:
+                            fo.write(field_as_list(fi.read(), sizes[region]))
+            print(f"Writing fields at time {t:g}\n")
+    for f, _ in logs.values():
+        f.close()
+    print("End")
+
+
+TOOLS = {"blockMesh": block_mesh, "snappyHexMesh": snappy_hex_mesh, "extrudeMesh": extrude_mesh,
+         "createPatch": create_patch, "topoSet": topo_set, "checkMesh": check_mesh,
+         "foamToSurface": foam_to_surface, "urbanMicroclimateFoam": solver}
+
+banner()
+try:
+    TOOLS.get(TOOL, lambda: print(f"{TOOL}: nothing to compute in this stand-in"))()
+except Exception as e:
+    print(f"\n--> FOAM FATAL ERROR: {type(e).__name__}: {e}\n\n    From function {TOOL}\n\nFOAM exiting\n")
+    sys.exit(1)
+if TOOL not in ("checkMesh", "urbanMicroclimateFoam"):
+    print("\nEnd")

@@ -1,0 +1,102 @@
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using Grasshopper.Kernel;
+using GrasshopperHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvvaNor.Tests;
+
+/// <summary>The start's host with this plug-in, the stand-ins on PATH, and the files a test makes.</summary>
+static class Start
+{
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(Here(), "../../../stubs"));
+    public static Host Host { get; private set; } = null!;
+
+    static string Here([CallerFilePath] string path = "") => path;
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Grasshopper.StandIn.MonoWindowsForms.Install();
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Host = new Host(new[] { typeof(UMFInfo).Assembly });
+    }
+
+    public static Run Solve(string json, string dir)
+    {
+        var run = Run.FromJson(Host, json, dir);
+        Assert.Empty(run.Problems);
+        return run;
+    }
+
+    public static List<object> Output(Run run, string id, string output)
+    {
+        var component = (IGH_Component)run.Objects[id];
+        var param = component.Params.Output.First(p => p.Name == output);
+        return param.VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
+    }
+
+    public static IEnumerable<string> Messages(Run run, string id, GH_RuntimeMessageLevel level) =>
+        ((IGH_ActiveObject)run.Objects[id]).RuntimeMessages(level);
+
+    /// <summary>Settles the document until <paramref name="done"/> holds: work a component hands to a background task ends with a scheduled solve.</summary>
+    public static void Until(Run run, Func<bool> done, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            Thread.Sleep(50);
+            run.Settle(TimeSpan.FromSeconds(seconds));
+        }
+        Assert.True(done(), "timed out");
+    }
+
+    public static string Json(string text) => JsonSerializer.Serialize(text);
+
+    /// <summary>A two-day EPW (2 and 3 July) with a daily temperature swing.</summary>
+    public static string Epw(string dir)
+    {
+        var sb = new StringBuilder("LOCATION,Testville,XX,NA,Test,000000,47.5,8.5,1.0,400\n");
+        foreach (var h in new[] { "DESIGN CONDITIONS,0", "TYPICAL/EXTREME PERIODS,0", "GROUND TEMPERATURES,0", "HOLIDAYS/DAYLIGHT SAVINGS,No,0,0,0", "COMMENTS 1,", "COMMENTS 2,", "DATA PERIODS,1,1,Data,Sunday, 1/ 1,12/31" })
+            sb.Append(h).Append('\n');
+        for (int d = 1; d <= 2; d++)
+            for (int h = 1; h <= 24; h++)
+            {
+                double t = 20 + 8 * Math.Sin((h - 9) / 24.0 * 2 * Math.PI);
+                double ghi = Math.Max(0, 700 * Math.Sin((h - 6) / 12.0 * Math.PI));
+                sb.Append(string.Create(CultureInfo.InvariantCulture,
+                    $"2020,7,{d},{h},60,?,{t:0.0},10.0,{50 + h % 5},98000,0,0,300,{ghi:0},0,0,0,0,0,0,{h * 15 % 360},{2 + h % 3:0.0},5,5,20,77777,9,999999999,20,0.1,0,88,0.2,0,1\n"));
+            }
+        string path = Path.Combine(dir, "site.epw");
+        File.WriteAllText(path, sb.ToString());
+        return path;
+    }
+
+    /// <summary>A closed box as OBJ.</summary>
+    public static string Box(string dir, string name, double x0, double y0, double x1, double y1, double height)
+    {
+        string path = Path.Combine(dir, name);
+        File.WriteAllText(path, string.Create(CultureInfo.InvariantCulture, $"""
+            v {x0} {y0} 0
+            v {x1} {y0} 0
+            v {x1} {y1} 0
+            v {x0} {y1} 0
+            v {x0} {y0} {height}
+            v {x1} {y0} {height}
+            v {x1} {y1} {height}
+            v {x0} {y1} {height}
+            f 1 4 3 2
+            f 5 6 7 8
+            f 1 2 6 5
+            f 2 3 7 6
+            f 3 4 8 7
+            f 4 1 5 8
+
+            """));
+        return name;
+    }
+}
