@@ -65,18 +65,18 @@ public sealed class ClimateCatalog : ILibraryCatalog
 
     public IReadOnlyList<LibraryColumn> Columns { get; } =
     [
-        new("State", unit: "", format: "", minWidth: 60),
-        new("Source", unit: "", format: "", minWidth: 90),
-        new("Dataset", unit: "", format: "", minWidth: 80),
-        new("From", unit: "", format: "0", minWidth: 60),
-        new("To", unit: "", format: "0", minWidth: 60),
-        new("Zone", unit: "", format: "", minWidth: 50),
-        new("Thermal", unit: "", format: "", minWidth: 90),
-        new("Moisture", unit: "", format: "", minWidth: 70),
-        new("Elevation", unit: "m", format: "0", minWidth: 80),
-        new("HDD", unit: "K·d, 18 °C", format: "0", minWidth: 90),
-        new("CDD", unit: "K·d, 10 °C", format: "0", minWidth: 90),
-        new("Distance", unit: "km", format: "0.#", minWidth: 80),
+        new("State", Unit: "", Format: "", Width: 60),
+        new("Source", Unit: "", Format: "", Width: 90),
+        new("Dataset", Unit: "", Format: "", Width: 80),
+        new("From", Unit: "", Format: "0", Width: 60),
+        new("To", Unit: "", Format: "0", Width: 60),
+        new("Zone", Unit: "", Format: "", Width: 50),
+        new("Thermal", Unit: "", Format: "", Width: 90),
+        new("Moisture", Unit: "", Format: "", Width: 70),
+        new("Elevation", Unit: "m", Format: "0", Width: 80),
+        new("HDD", Unit: "K·d, 18 °C", Format: "0", Width: 90),
+        new("CDD", Unit: "K·d, 10 °C", Format: "0", Width: 90),
+        new("Distance", Unit: "km", Format: "0.#", Width: 80),
     ];
 
     private ClimateCatalog(ClimateIndex index, double? siteLat, double? siteLon)

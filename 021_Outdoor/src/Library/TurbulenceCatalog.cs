@@ -23,14 +23,14 @@ public static class TurbulenceCatalog {
             return new LibraryEntry(
                 m,
                 profile.IsKOmega ? "k-ω family" : "k-ε family",
-                note: NoteFor(m),
-                source: "OpenFOAM 12 momentumTransport RAS models; AIJ guidelines (Tominaga et al. 2008); COST Action 732 (Franke et al. 2007).",
-                values: new object[] {
+                Note: NoteFor(m),
+                Source: "OpenFOAM 12 momentumTransport RAS models; AIJ guidelines (Tominaga et al. 2008); COST Action 732 (Franke et al. 2007).",
+                Cells: new object[] {
                     profile.SecondField,
                     profile.StabilizationMinKey,
                     profile.KOmegaInletIsUniform ? "uniform" : "profile",
                 },
-                label: profile.Label);
+                Name: profile.Label);
         });
 
         return new SimpleCatalog("Turbulence models",

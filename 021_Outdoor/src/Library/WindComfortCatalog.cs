@@ -107,15 +107,15 @@ public static class WindComfortCatalog {
                 entries.Add(new LibraryEntry(
                     label,
                     GroupFor(label),
-                    note: NoteFor(metric, table),
-                    source: SourceFor(metric),
-                    values: new object[] {
+                    Note: NoteFor(metric, table),
+                    Source: SourceFor(metric),
+                    Cells: new object[] {
                         (double)table.Count,
                         comfort.Count > 0 ? comfort.Max(t => t.UThreshold) : double.NaN,
                         comfort.Count > 0 ? comfort.Max(t => t.TimeFraction) * 100 : double.NaN,
                         safety.Count > 0 ? safety.Min(t => t.UThreshold) : double.NaN,
                     },
-                    glyph: new LibraryGlyph(GlyphKind.Bars, CrownShape.Conical, bars: bars)));
+                    Glyph: new LibraryGlyph(GlyphKind.Bars, CrownShape.Conical, Bars: bars)));
             }
 
             return entries;
