@@ -42,7 +42,7 @@ public static class SiteGeometry
         /// <summary>Canopy height tile source for a tile name, or null when there is no canopy layer.</summary>
         public Func<string, IRangeSource> CanopyTile { get; init; }
             = static tile => new HttpRangeSource(
-                "https://dataforgood-fb-data.s3.amazonaws.com/forests/v1/alsgedi_global_v6_float/chm/" + tile + ".tif",
+                CanopyZones.Bucket + "/chm/" + tile + ".tif",
                 null, null, 4);
 
         /// <summary>Land cover tile source for a tile name, or null when there is no land cover layer.</summary>

@@ -14,11 +14,12 @@ public sealed record ClimateEntry(
     double HeatingDb99, double CoolingDb1, double Hdd, double HddBase, double Cdd, double CddBase,
     string PeriodOfRecord, string Provider, string Path)
 {
-    /// <summary>The bare hosting-server address a download is read from.</summary>
+    /// <summary>The bare hosting-server address a download is read from; <c>GALREDOR_ONEBUILDING_URL</c> and
+    /// <c>GALREDOR_ENERGYPLUS_URL</c> point them at other servers.</summary>
     public static string PrefixFor(ClimateSource source) => source switch
     {
-        ClimateSource.OneBuilding => "https://climate.onebuilding.org/",
-        ClimateSource.EnergyPlus => "https://energyplus-weather.s3.amazonaws.com/",
+        ClimateSource.OneBuilding => Environment.GetEnvironmentVariable("GALREDOR_ONEBUILDING_URL") ?? "https://climate.onebuilding.org/",
+        ClimateSource.EnergyPlus => Environment.GetEnvironmentVariable("GALREDOR_ENERGYPLUS_URL") ?? "https://energyplus-weather.s3.amazonaws.com/",
         _ => "",
     };
 

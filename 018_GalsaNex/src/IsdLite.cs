@@ -12,8 +12,10 @@ namespace GalsaNex;
 /// </summary>
 public static class IsdLite
 {
-    public const string BaseUrl = "https://www.ncei.noaa.gov/pub/data/noaa/isd-lite";
-    public const string HistoryUrl = "https://www.ncei.noaa.gov/pub/data/noaa/isd-history.csv";
+    /// <summary>The tree's root; <c>GALREDOR_ISD_URL</c> points it at another server.</summary>
+    static readonly string Root = Environment.GetEnvironmentVariable("GALREDOR_ISD_URL") ?? "https://www.ncei.noaa.gov/pub/data/noaa";
+    public static readonly string BaseUrl = Root + "/isd-lite";
+    public static readonly string HistoryUrl = Root + "/isd-history.csv";
 
     /// <summary>How old the cached copy of the station list may be before it is fetched again.</summary>
     public static readonly TimeSpan HistoryRefreshAfter = TimeSpan.FromDays(30);

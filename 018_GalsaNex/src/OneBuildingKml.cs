@@ -164,18 +164,18 @@ public static class OneBuildingKml
 
     public static IReadOnlyList<(string Name, string Url)> Regions { get; } = new (string, string)[]
     {
-        ("Region 1 — Africa", "https://climate.onebuilding.org/sources/Region1_Africa_TMYx_EPW_Processing_locations.kml"),
-        ("Region 2 — Asia", "https://climate.onebuilding.org/sources/Region2_Asia_TMYx_EPW_Processing_locations.kml"),
-        ("Region 3 — South America", "https://climate.onebuilding.org/sources/Region3_South_America_TMYx_EPW_Processing_locations.kml"),
-        ("Region 4 — North and Central America", "https://climate.onebuilding.org/sources/Region4_USA_TMYx_EPW_Processing_locations.kml"),
-        ("Region 5 — Southwest Pacific", "https://climate.onebuilding.org/sources/Region5_Southwest_Pacific_TMYx_EPW_Processing_locations.kml"),
-        ("Region 6 — Europe", "https://climate.onebuilding.org/sources/Region6_Europe_TMYx_EPW_Processing_locations.kml"),
-        ("Region 7 — Antarctica", "https://climate.onebuilding.org/sources/Region7_Antarctica_TMYx_EPW_Processing_locations.kml")
+        ("Region 1 — Africa", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region1_Africa_TMYx_EPW_Processing_locations.kml"),
+        ("Region 2 — Asia", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region2_Asia_TMYx_EPW_Processing_locations.kml"),
+        ("Region 3 — South America", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region3_South_America_TMYx_EPW_Processing_locations.kml"),
+        ("Region 4 — North and Central America", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region4_USA_TMYx_EPW_Processing_locations.kml"),
+        ("Region 5 — Southwest Pacific", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region5_Southwest_Pacific_TMYx_EPW_Processing_locations.kml"),
+        ("Region 6 — Europe", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region6_Europe_TMYx_EPW_Processing_locations.kml"),
+        ("Region 7 — Antarctica", ClimateEntry.PrefixFor(ClimateSource.OneBuilding) + "sources/Region7_Antarctica_TMYx_EPW_Processing_locations.kml")
     };
 
     static readonly Regex TitleRe = new(@"<b>([^<]+)</b>", RegexOptions.Compiled);
     static readonly Regex WmoRe = new(@"WMO\s*<b>([^<]+)</b>", RegexOptions.Compiled);
-    static readonly Regex UrlRe = new(@"URL\s+(https://\S+\.zip)", RegexOptions.Compiled);
+    static readonly Regex UrlRe = new(@"URL\s+(https?://\S+\.zip)", RegexOptions.Compiled);
     static readonly Regex ElevRe = new(@"Elevation\s*<b>\s*(-?[\d.]+)\s*</b>", RegexOptions.Compiled);
     static readonly Regex TzRe = new(@"Time Zone \{GMT\s*<b>\s*([-+]?[\d.]+)\s*</b>", RegexOptions.Compiled);
     static readonly Regex ZoneRe = new(@"Climate Zone\s*<b>([^<]+)</b>", RegexOptions.Compiled);

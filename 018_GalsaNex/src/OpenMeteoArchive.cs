@@ -13,7 +13,8 @@ namespace GalsaNex;
 /// </summary>
 public static class OpenMeteoArchive
 {
-    public const string Endpoint = "https://archive-api.open-meteo.com/v1/archive";
+    /// <summary>The archive address; <c>GALREDOR_OPENMETEO_URL</c> points it at another server.</summary>
+    public static readonly string Endpoint = Environment.GetEnvironmentVariable("GALREDOR_OPENMETEO_URL") ?? "https://archive-api.open-meteo.com/v1/archive";
 
     /// <summary>The archive's records run a few days behind (ERA5T, the preliminary stream).</summary>
     public static readonly TimeSpan Latency = TimeSpan.FromDays(6);

@@ -675,7 +675,8 @@ namespace Grasshopper.Kernel
         protected override void CollectVolatileData_Custom()
         {
             m_data.Clear();
-            m_data.MergeStructure(persistent.Duplicate());
+            // The same goo (and geometry) every solve, as the host hands it on: a component may key on identity.
+            m_data.MergeStructure(persistent.ShallowDuplicate());
         }
 
         protected abstract GH_GetterResult Prompt_Singular(ref T value);

@@ -83,8 +83,13 @@ namespace Rhino
         public static int ExeServiceRelease => 0;
         public static string Name => "Rhinoceros";
 
-        /// <summary>No command line here: a script runs nothing.</summary>
-        public static bool RunScript(string script, bool echo) => false;
+        /// <summary>No command line here: a script runs nothing, except <c>_-Export "FILE.step"</c>,
+        /// which writes the selected Breps of the document as STEP.</summary>
+        public static bool RunScript(string script, bool echo)
+        {
+            var export = System.Text.RegularExpressions.Regex.Match(script ?? "", "^_-Export\\s+\"([^\"]+\\.(step|stp))\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return export.Success && FileIO.FileStp.Write(export.Groups[1].Value, RhinoDoc.ActiveDoc);
+        }
 
         public static event EventHandler Idle;
         public static event EventHandler Closing;

@@ -14,7 +14,7 @@ namespace EvvaNor.Tests;
 static class Start
 {
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(Here(), "../../../stubs"));
-    public static Host Host { get; private set; } = null!;
+    public static Host Plugins { get; private set; } = null!;
 
     static string Here([CallerFilePath] string path = "") => path;
 
@@ -23,12 +23,30 @@ static class Start
     {
         Grasshopper.StandIn.MonoWindowsForms.Install();
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Host = new Host(new[] { typeof(UMFInfo).Assembly });
+        // The user's settings, template snapshots and caches go to a folder of the test run.
+        string home = Directory.CreateTempSubdirectory("evvanor-home-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Plugins = new Host(new[] { typeof(UMFInfo).Assembly, typeof(TestBoolean).Assembly });
+    }
+
+    /// <summary>Adds a component that two of the plug-in's components share the name of, wires its inputs, and solves.</summary>
+    public static void Attach(Run run, string id, IGH_Component component, params (string Input, string Wire)[] wires)
+    {
+        run.Objects[id] = component;
+        run.Document.AddObject(component, false);
+        foreach (var (input, wire) in wires)
+        {
+            var (source, output) = (wire[1..wire.IndexOf('.')], wire[(wire.IndexOf('.') + 1)..]);
+            component.Params.Input.First(p => p.Name == input).AddSource(((IGH_Component)run.Objects[source]).Params.Output.First(p => p.Name == output));
+        }
+        run.Document.NewSolution(false);
+        run.Settle(TimeSpan.FromSeconds(30));
     }
 
     public static Run Solve(string json, string dir)
     {
-        var run = Run.FromJson(Host, json, dir);
+        var run = Run.FromJson(Plugins, json, dir);
         Assert.Empty(run.Problems);
         return run;
     }
@@ -99,4 +117,15 @@ static class Start
             """));
         return name;
     }
+}
+
+/// <summary>A Boolean Toggle wired on: a component that turns its own Run toggle off after acting keeps reading true from the wire.</summary>
+internal sealed class TestBoolean : GH_Component
+{
+    public TestBoolean() : base("Test True", "True", "A wired true.", "Tests", "Tests") { }
+    public override Guid ComponentGuid => new("8A2C41D7-6E0B-4F59-A1C3-5D7E9B2F4A61");
+    protected override void RegisterInputParams(GH_InputParamManager pManager) { }
+    protected override void RegisterOutputParams(GH_OutputParamManager pManager) =>
+        pManager.AddBooleanParameter("Value", "V", "True.", GH_ParamAccess.item);
+    protected override void SolveInstance(IGH_DataAccess da) => da.SetData(0, true);
 }

@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using GalsaNex;
 using Xunit;
 using static EvvaNor.Tests.Start;
 
@@ -9,42 +10,132 @@ public class JobTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("evvanor-jobs-").FullName;
 
-    public void Dispose() { }
+    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void OutdoorCaseIsWrittenAndRunThroughTheEngine()
+    public void StartClassesRegisterTheLibraryAndItsToolbarTab()
+    {
+        var info = Assert.Single(Plugins.Libraries.OfType<UMFInfo>());
+        Assert.Equal("GalreDor", info.Name);
+        Assert.Equal("E3D", Grasshopper.Instances.ComponentServer.GetCategoryShortName("GalreDor"));
+        Assert.Contains(Plugins.Objects, p => p.Desc.Name == "Outdoor+ Case");
+    }
+
+    [Fact]
+    public void WeatherIsReadFromAnEpwDeconstructedAndTimed()
+    {
+        string epw = Epw(_dir);
+        var run = Solve($$"""
+            { "components": [
+              { "id": "w", "name": "Weather", "inputs": { "EPW File Path": {{Json(epw)}} } },
+              { "id": "d", "name": "Deconstruct Weather", "inputs": { "Weather": "@w.Weather" } },
+              { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": {{Json(epw)}}, "Hour of Year": 30, "Duration (Hours)": 3 } } ] }
+            """, _dir);
+
+        var temperature = Output(run, "d", "Dry Bulb Temperature").Cast<double>().ToList();
+        Assert.Equal(48, temperature.Count);
+        Assert.Equal(20 + 8 * Math.Sin((13 - 9) / 24.0 * 2 * Math.PI), temperature[12], 1);
+        Assert.Equal(Enumerable.Range(0, 48).Cast<object>(), Output(run, "d", "Hour of Year"));
+        // Hour of year 30 (1-based) is the 30th reading: 2 July, 06:00.
+        Assert.Equal(new object[] { 30, 31, 32 }, Output(run, "t", "Hours of Year"));
+        Assert.Equal(temperature.Skip(29).Take(3).Cast<object>(), Output(run, "t", "Air Temperature"));
+    }
+
+    [Fact]
+    public void RelativeHumidityComesFromSpecificHumidityAndKelvin()
+    {
+        var run = Solve("""
+            { "components": [
+              { "id": "rh", "name": "Relative Humidity", "inputs": { "Specific Humidity": 0.01, "Temperature": 298.15 } },
+              { "id": "wet", "name": "Relative Humidity", "inputs": { "Specific Humidity": 0.05, "Temperature": 283.15 } } ] }
+            """, _dir);
+
+        // 0.01 kg/kg at 101325 Pa is a vapour pressure of 1619 Pa; saturation at 25 °C is 3169 Pa.
+        Assert.Equal(51.1, (double)Output(run, "rh", "Relative Humidity").Single(), 0);
+        Assert.Equal(100.0, (double)Output(run, "wet", "Relative Humidity").Single());
+        Assert.Contains(Messages(run, "wet", GH_RuntimeMessageLevel.Warning), m => m.Contains("wrong unit"));
+    }
+
+    [Fact]
+    public void ComfortMetricsAreComputedForTheirInputs()
+    {
+        var run = Solve("""
+            { "components": [
+              { "id": "utci", "name": "Thermal Comfort", "inputs": { "Metric": "UTCI", "Air Temperature": 30, "Relative Humidity": 50 } },
+              { "id": "hi", "name": "Thermal Comfort", "inputs": { "Metric": "Heat Index", "Air Temperature": 32, "Relative Humidity": 60 } },
+              { "id": "noaa", "name": "CalcHeatIndex", "inputs": { "Air Temperature": 32, "Relative Humidity": 60 } },
+              { "id": "pet", "name": "CalcPET", "inputs": { "Air Temperature": 30, "Mean Radiant Temperature": 50, "Relative Humidity": 50, "Wind Speed": 1,
+                "Pressure": 1013.25, "Age": 35, "Sex": "male", "Height": 1.75, "Weight": 75, "Body Position": "standing", "Clothing Insulation": 0.5,
+                "Metabolic Rate": 80, "Climate Type": "Temperate" } } ] }
+            """, _dir);
+        // Picking a metric lays the inputs out for it after the solve; the canvas's Recompute then computes it.
+        run.Document.NewSolution(true);
+
+        // Wind and radiant temperature left at their defaults (0.5 m/s, MRT 20 °C), a little cooler than the air.
+        Assert.InRange((double)Output(run, "utci", "Value").Single(), 26, 29);
+        Assert.Contains("MRT=20.0", (string)Output(run, "utci", "Details").Single());
+        Assert.Equal(new object[] { "UTCI" }, Output(run, "utci", "Metric Type"));
+        // NWS heat index: 32 °C (89.6 °F) at 60 % is 98.7 °F.
+        Assert.Equal(37.07, (double)Output(run, "hi", "Value").Single(), 2);
+        Assert.Equal(Output(run, "hi", "Value"), Output(run, "noaa", "Heat Index"));
+        Assert.StartsWith("Extreme Caution", (string)Output(run, "noaa", "Heat Stress").Single());
+        // A hot sunny spot: PET well above the air temperature.
+        Assert.InRange((double)Output(run, "pet", "PET").Single(), 33, 45);
+    }
+
+    [Fact]
+    public void RegionsMaterialsAndSettingsAreWrittenIntoTheCase()
     {
         string epw = Epw(_dir);
         Box(_dir, "building.obj", 0, 0, 10, 10, 10);
+        Box(_dir, "tree.obj", 20, 0, 24, 4, 6);
+        File.WriteAllText(Path.Combine(_dir, "pond.obj"), "v 20 20 0\nv 30 20 0\nv 30 30 0\nv 20 30 0\nf 1 2 3 4\n");
         var run = Solve($$"""
             { "components": [
               { "id": "w", "name": "Weather", "inputs": { "EPW File Path": {{Json(epw)}} } },
               { "id": "air", "name": "Air Region" },
-              { "id": "mo", "name": "Building Material", "inputs": { "Material": "HamstadBrick" } },
-              { "id": "mi", "name": "Building Material", "inputs": { "Material": "HamstadPlaster" } },
-              { "id": "b", "name": "Building Region", "inputs": { "Building Mesh": {"mesh": "building.obj"}, "Outer Material": "@mo.Material Settings", "Inner Material": "@mi.Material Settings", "Mesh Settings": "@bm.Building Mesh Settings" } },
-              { "id": "bm", "name": "Building Mesh Settings" },
-              { "id": "dom", "name": "Box Domain", "inputs": { "Cell Size": 5, "Refinement Box Extension": 5 } },
-              { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather", "Start Day": 1, "Start Hour": 10, "Duration (Hours)": 2 } },
-              { "id": "c", "name": "Outdoor+ Case", "inputs": { "Write": true, "Case Name": "demo", "Working Directory": {{Json(_dir)}},
-                "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } },
-              { "id": "r", "name": "Case Run", "inputs": { "Case": "@c.Case", "Prepare": true } }
-            ]}
+              { "id": "m", "name": "Building Material", "inputs": { "Material": "HamstadConcrete", "Density (rho)": 2300 } },
+              { "id": "b", "name": "Building Region", "inputs": { "Building Mesh": {"mesh": "building.obj"}, "Outer Material": "@m.Material Settings", "Inner Material": "@m.Material Settings" } },
+              { "id": "vp", "name": "Vegetation Properties", "inputs": { "Leaf Length (l)": 0.2 } },
+              { "id": "vm", "name": "Vegetation Mesh Settings", "inputs": { "Feature Refinement": 3 } },
+              { "id": "v", "name": "Vegetation Region", "inputs": { "Vegetation Mesh": {"mesh": "tree.obj"}, "Leaf Area Density": 2.5,
+                "Vegetation Properties": "@vp.Vegetation Properties", "Mesh Settings": "@vm.Vegetation Mesh Settings" } },
+              { "id": "sm", "name": "Terrain Surface Material", "inputs": { "Material": "AsphaltConcrete" } },
+              { "id": "gm", "name": "Grass Material", "inputs": { "Leaf Area Index": 3 } },
+              { "id": "soil", "name": "Soil Material", "inputs": { "Density (rho)": 1200 } },
+              { "id": "tm", "name": "Terrain Mesh Settings", "inputs": { "Soil Layer Count": 6 } },
+              { "id": "tr", "name": "Terrain Region", "inputs": { "Surface Material": ["@sm.Surface Material Settings"], "Soil Material": "@soil.Soil Material Settings",
+                "Terrain Temperature": 18, "Mesh Settings": "@tm.Terrain Mesh Settings" } },
+              { "id": "ws", "name": "Water Surface", "inputs": { "Water Surface": {"mesh": "pond.obj"}, "Mixed Depth": 1, "Albedo": 0.07, "Emissivity": 0.96,
+                "Aerodynamic Resistance": 100, "Refinement Level": 2 } },
+              { "id": "g", "name": "Grass", "inputs": { "Boundary": [{"box": [0, 0, 0, 5, 5, 0]}], "Leaf Area Index (LAI)": 3 } },
+              { "id": "dom", "name": "Box Domain", "inputs": { "Cell Size": 5 } },
+              { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather", "Duration (Hours)": 1 } },
+              { "id": "c", "name": "Outdoor+ Case", "inputs": { "Write": true, "Case Name": "site", "Working Directory": {{Json(_dir)}},
+                "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Vegetation Region": "@v.Vegetation Region", "Terrain Region": "@tr.Terrain Region",
+                "Water Surface": "@ws.Water Settings", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ] }
             """, _dir);
         Until(run, () => Output(run, "c", "Case").Count == 1);
-        var caseDir = ((EvvaNorCase)Output(run, "c", "Case").Single()).CaseDir;
-        string launcherLog = Path.Combine(caseDir, "run_docker.bat.log");
-        Until(run, () => File.Exists(launcherLog) && File.ReadAllText(launcherLog).Contains("Container execution complete"), 120);
-        Console.WriteLine(File.ReadAllText(launcherLog).Length);
-        ((GUI.GH_ToggleParam)((IGH_Component)run.Objects["r"]).Params.Input.First(p => p.Name == "Run")).SetToggle(true);
-        File.Delete(launcherLog);
-        run.Document.NewSolution(false);
-        Until(run, () => File.Exists(launcherLog) && File.ReadAllText(launcherLog).Contains("Container execution complete"), 120);
-        foreach (var id in run.Objects.Keys)
-            foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning })
-                foreach (var m in Messages(run, id, level)) Console.WriteLine($"{id} {level}: {m}");
-        Console.WriteLine(string.Join("\n", Output(run, "r", "Logs")));
-        Console.WriteLine(File.ReadAllText(launcherLog)[^500..]);
-        Console.WriteLine(string.Join(" ", Directory.GetFileSystemEntries(caseDir)));
+        string caseDir = ((EvvaNorCase)Output(run, "c", "Case").Single()).CaseDir;
+        string Read(string path) => File.ReadAllText(Path.Combine(caseDir, path));
+
+        Assert.Matches(@"buildingMaterialModel\s+HamstadConcrete;\s*rho\s+2300;", Read("constant/buildings/transportProperties"));
+        Assert.Matches(@"LAD 2\.5", Read("system/air/setFieldsDict"));
+        Assert.Matches(@"l\s+l\s+\[[^\]]*\]\s*0\.2;", Read("constant/air/vegetationProperties"));
+        Assert.Matches(@"vegetation\.eMesh"";\s*level\s+3;", Read("system/snappyHexMeshDict.veg"));
+        string terrain = Read("constant/terrain/transportProperties");
+        Assert.Matches(@"terrain_layer1;\s*buildingMaterialModel\s+AsphaltConcrete;", terrain);
+        Assert.Matches(@"terrain_layer2;\s*buildingMaterialModel\s+Soil;\s*rho\s+1200;", terrain);
+        Assert.Matches(@"nLayers\s+6;", Read("system/terrain/extrudeMeshDict_terrain_layer2"));
+        Assert.Matches(@"grassModel\s+simpleWater;[\s\S]*depth\s+1;\s*albedo\s+0\.07;", Read("constant/air/grassProperties"));
+        Assert.True(File.Exists(Path.Combine(caseDir, "constant/triSurface/water_surface.stl")));
+
+        // The two grass settings: the patch list of the older component, the soil and coefficients of the material.
+        var grass = Assert.Single(((Setting)Output(run, "g", "Grass Settings").Single()).Entries);
+        Assert.True(((Foamonary)grass.Value).TryGetValue("grassPatches", out var patches));
+        Assert.Equal("grass_patch0", ((Foamist)patches!).GetValue(0));
+        var material = ((Setting)Output(run, "gm", "Grass Material").Single()).Entries;
+        Assert.Contains(material, e => e.Key.ToString() == "simpleGrassCoeffs" && ((Foamonary)e.Value).GetValue("LAI") == "3");
+        Assert.Contains(material, e => e.Value is Foamonary f && f.TryGetText("buildingMaterialModel", out var model) && model == "Soil");
     }
 }

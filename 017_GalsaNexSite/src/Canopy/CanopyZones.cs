@@ -17,8 +17,8 @@ namespace GalsaNex.Site.Canopy;
 /// actually measured (<see cref="CanopyReport.MaxHeightM"/>).
 /// </summary>
 public static class CanopyZones {
-    /// <summary>Cloud Optimized GeoTIFF collection root.</summary>
-    public const string Bucket = "https://dataforgood-fb-data.s3.amazonaws.com/forests/v1/alsgedi_global_v6_float";
+    /// <summary>Cloud Optimized GeoTIFF collection root; <c>GALREDOR_CANOPY_URL</c> points it at another server.</summary>
+    public static readonly string Bucket = Environment.GetEnvironmentVariable("GALREDOR_CANOPY_URL") ?? "https://dataforgood-fb-data.s3.amazonaws.com/forests/v1/alsgedi_global_v6_float";
     public const double DomainHalfM = 504;
     public const double VoxelM = 4;
     public const double TrunkRatio = 0.41;

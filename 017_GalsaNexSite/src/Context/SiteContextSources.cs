@@ -89,7 +89,7 @@ public sealed class SiteContextSources
     /// </summary>
     public Func<string, IRangeSource> CanopyTile { get; init; } =
         tile => new HttpRangeSource(
-            $"https://dataforgood-fb-data.s3.amazonaws.com/forests/v1/alsgedi_global_v6_float/chm/{tile}.tif");
+            $"{Canopy.CanopyZones.Bucket}/chm/{tile}.tif");
 
     /// <summary>
     /// Per-tile land-cover range source, at the URL <see cref="UpstreamRoughness.TileUrl"/> gives.

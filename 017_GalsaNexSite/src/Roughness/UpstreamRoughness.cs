@@ -20,8 +20,8 @@ namespace GalsaNex.Site.Roughness;
 /// </remarks>
 public static class UpstreamRoughness
 {
-    /// <summary>The public bucket holding the WorldCover 2021 v200 map tiles.</summary>
-    public const string Bucket = "https://esa-worldcover.s3.eu-central-1.amazonaws.com/v200/2021/map";
+    /// <summary>The public bucket holding the WorldCover 2021 v200 map tiles; <c>GALREDOR_WORLDCOVER_URL</c> points it at another server.</summary>
+    public static readonly string Bucket = Environment.GetEnvironmentVariable("GALREDOR_WORLDCOVER_URL") ?? "https://esa-worldcover.s3.eu-central-1.amazonaws.com/v200/2021/map";
 
     /// <summary>Half-width of the site domain; the upwind scan starts here.</summary>
     public const double DomainHalfM = 1300;

@@ -8,7 +8,8 @@ namespace GalsaNex.Site.Terrain;
 /// </summary>
 public static class Gedtm30
 {
-    public const string Url = "https://s3.opengeohub.org/global/dtm/v1.2/gedtm_rf_m_30m_s_20060101_20151231_go_epsg.4326.3855_v1.2.tif";
+    /// <summary>The raster's address; <c>GALREDOR_GEDTM30_URL</c> points it at another server.</summary>
+    public static readonly string Url = Environment.GetEnvironmentVariable("GALREDOR_GEDTM30_URL") ?? "https://s3.opengeohub.org/global/dtm/v1.2/gedtm_rf_m_30m_s_20060101_20151231_go_epsg.4326.3855_v1.2.tif";
 
     /// <summary>Bilinear-resample the site window, then zero it at the centre node; the centre
     /// elevation is kept as CentreElevationM. No-data nodes (sea) take the window mean.</summary>

@@ -161,8 +161,8 @@ namespace Outdoor.ML
                 for (int i = 0; i < points.Count; i++)
                 {
                     double d = run[i] - ref_[i];
-                    _ = deviation.Append(new GH_Number(double.IsFinite(d) ? d : double.NaN), path);
-                    _ = colours.Append(new GH_Colour(ColourFor(run[i], ref_[i], absoluteTolerance)), path);
+                    deviation.Append(new GH_Number(double.IsFinite(d) ? d : double.NaN), path);
+                    colours.Append(new GH_Colour(ColourFor(run[i], ref_[i], absoluteTolerance)), path);
 
                     // Only pairs where both values are finite go to the log, so a row always has
                     // both U_pred and U_cfd.

@@ -1,0 +1,226 @@
+using System.Text.RegularExpressions;
+using Grasshopper.Kernel;
+using GrasshopperHost;
+using Rhino.Geometry;
+using Xunit;
+using static EvvaNor.Tests.Start;
+
+namespace EvvaNor.Tests;
+
+/// <summary>
+/// An Outdoor+ case over one 10 m building, written, meshed (Prepare) and run through the engine
+/// stand-in (docker, the Windows Terminal launcher and the OpenFOAM/urbanMicroclimateFoam
+/// commands), once for the tests of this class.
+/// </summary>
+public sealed class RunCase : IDisposable
+{
+    public string Dir { get; } = Directory.CreateTempSubdirectory("evvanor-case-").FullName;
+    public Run Run { get; }
+    public string CaseDir { get; }
+    public string MeshingLog { get; }
+
+    /// <summary>Adds components to the case's definition, wired to its outputs, and solves (as placing them on the canvas does).</summary>
+    public void Add(params (string Id, IGH_Component Component, (string Input, string Wire)[] Wires)[] components)
+    {
+        foreach (var (id, component, wires) in components)
+        {
+            Run.Objects[id] = component;
+            Run.Document.AddObject(component, false);
+            foreach (var (input, wire) in wires)
+            {
+                var param = component.Params.Input.First(p => p.Name == input);
+                if (wire.StartsWith('@'))
+                {
+                    var (source, output) = (wire[1..wire.IndexOf('.')], wire[(wire.IndexOf('.') + 1)..]);
+                    param.AddSource(((IGH_Component)Run.Objects[source]).Params.Output.First(p => p.Name == output));
+                }
+                else param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })!.Invoke(param, new object[] { new object[] { GrasshopperHost.Run.Value(System.Text.Json.JsonDocument.Parse(wire).RootElement, Dir) } });
+            }
+        }
+        Run.Document.NewSolution(false);
+        Run.Settle(TimeSpan.FromSeconds(60));
+    }
+
+    public RunCase()
+    {
+        string epw = Epw(Dir);
+        Box(Dir, "building.obj", 0, 0, 10, 10, 10);
+        Run = Solve($$"""
+            { "components": [
+              { "id": "w", "name": "Weather", "inputs": { "EPW File Path": {{Json(epw)}} } },
+              { "id": "abl", "name": "ABL Condition", "inputs": { "Wind Speed": 4, "Wind Direction": {"point": [1, 0, 0]} } },
+              { "id": "air", "name": "Air Region", "inputs": { "ABL Settings": "@abl.ABL Settings" } },
+              { "id": "mo", "name": "Building Material", "inputs": { "Material": "HamstadBrick" } },
+              { "id": "mi", "name": "Building Material", "inputs": { "Material": "HamstadPlaster" } },
+              { "id": "bm", "name": "Building Mesh Settings", "inputs": { "Layer Count": 2 } },
+              { "id": "b", "name": "Building Region", "inputs": { "Building Mesh": {"mesh": "building.obj"}, "Outer Material": "@mo.Material Settings",
+                "Inner Material": "@mi.Material Settings", "Mesh Settings": "@bm.Building Mesh Settings", "Building Temperature": 21 } },
+              { "id": "dom", "name": "Box Domain", "inputs": { "Cell Size": 5, "Refinement Box Extension": 5 } },
+              { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather", "Start Day": 1, "Start Hour": 10, "Duration (Hours)": 2 } },
+              { "id": "ss", "name": "Simulation Settings", "inputs": { "Write Interval": 1, "CPU Count": 2 } },
+              { "id": "sm", "name": "Simulation Mesh Settings", "inputs": { "Box Refinement Level": 2 } },
+              { "id": "c", "name": "Outdoor+ Case", "inputs": { "Write": true, "Case Name": "block", "Working Directory": {{Json(Dir)}},
+                "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters",
+                "Timing Settings": "@t.Timing Settings", "Simulation Settings": "@ss.Simulation Settings", "Simulation Mesh Settings": "@sm.Simulation Mesh Settings" } },
+              { "id": "r", "name": "Case Run", "inputs": { "Case": "@c.Case", "Prepare": true } }
+            ]}
+            """, Dir);
+        Until(Run, () => Output(Run, "c", "Case").Count == 1);
+        CaseDir = ((EvvaNorCase)Output(Run, "c", "Case").Single()).CaseDir;
+        MeshingLog = LauncherLog(CaseDir, "MESHING DONE");
+        ((GUI.GH_ToggleParam)((IGH_Component)Run.Objects["r"]).Params.Input.First(p => p.Name == "Run")).SetToggle(true);
+        Run.Settle(TimeSpan.FromSeconds(30));
+        SimulationLog = LauncherLog(CaseDir, "SIMULATION DONE");
+    }
+
+    public string SimulationLog { get; }
+
+    /// <summary>The launcher's log (the terminal window's text) once its chain has printed <paramref name="done"/>.</summary>
+    public string LauncherLog(string caseDir, string done)
+    {
+        string log = Path.Combine(caseDir, "run_docker.bat.log");
+        Until(Run, () => File.Exists(log) && File.ReadAllText(log).Contains(done) && File.ReadAllText(log).Contains("Container execution complete"), 180);
+        string text = File.ReadAllText(log);
+        File.Delete(log);
+        return text;
+    }
+
+    public void Dispose() => Directory.Delete(Dir, true);
+}
+
+public class CaseTests : IClassFixture<RunCase>
+{
+    readonly RunCase _case;
+
+    public CaseTests(RunCase runCase) => _case = runCase;
+
+    string Read(params string[] path) => File.ReadAllText(Path.Combine(new[] { _case.CaseDir }.Concat(path).ToArray()));
+
+    [Fact]
+    public void CaseIsWrittenFromItsRegionsAndSettingsMeshedAndRun()
+    {
+        // Timing: day 1 (0-based) from 10:00 for two hours, so the case is named for 2 January 10:00.
+        Assert.Equal(Path.Combine(_case.Dir, "block", "2_January_1000"), _case.CaseDir);
+        Assert.Matches(@"endTime\s+7200;", Read("system", "controlDict"));
+        Assert.Matches(@"numberOfSubdomains\s+2;", Read("system", "decomposeParDict"));
+        // Materials land in the two wall zones, the room temperature in Kelvin at time 0.
+        string materials = Read("constant", "buildings", "transportProperties");
+        Assert.Contains("HamstadBrick", materials);
+        Assert.Contains("HamstadPlaster", materials);
+        Assert.Contains("294.15", Read("0", "buildings", "T_room.dat"));
+        Assert.Contains("nSurfaceLayers", Read("system", "snappyHexMeshDict.air"));
+
+        // Prepare meshed the air around the building and the building's two wall layers.
+        Assert.Contains("Terminal window opened", string.Join("", Output(_case.Run, "r", "Logs")));
+        Assert.Contains("Surface buildings: 8 cells inside", Read("03_snappyHexMesh_air.txt"));
+        Assert.Contains("Mesh OK.", Read("checkMesh_air.txt"));
+        Assert.Matches(@"buildings_layer1\s*\{\s*type cellZone;", Read("constant", "buildings", "polyMesh", "cellZones"));
+
+        // Run stepped the solver through the two hours and wrote both hours' fields, sized by the mesh.
+        Assert.Contains("=== SIMULATION DONE ===", _case.SimulationLog);
+        int airCells = int.Parse(Regex.Match(Read("checkMesh_air.txt"), @"cells:\s+(\d+)").Groups[1].Value);
+        Assert.Contains($"nonuniform List<scalar> {airCells}", Read("7200", "air", "T"));
+        Assert.True(File.Exists(Path.Combine(_case.CaseDir, "3600", "buildings", "Ts")));
+        Assert.Contains("End", Read("21_urbanMicroclimateFoam.txt"));
+    }
+
+    static (string, string)[] W(params (string, string)[] wires) => wires;
+    static IGH_Component C(string name) => (IGH_Component)Plugins.Create(name);
+
+    [Fact]
+    public void DeconstructCaseGivesTheCaseFoldersAndRegions()
+    {
+        // Two components share the name: both are placed by their types.
+        _case.Add(("post", new DeconstructCaseBELNEREN(), W(("Case", "@c.Case"))),
+                  ("old", new EvvaNor.BELNEREN.Obsolete.DeCaseBELNEREN(), W(("Case", "@c.Case"))));
+
+        Assert.Equal(new object[] { "EvvaNor" }, Output(_case.Run, "post", "Type"));
+        Assert.Equal(new object[] { _case.CaseDir }, Output(_case.Run, "post", "Case Folders"));
+        Assert.Equal(new object[] { "air", "buildings" }, Output(_case.Run, "post", "Regions"));
+        // The older form lists the case's dictionaries and the patches of its initial conditions.
+        Assert.Contains("buildings", Output(_case.Run, "old", "Patch Names"));
+        Assert.NotEmpty(Output(_case.Run, "old", "Dictionaries"));
+    }
+
+    [Fact]
+    public void CheckMeshRunsCheckMeshOnARegionThroughTheEngine()
+    {
+        _case.Add(("on", C("Test True"), W()),
+                  ("cm", C("CheckMesh"), W(("Run", "@on.Value"), ("Case", "@c.Case"), ("Region", "\"buildings\""))));
+
+        string logs = (string)Output(_case.Run, "cm", "CheckMesh Logs").Single();
+        Assert.Contains("checkMesh -region buildings", logs);
+        Assert.Contains("Mesh OK.", logs);
+        Assert.Equal("✅ Mesh OK", ((IGH_Component)_case.Run.Objects["cm"]).Message);
+    }
+
+    [Fact]
+    public void ParseCaseLogsFindsTheFoamErrorsOfTheCase()
+    {
+        File.WriteAllText(Path.Combine(_case.CaseDir, "99_broken.txt"),
+            "\n--> FOAM FATAL ERROR: \ncannot find file \"constant/air/polyMesh/faces\"\n\n    From function Foam::polyMesh::polyMesh\n\nFOAM exiting\n");
+        try
+        {
+            _case.Add(("on2", C("Test True"), W()),
+                      ("logs", C("Parse Case Logs"), W(("Case", "@c.Case"), ("Run", "@on2.Value"))));
+            string summary = (string)Output(_case.Run, "logs", "Log Summary").Single();
+            Assert.Contains("[OK] 21_urbanMicroclimateFoam.txt", summary);
+            Assert.Contains("[ERROR] 99_broken.txt", summary);
+            Assert.Contains(Output(_case.Run, "logs", "Errors").Cast<string>(), e => e.Contains("cannot find file"));
+        }
+        finally { File.Delete(Path.Combine(_case.CaseDir, "99_broken.txt")); }
+    }
+
+    [Fact]
+    public void PolyMeshReadersShowTheMeshItsCellsAndWarnings()
+    {
+        // checkMesh sets and the prepare log are what the meshing tools leave: made here.
+        string sets = Path.Combine(_case.CaseDir, "constant", "air", "polyMesh", "sets");
+        Directory.CreateDirectory(sets);
+        File.WriteAllText(Path.Combine(sets, "nonOrthoFaces"), "FoamFile\n{\n    class faceSet;\n}\n2\n(\n0\n1\n)\n");
+        File.WriteAllText(Path.Combine(_case.CaseDir, "prepareLog.txt"), "Warning: No base point for face 3, 4 fallback\n");
+        _case.Add(("mesh", C("Create Mesh"), W(("Case", "@c.Case"), ("Region", "\"air\""))),
+                  ("cells", C("Read Cells"), W(("Case", "@c.Case"), ("Region", "\"buildings\""))),
+                  ("sets", C("Read checkMesh"), W(("Case", "@c.Case"), ("Mesh Data", "@mesh.Mesh Data"))),
+                  ("warn", C("Face Warnings"), W(("Case", "@c.Case"), ("Mesh", "@mesh.Unified Mesh"))),
+                  ("obj", C("Create OBJ"), W(("Mesh Data", "@mesh.Mesh Data"), ("File Name", "\"air_faces\""), ("Write", "true"))));
+
+        string faces = File.ReadAllText(Path.Combine(_case.CaseDir, "constant", "air", "polyMesh", "faces"));
+        int faceCount = int.Parse(Regex.Match(faces[faces.IndexOf("}")..], @"\d+").Value);
+        Assert.Equal(new object[] { faceCount }, Output(_case.Run, "mesh", "Number of Faces"));
+        Assert.True(((Mesh)Output(_case.Run, "mesh", "Unified Mesh").Single()).Faces.Count > 0);
+        // The building's two wall layers are its cell zones.
+        Assert.Equal(new object[] { "buildings_layer1", "buildings_layer2" }, Output(_case.Run, "cells", "Cell Zone Names"));
+        Assert.NotEmpty(Output(_case.Run, "cells", "Cells by Face Indices"));
+        Assert.Equal(new object[] { 3 }, Output(_case.Run, "warn", "Face Indices"));
+        Assert.Contains(((IGH_Component)_case.Run.Objects["sets"]).Params.Output, p => p.Name == "nonOrthoFaces");
+        Assert.Contains("OBJ file written. Faces: " + faceCount, (string)Output(_case.Run, "obj", "Output Info").Single());
+        Assert.Equal(faceCount, File.ReadLines(Path.Combine(_case.CaseDir, "air_faces.obj")).Count(l => l.StartsWith("f ")));
+    }
+
+    [Fact]
+    public void RegionAndBoundaryToolsReadTheCaseTheyAreGiven()
+    {
+        string boundary = Path.Combine(_case.CaseDir, "constant", "air", "polyMesh", "boundary");
+        _case.Add(("dr", C("Deconstruct Region"), W(("Region", "@b.Building Region"))),
+                  ("dbg", C("Debugger"), W(("File Path", System.Text.Json.JsonSerializer.Serialize(boundary)))));
+
+        Assert.Equal(new object[] { "buildings" }, Output(_case.Run, "dr", "Name"));
+        var startFace = Regex.Match(File.ReadAllText(boundary), @"buildings\s*\{[^}]*startFace\s+(\d+);").Groups[1].Value;
+        Assert.Equal(new object[] { startFace }, Output(_case.Run, "dbg", "Start Face"));
+    }
+
+    [Fact]
+    public void CaseMenuOpensTheCaseDirectoryAndPlotResidualsItsResiduals()
+    {
+        var caseComponent = (IGH_Component)_case.Run.Objects["c"];
+        Assert.True(Menus.Click(caseComponent, "📂 Open Case Directory"));
+        Assert.Empty(caseComponent.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+
+        // The Plot button also starts a Windows Forms timer, which needs a display: its folder step is run here.
+        _case.Add(("plot", C("Plot Residuals"), W(("Case", "@c.Case"))));
+        var plot = (EvvaNor.BELNEREN.Simulation.WebViewerComponent)_case.Run.Objects["plot"];
+        Assert.True(plot.TryOpenResidualsFolder((EvvaNorCase)Output(_case.Run, "c", "Case").Single()));
+        Assert.True(File.Exists(Path.Combine(_case.CaseDir, "postProcessing", "residuals_air", "0", "residuals.dat")));
+    }
+}
