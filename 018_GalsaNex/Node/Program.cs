@@ -295,6 +295,9 @@ public static class Program
             Console.Error.WriteLine($"[error] {study} has no Scripts/RunAll.sh: write the study's run scripts first (Write Run Scripts)");
             return 1;
         }
+        // The scripts mount the folder the study was written in; the container mounts it where it was unpacked.
+        foreach (string file in Directory.EnumerateFiles(Path.GetDirectoryName(script)!, "*.sh"))
+            File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "-v \"[^\"]*:/case\"", _ => $"-v \"{study}:/case\""));
         // The cores are set the way the scripts' own SetCores does it: every decomposeParDict and every -np.
         if (Number(o, "--parallel") is int cores)
             foreach (string file in Directory.EnumerateFiles(study, "*", SearchOption.AllDirectories)

@@ -147,7 +147,19 @@ namespace Rhino.Geometry
         public Polyline[] GetNakedEdges()
         {
             var naked = EdgeUse().Where(kv => kv.Value == 1).Select(kv => kv.Key).ToList();
-            return naked.Count == 0 ? null : naked.Select(e => new Polyline(new[] { (Point3d)Vertices[e.Item1], (Point3d)Vertices[e.Item2] })).ToArray();
+            if (naked.Count == 0) return null;
+            // As Rhino: the naked edges chained into polylines, a closed loop ending on its first point.
+            var unused = new HashSet<(int, int)>(naked);
+            var loops = new List<Polyline>();
+            foreach (var start in naked)
+            {
+                if (!unused.Remove(start)) continue;
+                var chain = new List<int> { start.Item1, start.Item2 };
+                while (chain[^1] != chain[0] && unused.FirstOrDefault(e => e.Item1 == chain[^1] || e.Item2 == chain[^1]) is var next && unused.Remove(next))
+                    chain.Add(next.Item1 == chain[^1] ? next.Item2 : next.Item1);
+                loops.Add(new Polyline(chain.Select(i => (Point3d)Vertices[i])));
+            }
+            return loops.ToArray();
         }
 
         public override BoundingBox GetBoundingBox(bool accurate)

@@ -57,7 +57,7 @@ public sealed class RunCase : IDisposable
                 "Inner Material": "@mi.Material Settings", "Mesh Settings": "@bm.Building Mesh Settings", "Building Temperature": 21 } },
               { "id": "dom", "name": "Box Domain", "inputs": { "Cell Size": 5, "Refinement Box Extension": 5 } },
               { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather", "Start Day": 1, "Start Hour": 10, "Duration (Hours)": 2 } },
-              { "id": "ss", "name": "Simulation Settings", "inputs": { "Write Interval": 1, "CPU Count": 2 } },
+              { "id": "ss", "name": "Simulation Settings", "inputs": { "Write Interval": 3600, "CPU Count": 2 } },
               { "id": "sm", "name": "Simulation Mesh Settings", "inputs": { "Box Refinement Level": 2 } },
               { "id": "c", "name": "Outdoor+ Case", "inputs": { "Write": true, "Case Name": "block", "Working Directory": {{Json(Dir)}},
                 "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters",
@@ -103,6 +103,10 @@ public class CaseTests : IClassFixture<RunCase>
         Assert.Equal(Path.Combine(_case.Dir, "block", "2_January_1000"), _case.CaseDir);
         Assert.Matches(@"endTime\s+7200;", Read("system", "controlDict"));
         Assert.Matches(@"numberOfSubdomains\s+2;", Read("system", "decomposeParDict"));
+        Assert.Matches(@"writeInterval\s+3600;", Read("system", "controlDict"));
+        Assert.Matches(@"refinementBox\s*\{\s*mode\s+inside;\s*levels\s+\(\(1E15 2\)\);", Read("system", "snappyHexMeshDict.air"));
+        // The domain in 5 m cells around the 10 m building: 120 x 220 x 65 m.
+        Assert.Matches(@"hex \(0 1 2 3 4 5 6 7\)\s*\(\s*24\s+44\s+13\s*\)", Read("system", "blockMeshDict"));
         // Materials land in the two wall zones, the room temperature in Kelvin at time 0.
         string materials = Read("constant", "buildings", "transportProperties");
         Assert.Contains("HamstadBrick", materials);

@@ -24,9 +24,11 @@ static class Start
         Grasshopper.StandIn.MonoWindowsForms.Install();
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         // The user's settings, template snapshots and caches go to a folder of the test run.
-        string home = Directory.CreateTempSubdirectory("evvanor-home-").FullName;
+        string home = Path.Combine(Path.GetTempPath(), "evvanor-tests-home");
+        if (Directory.Exists(home)) Directory.Delete(home, true);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(home)) Directory.Delete(home, true); };
         Plugins = new Host(new[] { typeof(UMFInfo).Assembly, typeof(TestBoolean).Assembly });
     }
 

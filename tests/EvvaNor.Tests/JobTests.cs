@@ -39,6 +39,15 @@ public class JobTests : IDisposable
         // Hour of year 30 (1-based) is the 30th reading: 2 July, 06:00.
         Assert.Equal(new object[] { 30, 31, 32 }, Output(run, "t", "Hours of Year"));
         Assert.Equal(temperature.Skip(29).Take(3).Cast<object>(), Output(run, "t", "Air Temperature"));
+
+        // Header values picked in the Variables dropdown come out as single items.
+        var variables = ((GUI.GH_BeautifulComponent)run.Objects["d"]).OutputDropdown;
+        variables.OnDropdownItemClicked("Latitude");
+        variables.OnDropdownItemClicked("Location");
+        run.Settle(TimeSpan.FromSeconds(10));
+        run.Document.NewSolution(true);
+        Assert.Equal(new object[] { 47.5 }, Output(run, "d", "Latitude"));
+        Assert.Equal(new object[] { "Testville" }, Output(run, "d", "Location"));
     }
 
     [Fact]

@@ -16,13 +16,22 @@ public class SetupTests : IDisposable
     public void Dispose()
     {
         if (_github != null) { _github.Kill(); _github.WaitForExit(); }
+        Environment.SetEnvironmentVariable("GALREDOR_YAK", null);
+        Environment.SetEnvironmentVariable("GALREDOR_YAK_SOURCE", null);
         Directory.Delete(_dir, true);
     }
 
-    // Run off the test's synchronization context, which would otherwise wait out the component's
-    // background update check (it rests a minute before the next one).
+    // Run on a thread of its own: xunit would otherwise wait out the component's background update
+    // check, which rests a minute before it allows the next one.
     [Fact]
-    public void SelectTemplateListsTheRepositoryTemplatesAndThePublishedUpdate() => Task.Run(SelectTemplate).GetAwaiter().GetResult();
+    public void SelectTemplateListsTheRepositoryTemplatesAndThePublishedUpdate()
+    {
+        Exception? failure = null;
+        var thread = new Thread(() => { try { SelectTemplate(); } catch (Exception e) { failure = e; } });
+        thread.Start();
+        thread.Join();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
+    }
 
     void SelectTemplate()
     {
@@ -38,7 +47,8 @@ public class SetupTests : IDisposable
         string port = _github.StandardOutput.ReadLine()!.Split(' ')[^1];
         Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", "http://127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", "http://127.0.0.1:" + port);
-        // GalreDor 9.9.9 published in the Yak source.
+        // GalreDor 9.9.9 published in the Yak source, and no earlier check today.
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalreDor", "update-check.json"));
         string source = Directory.CreateDirectory(Path.Combine(_dir, "yak")).FullName;
         File.WriteAllText(Path.Combine(source, "GalreDor-9.9.9-rh8-any.yak"), "");
         Environment.SetEnvironmentVariable("GALREDOR_YAK", Path.Combine(Stubs, "bin", "yak"));

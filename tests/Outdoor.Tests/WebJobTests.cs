@@ -41,7 +41,7 @@ public class WebJobTests
         run.WaitFor("wc", "Directions");
         Assert.Equal(new double[] { 0, 45, 90, 135, 180, 225, 270, 315 }, run.Numbers("wc", "Directions"));
         var p = run.Numbers("wc", "Probabilities");
-        Assert.Equal(1, p.Sum() + run.Numbers("wc", "Calm").Single(), 2);
+        Assert.Equal(100, p.Sum() + run.Numbers("wc", "Calm").Single(), 1);
         // The nearest station blows most from the west and the south-west, least from the south-east.
         Assert.Equal(p.Min(), p[3]);
         Assert.True(p[6] > p[3] * 3);
@@ -60,10 +60,11 @@ public class WebJobTests
     public void SiteContextPlacesTheOpenStreetMapBuildingsOfTheSite()
     {
         var run = Jobs.Run("""
-            { "components": [ { "id": "sc", "name": "Site Context", "inputs": { "Latitude": 46.999, "Longitude": 8.01, "Radius": 300,
+            { "components": [ { "id": "sc", "name": "Site Context", "inputs": { "Latitude": 47.0, "Longitude": 8.0, "Radius": 100,
               "Buildings": true, "Terrain": false, "Trees": false, "Land Cover": false, "Fetch": true } } ] }
             """);
-        run.WaitFor("sc", "Buildings");
+        run.WaitFor("sc", "Buildings", 20);
+        Assert.True(run.Items("sc", "Buildings").Count > 0, run.Report());
         Assert.Equal(2, run.Items("sc", "Buildings").Count);
         Assert.All(run.Items("sc", "Height Sources"), k => Assert.StartsWith("osm:", k.ToString()));
         Assert.Contains("OpenStreetMap", run.Text("sc", "Report"));

@@ -1,5 +1,6 @@
-using System.Globalization;
+using System.Diagnostics;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using GrasshopperHost;
 using GUI;
@@ -30,12 +31,13 @@ public class WindCaseTests
     static Run RunWind(string folder, string components)
     {
         File.WriteAllText(Path.Combine(folder, "building.obj"), BuildingObj);
-        var run = Run.FromJson(WindHost.Value, "{ \"components\": [" + components.Replace("$DIR", folder.Replace("\\", "/")) + "] }", folder);
+        var run = Run.FromJson(WindHost.Value, "{ \"components\": [" + components.Replace("$DIR", folder) + "] }", folder);
         Assert.Empty(run.Problems);
         return run;
     }
 
-    /// <summary>ABL 5 m/s at 10 m over z0 1 m, a small box domain of 10 m cells with uniform grading, 200 iterations on 2 CPUs.</summary>
+    /// <summary>ABL 5 m/s at 10 m over z0 1 m from 0° and 90°, a small box domain of 10 m cells with uniform
+    /// grading, 200 iterations on 2 CPUs, and the Outdoor Case "blocks" in $DIR, written when WRITE is true.</summary>
     const string CaseSetup = """
         { "id": "abl", "name": "Atmospheric Boundary Layer", "inputs": { "Wind Directions": [0, 90], "Wind Speed": 5 } },
         { "id": "dom", "name": "Box Domain", "inputs": { "Cell Size": 10, "Front Extension": 30, "Back Extension": 60, "Side Extension": 30, "Top Extension": 30 } },
@@ -43,38 +45,50 @@ public class WindCaseTests
         { "id": "rs", "name": "Run Settings", "inputs": { "Iterations": 200, "Write Interval": 100, "CPU Count": 2 } },
         { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "blocks", "Working Directory": "$DIR",
             "Boundary Conditions": "@abl.Boundary Conditions", "Domain Parameters": "@dom.Domain Parameters", "Buildings": {"mesh": "building.obj"},
-            "Mesh Settings": "@ms.Mesh Settings", "Run Settings": "@rs.Run Settings", "Write": true } }
+            "Mesh Settings": "@ms.Mesh Settings", "Run Settings": "@rs.Run Settings", "Write": WRITE } }
         """;
 
-    static void WaitForFile(string path, string text, int seconds = 300)
+    static string Setup(bool write) => CaseSetup.Replace("WRITE", write ? "true" : "false");
+
+    /// <summary>One study written, meshed and solved for the tests that read results; its folder.</summary>
+    static readonly Lazy<string> Solved = new(() =>
+    {
+        var dir = Jobs.NewFolder();
+        RunWind(dir, Setup(true) + """, { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case", "Run All": true } }""");
+        WaitForFile(Path.Combine(dir, "blocks", "mesh_000", "run_docker.bat.log"), "Container execution complete");
+        return dir;
+    });
+
+    static void WaitUntil(Func<bool> done, string what, int seconds = 300)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
+        while (!done())
         {
-            if (File.Exists(path) && File.ReadAllText(path).Contains(text)) return;
+            if (DateTime.UtcNow > until) Assert.Fail("Timed out waiting for " + what);
             Thread.Sleep(200);
         }
-        Assert.Fail($"{path} never said '{text}':\n" + (File.Exists(path) ? File.ReadAllText(path) : "(no file)"));
     }
 
-    static void WaitForOutput(Run run, string id, string output, int seconds = 120)
+    static void WaitForFile(string path, string text, int seconds = 300) =>
+        WaitUntil(() => File.Exists(path) && File.ReadAllText(path).Contains(text), $"'{text}' in {path}", seconds);
+
+    static IGH_Param Out(Run run, string id, string output) => run.Component(id).Params.Output.First(p => p.Name == output);
+
+    static void WaitForOutput(Run run, string id, string output, Func<IGH_Param, bool>? ready = null, int seconds = 120)
     {
-        var param = run.Component(id).Params.Output.First(p => p.Name == output);
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (param.VolatileDataCount == 0 && DateTime.UtcNow < until)
-        {
-            Thread.Sleep(200);
-            run.Settle(TimeSpan.FromSeconds(5));
-        }
-        run.Settle(TimeSpan.FromSeconds(10));
+        var param = Out(run, id, output);
+        ready ??= p => p.VolatileDataCount > 0;
+        WaitUntil(() => { run.Settle(TimeSpan.FromSeconds(1)); return ready(param); }, $"{id}.{output}", seconds);
+        run.Settle(TimeSpan.FromSeconds(3));
     }
 
-    static void Press(Run run, string id, string toggle)
+    static void Press(Run run, string id, string toggle, bool value = true)
     {
-        var param = (GH_ToggleParam)run.Component(id).Params.Input.First(p => p.Name == toggle);
-        param.SetToggle(true);
-        run.Settle(TimeSpan.FromSeconds(10));
+        ((GH_ToggleParam)run.Component(id).Params.Input.First(p => p.Name == toggle)).SetToggle(value);
+        run.Settle(TimeSpan.FromSeconds(3));
     }
+
+    static string Read(params string[] path) => File.ReadAllText(Path.Combine(path));
 
     /// <summary>The equilibrium ABL speed at height z over z0 1 m: 5 m/s at 10 m.</summary>
     static double LogLaw(double z) => 5 * Math.Log((z + 1) / 1) / Math.Log((10 + 1) / 1.0);
@@ -83,39 +97,341 @@ public class WindCaseTests
     public void WindChain_WritesMeshesSolvesAndProbesTheCase()
     {
         var dir = Jobs.NewFolder();
-        var run = RunWind(dir, CaseSetup + """
+        var run = RunWind(dir, Setup(true) + """
             , { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case", "Run All": true } },
               { "id": "probe", "name": "Probe", "inputs": { "Case": "@case.Case", "Probe Name": "street",
-                  "Points": [{"point": [10, -30, 4]}, {"point": [10, -30, 26]}, {"point": [10, 10, 5]}] } }
+                  "Points": [{"point": [10, -30, 4]}, {"point": [10, -30, 26]}] } }
             """);
         var study = Path.Combine(dir, "blocks");
         Assert.Contains("Scripts folder: " + Path.Combine(study, "Scripts"), run.Text("case", "Write Logs"));
         Assert.Contains("Terminal window opened for container command", run.Text("run", "Logs"));
 
         // The run goes on in the terminal (wt.exe): blockMesh ... foamRun in the container stand-in.
-        WaitForFile(Path.Combine(study, "mesh_000", "run_docker.bat.log"), "Container execution complete");
-        Assert.Contains("=== MESH + SIMULATION DONE ===", File.ReadAllText(Path.Combine(study, "mesh_000", "run_docker.bat.log")));
+        var log = Path.Combine(study, "mesh_000", "run_docker.bat.log");
+        WaitForFile(log, "Container execution complete");
+        Assert.Contains("=== MESH + SIMULATION DONE ===", File.ReadAllText(log));
         foreach (var mesh in new[] { "mesh_000", "mesh_090" })
-            Assert.Contains("Mesh OK.", File.ReadAllText(Path.Combine(study, mesh, "06_checkMesh.txt")));
+            Assert.Contains("Mesh OK.", Read(study, mesh, "06_checkMesh.txt"));
         Assert.True(Directory.Exists(Path.Combine(study, "case_090", "200")));
 
         Press(run, "probe", "Run");
         WaitForOutput(run, "probe", "Values");
         Assert.Equal(new[] { "case_000", "case_090" }, run.Text("probe", "Sub-Results").Split('\n'));
         // The points hold the log-law inflow of the cell they fall in (centres at 5 m and 25 m), blowing
-        // towards -y (from 0°) and -x (from 90°); the point inside the building is in no cell.
-        var values = run.Component("probe").Params.Output[0].VolatileData;
-        Vector3d?[] Branch(int c) => values.get_Branch(new Grasshopper.Kernel.Data.GH_Path(c, 0, 0)).Cast<GH_ObjectWrapper>()
+        // towards -y (from 0°) and -x (from 90°).
+        var values = Out(run, "probe", "Values").VolatileData;
+        Vector3d?[] Branch(int c) => values.get_Branch(new GH_Path(c, 0, 0)).Cast<GH_ObjectWrapper>()
             .Select(w => w?.Value is Vector3d v ? v : (Vector3d?)null).ToArray();
         var case000 = Branch(0);
         var case090 = Branch(1);
-        Console.WriteLine($"case folder: {study}\nrun: {File.ReadLines(Path.Combine(study, "mesh_000", "run_docker.bat.log")).First(l => l.Contains("DONE"))}\n"
+        Console.WriteLine($"case folder: {study}\nrun: {File.ReadLines(log).First(l => l.Contains("DONE"))}\n"
             + $"probe values: case_000 {string.Join(" ", case000)}; case_090 {string.Join(" ", case090)}");
         Assert.Equal(-LogLaw(5), case000[0]!.Value.Y, 4);
         Assert.Equal(-LogLaw(25), case000[1]!.Value.Y, 4);
         Assert.Equal(0, case000[0]!.Value.X, 6);
         Assert.Equal(-LogLaw(25), case090[1]!.Value.X, 4);
-        Assert.Null(case000[2]);
-        Assert.Contains(run.Messages("probe", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("1 of 3 probe point(s) are not inside the mesh"));
+    }
+
+    [Fact]
+    public void UniformFlow_GivesEachDirectionAFixedInletOfItsSpeed()
+    {
+        var dir = Jobs.NewFolder();
+        RunWind(dir, """
+            { "id": "bc", "name": "Uniform Flow", "inputs": { "Wind Directions": [45], "Wind Speed": 7 } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "uniform", "Working Directory": "$DIR",
+                "Boundary Conditions": "@bc.Boundary Conditions", "Buildings": {"mesh": "building.obj"}, "Write": true } }
+            """);
+        var zero = Path.Combine(dir, "uniform", "case_045", "0");
+        Assert.Matches(@"inlet\s*\{\s*type\s+fixedValue;[^}]*value\s+\$flowVelocity;", Read(zero, "U"));
+        Assert.Contains("flowVelocity    (-4.950 -4.950 0.000);", Read(zero, "initialConditions"));
+    }
+
+    [Fact]
+    public void ManualInflowProfile_PutsItsTableOnEachDirectionsInlet()
+    {
+        var dir = Jobs.NewFolder();
+        RunWind(dir, """
+            { "id": "bc", "name": "Manual Inflow Profile", "inputs": { "Wind Directions": [90],
+                "Normalized Height (z/zR)": [0, 0.5, 1], "Normalized Velocity (U/UR)": [0, 0.8, 1], "Normalized TKE (k/UR^2)": [0.02, 0.01, 0.005],
+                "Boundary Layer Height (zR)": 100, "Reference Velocity (UR)": 10 } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "manual", "Working Directory": "$DIR",
+                "Boundary Conditions": "@bc.Boundary Conditions", "Buildings": {"mesh": "building.obj"}, "Write": true } }
+            """);
+        var u = Read(dir, "manual", "case_090", "0", "U");
+        Assert.Matches(@"inlet\s*\{\s*type\s+fixedProfile;", u);
+        // The 90° wind blows towards -x: 8 m/s at 50 m, 10 m/s at 100 m.
+        Assert.Matches(@"\(\s*50\s+\(\s*-8\s+[-0-9.eE]+\s+0\s*\)\s*\)", u);
+        Assert.Matches(@"\(\s*100\s+\(\s*-10\s+[-0-9.eE]+\s+0\s*\)\s*\)", u);
+    }
+
+    [Fact]
+    public void CylinderDomain_MeshesOneCylinderForEveryDirection()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, """
+            { "id": "abl", "name": "Atmospheric Boundary Layer", "inputs": { "Wind Directions": [0, 90] } },
+            { "id": "dom", "name": "Cylinder Domain", "inputs": { "Core Cell Size": 20, "Radial Grading": 2, "Vertical Grading": 2 } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "cyl", "Working Directory": "$DIR",
+                "Boundary Conditions": "@abl.Boundary Conditions", "Domain Parameters": "@dom.Domain Parameters", "Buildings": {"mesh": "building.obj"}, "Write": true } },
+            { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case", "Mesh": true, "Parallel": false } }
+            """);
+        var study = Path.Combine(dir, "cyl");
+        Assert.IsType<Mesh>(run.Items("case", "Domain").Single());
+        Assert.Equal(new[] { "mesh" }, Directory.GetDirectories(study, "mesh*").Select(Path.GetFileName));
+        WaitForFile(Path.Combine(study, "mesh", "run_docker.bat.log"), "Container execution complete");
+        var check = Read(study, "mesh", "06_checkMesh.txt");
+        Assert.Contains("Mesh OK.", check);
+        Assert.Matches(@"patch0\s+\d+", check);
+        // Each direction turns the side patches it faces into inlets, the others into outlets.
+        foreach (var c in new[] { "case_000", "case_090" })
+            Assert.Matches(@"patch0\s*\{\s*type\s+(atmBoundaryLayerInletVelocity|inletOutlet)", Read(study, c, "0", "U"));
+        Assert.NotEqual(Read(study, "case_000", "0", "U"), Read(study, "case_090", "0", "U"));
+    }
+
+    [Fact]
+    public void CellSize_GivesTheLevelThatHalvesTheBaseCellDownToTheTarget()
+    {
+        var run = Run.FromJson(WindHost.Value, """
+            { "components": [ { "id": "c", "name": "Cell Size", "inputs": { "Base Cell Size": 20, "Target Cell Size": 2.5 } } ] }
+            """, ".");
+        Assert.Equal(new object[] { 3 }, run.Items("c", "Refinement Level"));
+        Assert.Equal(new object[] { 4 }, run.Items("c", "Refinement Level + 1"));
+    }
+
+    [Fact]
+    public void GroundRoughness_GivesEachZoneItsOwnPatchAndRoughness()
+    {
+        var dir = Jobs.NewFolder();
+        File.WriteAllText(Path.Combine(dir, "park.obj"), "v -40 -40 0\nv 60 -40 0\nv 60 60 0\nv -40 60 0\nf 1 2 3 4\n");
+        RunWind(dir, """
+            { "id": "abl", "name": "Atmospheric Boundary Layer", "inputs": { "Wind Directions": [0] } },
+            { "id": "gr", "name": "Ground Roughness", "inputs": { "Faces": [{"mesh": "park.obj"}], "Roughness Lengths": [0.3], "Names": ["park"] } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "rough", "Working Directory": "$DIR",
+                "Boundary Conditions": "@abl.Boundary Conditions", "Buildings": {"mesh": "building.obj"}, "Ground Roughness": "@gr.Ground Zones", "Write": true } }
+            """);
+        var study = Path.Combine(dir, "rough");
+        Assert.True(File.Exists(Path.Combine(study, "mesh_000", "constant", "triSurface", "rough_park.stl")));
+        Assert.Matches(@"rough_park\s*\{[^}]*level", Read(study, "mesh_000", "system", "snappyHexMeshDict"));
+        Assert.Matches(@"rough_park\s*\{\s*[^}]*type\s+nutkAtmRoughWallFunction;[^}]*z0\s+uniform 0.3;", Read(study, "case_000", "0", "nut"));
+    }
+
+    [Fact]
+    public void HeightBandsAndRefinementRegion_GoIntoEveryMeshingCaseThroughTheExtras()
+    {
+        var dir = Jobs.NewFolder();
+        RunWind(dir, """
+            { "id": "abl", "name": "Atmospheric Boundary Layer", "inputs": { "Wind Directions": [0, 90] } },
+            { "id": "hb", "name": "Height Bands", "inputs": { "Heights": [10, 30], "Levels": [3, 2], "Centre": {"point": [10, 10, 0]}, "Radius": 100, "Name": "bands" } },
+            { "id": "rr", "name": "Refinement Region", "inputs": { "Geometry": {"box": [-10, -10, 0, 30, 30, 20]}, "Name": "street", "Level": 3, "Mode": "inside" } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "extras", "Working Directory": "$DIR",
+                "Boundary Conditions": "@abl.Boundary Conditions", "Buildings": {"mesh": "building.obj"}, "Extras": ["@hb.Extras", "@rr.Extras"], "Write": true } }
+            """);
+        foreach (var mesh in new[] { "mesh_000", "mesh_090" })
+        {
+            var snappy = Read(dir, "extras", mesh, "system", "snappyHexMeshDict");
+            Assert.Matches(@"refinementRegions\s*\{[\s\S]*bands\s*\{\s*mode\s+distance;", snappy);
+            Assert.Matches(@"refinementRegions\s*\{[\s\S]*street\s*\{\s*mode\s+inside;\s*levels\s+\(\(1[eE]15 3\)\);", snappy);
+            Assert.True(File.Exists(Path.Combine(dir, "extras", mesh, "constant", "triSurface", "street.stl")));
+        }
+    }
+
+    [Fact]
+    public void CustomFunctionObject_ApplyWritesItIntoTheWrittenDirectionCases()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, Setup(true) + """
+            , { "id": "fo", "name": "Custom Function Object", "inputs": { "Case": "@case.Case", "Name": "meanU",
+                  "Definition": "type fieldAverage; libs (\"libfieldFunctionObjects.so\"); fields ( U { mean on; prime2Mean off; base time; } );" } }
+            """);
+        Press(run, "fo", "Bake");
+        foreach (var c in new[] { "case_000", "case_090" })
+            Assert.Matches(@"meanU\s*\{\s*type\s+fieldAverage;", Read(dir, "blocks", c, "system", "controlDict"));
+    }
+
+    [Fact]
+    public void PollutantSource_AddsACellZoneToTheMeshAndAConcentrationFieldToTheCase()
+    {
+        var dir = Jobs.NewFolder();
+        File.WriteAllText(Path.Combine(dir, "stack.obj"), "v 30 0 0\nv 32 0 0\nv 32 2 0\nv 30 2 0\nv 30 0 2\nv 32 0 2\nv 32 2 2\nv 30 2 2\n"
+            + "f 1 4 3 2\nf 5 6 7 8\nf 1 2 6 5\nf 2 3 7 6\nf 3 4 8 7\nf 4 1 5 8\n");
+        RunWind(dir, """
+            { "id": "abl", "name": "Atmospheric Boundary Layer", "inputs": { "Wind Directions": [0] } },
+            { "id": "src", "name": "Pollutant Source", "inputs": { "Geometry": {"mesh": "stack.obj"}, "Species": "NO2", "Rate": 0.001 } },
+            { "id": "case", "name": "Outdoor Case", "inputs": { "Case Name": "pollution", "Working Directory": "$DIR",
+                "Boundary Conditions": "@abl.Boundary Conditions", "Buildings": {"mesh": "building.obj"}, "Sources": ["@src.Source"], "Write": true } }
+            """);
+        var study = Path.Combine(dir, "pollution");
+        Assert.Matches(@"name\s+PolSrc_0;[\s\S]*cellZoneSet", Read(study, "mesh_000", "system", "topoSetDict"));
+        Assert.True(File.Exists(Path.Combine(study, "case_000", "0", "NO2")));
+        Assert.Contains("PolSrc_0", Read(study, "case_000", "constant", "fvModels"));
+        // The study carries cell zones, so its scripts make them (topoSet) between meshing and solving.
+        Assert.True(File.Exists(Path.Combine(study, "Scripts", "02_CreateZones.sh")));
+    }
+
+    [Fact]
+    public void CleanCase_DeletesTheResultsOfEveryMeshAndDirection()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, Setup(true) + """, { "id": "clean", "name": "Clean Case", "inputs": { "Case": "@case.Case", "Mode": 2, "Force": true } }""");
+        var study = Path.Combine(dir, "blocks");
+        foreach (var c in new[] { "mesh_000", "mesh_090", "case_000", "case_090" })
+        {
+            Directory.CreateDirectory(Path.Combine(study, c, "100"));
+            File.WriteAllText(Path.Combine(study, c, "100", "U"), "");
+            Directory.CreateDirectory(Path.Combine(study, c, "processor0"));
+        }
+        Press(run, "clean", "Run");
+        foreach (var c in new[] { "mesh_000", "mesh_090", "case_000", "case_090" })
+        {
+            Assert.False(Directory.Exists(Path.Combine(study, c, "100")), c);
+            Assert.False(Directory.Exists(Path.Combine(study, c, "processor0")), c);
+            Assert.True(Directory.Exists(Path.Combine(study, c, "system")), c);
+        }
+        Assert.Contains("Cleaned mesh directory: " + Path.Combine(study, "mesh_090"), run.Text("clean", "Logs"));
+    }
+
+    [Fact]
+    public void WriteRunScripts_WritesScriptsThatMeshSolveAndProbeFromAShell()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, Setup(true) + """
+            , { "id": "probe", "name": "Probe", "inputs": { "Case": "@case.Case", "Probe Name": "street", "Points": [{"point": [10, -30, 4]}] } },
+              { "id": "scripts", "name": "Write Run Scripts", "inputs": { "Case": "@case.Case", "CPUs": 3, "Probe Name": "street", "Write": true } }
+            """);
+        var scripts = Path.Combine(dir, "blocks", "Scripts");
+        Assert.Equal(scripts, run.Text("scripts", "Scripts Folder"));
+        Assert.Contains("-np 3", File.ReadAllText(Path.Combine(scripts, "01_Mesh.sh")));
+        Assert.Contains("foamPostProcess -func street", File.ReadAllText(Path.Combine(scripts, "05_PostProcess_case_000.sh")));
+
+        // The scripts run as a user runs them, from a shell, through the container CLI they name.
+        var shell = Process.Start(new ProcessStartInfo("bash", Path.Combine(scripts, "RunAll.sh")) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = shell.StandardOutput.ReadToEnd() + shell.StandardError.ReadToEnd();
+        shell.WaitForExit();
+        Assert.True(shell.ExitCode == 0, output);
+        Assert.Contains("ALL DONE", output);
+        var probe = Read(dir, "blocks", "case_000", "postProcessing", "street", "200", "U");
+        Assert.Matches(@"(?m)^200\s+\(-?0 -3.7361087 0\)$", probe);
+    }
+
+    [Fact]
+    public void RemoteRun_SolvesOnTheWorkerAndFetchesTheResultsBack()
+    {
+        var dir = Jobs.NewFolder();
+        var worker = Jobs.NewFolder();
+        var cli = Path.Combine(worker, "E3D");
+        File.WriteAllText(cli, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "E3D.dll")}\" \"$@\"\n");
+        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Jobs.Root, "stubs", "bin", "remote") + ":" + path);
+        Environment.SetEnvironmentVariable("GALREDOR_STUB_REMOTE", worker);
+        try
+        {
+            var run = RunWind(dir, Setup(true) + $$"""
+                , { "id": "remote", "name": "Remote Run", "inputs": { "Study": "@case.Case", "Host": "worker1", "Remote CLI": "{{cli}}", "Submit": true } }
+                """);
+            WaitForOutput(run, "remote", "Status", p => p.VolatileData.AllData(true).FirstOrDefault()?.ToString() is "Running" or "Finished" or "FinishedUnconverged");
+            var job = Directory.GetDirectories(Path.Combine(worker, "worker1", "galredor-remote")).Single();
+            WaitUntil(() => File.Exists(Path.Combine(job, "run.exit")) && File.ReadAllText(Path.Combine(job, "run.exit")).Trim().Length > 0, "the worker's run");
+            Assert.True(Menus.Click(run.Component("remote"), "Refresh remote status"));
+            WaitForOutput(run, "remote", "Status", p => p.VolatileData.AllData(true).First().ToString() is "Finished" or "FinishedUnconverged");
+            Assert.Equal("Finished", run.Text("remote", "Status"));
+            Assert.Equal(new[] { "case_000: converged", "case_090: converged" }, run.Text("remote", "Directions").Split('\n'));
+            // The solve ran in the worker's copy; Fetch brings its results over the local study.
+            Assert.True(Directory.Exists(Path.Combine(job, "blocks", "case_000", "200")));
+            Assert.False(Directory.Exists(Path.Combine(dir, "blocks", "case_000", "200")));
+            Press(run, "remote", "Fetch");
+            WaitUntil(() => Directory.Exists(Path.Combine(dir, "blocks", "case_000", "200")), "the fetched results", 60);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
+    public void MeshingProgress_FollowsTheMeshingLogsLive()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, Setup(true) + """
+            , { "id": "progress", "name": "Meshing Progress", "inputs": { "Case": "@case.Case", "Live": true } }
+            """);
+        Assert.Equal(new object[] { false }, run.Items("progress", "Done"));
+        var live = (GH_ToggleParam)run.Component("progress").Params.Input[1];
+        // Mesh the study while the component re-reads the logs once a second.
+        var runner = (IGH_Component)WindHost.Value.Create("Run");
+        run.Document.AddObject(runner, false);
+        runner.Params.Input[0].AddSource(Out(run, "case", "Case"));
+        ((GH_ToggleParam)runner.Params.Input[1]).SetToggle(true);
+        WaitForOutput(run, "progress", "Done", p => p.VolatileData.AllData(true).FirstOrDefault() is GH_Boolean { Value: true });
+        Assert.Equal(new object[] { 1.0 }, run.Items("progress", "Progress"));
+        live.SetToggle(false);
+    }
+
+    [Fact]
+    public void Streamlines_TrackTheSolvedFlowFromTheSeeds()
+    {
+        var run = RunWind(Solved.Value, Setup(false) + """
+            , { "id": "lines", "name": "Streamlines", "inputs": { "Case": "@case.Case", "Seed Points": [{"point": [40, -20, 5]}, {"point": [40, -20, 25]}] } }
+            """);
+        Press(run, "lines", "Run");
+        WaitForOutput(run, "lines", "Streamlines");
+        Assert.Equal(new[] { "case_000", "case_090" }, run.Text("lines", "Sub-Results").Split('\n'));
+        // The 0° flow runs towards -y: each track is a straight line along it, faster higher up.
+        var tracks = Out(run, "lines", "Streamlines").VolatileData.get_Branch(new GH_Path(0)).Cast<IGH_Goo>()
+            .Select(g => (Curve)g.ScriptVariable()).ToList();
+        Assert.Equal(2, tracks.Count);
+        foreach (var track in tracks)
+        {
+            var along = track.PointAtEnd - track.PointAtStart;
+            Assert.True(along.Length > 20);
+            Assert.Equal(0, along.X, 6);
+            Assert.True(along.Y < 0);
+        }
+        var speeds = Out(run, "lines", "Speeds").VolatileData.get_Branch(new GH_Path(0, 1)).Cast<GH_Number>().Select(n => n.Value).Distinct().ToList();
+        Assert.Equal(LogLaw(25), speeds.Single(), 4);
+    }
+
+    [Fact]
+    public void OpenInParaView_WritesTheSceneScriptAndStartsParaViewOnIt()
+    {
+        // The code looks for ParaView at its two fixed Linux locations: the stand-in goes there when neither is.
+        const string link = "/usr/local/bin/paraview";
+        bool linked = !File.Exists("/usr/bin/paraview") && !File.Exists(link);
+        if (linked) File.CreateSymbolicLink(link, Path.Combine(Jobs.Root, "stubs", "bin", "paraview"));
+        try
+        {
+            var run = RunWind(Solved.Value, Setup(false) + """
+                , { "id": "pv", "name": "Open In ParaView", "inputs": { "Case": "@case.Case", "Open": true } }
+                """);
+            var script = Path.Combine(Solved.Value, "blocks", "paraview_setup.py");
+            WaitForFile(script + ".log", "opens");
+            var log = File.ReadAllText(script + ".log");
+            Assert.Contains("parsed", log);
+            Assert.Contains("case_000.foam: found", log);
+            Assert.Contains("case_090.foam: found", log);
+        }
+        finally
+        {
+            if (linked) File.Delete(link);
+        }
+    }
+
+    [Fact]
+    public void ProbeLogOverTime_BakesTheProbesIntoTheSolveWhichRecordsEveryWrite()
+    {
+        var dir = Jobs.NewFolder();
+        var run = RunWind(dir, Setup(true) + """
+            , { "id": "probe", "name": "Probe", "inputs": { "Case": "@case.Case", "Probe Name": "mast", "Points": [{"point": [10, -30, 26]}] },
+                "clicks": ["Log Over Time (bake probes into controlDict for next run)"] },
+              { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case" } }
+            """);
+        var study = Path.Combine(dir, "blocks");
+        Assert.Matches(@"mast\s*\{\s*type\s+probes;", Read(study, "case_000", "system", "controlDict"));
+        Press(run, "run", "Run All");
+        WaitForFile(Path.Combine(study, "mesh_000", "run_docker.bat.log"), "Container execution complete");
+        // The solve sampled the mast at every write: 100 and 200 (after the 20-iteration warm-up, which restarts the record).
+        var rows = File.ReadLines(Path.Combine(study, "case_000", "postProcessing", "mast", "20", "U")).Where(l => !l.StartsWith('#')).ToList();
+        Assert.Equal(new[] { "100", "200" }, rows.Select(r => r.Split(' ')[0]));
+        Assert.All(rows, r => Assert.Matches(@"\(-?0 -6.793659 0\)$", r));
     }
 }

@@ -154,7 +154,8 @@ namespace Outdoor.BELNEREN
             }
 
 
-            string meshDir = Path.Combine(studyDir, "mesh");
+            // A box study meshes each direction in its own mesh_DDD folder; a cylinder study has one "mesh".
+            var meshDirs = Directory.GetDirectories(studyDir, "mesh*", SearchOption.TopDirectoryOnly);
             // Only direct children named like case_3 or case_12 match; case_a, case_3b and nested
             // folders are never deleted.
             var caseDirs = Directory.GetDirectories(studyDir, "*", SearchOption.TopDirectoryOnly)
@@ -165,7 +166,7 @@ namespace Outdoor.BELNEREN
             // A Mode outside 0..2 selects no targets and ends as "Nothing to clean".
             if (mode == 0 || mode == 2)
             {
-                if (Directory.Exists(meshDir)) targets.Add(meshDir);
+                targets.AddRange(meshDirs);
             }
             if (mode == 1 || mode == 2) targets.AddRange(caseDirs);
 
@@ -212,7 +213,7 @@ namespace Outdoor.BELNEREN
             foreach (string target in targets)
             {
                 CleanOpenFoamCase(target);
-                log += (target == meshDir ? "Cleaned mesh directory: " : "Cleaned case directory: ") + target + "\n";
+                log += (meshDirs.Contains(target) ? "Cleaned mesh directory: " : "Cleaned case directory: ") + target + "\n";
                 removed++;
             }
 

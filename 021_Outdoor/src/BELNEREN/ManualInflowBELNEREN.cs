@@ -188,7 +188,7 @@ namespace Outdoor.BELNEREN
             var setting = new Setting();
 
             // ABLConditions: flowDir/Uref/Zref.
-            var ablAddr = new Address(TopFolder.constant, "ABLConditions");
+            var ablAddr = new Address(TopFolder.Zero, "ABLConditions");
             setting.AddEntry(new Entry(ablAddr, new EntryKey("flowDir"),
                 string.Format(ci, "({0:F6} {1:F6} {2:F6})", flowDir.X, flowDir.Y, flowDir.Z)));
             setting.AddEntry(new Entry(ablAddr, new EntryKey("Uref"), uR));
@@ -197,7 +197,7 @@ namespace Outdoor.BELNEREN
             setting.AddEntry(new Entry(ablAddr, new EntryKey("Zref"), 10.0));
 
             // Wall functions on ground patches
-            var nutAddr = new Address(TopFolder.constant, "nut");
+            var nutAddr = new Address(TopFolder.Zero, "nut");
             setting.AddEntry(new Entry(nutAddr, new EntryKey("boundaryField", "ground", "type"), "nutkWallFunction"));
             setting.AddEntry(new Entry(nutAddr, new EntryKey("boundaryField", "ground_perim", "type"), "nutkWallFunction"));
 
@@ -217,7 +217,7 @@ namespace Outdoor.BELNEREN
         private static void AddProfileEntries(Setting setting, string field, string profile,
                                                string direction, string origin, string topValueUniform)
         {
-            var addr = new Address(TopFolder.constant, field);
+            var addr = new Address(TopFolder.Zero, field);
             setting.AddEntry(new Entry(addr, new EntryKey("boundaryField", "inlet", "type"), "fixedProfile"));
             setting.AddEntry(new Entry(addr, new EntryKey("boundaryField", "inlet", "profile"), profile));
             setting.AddEntry(new Entry(addr, new EntryKey("boundaryField", "inlet", "direction"), direction));

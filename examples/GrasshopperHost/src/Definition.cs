@@ -13,10 +13,12 @@ namespace GrasshopperHost;
 /// { "components": [
 ///     { "id": "a", "name": "Display Name",
 ///       "inputs": { "Input": 1.5, "Other": "@b.Output", "Pts": [{"point": [0,0,0]}, {"point": [1,0,0]}] },
-///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}] } ] }
+///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}] } ],
+///   "until": ["@id.Output"] }
 /// </code>
 /// Values: number, text, boolean, list, {"point":[x,y,z]}, {"box":[x0,y0,z0,x1,y1,z1]},
 /// {"mesh":"file.obj"} (beside the definition); "@id.Output" wires another component's output.
+/// "until" (optional) names outputs to wait for, filled by work a component hands to a background task.
 /// </summary>
 public sealed class Run
 {
@@ -59,7 +61,26 @@ public sealed class Run
         }
         run.Document.NewSolution(false);
         run.Settle(TimeSpan.FromSeconds(30));
+        // "until": outputs a component fills from a background task (a case write): solve on until they hold data.
+        if (doc.RootElement.TryGetProperty("until", out var until))
+            run.Until(until.EnumerateArray().Select(u => u.GetString()!).ToList(), TimeSpan.FromMinutes(10));
         return run;
+    }
+
+    /// <summary>Settles until each "@id.Output" holds data (or the time is up).</summary>
+    public void Until(IReadOnlyList<string> outputs, TimeSpan timeout)
+    {
+        var end = DateTime.UtcNow + timeout;
+        bool Filled(string wire)
+        {
+            var component = (IGH_Component)Objects[wire[1..wire.IndexOf('.')]];
+            return Find(component.Params.Output, wire[(wire.IndexOf('.') + 1)..], component.Name).VolatileData.DataCount > 0;
+        }
+        while (!outputs.All(Filled) && DateTime.UtcNow < end)
+        {
+            Thread.Sleep(50);
+            Settle(end - DateTime.UtcNow);
+        }
     }
 
     /// <summary>Waits until no scheduled solution is left (or the time is up).</summary>

@@ -1483,7 +1483,7 @@ class FunctionObjects:
                 print("    patch %s y+ : min = %s, max = %s, average = %s" % (pname, fnum(lo), fnum(hi), fnum(av)))
                 f.write("%s\t%s\t%s\t%s\t%s\n" % (fnum(t), pname, fnum(lo), fnum(hi), fnum(av)))
         for name, fd in self.each("probes"):
-            probe_write(name, fd, self.mesh, self.geom, lambda fld: self.fields.get(fld), [fnum(t)], self.t0, append=self)
+            probe_write(name, fd, self.mesh, self.geom, lambda fld: self.fields.get(fld), [fnum(t)], fnum(self.t0), append=self)
         for name, fd in self.each("volFieldValue"):
             if fd.word("writeControl", "writeTime") != "timeStep":
                 self.vol_value(name, fd, t)

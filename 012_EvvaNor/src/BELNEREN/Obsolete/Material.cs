@@ -27,6 +27,15 @@ namespace EvvaNor.BELNEREN.Obsolete
             _defaultCap = defaultCap;
             _defaultLambda1 = defaultLambda1;
             _defaultLambda2 = defaultLambda2;
+            // The base constructor registered the inputs before these fields were set, so their
+            // defaults (and the defaults their descriptions name) are filled in here.
+            double[] defaults = { defaultRho, defaultCap, defaultLambda1, defaultLambda2 };
+            for (int i = 0; i < defaults.Length; i++)
+            {
+                var input = (Grasshopper.Kernel.Parameters.Param_Number)Params.Input[i];
+                input.SetPersistentData(defaults[i]);
+                input.Description = input.Description.Replace("default is 0.", "default is " + defaults[i] + ".");
+            }
         }
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
