@@ -63,9 +63,8 @@ public sealed class RunCase : IDisposable
                 "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters",
                 "Timing Settings": "@t.Timing Settings", "Simulation Settings": "@ss.Simulation Settings", "Simulation Mesh Settings": "@sm.Simulation Mesh Settings" } },
               { "id": "r", "name": "Case Run", "inputs": { "Case": "@c.Case", "Prepare": true } }
-            ]}
+            ], "until": ["@c.Case"] }
             """, Dir);
-        Until(Run, () => Output(Run, "c", "Case").Count == 1);
         CaseDir = ((EvvaNorCase)Output(Run, "c", "Case").Single()).CaseDir;
         MeshingLog = LauncherLog(CaseDir, "MESHING DONE");
         ((GUI.GH_ToggleParam)((IGH_Component)Run.Objects["r"]).Params.Input.First(p => p.Name == "Run")).SetToggle(true);
@@ -113,6 +112,7 @@ public class CaseTests : IClassFixture<RunCase>
         Assert.Contains("HamstadPlaster", materials);
         Assert.Contains("294.15", Read("0", "buildings", "T_room.dat"));
         Assert.Contains("nSurfaceLayers", Read("system", "snappyHexMeshDict.air"));
+        Assert.Matches(@"front\s*\{[^}]*Uref\s+4;", Read("0", "air", "U"));
 
         // Prepare meshed the air around the building and the building's two wall layers.
         Assert.Contains("Terminal window opened", string.Join("", Output(_case.Run, "r", "Logs")));
@@ -217,14 +217,29 @@ public class CaseTests : IClassFixture<RunCase>
     [Fact]
     public void CaseMenuOpensTheCaseDirectoryAndPlotResidualsItsResiduals()
     {
-        var caseComponent = (IGH_Component)_case.Run.Objects["c"];
-        Assert.True(Menus.Click(caseComponent, "📂 Open Case Directory"));
-        Assert.Empty(caseComponent.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+        string opened = Path.Combine(_case.Dir, "opened.txt");
+        Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", opened);
+        try
+        {
+            var caseComponent = (IGH_Component)_case.Run.Objects["c"];
+            Assert.True(Menus.Click(caseComponent, "📂 Open Case Directory"));
+            Until(_case.Run, () => File.Exists(opened));
+            Assert.Equal(_case.CaseDir, File.ReadAllText(opened).Trim());
 
-        // The Plot button also starts a Windows Forms timer, which needs a display: its folder step is run here.
-        _case.Add(("plot", C("Plot Residuals"), W(("Case", "@c.Case"))));
-        var plot = (EvvaNor.BELNEREN.Simulation.WebViewerComponent)_case.Run.Objects["plot"];
-        Assert.True(plot.TryOpenResidualsFolder((EvvaNorCase)Output(_case.Run, "c", "Case").Single()));
-        Assert.True(File.Exists(Path.Combine(_case.CaseDir, "postProcessing", "residuals_air", "0", "residuals.dat")));
+            // The viewer the Plot button opens is picked in the menu.
+            _case.Add(("plot", C("Plot Residuals"), W(("Case", "@c.Case"))));
+            var plot = (EvvaNor.BELNEREN.Simulation.WebViewerComponent)_case.Run.Objects["plot"];
+            Assert.True(Menus.Click(plot, "Use Streamlit For Plot Input"));
+            Assert.Equal(new[] { "📊 Streamlit Viewer" }, plot.Labels);
+            File.Delete(opened);
+            Assert.True(Menus.Click(plot, "Open Plotter (Streamlit)"));
+            Until(_case.Run, () => File.Exists(opened));
+            Assert.StartsWith("https://", File.ReadAllText(opened));
+            // The button also starts a Windows Forms timer, which needs a display: its folder step is run here.
+            Assert.True(plot.TryOpenResidualsFolder((EvvaNorCase)Output(_case.Run, "c", "Case").Single()));
+            Assert.True(File.Exists(Path.Combine(_case.CaseDir, "postProcessing", "residuals_air", "0", "residuals.dat")));
+        }
+        finally { Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", null); }
+
     }
 }

@@ -48,6 +48,40 @@ public class JobTests : IDisposable
         run.Document.NewSolution(true);
         Assert.Equal(new object[] { 47.5 }, Output(run, "d", "Latitude"));
         Assert.Equal(new object[] { "Testville" }, Output(run, "d", "Location"));
+
+        string opened = Path.Combine(_dir, "opened.txt");
+        Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", opened);
+        try
+        {
+            Assert.True(GrasshopperHost.Menus.Click(run.Objects["w"], "📂 Open EPW Folder"));
+            Until(run, () => File.Exists(opened));
+            Assert.Equal(_dir, File.ReadAllText(opened).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", null); }
+    }
+
+    [Fact]
+    public void OutdoorCaseReadBuildsTheCaseWithoutWritingIt()
+    {
+        string epw = Epw(_dir);
+        Box(_dir, "building.obj", 0, 0, 10, 10, 10);
+        var run = Solve($$"""
+            { "components": [
+              { "id": "w", "name": "Weather", "inputs": { "EPW File Path": {{Json(epw)}} } },
+              { "id": "air", "name": "Air Region" },
+              { "id": "m", "name": "Building Material", "inputs": { "Material": "HamstadBrick" } },
+              { "id": "b", "name": "Building Region", "inputs": { "Building Mesh": {"mesh": "building.obj"}, "Outer Material": "@m.Material Settings", "Inner Material": "@m.Material Settings" } },
+              { "id": "dom", "name": "Box Domain" },
+              { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather" } },
+              { "id": "c", "name": "Outdoor+ Case", "inputs": { "Read Case": true, "Case Name": "read me", "Working Directory": {{Json(_dir)}},
+                "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ] }
+            """, _dir);
+
+        var umfCase = (EvvaNorCase)Output(run, "c", "Case").Single();
+        // Spaces are dropped from the name; the case is named for its start hour below it.
+        Assert.Equal(Path.Combine(_dir, "readme", "1_January_0000"), umfCase.CaseDir);
+        Assert.False(Directory.Exists(Path.Combine(_dir, "readme")));
+        Assert.Equal(8, ((Rhino.Geometry.Mesh)Output(run, "c", "Building").Single()).Vertices.Count);
     }
 
     [Fact]
@@ -72,6 +106,9 @@ public class JobTests : IDisposable
             { "components": [
               { "id": "utci", "name": "Thermal Comfort", "inputs": { "Metric": "UTCI", "Air Temperature": 30, "Relative Humidity": 50 } },
               { "id": "hi", "name": "Thermal Comfort", "inputs": { "Metric": "Heat Index", "Air Temperature": 32, "Relative Humidity": 60 } },
+              { "id": "wbgt", "name": "Thermal Comfort", "inputs": { "Metric": "WBGT", "Air Temperature": 30, "Relative Humidity": 50 } },
+              { "id": "set", "name": "Thermal Comfort", "inputs": { "Metric": "SET*", "Air Temperature": 30, "Relative Humidity": 50 } },
+              { "id": "tpet", "name": "Thermal Comfort", "inputs": { "Metric": "PET", "Air Temperature": 30, "Relative Humidity": 50 } },
               { "id": "noaa", "name": "CalcHeatIndex", "inputs": { "Air Temperature": 32, "Relative Humidity": 60 } },
               { "id": "pet", "name": "CalcPET", "inputs": { "Air Temperature": 30, "Mean Radiant Temperature": 50, "Relative Humidity": 50, "Wind Speed": 1,
                 "Pressure": 1013.25, "Age": 35, "Sex": "male", "Height": 1.75, "Weight": 75, "Body Position": "standing", "Clothing Insulation": 0.5,
@@ -88,6 +125,11 @@ public class JobTests : IDisposable
         Assert.Equal(37.07, (double)Output(run, "hi", "Value").Single(), 2);
         Assert.Equal(Output(run, "hi", "Value"), Output(run, "noaa", "Heat Index"));
         Assert.StartsWith("Extreme Caution", (string)Output(run, "noaa", "Heat Stress").Single());
+        // At 30 °C and 50 % with the radiant field at 20 °C: all three below the air temperature.
+        Assert.InRange((double)Output(run, "wbgt", "Value").Single(), 20, 29);
+        Assert.InRange((double)Output(run, "set", "Value").Single(), 20, 29);
+        Assert.InRange((double)Output(run, "tpet", "Value").Single(), 20, 29);
+        Assert.Equal(new object[] { "WBGT", "SET*", "PET" }, new[] { "wbgt", "set", "tpet" }.Select(id => Output(run, id, "Metric Type").Single()));
         // A hot sunny spot: PET well above the air temperature.
         Assert.InRange((double)Output(run, "pet", "PET").Single(), 33, 45);
     }
@@ -122,9 +164,9 @@ public class JobTests : IDisposable
               { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": "@w.Weather", "Duration (Hours)": 1 } },
               { "id": "c", "name": "Outdoor+ Case", "inputs": { "Write": true, "Case Name": "site", "Working Directory": {{Json(_dir)}},
                 "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Vegetation Region": "@v.Vegetation Region", "Terrain Region": "@tr.Terrain Region",
-                "Water Surface": "@ws.Water Settings", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ] }
+                "Water Surface": "@ws.Water Settings", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ],
+              "until": ["@c.Case"] }
             """, _dir);
-        Until(run, () => Output(run, "c", "Case").Count == 1);
         string caseDir = ((EvvaNorCase)Output(run, "c", "Case").Single()).CaseDir;
         string Read(string path) => File.ReadAllText(Path.Combine(caseDir, path));
 
@@ -146,5 +188,15 @@ public class JobTests : IDisposable
         var material = ((Setting)Output(run, "gm", "Grass Material").Single()).Entries;
         Assert.Contains(material, e => e.Key.ToString() == "simpleGrassCoeffs" && ((Foamonary)e.Value).GetValue("LAI") == "3");
         Assert.Contains(material, e => e.Value is Foamonary f && f.TryGetText("buildingMaterialModel", out var model) && model == "Soil");
+
+        // Vegetation Properties' menu shows the coefficients it otherwise keeps at their defaults.
+        var properties = (IGH_Component)run.Objects["vp"];
+        Assert.True(GrasshopperHost.Menus.Click(properties, "Show All Coefficients (Cd, C, nEvapSides)"));
+        Assert.Contains(properties.Params.Input, p => p.NickName == "Cd");
+
+        // Clear empties the case folder.
+        ((GUI.GH_ToggleParam)((IGH_Component)run.Objects["c"]).Params.Input.First(p => p.Name == "Clear Case")).SetToggle(true);
+        run.Settle(TimeSpan.FromSeconds(10));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(caseDir));
     }
 }

@@ -18,6 +18,7 @@ namespace GrasshopperHost;
 /// </code>
 /// Values: number, text, boolean, list, {"point":[x,y,z]}, {"box":[x0,y0,z0,x1,y1,z1]},
 /// {"mesh":"file.obj"} (beside the definition); "@id.Output" wires another component's output.
+/// "subcategory" (optional, on a component) picks between components of one name in two plug-ins.
 /// "until" (optional) names outputs to wait for, filled by work a component hands to a background task.
 /// </summary>
 public sealed class Run
@@ -39,7 +40,7 @@ public sealed class Run
         var components = doc.RootElement.GetProperty("components").EnumerateArray().ToList();
         foreach (var c in components)
         {
-            var obj = host.Create(c.GetProperty("name").GetString()!);
+            var obj = host.Create(c.GetProperty("name").GetString()!, c.TryGetProperty("subcategory", out var sub) ? sub.GetString() : null);
             var id = c.TryGetProperty("id", out var idEl) ? idEl.GetString()! : obj.Name;
             run.Objects[id] = obj;
             run.Document.AddObject(obj, false);
@@ -63,7 +64,7 @@ public sealed class Run
         run.Settle(TimeSpan.FromSeconds(30));
         // "until": outputs a component fills from a background task (a case write): solve on until they hold data.
         if (doc.RootElement.TryGetProperty("until", out var until))
-            run.Until(until.EnumerateArray().Select(u => u.GetString()!).ToList(), TimeSpan.FromMinutes(10));
+            run.Until(until.EnumerateArray().Select(u => u.GetString()!).ToList(), TimeSpan.FromMinutes(5));
         return run;
     }
 

@@ -117,8 +117,10 @@ public sealed class Host
     }
 
     /// <summary>Creates the object whose display name (or else nickname) is given.</summary>
-    public IGH_DocumentObject Create(string name)
+    public IGH_DocumentObject Create(string name, string subcategory = null)
     {
+        // Two plug-ins may use one display name (Box Domain in 012 and 021): a subcategory picks one.
+        var proxies = subcategory == null ? this.proxies : this.proxies.Where(p => p.Desc.SubCategory == subcategory).ToList();
         var proxy = proxies.FirstOrDefault(p => p.Desc.Name == name)
                     ?? proxies.FirstOrDefault(p => string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase))
                     ?? proxies.FirstOrDefault(p => p.Desc.NickName == name)
