@@ -19,27 +19,8 @@ public sealed class RunCase : IDisposable
     public string CaseDir { get; }
     public string MeshingLog { get; }
 
-    /// <summary>Adds components to the case's definition, wired to its outputs, and solves (as placing them on the canvas does).</summary>
-    public void Add(params (string Id, IGH_Component Component, (string Input, string Wire)[] Wires)[] components)
-    {
-        foreach (var (id, component, wires) in components)
-        {
-            Run.Objects[id] = component;
-            Run.Document.AddObject(component, false);
-            foreach (var (input, wire) in wires)
-            {
-                var param = component.Params.Input.First(p => p.Name == input);
-                if (wire.StartsWith('@'))
-                {
-                    var (source, output) = (wire[1..wire.IndexOf('.')], wire[(wire.IndexOf('.') + 1)..]);
-                    param.AddSource(((IGH_Component)Run.Objects[source]).Params.Output.First(p => p.Name == output));
-                }
-                else param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })!.Invoke(param, new object[] { new object[] { GrasshopperHost.Run.Value(System.Text.Json.JsonDocument.Parse(wire).RootElement, Dir) } });
-            }
-        }
-        Run.Document.NewSolution(false);
-        Run.Settle(TimeSpan.FromSeconds(60));
-    }
+    /// <summary>Adds components to the case's definition (see <see cref="Start.Place"/>).</summary>
+    public void Add(params (string Id, IGH_Component Component, (string Input, string Value)[] Inputs)[] components) => Place(Run, Dir, components);
 
     public RunCase()
     {

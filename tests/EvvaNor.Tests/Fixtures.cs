@@ -26,24 +26,36 @@ static class Start
         // The user's settings, template snapshots and caches go to a folder of the test run.
         string home = Path.Combine(Path.GetTempPath(), "evvanor-tests-home");
         if (Directory.Exists(home)) Directory.Delete(home, true);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(home)) Directory.Delete(home, true); };
         Plugins = new Host(new[] { typeof(UMFInfo).Assembly, typeof(TestBoolean).Assembly });
     }
 
-    /// <summary>Adds a component that two of the plug-in's components share the name of, wires its inputs, and solves.</summary>
-    public static void Attach(Run run, string id, IGH_Component component, params (string Input, string Wire)[] wires)
+    /// <summary>
+    /// Places components in a solved definition, as dropping them on the canvas does: each input
+    /// wired ("@id.Output") or set (a JSON value), then the document solved.
+    /// </summary>
+    public static void Place(Run run, string dir, params (string Id, IGH_Component Component, (string Input, string Value)[] Inputs)[] components)
     {
-        run.Objects[id] = component;
-        run.Document.AddObject(component, false);
-        foreach (var (input, wire) in wires)
+        foreach (var (id, component, inputs) in components)
         {
-            var (source, output) = (wire[1..wire.IndexOf('.')], wire[(wire.IndexOf('.') + 1)..]);
-            component.Params.Input.First(p => p.Name == input).AddSource(((IGH_Component)run.Objects[source]).Params.Output.First(p => p.Name == output));
+            run.Objects[id] = component;
+            run.Document.AddObject(component, false);
+            foreach (var (input, value) in inputs)
+            {
+                var param = component.Params.Input.First(p => p.Name == input);
+                if (value.StartsWith('@'))
+                {
+                    var (source, output) = (value[1..value.IndexOf('.')], value[(value.IndexOf('.') + 1)..]);
+                    param.AddSource(((IGH_Component)run.Objects[source]).Params.Output.First(p => p.Name == output));
+                }
+                else param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })!
+                    .Invoke(param, new object[] { new[] { Run.Value(JsonDocument.Parse(value).RootElement, dir) } });
+            }
         }
         run.Document.NewSolution(false);
-        run.Settle(TimeSpan.FromSeconds(30));
+        run.Settle(TimeSpan.FromSeconds(60));
     }
 
     public static Run Solve(string json, string dir)

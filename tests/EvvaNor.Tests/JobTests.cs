@@ -129,7 +129,7 @@ public class JobTests : IDisposable
         Assert.InRange((double)Output(run, "wbgt", "Value").Single(), 20, 29);
         Assert.InRange((double)Output(run, "set", "Value").Single(), 20, 29);
         Assert.InRange((double)Output(run, "tpet", "Value").Single(), 20, 29);
-        Assert.Equal(new object[] { "WBGT", "SET*", "PET" }, new[] { "wbgt", "set", "tpet" }.Select(id => Output(run, id, "Metric Type").Single()));
+        Assert.Equal(new object[] { "WBGT", "SET*", "PET (Temperate)" }, new[] { "wbgt", "set", "tpet" }.Select(id => Output(run, id, "Metric Type").Single()));
         // A hot sunny spot: PET well above the air temperature.
         Assert.InRange((double)Output(run, "pet", "PET").Single(), 33, 45);
     }

@@ -38,29 +38,38 @@ public class SetupTests : IDisposable
         // The template repository, on the branch of this release, in the GitHub replacement.
         string branch = Pelnovex.Core.PelnovexTemplateRepository.Branch;
         string repo = Path.Combine(_dir, "github", "GalreDor-Dev", "GalreDor-Templates", branch);
-        foreach (var file in new[] { "Outdoor/wind.gh", "Internal/draft.gh", "README.md" })
+        string extras = Path.Combine(_dir, "github", "Evlara", "Extras", "main");
+        foreach (var file in new[] { "Outdoor/wind.gh", "Internal/draft.gh", "README.md" }.Select(f => Path.Combine(repo, f))
+                     .Concat(new[] { "Outdoor/street.ghx", "Indoor/room.gh" }.Select(f => Path.Combine(extras, f))))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(repo, file))!);
-            File.WriteAllText(Path.Combine(repo, file), "template " + file);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "template " + file);
         }
         _github = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Stubs, "services", "github.py"), Path.Combine(_dir, "github"), "0" }, RedirectStandardOutput = true })!;
         string port = _github.StandardOutput.ReadLine()!.Split(' ')[^1];
         Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", "http://127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", "http://127.0.0.1:" + port);
         // GalreDor 9.9.9 published in the Yak source, and no earlier check today.
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalreDor", "update-check.json"));
+        string state = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalreDor", "update-check.json");
+        if (File.Exists(state)) File.Delete(state);
         string source = Directory.CreateDirectory(Path.Combine(_dir, "yak")).FullName;
         File.WriteAllText(Path.Combine(source, "GalreDor-9.9.9-rh8-any.yak"), "");
         Environment.SetEnvironmentVariable("GALREDOR_YAK", Path.Combine(Stubs, "bin", "yak"));
         Environment.SetEnvironmentVariable("GALREDOR_YAK_SOURCE", source);
 
-        var run = Solve("""{ "components": [ { "id": "s", "name": "Select Template", "inputs": { "HF Token": "hf_example" } } ] }""", _dir);
-        Until(run, () => Output(run, "s", "Template Paths").Count > 0
+        var run = Solve("""
+            { "components": [ { "id": "s", "name": "Select Template",
+              "inputs": { "HF Token": "hf_example", "Additional Folders": "https://github.com/Evlara/Extras/tree/main/Outdoor" } } ] }
+            """, _dir);
+        Until(run, () => Output(run, "s", "Template Paths").Count > 1
                          && Messages(run, "s", GH_RuntimeMessageLevel.Remark).Any(m => m.Contains("9.9.9")));
 
-        // Internal templates stay hidden: the sign-in check refuses the token.
+        // The main list is listed (internal templates stay hidden: the sign-in check refuses the
+        // token); the wired repository's folder is downloaded.
         string root = Path.Combine(Pelnovex.Core.PelnovexTemplateRepository.Root, "GitHub");
-        Assert.Equal(new object[] { Path.Combine(root, "Outdoor/wind.gh") }, Output(run, "s", "Template Paths"));
+        string external = Path.Combine(Pelnovex.Core.PelnovexTemplateRepository.Root, "External", "Evlara", "Extras", "main", "Outdoor", "street.ghx");
+        Assert.Equal(new object[] { Path.Combine(root, "Outdoor/wind.gh"), external }, Output(run, "s", "Template Paths"));
+        Assert.Equal("template " + Path.Combine(extras, "Outdoor/street.ghx"), File.ReadAllText(external));
         Assert.Contains(Messages(run, "s", GH_RuntimeMessageLevel.Warning), m => m.Contains("internal templates stay hidden"));
         Assert.Contains("Internal/draft.gh", File.ReadAllText(Path.Combine(root, "template_list.json")));
 

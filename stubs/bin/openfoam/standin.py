@@ -632,7 +632,7 @@ def solver():
     while t < t1 - 1e-9:
         step += 1
         t = t0 + step * dt
-        r = math.exp(-step / 50.0)
+        r = max(math.exp(-step / 50.0), 1e-6)
         print(f"Time = {t:g}s\n")
         for region in regions:
             print(f"Solving for {'fluid' if region == 'air' else 'solid'} region {region}")
