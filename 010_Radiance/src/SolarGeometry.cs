@@ -27,40 +27,8 @@ public sealed class SolarGeometry
         var utc = new DateTime(y, month, day).AddHours(hour).AddMinutes(minute).AddSeconds(second)
             .AddHours(-timeZone - daylightSavingHours);
 
-        double jd = utc.ToOADate() + 2415018.5;
-        double t = (jd - 2451545.0) / 36525;
-        const double rad = Math.PI / 180;
-        double meanLong = Mod(280.46646 + t * (36000.76983 + t * 0.0003032), 360);
-        double meanAnomaly = 357.52911 + t * (35999.05029 - 0.0001537 * t);
-        double eccentricity = 0.016708634 - t * (0.000042037 + 0.0000001267 * t);
-        double centre = Math.Sin(meanAnomaly * rad) * (1.914602 - t * (0.004817 + 0.000014 * t))
-                        + Math.Sin(2 * meanAnomaly * rad) * (0.019993 - 0.000101 * t)
-                        + Math.Sin(3 * meanAnomaly * rad) * 0.000289;
-        double omega = 125.04 - 1934.136 * t;
-        double apparentLong = meanLong + centre - 0.00569 - 0.00478 * Math.Sin(omega * rad);
-        double obliquity = 23 + (26 + (21.448 - t * (46.815 + t * (0.00059 - t * 0.001813))) / 60) / 60
-                           + 0.00256 * Math.Cos(omega * rad);
-        double declination = Math.Asin(Math.Sin(obliquity * rad) * Math.Sin(apparentLong * rad));
-        double yv = Math.Pow(Math.Tan(obliquity / 2 * rad), 2);
-        double equationOfTime = 4 / rad * (yv * Math.Sin(2 * meanLong * rad)
-                                           - 2 * eccentricity * Math.Sin(meanAnomaly * rad)
-                                           + 4 * eccentricity * yv * Math.Sin(meanAnomaly * rad) * Math.Cos(2 * meanLong * rad)
-                                           - 0.5 * yv * yv * Math.Sin(4 * meanLong * rad)
-                                           - 1.25 * eccentricity * eccentricity * Math.Sin(2 * meanAnomaly * rad));
-        double trueSolarMinutes = Mod(utc.TimeOfDay.TotalMinutes + equationOfTime + 4 * longitude, 1440);
-        double hourAngle = (trueSolarMinutes / 4 - 180) * rad;
-        double lat = latitude * rad;
-        double cosZenith = Math.Clamp(Math.Sin(lat) * Math.Sin(declination)
-                                      + Math.Cos(lat) * Math.Cos(declination) * Math.Cos(hourAngle), -1, 1);
-        double zenith = Math.Acos(cosZenith);
-        double azimuth = 0;
-        double denominator = Math.Cos(lat) * Math.Sin(zenith);
-        if (Math.Abs(denominator) > 1e-9)
-        {
-            azimuth = Math.Acos(Math.Clamp((Math.Sin(lat) * cosZenith - Math.Sin(declination)) / denominator, -1, 1)) / rad;
-            azimuth = hourAngle > 0 ? Mod(azimuth + 180, 360) : Mod(540 - azimuth, 360);
-        }
-        return (azimuth, 90 - zenith / rad);
+        var (elevation, azimuth) = Weather.SunAt(latitude, longitude, utc);
+        return (azimuth, elevation);
     }
 
     /// <summary>
@@ -123,11 +91,5 @@ public sealed class SolarGeometry
         if (northDegrees == 0) return v;
         double a = northDegrees * Math.PI / 180, c = Math.Cos(a), s = Math.Sin(a);
         return new SunVector(v.X * c - v.Y * s, v.X * s + v.Y * c, v.Z);
-    }
-
-    static double Mod(double value, double modulus)
-    {
-        var r = value % modulus;
-        return r < 0 ? r + modulus : r;
     }
 }

@@ -189,6 +189,15 @@ public class Weather
         var (hour, minute) = SolarSampling.ClockFor(epwHour, SampleAt);
         var utc = new DateTime(y, month, day).AddHours(hour).AddMinutes(minute).AddHours(-TimeZone);
 
+        return SunAt(Latitude, Longitude, utc);
+    }
+
+    /// <summary>
+    /// Solar elevation and azimuth (degrees, azimuth clockwise from north) at a place and UTC
+    /// instant, by the NOAA solar position equations.
+    /// </summary>
+    public static (double Elevation, double Azimuth) SunAt(double latitude, double longitude, DateTime utc)
+    {
         double jd = utc.ToOADate() + 2415018.5;
         double t = (jd - 2451545.0) / 36525;
         double rad = Math.PI / 180;
@@ -209,9 +218,9 @@ public class Weather
                                            + 4 * eccentricity * yv * Math.Sin(meanAnomaly * rad) * Math.Cos(2 * meanLong * rad)
                                            - 0.5 * yv * yv * Math.Sin(4 * meanLong * rad)
                                            - 1.25 * eccentricity * eccentricity * Math.Sin(2 * meanAnomaly * rad));
-        double trueSolarMinutes = Mod(utc.TimeOfDay.TotalMinutes + equationOfTime + 4 * Longitude, 1440);
+        double trueSolarMinutes = Mod(utc.TimeOfDay.TotalMinutes + equationOfTime + 4 * longitude, 1440);
         double hourAngle = (trueSolarMinutes / 4 - 180) * rad;
-        double lat = Latitude * rad;
+        double lat = latitude * rad;
         double cosZenith = Math.Clamp(Math.Sin(lat) * Math.Sin(declination)
                                       + Math.Cos(lat) * Math.Cos(declination) * Math.Cos(hourAngle), -1, 1);
         double zenith = Math.Acos(cosZenith);

@@ -13,7 +13,7 @@ public class RuleTests : IDisposable
 
     public void Dispose()
     {
-        File.Delete(UpdateState);
+        if (File.Exists(UpdateState)) File.Delete(UpdateState);
         Environment.SetEnvironmentVariable("GALREDOR_YAK", null);
         Environment.SetEnvironmentVariable("GALREDOR_YAK_SOURCE", null);
         Directory.Delete(_dir, true);

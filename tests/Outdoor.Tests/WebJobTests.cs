@@ -1,4 +1,5 @@
 using Grasshopper.Kernel;
+using GrasshopperHost;
 using Xunit;
 
 namespace Outdoor.Tests;
@@ -22,8 +23,13 @@ public class WebJobTests
     public void DownloadWeatherRefreshesTheCatalogueFromThePublishers()
     {
         // Zurich is not in the bundled sample catalogue: only the refreshed one lists it.
-        var run = Jobs.Run("""{ "components": [ { "id": "dw", "name": "Download Weather", "inputs": { "Station": "Kloten" }, "clicks": ["Refresh climate catalog"] } ] }""");
+        var run = Jobs.Run("""{ "components": [ { "id": "dw", "name": "Download Weather", "inputs": { "Station": "Kloten" } } ] }""");
+        // The first solve loads the catalogue in the background, and the refresh item is off until
+        // that load has said that no file matches.
         var until = DateTime.UtcNow.AddSeconds(60);
+        while (run.Messages("dw").Length == 0 && DateTime.UtcNow < until) { Thread.Sleep(100); run.Settle(TimeSpan.FromSeconds(5)); }
+        Assert.True(Menus.Click(run.Component("dw"), "Refresh climate catalog"));
+        until = DateTime.UtcNow.AddSeconds(60);
         while (!File.Exists(GalsaNex.ClimateIndexResource.CachePath) && DateTime.UtcNow < until) Thread.Sleep(100);
         run.Settle(TimeSpan.FromSeconds(10));
         run.Document.NewSolution(false);
