@@ -26,11 +26,15 @@ static class Jobs
         // The web services' replacements, set before the code first reads its settings.
         var (weather, weatherUrl) = StartService("weather.py");
         var (overpass, overpassUrl) = StartService("overpass.py", Path.Combine(Root, "stubs", "services", "data", "osm.json"), "0");
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { weather.Kill(); overpass.Kill(); };
+        var (rasters, rastersUrl) = StartService("rasters.py");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { weather.Kill(); overpass.Kill(); rasters.Kill(); };
         Environment.SetEnvironmentVariable("GALREDOR_ONEBUILDING_URL", weatherUrl + "/onebuilding/");
         Environment.SetEnvironmentVariable("GALREDOR_ENERGYPLUS_URL", weatherUrl + "/energyplus/");
         Environment.SetEnvironmentVariable("GALREDOR_OPENMETEO_URL", weatherUrl + "/v1/archive");
         Environment.SetEnvironmentVariable("GALREDOR_OVERPASS_URL", overpassUrl + "/api/interpreter");
+        Environment.SetEnvironmentVariable("GALREDOR_GEDTM30_URL", rastersUrl + "/gedtm30.tif");
+        Environment.SetEnvironmentVariable("GALREDOR_CANOPY_URL", rastersUrl + "/canopy");
+        Environment.SetEnvironmentVariable("GALREDOR_WORLDCOVER_URL", rastersUrl + "/worldcover");
     }
 
     static readonly Lazy<Host> TheHost = new(() => new Host(new[] { typeof(GalreDorInfo).Assembly, typeof(EvvaNor.UMFInfo).Assembly }));
