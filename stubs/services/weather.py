@@ -12,10 +12,16 @@ gets the same hours).
   GET /v1/archive?latitude=&longitude=&start_date=&end_date=&hourly=...
                                               Open-Meteo's ERA5 archive: hourly 10 m wind of the 0.25 deg
                                               cell, from the nearest station's wind (within 500 km)
+  GET /isd/isd-history.csv                    NOAA's ISD station list: the data set's stations and a grid of
+                                              stations every isd_grid_deg degrees (data/weather.json)
+  GET /isd/isd-lite/YEAR/USAF-WBAN-YEAR.gz    that station's ISD-Lite year (the current year up to the last
+                                              hour): a grid station measures its nearest data station's wind
+                                              and climate within 500 km, and has no files farther out
 Start: python3 weather.py [DATA.json] [PORT]; prints "listening on PORT" (PORT 0 picks a free one).
 Point the code at it with GALREDOR_ONEBUILDING_URL=http://127.0.0.1:PORT/onebuilding/,
 GALREDOR_ENERGYPLUS_URL=http://127.0.0.1:PORT/energyplus/ and
-GALREDOR_OPENMETEO_URL=http://127.0.0.1:PORT/v1/archive."""
+GALREDOR_OPENMETEO_URL=http://127.0.0.1:PORT/v1/archive and GALREDOR_ISD_URL=http://127.0.0.1:PORT/isd."""
+import gzip
 import io
 import json
 import math
@@ -29,6 +35,7 @@ from urllib.parse import parse_qs, unquote, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 STATIONS = []
+GRID = []
 
 
 def base(station):
@@ -140,6 +147,35 @@ def archive(query):
     return {"latitude": round(lat * 4) / 4, "longitude": round(lon * 4) / 4, "elevation": station["elev"], "hourly": columns}
 
 
+def isd_history():
+    rows = ['"USAF","WBAN","STATION NAME","CTRY","STATE","ICAO","LAT","LON","ELEV(M)","BEGIN","END"']
+    end = f"{datetime.utcnow() - timedelta(days=1):%Y%m%d}"
+    for s in STATIONS + GRID:
+        rows.append(f'"{s["usaf"]}","{s["wban"]}","{s["name"].upper()}","{s["country"]}","","",'
+                    f'"{s["lat"]:+07.3f}","{s["lon"]:+08.3f}","{s["elev"]:+07.1f}","{s["begin"]}","{end}"')
+    return "\n".join(rows) + "\n"
+
+
+def isd_year(name):
+    """One station's ISD-Lite year: the hours from its (or its nearest data station's) climate, None if it has none."""
+    stem, _, year = name[:-len(".gz")].rpartition("-")
+    site = next((s for s in STATIONS + GRID if f"{s['usaf']}-{s['wban']}" == stem), None)
+    if site is None or not year.isdigit() or int(year) < int(site["begin"][:4]):
+        return None
+    station, km = (site, 0) if site in STATIONS else nearest(site["lat"], site["lon"])
+    if km > 500:
+        return None
+    moment, end = datetime(int(year), 1, 1), min(datetime(int(year) + 1, 1, 1), datetime.utcnow().replace(minute=0, second=0, microsecond=0))
+    lines = []
+    while moment < end:
+        speed, direction, _ = wind(station, moment)
+        t = temperature(station, moment)
+        lines.append(f"{moment:%Y %m %d %H} {round(t * 10):5d} {round((t - (100 - station['rh']) / 5) * 10):5d} {10132:5d} "
+                     f"{direction:5d} {round(speed * 10):5d} {-9999:5d} {0:5d} {-9999:5d}")
+        moment += timedelta(hours=1)
+    return gzip.compress(("\n".join(lines) + "\n").encode("ascii"))
+
+
 class Handler(BaseHTTPRequestHandler):
     def log_message(self, *args):
         pass
@@ -159,6 +195,11 @@ class Handler(BaseHTTPRequestHandler):
         host = f"http://127.0.0.1:{self.server.server_address[1]}"
         if path == "/v1/archive":
             return self.send(json.dumps(archive(parse_qs(url.query))), "application/json")
+        if path == "/isd/isd-history.csv":
+            return self.send(isd_history(), "text/csv")
+        if path.startswith("/isd/isd-lite/") and path.endswith(".gz"):
+            body = isd_year(path.rsplit("/", 1)[1])
+            return self.send(body, "application/gzip") if body else self.send("not found", "text/plain", 404)
         if path.startswith("/onebuilding/sources/Region") and path.endswith(".kml"):
             region = int(path[len("/onebuilding/sources/Region"):].split("_")[0])
             return self.send(kml(region, host + "/onebuilding/"), "application/vnd.google-earth.kml+xml")
@@ -191,7 +232,12 @@ def main():
     data = sys.argv[1] if len(sys.argv) > 1 else os.path.join(HERE, "data", "weather.json")
     port = int(sys.argv[2]) if len(sys.argv) > 2 else 0
     with open(data, encoding="utf-8") as handle:
-        STATIONS.extend(json.load(handle)["stations"])
+        loaded = json.load(handle)
+    STATIONS.extend(dict(s, begin=s.get("begin", "19730101")) for s in loaded["stations"])
+    step = loaded.get("isd_grid_deg", 5)
+    for i, (lat, lon) in enumerate((a, o) for a in range(-80, 81, step) for o in range(-180, 180, step)):
+        GRID.append({"usaf": f"{990000 + i}", "wban": "99999", "name": f"GRID {abs(lat)}{'NS'[lat < 0]} {abs(lon)}{'EW'[lon < 0]}",
+                     "country": "", "lat": lat, "lon": lon, "elev": 0, "begin": "19730101"})
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     print(f"listening on {server.server_address[1]}", flush=True)
     server.serve_forever()

@@ -31,6 +31,7 @@ static class Jobs
         Environment.SetEnvironmentVariable("GALREDOR_ONEBUILDING_URL", weatherUrl + "/onebuilding/");
         Environment.SetEnvironmentVariable("GALREDOR_ENERGYPLUS_URL", weatherUrl + "/energyplus/");
         Environment.SetEnvironmentVariable("GALREDOR_OPENMETEO_URL", weatherUrl + "/v1/archive");
+        Environment.SetEnvironmentVariable("GALREDOR_ISD_URL", weatherUrl + "/isd");
         Environment.SetEnvironmentVariable("GALREDOR_OVERPASS_URL", overpassUrl + "/api/interpreter");
         Environment.SetEnvironmentVariable("GALREDOR_GEDTM30_URL", rastersUrl + "/gedtm30.tif");
         Environment.SetEnvironmentVariable("GALREDOR_CANOPY_URL", rastersUrl + "/canopy");

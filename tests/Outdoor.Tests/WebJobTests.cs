@@ -37,14 +37,17 @@ public class WebJobTests
         Assert.EndsWith("CHE_ZH_Zurich-Kloten.AP.066700_TMYx.2009-2023.epw", run.Text("dw", "EPW File"));
     }
 
-    [Fact]
-    public void WindClimateFitsTheEra5RecordOfTheSite()
+    [Theory]
+    [InlineData("ERA5 (Open-Meteo)", "ERA5")]
+    [InlineData("ISD station (NOAA)", "066700-99999")]
+    public void WindClimateFitsTheFetchedRecordOfTheSite(string source, string label)
     {
-        var run = Jobs.Run("""
-            { "components": [ { "id": "wc", "name": "Wind Climate", "inputs": { "Source": "ERA5 (Open-Meteo)", "Latitude": 47.4, "Longitude": 8.5,
-              "Years": "2020", "Sectors": 8, "Fetch": true } } ] }
+        var run = Jobs.Run($$"""
+            { "components": [ { "id": "wc", "name": "Wind Climate", "inputs": { "Source": "{{source}}", "Latitude": 47.4, "Longitude": 8.5,
+              "Years": "2019-2020", "Sectors": 8, "Fetch": true } } ] }
             """);
         run.WaitFor("wc", "Directions");
+        Assert.Contains(label, run.Text("wc", "Report"));
         Assert.Equal(new double[] { 0, 45, 90, 135, 180, 225, 270, 315 }, run.Numbers("wc", "Directions"));
         var p = run.Numbers("wc", "Probabilities");
         Assert.Equal(100, p.Sum() + run.Numbers("wc", "Calm").Single(), 1);
