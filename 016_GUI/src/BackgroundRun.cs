@@ -70,16 +70,17 @@ namespace GUI
                 clock.Stop();
                 Elapsed = clock.Elapsed;
                 Running = false;
-                bool canceled = t.IsCanceled;
-                Exception error = null;
-                if (t.IsFaulted)
-                {
-                    var ex = t.Exception?.Flatten().InnerException ?? t.Exception;
-                    if (ex is OperationCanceledException) canceled = true;
-                    else error = ex;
-                }
+                var (canceled, error) = Outcome(t);
                 RhinoApp.InvokeOnUiThread((Action)(() => onFinished?.Invoke(canceled, error)));
             });
+        }
+
+        /// <summary>A finished task as (canceled, error): a throw of OperationCanceledException counts as a cancel.</summary>
+        internal static (bool Canceled, Exception Error) Outcome(Task t)
+        {
+            if (!t.IsFaulted) return (t.IsCanceled, null);
+            var ex = t.Exception?.Flatten().InnerException ?? t.Exception;
+            return ex is OperationCanceledException ? (true, null) : (false, ex);
         }
 
         /// <summary>Asks the job to stop; nothing happens when none runs.</summary>

@@ -74,14 +74,7 @@ namespace GUI
 
             task.ContinueWith(t =>
             {
-                bool canceled = t.IsCanceled;
-                Exception error = null;
-                if (t.IsFaulted)
-                {
-                    var ex = t.Exception?.Flatten().InnerException ?? t.Exception;
-                    if (ex is OperationCanceledException) canceled = true;
-                    else error = ex;
-                }
+                var (canceled, error) = BackgroundRun.Outcome(t);
                 RhinoApp.InvokeOnUiThread((Action)(() =>
                 {
                     try
