@@ -24,8 +24,8 @@ import tarfile
 import time
 import uuid
 from contextlib import contextmanager
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
+from http_service import QuietHandler, serve
 
 MAX_ATTEMPTS = 3
 PAIR_SECONDS = 600
@@ -61,21 +61,14 @@ def current(data, lease_id, case_id=None):
     return None
 
 
-class Handler(BaseHTTPRequestHandler):
-    def log_message(self, fmt, *args):
-        pass
-
+class Handler(QuietHandler):
     def answer(self, status, body, content_type="application/json", headers=()):
         """Kept until the state is written, so a caller that has its answer finds the state it caused."""
         self.reply = (status, body if isinstance(body, bytes) else json.dumps(body).encode(), content_type, headers)
 
     def send(self):
         status, data, content_type, headers = self.reply
-        self.send_response(status)
-        for header in (("Content-Type", content_type), ("Content-Length", str(len(data))), ("Connection", "close")) + headers:
-            self.send_header(*header)
-        self.end_headers()
-        self.wfile.write(data)
+        self.respond(status, data, content_type, (("Connection", "close"),) + headers)
 
     def body(self):
         if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
@@ -275,9 +268,7 @@ def queue(case_dir, spec):
 if __name__ == "__main__":
     command, ROOT = sys.argv[1], os.path.realpath(sys.argv[2])
     if command == "serve":
-        server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[3]) if len(sys.argv) > 3 else 0), Handler)
-        print(f"listening on {server.server_address[1]}", flush=True)
-        server.serve_forever()
+        serve(Handler, int(sys.argv[3]) if len(sys.argv) > 3 else 0)
     elif command == "queue":
         queue(sys.argv[3], sys.argv[4])
     elif command == "approve":

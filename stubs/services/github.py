@@ -11,8 +11,8 @@ import hashlib
 import json
 import os
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote, urlsplit, parse_qs
+from http_service import QuietHandler, serve
 
 ROOT = os.path.realpath(sys.argv[1])
 
@@ -48,14 +48,9 @@ def tree_sha(base):
     return digest.hexdigest()
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(QuietHandler):
     def send(self, status, body, content_type="application/json"):
-        data = json.dumps(body).encode() if content_type == "application/json" else body
-        self.send_response(status)
-        self.send_header("Content-Type", content_type)
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        self.respond(status, json.dumps(body) if content_type == "application/json" else body, content_type)
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -78,10 +73,5 @@ class Handler(BaseHTTPRequestHandler):
                     return self.send(200, handle.read(), "application/octet-stream")
         self.send(*not_found)
 
-    def log_message(self, *args):
-        pass
 
-
-server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
-print(f"listening on {server.server_address[1]}", flush=True)
-server.serve_forever()
+serve(Handler, int(sys.argv[2]) if len(sys.argv) > 2 else 0)

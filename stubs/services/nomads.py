@@ -15,7 +15,7 @@ import os
 import re
 import struct
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http_service import QuietHandler, serve
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = sys.argv[1] if len(sys.argv) > 1 else os.path.join(HERE, "data", "gfs_surface.csv")
@@ -79,7 +79,7 @@ def message(cycle, hour, spec, values, new_lats, new_lons):
     return b"GRIB" + bytes([0, 0, discipline, 2]) + struct.pack(">Q", 16 + len(body)) + body
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(QuietHandler):
     def do_GET(self):
         m = PATH.search(self.path.split("?")[0])
         if not m or m.group(2) != m.group(3) or m.group(2) not in ("00", "06", "12", "18") or m.group(4) not in STEPS:
@@ -93,16 +93,7 @@ class Handler(BaseHTTPRequestHandler):
         body = b"".join(message(cycle, hour, spec,
                                 [interpolate({k: v[spec[0]] for k, v in field.items()}, lats, lons, la, lo)
                                  for la in new_lats for lo in new_lons], new_lats, new_lons) for spec in FIELDS)
-        self.send_response(200)
-        self.send_header("Content-Type", "application/octet-stream")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
-    def log_message(self, *args):
-        pass
+        self.respond(200, body)
 
 
-server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
-print(f"listening on {server.server_address[1]}", flush=True)
-server.serve_forever()
+serve(Handler, int(sys.argv[2]) if len(sys.argv) > 2 else 0)

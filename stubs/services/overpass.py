@@ -16,8 +16,8 @@ free one). Point the code at it with GALREDOR_OVERPASS_URL=http://127.0.0.1:PORT
 import json
 import re
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
+from http_service import QuietHandler, serve
 
 STATEMENT = re.compile(r'\b(node|way|relation|nwr)((?:\[[^\]]*\])*)\(\s*([-0-9.eE+]+)\s*,\s*([-0-9.eE+]+)\s*,'
                        r'\s*([-0-9.eE+]+)\s*,\s*([-0-9.eE+]+)\s*\)')
@@ -83,29 +83,21 @@ def run_query(query, elements):
     return selected
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(QuietHandler):
     elements, osm3s = [], {}
-
-    def send(self, status, body, content_type="application/json"):
-        data = body.encode("utf-8")
-        self.send_response(status)
-        self.send_header("Content-Type", content_type)
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
 
     def answer(self, query):
         if not query:
-            self.send(400, "no query given", "text/plain")
+            self.respond(400, "no query given", "text/plain")
             return
         result = run_query(query, self.elements)
-        self.send(200, json.dumps({"version": 0.6, "generator": "GalreDor Overpass stand-in",
-                                   "osm3s": self.osm3s, "elements": result}))
+        self.respond(200, json.dumps({"version": 0.6, "generator": "GalreDor Overpass stand-in",
+                                      "osm3s": self.osm3s, "elements": result}), "application/json")
 
     def do_GET(self):
         url = urlsplit(self.path)
         if url.path.endswith("/status"):
-            self.send(200, "Connected as: 0\n1 slots available now.\n", "text/plain")
+            self.respond(200, "Connected as: 0\n1 slots available now.\n", "text/plain")
             return
         self.answer(parse_qs(url.query).get("data", [""])[0])
 
@@ -114,16 +106,10 @@ class Handler(BaseHTTPRequestHandler):
         body = self.rfile.read(length).decode("utf-8")
         self.answer(parse_qs(body).get("data", [""])[0])
 
-    def log_message(self, *args):
-        pass
-
 
 def main():
     Handler.elements, Handler.osm3s = load(sys.argv[1])
-    port = int(sys.argv[2]) if len(sys.argv) > 2 else 0
-    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
-    print(f"listening on {server.server_address[1]}", flush=True)
-    server.serve_forever()
+    serve(Handler, int(sys.argv[2]) if len(sys.argv) > 2 else 0)
 
 
 if __name__ == "__main__":

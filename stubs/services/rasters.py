@@ -24,8 +24,8 @@ import os
 import re
 import struct
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote, urlsplit
+from http_service import QuietHandler, serve
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 AREAS = []
@@ -215,31 +215,18 @@ def raster(path):
     return None
 
 
-class Handler(BaseHTTPRequestHandler):
-    def log_message(self, *args):
-        pass
-
-    def send(self, body, status, headers=()):
-        if isinstance(body, str):
-            body = body.encode("utf-8")
-        self.send_response(status)
-        self.send_header("Content-Type", "image/tiff" if status == 206 else "text/plain")
-        self.send_header("Content-Length", str(len(body)))
-        for k, v in headers:
-            self.send_header(k, v)
-        self.end_headers()
-        self.wfile.write(body)
+class Handler(QuietHandler):
 
     def do_GET(self):
         tiff = raster(unquote(urlsplit(self.path).path))
         if tiff is None:
-            return self.send("not found", 404)
+            return self.respond(404, "not found", "text/plain")
         m = re.fullmatch(r"bytes=(\d+)-(\d*)", self.headers.get("Range", "").strip())
         if not m or int(m.group(1)) >= tiff.length:
-            return self.send("range reads only, within the file", 416, [("Content-Range", f"bytes */{tiff.length}")])
+            return self.respond(416, "range reads only, within the file", "text/plain", [("Content-Range", f"bytes */{tiff.length}")])
         first = int(m.group(1))
         last = min(int(m.group(2)) if m.group(2) else tiff.length - 1, tiff.length - 1)
-        self.send(tiff.read(first, last), 206, [("Content-Range", f"bytes {first}-{last}/{tiff.length}"), ("Accept-Ranges", "bytes")])
+        self.respond(206, tiff.read(first, last), "image/tiff", [("Content-Range", f"bytes {first}-{last}/{tiff.length}"), ("Accept-Ranges", "bytes")])
 
 
 def main():
@@ -247,9 +234,7 @@ def main():
     port = int(sys.argv[2]) if len(sys.argv) > 2 else 0
     with open(data, encoding="utf-8") as handle:
         AREAS.extend(json.load(handle)["areas"])
-    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
-    print(f"listening on {server.server_address[1]}", flush=True)
-    server.serve_forever()
+    serve(Handler, port)
 
 
 if __name__ == "__main__":

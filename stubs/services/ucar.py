@@ -14,7 +14,7 @@ import json
 import os
 import sys
 import tarfile
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http_service import QuietHandler, serve
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DATA = json.load(open(sys.argv[1] if len(sys.argv) > 1 else os.path.join(HERE, "data", "wps_geog.json")))
@@ -42,22 +42,13 @@ def archive(name):
     return buffer.getvalue()
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(QuietHandler):
     def do_GET(self):
         name = self.path.split("?")[0].rsplit("/", 1)[-1]
         if name not in DATA["archives"]:
             return self.send_error(404)
         body = archive(name)
-        self.send_response(200)
-        self.send_header("Content-Type", "application/x-tar")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
-    def log_message(self, *args):
-        pass
+        self.respond(200, body, "application/x-tar")
 
 
-server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
-print(f"listening on {server.server_address[1]}", flush=True)
-server.serve_forever()
+serve(Handler, int(sys.argv[2]) if len(sys.argv) > 2 else 0)

@@ -30,8 +30,8 @@ import random
 import sys
 import zipfile
 from datetime import date, datetime, timedelta
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
+from http_service import QuietHandler, serve
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 STATIONS = []
@@ -176,56 +176,45 @@ def isd_year(name):
     return gzip.compress(("\n".join(lines) + "\n").encode("ascii"))
 
 
-class Handler(BaseHTTPRequestHandler):
-    def log_message(self, *args):
-        pass
-
-    def send(self, body, kind="application/octet-stream", status=200):
-        if isinstance(body, str):
-            body = body.encode("utf-8")
-        self.send_response(status)
-        self.send_header("Content-Type", kind)
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
+class Handler(QuietHandler):
 
     def do_GET(self):
         url = urlsplit(self.path)
         path = unquote(url.path)
         host = f"http://127.0.0.1:{self.server.server_address[1]}"
         if path == "/v1/archive":
-            return self.send(json.dumps(archive(parse_qs(url.query))), "application/json")
+            return self.respond(200, json.dumps(archive(parse_qs(url.query))), "application/json")
         if path == "/isd/isd-history.csv":
-            return self.send(isd_history(), "text/csv")
+            return self.respond(200, isd_history(), "text/csv")
         if path.startswith("/isd/isd-lite/") and path.endswith(".gz"):
             body = isd_year(path.rsplit("/", 1)[1])
-            return self.send(body, "application/gzip") if body else self.send("not found", "text/plain", 404)
+            return self.respond(200, body, "application/gzip") if body else self.respond(404, "not found", "text/plain")
         if path.startswith("/onebuilding/sources/Region") and path.endswith(".kml"):
             region = int(path[len("/onebuilding/sources/Region"):].split("_")[0])
-            return self.send(kml(region, host + "/onebuilding/"), "application/vnd.google-earth.kml+xml")
+            return self.respond(200, kml(region, host + "/onebuilding/"), "application/vnd.google-earth.kml+xml")
         if path.startswith("/onebuilding/"):
             relative = path[len("/onebuilding/"):]
             station = next((s for s in STATIONS if s["path"] == relative), None)
             if station is None or not relative.endswith(".zip"):
-                return self.send("not found", "text/plain", 404)
+                return self.respond(404, "not found", "text/plain")
             text, hdd, cdd = epw(station)
             buffer = io.BytesIO()
             with zipfile.ZipFile(buffer, "w", zipfile.ZIP_DEFLATED) as archive_zip:
                 archive_zip.writestr(base(station) + ".epw", text)
                 archive_zip.writestr(base(station) + ".stat", stat(station, hdd, cdd))
-            return self.send(buffer.getvalue(), "application/zip")
+            return self.respond(200, buffer.getvalue(), "application/zip")
         if path.startswith("/energyplus/"):
             key = path[len("/energyplus/"):]
             if key == "":
                 keys = "".join(f"<Contents><Key>{s['energyplus']}</Key></Contents>" for s in STATIONS if s.get("energyplus"))
-                return self.send('<?xml version="1.0" encoding="UTF-8"?><ListBucketResult xmlns="http://s3.amazonaws.com/doc/2006-03-01/">'
-                                 f"{keys}<IsTruncated>false</IsTruncated></ListBucketResult>", "application/xml")
+                return self.respond(200, '<?xml version="1.0" encoding="UTF-8"?><ListBucketResult xmlns="http://s3.amazonaws.com/doc/2006-03-01/">'
+                                    f"{keys}<IsTruncated>false</IsTruncated></ListBucketResult>", "application/xml")
             for s in STATIONS:
                 stem = s.get("energyplus", "")[:-4]
                 if stem and key in (stem + ".epw", stem + ".stat"):
                     text, hdd, cdd = epw(s)
-                    return self.send(text if key.endswith(".epw") else stat(s, hdd, cdd), "text/plain")
-        return self.send("not found", "text/plain", 404)
+                    return self.respond(200, text if key.endswith(".epw") else stat(s, hdd, cdd), "text/plain")
+        return self.respond(404, "not found", "text/plain")
 
 
 def main():
@@ -238,9 +227,7 @@ def main():
     for i, (lat, lon) in enumerate((a, o) for a in range(-80, 81, step) for o in range(-180, 180, step)):
         GRID.append({"usaf": f"{990000 + i}", "wban": "99999", "name": f"GRID {abs(lat)}{'NS'[lat < 0]} {abs(lon)}{'EW'[lon < 0]}",
                      "country": "", "lat": lat, "lon": lon, "elev": 0, "begin": "19730101"})
-    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
-    print(f"listening on {server.server_address[1]}", flush=True)
-    server.serve_forever()
+    serve(Handler, port)
 
 
 if __name__ == "__main__":
