@@ -45,10 +45,9 @@ public class SetupTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             File.WriteAllText(file, "template " + file);
         }
-        _github = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Stubs, "services", "github.py"), Path.Combine(_dir, "github"), "0" }, RedirectStandardOutput = true })!;
-        string port = _github.StandardOutput.ReadLine()!.Split(' ')[^1];
-        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", "http://127.0.0.1:" + port);
-        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", "http://127.0.0.1:" + port);
+        (_github, string url) = GalreDor.Tests.Services.Start("github.py", Path.Combine(_dir, "github"), "0");
+        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", url);
+        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", url);
         // GalreDor 9.9.9 published in the Yak source, and no earlier check today.
         string state = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalreDor", "update-check.json");
         if (File.Exists(state)) File.Delete(state);

@@ -21,8 +21,7 @@ public sealed class NodeRunTests : IDisposable
     public NodeRunTests()
     {
         _state = Path.Combine(_dir, "broker");
-        _broker = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Script, "serve", _state, "0" }, RedirectStandardOutput = true })!;
-        _url = "http://127.0.0.1:" + _broker.StandardOutput.ReadLine()!.Split(' ')[^1];
+        (_broker, _url) = GalreDor.Tests.Services.Start("broker.py", "serve", _state, "0");
     }
 
     public void Dispose()

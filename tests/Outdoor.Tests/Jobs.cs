@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -24,9 +23,9 @@ static class Jobs
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("outdoor-home-").FullName);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         // The web services' replacements, set before the code first reads its settings.
-        var (weather, weatherUrl) = StartService("weather.py");
-        var (overpass, overpassUrl) = StartService("overpass.py", Path.Combine(Root, "stubs", "services", "data", "osm.json"), "0");
-        var (rasters, rastersUrl) = StartService("rasters.py");
+        var (weather, weatherUrl) = GalreDor.Tests.Services.Start("weather.py");
+        var (overpass, overpassUrl) = GalreDor.Tests.Services.Start("overpass.py", Path.Combine(GalreDor.Tests.Services.Folder, "data", "osm.json"), "0");
+        var (rasters, rastersUrl) = GalreDor.Tests.Services.Start("rasters.py");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { weather.Kill(); overpass.Kill(); rasters.Kill(); };
         Environment.SetEnvironmentVariable("GALREDOR_ONEBUILDING_URL", weatherUrl + "/onebuilding/");
         Environment.SetEnvironmentVariable("GALREDOR_ENERGYPLUS_URL", weatherUrl + "/energyplus/");
@@ -49,20 +48,6 @@ static class Jobs
     public static Run Run(string json, string? folder = null) => GrasshopperHost.Run.FromJson(Host, json, folder ?? ".");
 
     public static string Json(string text) => JsonSerializer.Serialize(text);
-
-    public static IGH_Component Component(this Run run, string id) => (IGH_Component)run.Objects[id];
-
-    static IGH_Param Output(Run run, string id, string name) => run.Component(id).Params.Output.First(p => p.Name == name);
-
-    public static List<object> Items(this Run run, string id, string output) =>
-        Output(run, id, output).VolatileData.AllData(true).Select(g => g is GH_ObjectWrapper w ? w.Value : g.ScriptVariable()).ToList();
-
-    public static double[] Numbers(this Run run, string id, string output) => run.Items(id, output).Select(Convert.ToDouble).ToArray();
-
-    public static string Text(this Run run, string id, string output) => string.Join("\n", run.Items(id, output));
-
-    public static string[] Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
-        run.Component(id).RuntimeMessages(level).ToArray();
 
     /// <summary>Sets a tree of numbers (one branch per array) as an input's values, as a wired tree
     /// would arrive, and solves again.</summary>
@@ -87,7 +72,7 @@ static class Jobs
     public static void WaitFor(this Run run, string id, string output, int seconds = 120)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (Output(run, id, output).VolatileDataCount == 0 && DateTime.UtcNow < until)
+        while (run.Output(id, output).VolatileDataCount == 0 && DateTime.UtcNow < until)
         {
             Thread.Sleep(50);
             run.Settle(TimeSpan.FromSeconds(5));
@@ -121,15 +106,4 @@ static class Jobs
         return path;
     }
 
-    /// <summary>Starts a replacement service of stubs/services on a free port and returns its base
-    /// address once it listens.</summary>
-    public static (Process Process, string Url) StartService(string script, params string[] args)
-    {
-        var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        info.ArgumentList.Add(Path.Combine(Root, "stubs", "services", script));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        var process = Process.Start(info)!;
-        var line = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException(script + " did not start");
-        return (process, "http://127.0.0.1:" + line.Split(' ').Last());
-    }
 }

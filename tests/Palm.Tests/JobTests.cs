@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Grasshopper.Kernel;
@@ -134,15 +133,11 @@ public class JobTests : IDisposable
               { "type": "way", "id": 2, "tags": { "landuse": "residential" }, "geometry": {{Ring(52.5006, 13.4009, 52.5009, 13.4014)}} },
               { "type": "way", "id": 3, "tags": { "natural": "water" }, "geometry": {{Ring(52.6, 13.5, 52.61, 13.51)}} } ] }
             """);
-        using var overpass = Process.Start(new ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(RepositoryRoot(), "stubs", "services", "overpass.py"), data, "0" },
-            RedirectStandardOutput = true,
-        })!;
+        var (overpass, url) = GalreDor.Tests.Services.Start("overpass.py", data, "0");
+        using var _ = overpass;
         try
         {
-            string port = overpass.StandardOutput.ReadLine()!.Split(' ')[^1];
-            Environment.SetEnvironmentVariable(GalsaNex.OverpassClient.EndpointsVariable, $"http://127.0.0.1:{port}/api/interpreter");
+            Environment.SetEnvironmentVariable(GalsaNex.OverpassClient.EndpointsVariable, url + "/api/interpreter");
 
             var run = Solve($$"""
                 { "components": [
@@ -231,6 +226,4 @@ public class JobTests : IDisposable
         var box = mesh.GetBoundingBox(true);
         Assert.Equal((100.0, 200.0, 108.0, 206.0), (box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
     }
-
-    static string RepositoryRoot([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 }

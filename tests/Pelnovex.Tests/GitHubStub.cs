@@ -11,11 +11,9 @@ sealed class GitHubStub : IDisposable
 
     public GitHubStub()
     {
-        string script = Path.Combine(RepositoryRoot, "stubs", "services", "github.py");
-        _process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, DataRoot, "0" }, RedirectStandardOutput = true })!;
-        string port = _process.StandardOutput.ReadLine()!.Split(' ')[^1];
-        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", "http://127.0.0.1:" + port);
-        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", "http://127.0.0.1:" + port);
+        (_process, string url) = GalreDor.Tests.Services.Start("github.py", DataRoot, "0");
+        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_API", url);
+        Environment.SetEnvironmentVariable("GALREDOR_GITHUB_RAW", url);
     }
 
     public void Add(string owner, string repo, string branch, string path, string content)

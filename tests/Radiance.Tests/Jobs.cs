@@ -25,23 +25,6 @@ static class Jobs
 
     public static Run Run(string json, string dir) => GrasshopperHost.Run.FromJson(TheHost.Value, json, dir);
 
-    public static IGH_Component Component(this Run run, string id) => (IGH_Component)run.Objects[id];
-
-    static IGH_Param Output(Run run, string id, string name) => run.Component(id).Params.Output.First(p => p.Name == name);
-
-    public static List<object> Items(this Run run, string id, string output) =>
-        Output(run, id, output).VolatileData.AllData(true).Select(g => g is GH_ObjectWrapper w ? w.Value : g.ScriptVariable()).ToList();
-
-    public static double[] Numbers(this Run run, string id, string output) =>
-        run.Items(id, output).Select(Convert.ToDouble).ToArray();
-
-    public static T Item<T>(this Run run, string id, string output) => run.Items(id, output).OfType<T>().Single();
-
-    public static string Text(this Run run, string id, string output) => string.Join("\n", run.Items(id, output));
-
-    public static string[] Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
-        run.Component(id).RuntimeMessages(level).ToArray();
-
     /// <summary>Gives an input an object the definition format has no word for (a weather record
     /// from another plug-in) and solves again, as a wire from that component would.</summary>
     public static void Feed(this Run run, string id, string input, object value)
@@ -56,7 +39,7 @@ static class Jobs
     public static void WaitFor(this Run run, string id, string output, int seconds = 120)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (Output(run, id, output).VolatileDataCount == 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+        while (run.Output(id, output).VolatileDataCount == 0 && DateTime.UtcNow < until) Thread.Sleep(50);
         run.Settle(TimeSpan.FromSeconds(10));
         Thread.Sleep(100);
     }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using GalreDor.Setup;
 using GalreDor.Setup.Engines;
@@ -53,14 +52,11 @@ public class CatalogTests
             oconv.Write("#!/bin/sh\n");
         }
 
-        using var service = Process.Start(new ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(Machine.Root, "stubs", "services", "github.py"), data, "0" },
-            RedirectStandardOutput = true,
-        })!;
+        var (service, url) = GalreDor.Tests.Services.Start("github.py", data, "0");
+        using var _ = service;
         try
         {
-            Environment.SetEnvironmentVariable("GALREDOR_GITHUB_URL", "http://127.0.0.1:" + service.StandardOutput.ReadLine()!.Split(' ')[^1]);
+            Environment.SetEnvironmentVariable("GALREDOR_GITHUB_URL", url);
             ToolPaths.RadianceDir = null!;
             var catalog = new GalreDorSetupCatalog();
             var radiance = await Machine.Detected(catalog, "radiance");

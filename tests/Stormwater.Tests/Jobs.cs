@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using GalsaNex;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
@@ -39,27 +38,12 @@ static class Jobs
 
     public static Run Run(string json) => GrasshopperHost.Run.FromJson(Host, json, Folder.Value);
 
-    public static IGH_Component Component(this Run run, string id) => (IGH_Component)run.Objects[id];
-
-    static IGH_Param Output(Run run, string id, string name) => run.Component(id).Params.Output.First(p => p.Name == name);
-
-    public static List<object> Items(this Run run, string id, string output) =>
-        Output(run, id, output).VolatileData.AllData(true).Select(g => g is GH_ObjectWrapper w ? w.Value : g.ScriptVariable()).ToList();
-
-    public static double[] Numbers(this Run run, string id, string output) =>
-        run.Items(id, output).Select(Convert.ToDouble).ToArray();
-
-    public static string Text(this Run run, string id, string output) => string.Join("\n", run.Items(id, output));
-
-    public static string[] Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
-        run.Component(id).RuntimeMessages(level).ToArray();
-
     /// <summary>Waits until a component that works in the background (a run, a fetch) has put out
     /// data or shows <paramref name="message"/>, then until the solution its finish started is over.</summary>
     public static void WaitFor(this Run run, string id, string output, string? message = null, int seconds = 120)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (Output(run, id, output).VolatileDataCount == 0 && (message == null || run.Component(id).Message != message)
+        while (run.Output(id, output).VolatileDataCount == 0 && (message == null || run.Component(id).Message != message)
                && DateTime.UtcNow < until)
             Thread.Sleep(50);
         // Solutions hold the document's lock: this returns once the one in flight is done.
@@ -67,21 +51,13 @@ static class Jobs
         run.Settle(TimeSpan.FromSeconds(10));
     }
 
-    static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
-
     /// <summary>The Overpass replacement (stubs/services/overpass.py) on the sample data set, with
     /// the client's setting pointed at it before the shared client is first made.</summary>
     static readonly Lazy<Process> Server = new(() =>
     {
-        var process = Process.Start(new ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(Root(), "stubs", "services", "overpass.py"), Path.Combine(Root(), "stubs", "services", "data", "osm.json"), "0" },
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        })!;
+        var (process, url) = GalreDor.Tests.Services.Start("overpass.py", Path.Combine(GalreDor.Tests.Services.Folder, "data", "osm.json"), "0");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(); } catch (InvalidOperationException) { } };
-        string port = process.StandardOutput.ReadLine()!.Split(' ')[^1];
-        Environment.SetEnvironmentVariable(OverpassClient.EndpointsVariable, $"http://127.0.0.1:{port}/api/interpreter");
+        Environment.SetEnvironmentVariable(OverpassClient.EndpointsVariable, url + "/api/interpreter");
         return process;
     });
 

@@ -31,14 +31,6 @@ static class Jobs
     public static Run Solve(params (string Id, string Name, object Inputs)[] components) =>
         Run.FromJson(TheHost.Value, JsonSerializer.Serialize(new { components = components.Select(c => new { id = c.Id, name = c.Name, inputs = c.Inputs }) }), ".");
 
-    public static IGH_Component Component(this Run run, string id) => (IGH_Component)run.Objects[id];
-
-    public static List<object> Items(this Run run, string id, string output) =>
-        run.Component(id).Params.Output.First(p => p.Name == output).VolatileData.AllData(true)
-            .Select(g => g is GH_ObjectWrapper w ? w.Value : g.ScriptVariable()).ToList();
-
-    public static T Item<T>(this Run run, string id, string output) => run.Items(id, output).OfType<T>().Single();
-
     public static string Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
         string.Join("\n", run.Component(id).RuntimeMessages(level));
 
@@ -65,9 +57,8 @@ static class Jobs
     /// <summary>Starts a replacement web service from stubs/services and points its setting at it.</summary>
     public static IDisposable Service(string script, string setting)
     {
-        var process = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Stubs, "services", script) }, RedirectStandardOutput = true })!;
-        var port = process.StandardOutput.ReadLine()!.Split(' ')[^1];
-        Environment.SetEnvironmentVariable(setting, "http://127.0.0.1:" + port + "/");
+        var (process, url) = GalreDor.Tests.Services.Start(script);
+        Environment.SetEnvironmentVariable(setting, url + "/");
         return new Stop(process);
     }
 
