@@ -17,6 +17,7 @@ import fcntl
 import hashlib
 import io
 import json
+import math
 import os
 import secrets
 import sys
@@ -158,7 +159,7 @@ class Handler(QuietHandler):
             if not free or body.get("recipes") and case["spec"].get("recipe") not in body["recipes"]:
                 continue
             case.update(state="leased", lease_id=uuid.uuid4().hex, attempt=case["attempt"] + 1, node=name,
-                        worker_id=body.get("worker_id"), expires_at=int(now + body.get("lease_seconds", 900)))
+                        worker_id=body.get("worker_id"), expires_at=math.ceil(now + body.get("lease_seconds", 900)))
             leased.append({"case_id": cid, "lease_id": case["lease_id"], "expires_at": case["expires_at"],
                            "attempt": case["attempt"], "spec": case["spec"], "parts": case["parts"]})
         self.answer(200, leased)
@@ -167,7 +168,7 @@ class Handler(QuietHandler):
         case = current(data, body.get("lease_id"))
         if case is None:
             return self.answer(409, {"detail": "the lease is not current"})
-        case.update(expires_at=int(time.time() + body.get("lease_seconds", 900)), detail=body.get("detail"),
+        case.update(expires_at=math.ceil(time.time() + body.get("lease_seconds", 900)), detail=body.get("detail"),
                     heartbeats=case.get("heartbeats", 0) + 1)
         self.answer(200, {"expires_at": case["expires_at"]})
 

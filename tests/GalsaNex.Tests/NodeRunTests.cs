@@ -183,9 +183,9 @@ public sealed class NodeRunTests : IDisposable
             }
             return new CaseResult("file:///done/wind-180.tar.gz", "ab", 1);
         });
-        // A heartbeat every 3 s against a 1 s lease: the broker lets the lease lapse between beats.
+        // A heartbeat every 4 s against a 2 s lease: the broker lets the lease lapse between beats.
         var worker = new NodeWorker(client, await PairedToken(client), runner,
-            Options(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(1)), new NodeWorkerIo { Out = TextWriter.Null, Err = TextWriter.Null });
+            Options(TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(2)), new NodeWorkerIo { Out = TextWriter.Null, Err = TextWriter.Null });
 
         Assert.Equal(NodeWorker.ExitOk, await worker.RunAsync(CancellationToken.None));
 
