@@ -46,7 +46,7 @@ public sealed class RunCase : IDisposable
               { "id": "r", "name": "Case Run", "inputs": { "Case": "@c.Case", "Prepare": true } }
             ], "until": ["@c.Case"] }
             """, Dir);
-        CaseDir = ((EvvaNorCase)Output(Run, "c", "Case").Single()).CaseDir;
+        CaseDir = ((EvvaNorCase)Run.Items("c", "Case").Single()).CaseDir;
         MeshingLog = LauncherLog(CaseDir, "MESHING DONE");
         ((GUI.GH_ToggleParam)((IGH_Component)Run.Objects["r"]).Params.Input.First(p => p.Name == "Run")).SetToggle(true);
         Run.Settle(TimeSpan.FromSeconds(30));
@@ -96,7 +96,7 @@ public class CaseTests : IClassFixture<RunCase>
         Assert.Matches(@"front\s*\{[^}]*Uref\s+4;", Read("0", "air", "U"));
 
         // Prepare meshed the air around the building and the building's two wall layers.
-        Assert.Contains("Terminal window opened", string.Join("", Output(_case.Run, "r", "Logs")));
+        Assert.Contains("Terminal window opened", string.Join("", _case.Run.Items("r", "Logs")));
         Assert.Contains("Surface buildings: 8 cells inside", Read("03_snappyHexMesh_air.txt"));
         Assert.Contains("Mesh OK.", Read("checkMesh_air.txt"));
         Assert.Matches(@"buildings_layer1\s*\{\s*type cellZone;", Read("constant", "buildings", "polyMesh", "cellZones"));
@@ -119,12 +119,12 @@ public class CaseTests : IClassFixture<RunCase>
         _case.Add(("post", new DeconstructCaseBELNEREN(), W(("Case", "@c.Case"))),
                   ("old", new EvvaNor.BELNEREN.Obsolete.DeCaseBELNEREN(), W(("Case", "@c.Case"))));
 
-        Assert.Equal(new object[] { "EvvaNor" }, Output(_case.Run, "post", "Type"));
-        Assert.Equal(new object[] { _case.CaseDir }, Output(_case.Run, "post", "Case Folders"));
-        Assert.Equal(new object[] { "air", "buildings" }, Output(_case.Run, "post", "Regions"));
+        Assert.Equal(new object[] { "EvvaNor" }, _case.Run.Items("post", "Type"));
+        Assert.Equal(new object[] { _case.CaseDir }, _case.Run.Items("post", "Case Folders"));
+        Assert.Equal(new object[] { "air", "buildings" }, _case.Run.Items("post", "Regions"));
         // The older form lists the case's dictionaries and the patches of its initial conditions.
-        Assert.Contains("buildings", Output(_case.Run, "old", "Patch Names"));
-        Assert.NotEmpty(Output(_case.Run, "old", "Dictionaries"));
+        Assert.Contains("buildings", _case.Run.Items("old", "Patch Names"));
+        Assert.NotEmpty(_case.Run.Items("old", "Dictionaries"));
     }
 
     [Fact]
@@ -133,7 +133,7 @@ public class CaseTests : IClassFixture<RunCase>
         _case.Add(("on", C("Test True"), W()),
                   ("cm", C("CheckMesh"), W(("Run", "@on.Value"), ("Case", "@c.Case"), ("Region", "\"buildings\""))));
 
-        string logs = (string)Output(_case.Run, "cm", "CheckMesh Logs").Single();
+        string logs = (string)_case.Run.Items("cm", "CheckMesh Logs").Single();
         Assert.Contains("checkMesh -region buildings", logs);
         Assert.Contains("Mesh OK.", logs);
         Assert.Equal("✅ Mesh OK", ((IGH_Component)_case.Run.Objects["cm"]).Message);
@@ -148,10 +148,10 @@ public class CaseTests : IClassFixture<RunCase>
         {
             _case.Add(("on2", C("Test True"), W()),
                       ("logs", C("Parse Case Logs"), W(("Case", "@c.Case"), ("Run", "@on2.Value"))));
-            string summary = (string)Output(_case.Run, "logs", "Log Summary").Single();
+            string summary = (string)_case.Run.Items("logs", "Log Summary").Single();
             Assert.Contains("[OK] 21_urbanMicroclimateFoam.txt", summary);
             Assert.Contains("[ERROR] 99_broken.txt", summary);
-            Assert.Contains(Output(_case.Run, "logs", "Errors").Cast<string>(), e => e.Contains("cannot find file"));
+            Assert.Contains(_case.Run.Items("logs", "Errors").Cast<string>(), e => e.Contains("cannot find file"));
         }
         finally { File.Delete(Path.Combine(_case.CaseDir, "99_broken.txt")); }
     }
@@ -172,14 +172,14 @@ public class CaseTests : IClassFixture<RunCase>
 
         string faces = File.ReadAllText(Path.Combine(_case.CaseDir, "constant", "air", "polyMesh", "faces"));
         int faceCount = int.Parse(Regex.Match(faces[faces.IndexOf("}")..], @"\d+").Value);
-        Assert.Equal(new object[] { faceCount }, Output(_case.Run, "mesh", "Number of Faces"));
-        Assert.True(((Mesh)Output(_case.Run, "mesh", "Unified Mesh").Single()).Faces.Count > 0);
+        Assert.Equal(new object[] { faceCount }, _case.Run.Items("mesh", "Number of Faces"));
+        Assert.True(((Mesh)_case.Run.Items("mesh", "Unified Mesh").Single()).Faces.Count > 0);
         // The building's two wall layers are its cell zones.
-        Assert.Equal(new object[] { "buildings_layer1", "buildings_layer2" }, Output(_case.Run, "cells", "Cell Zone Names"));
-        Assert.NotEmpty(Output(_case.Run, "cells", "Cells by Face Indices"));
-        Assert.Equal(new object[] { 3 }, Output(_case.Run, "warn", "Face Indices"));
+        Assert.Equal(new object[] { "buildings_layer1", "buildings_layer2" }, _case.Run.Items("cells", "Cell Zone Names"));
+        Assert.NotEmpty(_case.Run.Items("cells", "Cells by Face Indices"));
+        Assert.Equal(new object[] { 3 }, _case.Run.Items("warn", "Face Indices"));
         Assert.Contains(((IGH_Component)_case.Run.Objects["sets"]).Params.Output, p => p.Name == "nonOrthoFaces");
-        Assert.Contains("OBJ file written. Faces: " + faceCount, (string)Output(_case.Run, "obj", "Output Info").Single());
+        Assert.Contains("OBJ file written. Faces: " + faceCount, (string)_case.Run.Items("obj", "Output Info").Single());
         Assert.Equal(faceCount, File.ReadLines(Path.Combine(_case.CaseDir, "air_faces.obj")).Count(l => l.StartsWith("f ")));
     }
 
@@ -190,9 +190,9 @@ public class CaseTests : IClassFixture<RunCase>
         _case.Add(("dr", C("Deconstruct Region"), W(("Region", "@b.Building Region"))),
                   ("dbg", C("Debugger"), W(("File Path", System.Text.Json.JsonSerializer.Serialize(boundary)))));
 
-        Assert.Equal(new object[] { "buildings" }, Output(_case.Run, "dr", "Name"));
+        Assert.Equal(new object[] { "buildings" }, _case.Run.Items("dr", "Name"));
         var startFace = Regex.Match(File.ReadAllText(boundary), @"buildings\s*\{[^}]*startFace\s+(\d+);").Groups[1].Value;
-        Assert.Equal(new object[] { startFace }, Output(_case.Run, "dbg", "Start Face"));
+        Assert.Equal(new object[] { startFace }, _case.Run.Items("dbg", "Start Face"));
     }
 
     [Fact]
@@ -217,7 +217,7 @@ public class CaseTests : IClassFixture<RunCase>
             Until(_case.Run, () => File.Exists(opened));
             Assert.StartsWith("https://", File.ReadAllText(opened));
             // The button also starts a Windows Forms timer, which needs a display: its folder step is run here.
-            Assert.True(plot.TryOpenResidualsFolder((EvvaNorCase)Output(_case.Run, "c", "Case").Single()));
+            Assert.True(plot.TryOpenResidualsFolder((EvvaNorCase)_case.Run.Items("c", "Case").Single()));
             Assert.True(File.Exists(Path.Combine(_case.CaseDir, "postProcessing", "residuals_air", "0", "residuals.dat")));
         }
         finally { Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", null); }

@@ -65,16 +65,6 @@ static class Start
         return run;
     }
 
-    public static List<object> Output(Run run, string id, string output)
-    {
-        var component = (IGH_Component)run.Objects[id];
-        var param = component.Params.Output.First(p => p.Name == output);
-        return param.VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
-    }
-
-    public static IEnumerable<string> Messages(Run run, string id, GH_RuntimeMessageLevel level) =>
-        ((IGH_ActiveObject)run.Objects[id]).RuntimeMessages(level);
-
     /// <summary>Settles the document until <paramref name="done"/> holds: work a component hands to a background task ends with a scheduled solve.</summary>
     public static void Until(Run run, Func<bool> done, int seconds = 60)
     {

@@ -32,13 +32,13 @@ public class JobTests : IDisposable
               { "id": "t", "name": "Timing Parameters", "inputs": { "Weather": {{Json(epw)}}, "Hour of Year": 30, "Duration (Hours)": 3 } } ] }
             """, _dir);
 
-        var temperature = Output(run, "d", "Dry Bulb Temperature").Cast<double>().ToList();
+        var temperature = run.Items("d", "Dry Bulb Temperature").Cast<double>().ToList();
         Assert.Equal(48, temperature.Count);
         Assert.Equal(20 + 8 * Math.Sin((13 - 9) / 24.0 * 2 * Math.PI), temperature[12], 1);
-        Assert.Equal(Enumerable.Range(0, 48).Cast<object>(), Output(run, "d", "Hour of Year"));
+        Assert.Equal(Enumerable.Range(0, 48).Cast<object>(), run.Items("d", "Hour of Year"));
         // Hour of year 30 (1-based) is the 30th reading: 2 July, 06:00.
-        Assert.Equal(new object[] { 30, 31, 32 }, Output(run, "t", "Hours of Year"));
-        Assert.Equal(temperature.Skip(29).Take(3).Cast<object>(), Output(run, "t", "Air Temperature"));
+        Assert.Equal(new object[] { 30, 31, 32 }, run.Items("t", "Hours of Year"));
+        Assert.Equal(temperature.Skip(29).Take(3).Cast<object>(), run.Items("t", "Air Temperature"));
 
         // Header values picked in the Variables dropdown come out as single items.
         var variables = ((GUI.GH_BeautifulComponent)run.Objects["d"]).OutputDropdown;
@@ -46,8 +46,8 @@ public class JobTests : IDisposable
         variables.OnDropdownItemClicked("Location");
         run.Settle(TimeSpan.FromSeconds(10));
         run.Document.NewSolution(true);
-        Assert.Equal(new object[] { 47.5 }, Output(run, "d", "Latitude"));
-        Assert.Equal(new object[] { "Testville" }, Output(run, "d", "Location"));
+        Assert.Equal(new object[] { 47.5 }, run.Items("d", "Latitude"));
+        Assert.Equal(new object[] { "Testville" }, run.Items("d", "Location"));
 
         string opened = Path.Combine(_dir, "opened.txt");
         Environment.SetEnvironmentVariable("GALREDOR_STUB_OPENED", opened);
@@ -77,11 +77,11 @@ public class JobTests : IDisposable
                 "Air Region": "@air.Air Region", "Building Region": "@b.Building Region", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ] }
             """, _dir);
 
-        var umfCase = (EvvaNorCase)Output(run, "c", "Case").Single();
+        var umfCase = (EvvaNorCase)run.Items("c", "Case").Single();
         // Spaces are dropped from the name; the case is named for its start hour below it.
         Assert.Equal(Path.Combine(_dir, "readme", "1_January_0000"), umfCase.CaseDir);
         Assert.False(Directory.Exists(Path.Combine(_dir, "readme")));
-        Assert.Equal(8, ((Rhino.Geometry.Mesh)Output(run, "c", "Building").Single()).Vertices.Count);
+        Assert.Equal(8, ((Rhino.Geometry.Mesh)run.Items("c", "Building").Single()).Vertices.Count);
     }
 
     [Fact]
@@ -94,9 +94,9 @@ public class JobTests : IDisposable
             """, _dir);
 
         // 0.01 kg/kg at 101325 Pa is a vapour pressure of 1619 Pa; saturation at 25 °C is 3169 Pa.
-        Assert.Equal(51.1, (double)Output(run, "rh", "Relative Humidity").Single(), 0);
-        Assert.Equal(100.0, (double)Output(run, "wet", "Relative Humidity").Single());
-        Assert.Contains(Messages(run, "wet", GH_RuntimeMessageLevel.Warning), m => m.Contains("wrong unit"));
+        Assert.Equal(51.1, (double)run.Items("rh", "Relative Humidity").Single(), 0);
+        Assert.Equal(100.0, (double)run.Items("wet", "Relative Humidity").Single());
+        Assert.Contains(run.Messages("wet", GH_RuntimeMessageLevel.Warning), m => m.Contains("wrong unit"));
     }
 
     [Fact]
@@ -118,20 +118,20 @@ public class JobTests : IDisposable
         run.Document.NewSolution(true);
 
         // Wind and radiant temperature left at their defaults (0.5 m/s, MRT 20 °C), a little cooler than the air.
-        Assert.InRange((double)Output(run, "utci", "Value").Single(), 26, 29);
-        Assert.Contains("MRT=20.0", (string)Output(run, "utci", "Details").Single());
-        Assert.Equal(new object[] { "UTCI" }, Output(run, "utci", "Metric Type"));
+        Assert.InRange((double)run.Items("utci", "Value").Single(), 26, 29);
+        Assert.Contains("MRT=20.0", (string)run.Items("utci", "Details").Single());
+        Assert.Equal(new object[] { "UTCI" }, run.Items("utci", "Metric Type"));
         // NWS heat index: 32 °C (89.6 °F) at 60 % is 98.7 °F.
-        Assert.Equal(37.07, (double)Output(run, "hi", "Value").Single(), 2);
-        Assert.Equal(Output(run, "hi", "Value"), Output(run, "noaa", "Heat Index"));
-        Assert.StartsWith("Extreme Caution", (string)Output(run, "noaa", "Heat Stress").Single());
+        Assert.Equal(37.07, (double)run.Items("hi", "Value").Single(), 2);
+        Assert.Equal(run.Items("hi", "Value"), run.Items("noaa", "Heat Index"));
+        Assert.StartsWith("Extreme Caution", (string)run.Items("noaa", "Heat Stress").Single());
         // At 30 °C and 50 % with the radiant field at 20 °C: all three below the air temperature.
-        Assert.InRange((double)Output(run, "wbgt", "Value").Single(), 20, 29);
-        Assert.InRange((double)Output(run, "set", "Value").Single(), 20, 29);
-        Assert.InRange((double)Output(run, "tpet", "Value").Single(), 20, 29);
-        Assert.Equal(new object[] { "WBGT", "SET*", "PET (Temperate)" }, new[] { "wbgt", "set", "tpet" }.Select(id => Output(run, id, "Metric Type").Single()));
+        Assert.InRange((double)run.Items("wbgt", "Value").Single(), 20, 29);
+        Assert.InRange((double)run.Items("set", "Value").Single(), 20, 29);
+        Assert.InRange((double)run.Items("tpet", "Value").Single(), 20, 29);
+        Assert.Equal(new object[] { "WBGT", "SET*", "PET (Temperate)" }, new[] { "wbgt", "set", "tpet" }.Select(id => run.Items(id, "Metric Type").Single()));
         // A hot sunny spot: PET well above the air temperature.
-        Assert.InRange((double)Output(run, "pet", "PET").Single(), 33, 45);
+        Assert.InRange((double)run.Items("pet", "PET").Single(), 33, 45);
     }
 
     [Fact]
@@ -167,7 +167,7 @@ public class JobTests : IDisposable
                 "Water Surface": "@ws.Water Settings", "Domain Parameters": "@dom.Domain Parameters", "Timing Settings": "@t.Timing Settings" } } ],
               "until": ["@c.Case"] }
             """, _dir);
-        string caseDir = ((EvvaNorCase)Output(run, "c", "Case").Single()).CaseDir;
+        string caseDir = ((EvvaNorCase)run.Items("c", "Case").Single()).CaseDir;
         string Read(string path) => File.ReadAllText(Path.Combine(caseDir, path));
 
         Assert.Matches(@"buildingMaterialModel\s+HamstadConcrete;\s*rho\s+2300;", Read("constant/buildings/transportProperties"));
@@ -182,10 +182,10 @@ public class JobTests : IDisposable
         Assert.True(File.Exists(Path.Combine(caseDir, "constant/triSurface/water_surface.stl")));
 
         // The two grass settings: the patch list of the older component, the soil and coefficients of the material.
-        var grass = Assert.Single(((Setting)Output(run, "g", "Grass Settings").Single()).Entries);
+        var grass = Assert.Single(((Setting)run.Items("g", "Grass Settings").Single()).Entries);
         Assert.True(((Foamonary)grass.Value).TryGetValue("grassPatches", out var patches));
         Assert.Equal("grass_patch0", ((Foamist)patches!).GetValue(0));
-        var material = ((Setting)Output(run, "gm", "Grass Material").Single()).Entries;
+        var material = ((Setting)run.Items("gm", "Grass Material").Single()).Entries;
         Assert.Contains(material, e => e.Key.ToString() == "simpleGrassCoeffs" && ((Foamonary)e.Value).GetValue("LAI") == "3");
         Assert.Contains(material, e => e.Value is Foamonary f && f.TryGetText("buildingMaterialModel", out var model) && model == "Soil");
 

@@ -12,7 +12,7 @@ public class ObsoleteTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static string Text(GrasshopperHost.Run run, string id, string output) => Output(run, id, output).Single().ToString()!;
+    static string Text(GrasshopperHost.Run run, string id, string output) => run.Items(id, output).Single().ToString()!;
 
     [Fact]
     public void EntriesAreBuiltFromAnAddressAKeyAndAValueAndTakenApart()
@@ -29,7 +29,7 @@ public class ObsoleteTests : IDisposable
 
         Assert.Equal("system/air/fvSolution", Text(run, "de", "Address"));
         Assert.Equal("PIMPLE.nOuterCorrectors : 3", Text(run, "de", "Content"));
-        var entry = (Entry)Assert.Single(Output(run, "ds", "Entries"));
+        var entry = (Entry)Assert.Single(run.Items("ds", "Entries"));
         Assert.Equal(("fvSolution", "3"), (entry.Address.FileName, entry.Value));
     }
 
@@ -50,9 +50,9 @@ public class ObsoleteTests : IDisposable
 
         Assert.Equal(new[] { "constant 2.5", "uniform 300", "uniform (1 2 3)", "zeroGradient", "calculated 1", "calculated (0 0 1)" },
             new[] { "c", "u", "uv", "z", "cv", "cvv" }.Select(id => Text(run, id, "Value").Trim()));
-        var dictionary = (Dictionary<string, object>)Output(run, "d", "Dictionary").Single();
+        var dictionary = (Dictionary<string, object>)run.Items("d", "Dictionary").Single();
         Assert.Equal(("D", "fixedValue", "uniform 300"), (dictionary["//"], dictionary["type"], dictionary["value"]));
-        var list = (Dictionary<string, object>)Output(run, "l", "List").Single();
+        var list = (Dictionary<string, object>)run.Items("l", "List").Single();
         Assert.Equal(("L", "a", "b"), (list["//"], list["0"], list["1"]));
     }
 
@@ -69,8 +69,8 @@ public class ObsoleteTests : IDisposable
             """, _dir);
 
         Assert.Equal("system/controlDict", Text(run, "f", "Address"));
-        var keys = Output(run, "f", "Keys").Select(k => k.ToString()).ToList();
-        var values = Output(run, "f", "Values").Select(v => v.ToString()).ToList();
+        var keys = run.Items("f", "Keys").Select(k => k.ToString()).ToList();
+        var values = run.Items("f", "Values").Select(v => v.ToString()).ToList();
         Assert.Equal("3600", values[keys.IndexOf("endTime")]);
     }
 
@@ -85,7 +85,7 @@ public class ObsoleteTests : IDisposable
         // "Soil Material" is also the name of the current soil component: this one is placed by its type.
         Place(run, _dir, ("s", new EvvaNor.BELNEREN.Obsolete.MaterialSoilBELNEREN(), []));
 
-        Foamonary Record(string id) => (Foamonary)Assert.Single(((Setting)Output(run, id, "Material Settings").Single()).Entries).Value;
+        Foamonary Record(string id) => (Foamonary)Assert.Single(((Setting)run.Items(id, "Material Settings").Single()).Entries).Value;
         Assert.Equal(("AsphaltConcrete", "2000", "buildings"), (Record("a").GetValue("buildingMaterialModel"), Record("a").GetValue("rho"), Record("a").GetValue("name")));
         Assert.Equal(("VanGenuchtenVapDiff", "1500"), (Record("v").GetValue("buildingMaterialModel"), Record("v").GetValue("rho")));
         Assert.Equal("Soil", Record("s").GetValue("buildingMaterialModel"));

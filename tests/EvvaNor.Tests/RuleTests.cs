@@ -50,8 +50,8 @@ public class RuleTests : IDisposable
                 { "components": [ { "id": "on", "name": "Test True" },
                   { "id": "g", "name": "Gmsh Mesh", "inputs": { "Brep": {"box": [0, 0, 0, 1, 1, 1]}, "Run": "@on.Value" } } ] }
                 """, _dir);
-            Assert.Contains(Messages(run, "g", GH_RuntimeMessageLevel.Error), m => m.StartsWith("gmsh.exe not found at ") && m.Contains("gmsh-4.15.0"));
-            Assert.Empty(Output(run, "g", "Mesh"));
+            Assert.Contains(run.Messages("g", GH_RuntimeMessageLevel.Error), m => m.StartsWith("gmsh.exe not found at ") && m.Contains("gmsh-4.15.0"));
+            Assert.Empty(run.Items("g", "Mesh"));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }

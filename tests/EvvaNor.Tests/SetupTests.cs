@@ -60,16 +60,16 @@ public class SetupTests : IDisposable
             { "components": [ { "id": "s", "name": "Select Template",
               "inputs": { "HF Token": "hf_example", "Additional Folders": "https://github.com/Evlara/Extras/tree/main/Outdoor" } } ] }
             """, _dir);
-        Until(run, () => Output(run, "s", "Template Paths").Count > 1
-                         && Messages(run, "s", GH_RuntimeMessageLevel.Remark).Any(m => m.Contains("9.9.9")));
+        Until(run, () => run.Items("s", "Template Paths").Count > 1
+                         && run.Messages("s", GH_RuntimeMessageLevel.Remark).Any(m => m.Contains("9.9.9")));
 
         // The main list is listed (internal templates stay hidden: the sign-in check refuses the
         // token); the wired repository's folder is downloaded.
         string root = Path.Combine(Pelnovex.Core.PelnovexTemplateRepository.Root, "GitHub");
         string external = Path.Combine(Pelnovex.Core.PelnovexTemplateRepository.Root, "External", "Evlara", "Extras", "main", "Outdoor", "street.ghx");
-        Assert.Equal(new object[] { Path.Combine(root, "Outdoor/wind.gh"), external }, Output(run, "s", "Template Paths"));
+        Assert.Equal(new object[] { Path.Combine(root, "Outdoor/wind.gh"), external }, run.Items("s", "Template Paths"));
         Assert.Equal("template " + Path.Combine(extras, "Outdoor/street.ghx"), File.ReadAllText(external));
-        Assert.Contains(Messages(run, "s", GH_RuntimeMessageLevel.Warning), m => m.Contains("internal templates stay hidden"));
+        Assert.Contains(run.Messages("s", GH_RuntimeMessageLevel.Warning), m => m.Contains("internal templates stay hidden"));
         Assert.Contains("Internal/draft.gh", File.ReadAllText(Path.Combine(root, "template_list.json")));
 
         // The menu's first item (the repository) builds; the separator after it needs a display
@@ -91,7 +91,7 @@ public class SetupTests : IDisposable
                   { "id": "ie", "name": "Install Engines", "inputs": { "Check Container Engine": "@on.Value", "Pull Image": "@on.Value" } } ] }
                 """, _dir);
 
-            string logs = (string)Output(run, "ie", "Logs").Single();
+            string logs = (string)run.Items("ie", "Logs").Single();
             Assert.Contains("Container Check: Docker detected and running.", logs);
             Assert.Contains("Pull complete.", logs);
             // The status is read before the buttons act: the image was not there yet.
@@ -109,8 +109,8 @@ public class SetupTests : IDisposable
               { "id": "g", "name": "Gmsh Mesh", "inputs": { "Brep": {"box": [0, 0, 0, 10, 10, 10]}, "Max Size": 4, "Min Size": 2, "Run": "@on.Value" } } ] }
             """, _dir);
 
-        var mesh = (Mesh)Output(run, "g", "Mesh").Single();
-        Assert.Contains("SUCCESS", (string)Output(run, "g", "Logs").Single());
+        var mesh = (Mesh)run.Items("g", "Mesh").Single();
+        Assert.Contains("SUCCESS", (string)run.Items("g", "Logs").Single());
         // Bottom faces (z = 0) are removed: five sides of the box, triangulated finer than 4 m.
         var box = mesh.GetBoundingBox(true);
         Assert.Equal((0.0, 10.0, 10.0), (box.Min.Z, box.Max.X, box.Max.Z));

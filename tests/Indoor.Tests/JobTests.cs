@@ -51,15 +51,6 @@ public abstract class HostTests : IDisposable
         return run;
     }
 
-    internal static List<object> Output(Run run, string id, string output) =>
-        ((IGH_Component)run.Objects[id]).Params.Output.First(p => p.Name == output)
-            .VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
-
-    internal static double Number(Run run, string id, string output) => Convert.ToDouble(Output(run, id, output).Single());
-
-    internal static List<string> Messages(Run run, string id, GH_RuntimeMessageLevel level) =>
-        ((IGH_ActiveObject)run.Objects[id]).RuntimeMessages(level).ToList();
-
     internal const string Openings = """
         { "id": "in", "name": "Indoor Inlet", "inputs": { "Surface": {"mesh": "inlet.obj"}, "Speed": 0.5 } },
         { "id": "out", "name": "Indoor Outlet", "inputs": { "Surface": {"mesh": "outlet.obj"} } },
@@ -93,23 +84,23 @@ public class JobTests : HostTests
 
         // The stand-in container CLI answers the engine check: no warning, no error.
         foreach (var id in new[] { "case", "sp" })
-            Assert.Empty(Messages(run, id, GH_RuntimeMessageLevel.Warning).Concat(Messages(run, id, GH_RuntimeMessageLevel.Error)));
+            Assert.Empty(run.Messages(id, GH_RuntimeMessageLevel.Warning).Concat(run.Messages(id, GH_RuntimeMessageLevel.Error)));
 
         string room = Path.Combine(Dir, "room");
         Assert.All(new[] { "inlet", "outlet", "walls" }, s => Assert.True(File.Exists(Path.Combine(room, "constant", "triSurface", s + ".stl"))));
         // The inlet imposes Speed x its drawn area as a flow rate: 0.5 m/s x 0.3 m².
         var flow = Regex.Match(File.ReadAllText(Path.Combine(room, "0", "U")), @"volumetricFlowRate\s+([\d.eE+-]+);");
         Assert.Equal(0.15, double.Parse(flow.Groups[1].Value, CultureInfo.InvariantCulture), 9);
-        Assert.Single(((IndoorCase)Output(run, "case", "Case").Single()).Supplies);
-        Assert.Contains("'inlet' was written", (string)Output(run, "case", "Logs").Single());
+        Assert.Single(((IndoorCase)run.Items("case", "Case").Single()).Supplies);
+        Assert.Contains("'inlet' was written", (string)run.Items("case", "Logs").Single());
 
         string sp = Path.Combine(Dir, "sp");
-        Assert.Equal(sp, Output(run, "sp", "Case Directory").Single());
-        Assert.StartsWith("foamRun", (string)Output(run, "sp", "Commands").Last());
+        Assert.Equal(sp, run.Items("sp", "Case Directory").Single());
+        Assert.StartsWith("foamRun", (string)run.Items("sp", "Commands").Last());
         Assert.Matches(@"solid body[\s\S]*solid mouth[\s\S]*solid vent", File.ReadAllText(Path.Combine(sp, "constant", "triSurface", "indoor.stl")));
         // The manikin's mouth is the probe; the occupant's breath sets the mouth's CO2.
         Assert.Contains("probeLocations  ( (2.085 1.5 1.575) );", File.ReadAllText(Path.Combine(sp, "system", "controlDict")));
-        var species = (IndoorSpeciesCase)Output(run, "sp", "Case").Single();
+        var species = (IndoorSpeciesCase)run.Items("sp", "Case").Single();
         Assert.Equal(1.0, species.Occupant!.Value.Met);
     }
 
@@ -129,7 +120,7 @@ public class JobTests : HostTests
                   "Sinks": "@sink.Sink", "Walls": "@wall.Wall", "Wall Temp": 20, "Write": true } } ] }
             """);
 
-        Assert.Contains(Messages(run, "case", GH_RuntimeMessageLevel.Remark), m => m.Contains("Selected by: Wall Temp, Indoor Wall, Heat Source"));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.Contains("Selected by: Wall Temp, Indoor Wall, Heat Source"));
         string warm = Path.Combine(Dir, "warm");
         string models = File.ReadAllText(Path.Combine(warm, "constant", "fvModels"));
         Assert.All(new[] { "heatSource_0", "Q    100;", "CO2Source_0", "viralSource_0", "sinkPorosity_0" }, s => Assert.Contains(s, models));
@@ -164,13 +155,13 @@ public class JobTests : HostTests
                 { "id": "case", "name": "Indoor Case", "inputs": { "Case Name": "rep", "Working Directory": $DIR, "Room": {"mesh": "room.obj"},
                   "Inlets": "@in.Inlet", "Outlets": "@out.Outlet" } } ] }
             """);
-        Assert.Contains(Messages(run, "case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair (walls.stl): removed 2 duplicate face(s)."));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair (walls.stl): removed 2 duplicate face(s)."));
 
         Assert.True(Menus.Click(run.Objects["case"], "Repair Room Surfaces Before Meshing"));
         run.Settle(TimeSpan.FromSeconds(10));
 
-        Assert.DoesNotContain(Messages(run, "case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair"));
-        Assert.Empty(((IndoorCase)Output(run, "case", "Case").Single()).GeometryRepairs);
+        Assert.DoesNotContain(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair"));
+        Assert.Empty(((IndoorCase)run.Items("case", "Case").Single()).GeometryRepairs);
     }
 
     [Fact]
@@ -183,10 +174,10 @@ public class JobTests : HostTests
                 { "id": "bad", "name": "CO2 Air Quality", "inputs": { "Indoor CO2": [800, 900], "Outdoor CO2": [400, 410, 420] } } ] }
             """);
 
-        Assert.Equal(new object[] { 1, 3, 4 }, Output(run, "en", "Index"));
-        Assert.Equal("Category IV", Output(run, "en", "Class")[2]);
-        Assert.Equal(IaqCo2.Source(IaqStandard.Uba), Output(run, "named", "Source").Single());
-        Assert.Contains(Messages(run, "bad", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Outdoor CO2 must be a single value"));
+        Assert.Equal(new object[] { 1, 3, 4 }, run.Items("en", "Index"));
+        Assert.Equal("Category IV", run.Items("en", "Class")[2]);
+        Assert.Equal(IaqCo2.Source(IaqStandard.Uba), run.Items("named", "Source").Single());
+        Assert.Contains(run.Messages("bad", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Outdoor CO2 must be a single value"));
     }
 
     [Fact]
@@ -199,14 +190,14 @@ public class JobTests : HostTests
             """);
 
         // The picked activity overrides the given met.
-        double q = Number(run, "occ", "CO2 Rate");
+        double q = run.Numbers("occ", "CO2 Rate").Single();
         Assert.Equal(OccupantCo2.Generation(35, 1.0, OccupantSex.Average).Co2LitrePerSecond, q);
 
-        double flow = Number(run, "win", "Flow");
+        double flow = run.Numbers("win", "Flow").Single();
         Assert.Equal(WindowAirExchange.FlowM3PerHour(1, 3, 1.5, 10), flow);
-        Assert.Equal(flow / 50, Number(run, "win", "Air Changes"), 9);
+        Assert.Equal(flow / 50, run.Numbers("win", "Air Changes").Single(), 9);
         // Two occupants' CO2 mixed into that flow above the 400 ppm outdoor air.
-        Assert.Equal(400 + 2 * q / 1000 / (flow / 3600) * 1e6, Number(run, "win", "Steady CO2"), 6);
+        Assert.Equal(400 + 2 * q / 1000 / (flow / 3600) * 1e6, run.Numbers("win", "Steady CO2").Single(), 6);
     }
 
     [Fact]
@@ -221,11 +212,11 @@ public class JobTests : HostTests
 
         // Unwired, the windward face D on suburban terrain: we = qp x Cpe.
         var d = WindPressureEn1991.Evaluate(25, 5, 10, 10, 1.5, FacadeZone.D, TerrainCategory.Suburban);
-        Assert.Equal(d.SurfacePressurePa, Number(run, "d", "Pressure"));
-        Assert.Equal(Number(run, "d", "Peak Pressure") * Number(run, "d", "Cpe"), Number(run, "d", "Pressure"), 9);
+        Assert.Equal(d.SurfacePressurePa, run.Numbers("d", "Pressure").Single());
+        Assert.Equal(run.Numbers("d", "Peak Pressure").Single() * run.Numbers("d", "Cpe").Single(), run.Numbers("d", "Pressure").Single(), 9);
         // The named leeward zone wins over the given windward one: suction.
-        Assert.True(Number(run, "e", "Cpe") < 0);
-        Assert.Contains(Messages(run, "bad", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Zone must be 0-4"));
+        Assert.True(run.Numbers("e", "Cpe").Single() < 0);
+        Assert.Contains(run.Messages("bad", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Zone must be 0-4"));
     }
 
     [Fact]
@@ -243,19 +234,19 @@ public class JobTests : HostTests
             """);
 
         // Kelvin is read as such: 23 and 24 °C, with the radiant temperature equal to the air's.
-        Assert.Equal(new object[] { 23.0, 24.0 }, Output(run, "map", "Operative Temperature").Select(t => Math.Round((double)t, 9)).Cast<object>());
-        Assert.Contains("Air temperatures read as kelvin and converted to °C.", Messages(run, "map", GH_RuntimeMessageLevel.Remark));
-        Assert.Equal(2, Output(run, "map", "Vertical PD").Count);
-        Assert.StartsWith("2 points", (string)Output(run, "map", "Summary").Single());
+        Assert.Equal(new object[] { 23.0, 24.0 }, run.Items("map", "Operative Temperature").Select(t => Math.Round((double)t, 9)).Cast<object>());
+        Assert.Contains("Air temperatures read as kelvin and converted to °C.", run.Messages("map", GH_RuntimeMessageLevel.Remark));
+        Assert.Equal(2, run.Items("map", "Vertical PD").Count);
+        Assert.StartsWith("2 points", (string)run.Items("map", "Summary").Single());
 
         // The last flow is the one used: τn = 30 / 0.01; a mean age of τn is mixing (εa 50 %, E 1).
-        Assert.Equal(3000, Number(run, "ve", "Nominal Time Constant"), 9);
-        Assert.Equal(50, Number(run, "ve", "Air-Change Efficiency"), 9);
-        Assert.Equal(1, Number(run, "ve", "Air Change Effectiveness"), 9);
-        Assert.Equal(new object[] { 1.5, 1.0, 0.75 }, Output(run, "ve", "Local Air-Change Index"));
+        Assert.Equal(3000, run.Numbers("ve", "Nominal Time Constant").Single(), 9);
+        Assert.Equal(50, run.Numbers("ve", "Air-Change Efficiency").Single(), 9);
+        Assert.Equal(1, run.Numbers("ve", "Air Change Effectiveness").Single(), 9);
+        Assert.Equal(new object[] { 1.5, 1.0, 0.75 }, run.Items("ve", "Local Air-Change Index"));
         // A flow typed in L/s is a thousand times too much air: the indices are withheld.
-        Assert.Contains(Messages(run, "slip", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("Supply Flow 10 m³/s is 1200 air changes per hour"));
-        Assert.Empty(Output(run, "slip", "Air Change Effectiveness"));
+        Assert.Contains(run.Messages("slip", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("Supply Flow 10 m³/s is 1200 air changes per hour"));
+        Assert.Empty(run.Items("slip", "Air Change Effectiveness"));
 
         var markdown = File.ReadAllText(Path.Combine(Dir, "VentilationComfort_Lab 2.md"));
         Assert.StartsWith("# Ventilation & Comfort Report — Lab 2", markdown);
@@ -281,8 +272,8 @@ public class JobTests : HostTests
             """);
 
         Assert.Equal("Case written to " + Path.Combine(Dir, "wall") + " (3 solved: brick, eps, gap; 1 meshed but not solved: outside), transient, 10000 s",
-            Output(run, "cht", "Logs").Single());
-        Assert.StartsWith("foamMultiRun", (string)Output(run, "cht", "Commands").Last());
+            run.Items("cht", "Logs").Single());
+        Assert.StartsWith("foamMultiRun", (string)run.Items("cht", "Commands").Last());
         string wall = Path.Combine(Dir, "wall");
         Assert.Contains("transport       { kappa 0.04; }", File.ReadAllText(Path.Combine(wall, "constant", "eps", "physicalProperties")));
         string brickT = File.ReadAllText(Path.Combine(wall, "0", "brick", "T"));
@@ -304,10 +295,10 @@ public class JobTests : HostTests
                 { "id": "w", "name": "HAM Wall", "inputs": { "Materials": ["@brick.Material", "@ins.Material", "@render.Material"], "Thicknesses": [0.2, 0.05, 0.1] } } ] }
             """);
 
-        Assert.Contains(Messages(run, "bare", GH_RuntimeMessageLevel.Error), m => m.StartsWith("'GypsumBoard' supplies moisture curves but no storage properties"));
-        var wall = (HamWallSpec)Output(run, "w", "Wall").Single();
+        Assert.Contains(run.Messages("bare", GH_RuntimeMessageLevel.Error), m => m.StartsWith("'GypsumBoard' supplies moisture curves but no storage properties"));
+        var wall = (HamWallSpec)run.Items("w", "Wall").Single();
         Assert.Equal(new[] { "Hamstad5Brick", "Hamstad5Insulation", "Hamstad5Brick_2" }, wall.Layers.Select(l => l.Name));
-        Assert.Equal(0.35, Number(run, "w", "Thickness"), 9);
+        Assert.Equal(0.35, run.Numbers("w", "Thickness").Single(), 9);
         Assert.Equal("3 layers · 350 mm", ((IGH_Component)run.Objects["w"]).Message);
 
         // The wall's layers are the HAM case's: its materials land in the case it writes.

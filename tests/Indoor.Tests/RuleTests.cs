@@ -35,14 +35,14 @@ public class RuleTests : HostTests
 
         // An opening that mostly did not mesh is an error; one a sixth off is a warning.
         var run = Solve($$"""{ "components": [ {{Openings}} {{Case}} } } ] }""");
-        Assert.Contains(Messages(run, "case", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Mesh on disk: opening 'inlet' meshed to 0.0600 m² of the 0.3000 m² drawn"));
-        Assert.Contains(Messages(run, "case", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("Mesh on disk: opening 'outlet' meshed to 0.2500 m²"));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Error), m => m.StartsWith("Mesh on disk: opening 'inlet' meshed to 0.0600 m² of the 0.3000 m² drawn"));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("Mesh on disk: opening 'outlet' meshed to 0.2500 m²"));
 
         // An inlet surface written after the mesh: the mesh is not judged, one warning says why.
         File.SetLastWriteTimeUtc(Path.Combine(room, "constant", "triSurface", "inlet.stl"), File.GetLastWriteTimeUtc(log).AddSeconds(10));
         run = Solve($$"""{ "components": [ {{Openings}} {{Case}} } } ] }""");
-        Assert.Empty(Messages(run, "case", GH_RuntimeMessageLevel.Error));
-        Assert.Single(Messages(run, "case", GH_RuntimeMessageLevel.Warning), m => m.Contains("the mesh on disk is not the one these openings would make (inlet.stl was written after the last snappyHexMesh run)"));
+        Assert.Empty(run.Messages("case", GH_RuntimeMessageLevel.Error));
+        Assert.Single(run.Messages("case", GH_RuntimeMessageLevel.Warning), m => m.Contains("the mesh on disk is not the one these openings would make (inlet.stl was written after the last snappyHexMesh run)"));
     }
 
     [Fact]
@@ -57,9 +57,9 @@ public class RuleTests : HostTests
               {{Species("docker", "docker")}}, {{Species("other", "Fluent")}} ] }
             """);
 
-        Assert.Empty(Messages(run, "docker", GH_RuntimeMessageLevel.Warning));
-        Assert.Equal(["Unknown engine 'Fluent'; using Containerized."], Messages(run, "other", GH_RuntimeMessageLevel.Warning));
-        Assert.All(new[] { "docker", "other" }, id => Assert.Equal(OpenFoamEngine.Containerized, ((IndoorSpeciesCase)Output(run, id, "Case").Single()).Engine));
+        Assert.Empty(run.Messages("docker", GH_RuntimeMessageLevel.Warning));
+        Assert.Equal(["Unknown engine 'Fluent'; using Containerized."], run.Messages("other", GH_RuntimeMessageLevel.Warning));
+        Assert.All(new[] { "docker", "other" }, id => Assert.Equal(OpenFoamEngine.Containerized, ((IndoorSpeciesCase)run.Items(id, "Case").Single()).Engine));
     }
 
     [Fact]
@@ -76,7 +76,7 @@ public class RuleTests : HostTests
                 { "id": "cht", "name": "CHT Case", "inputs": { "Working Directory": $DIR, "Solids": "@ham.Material" } } ] }
             """);
 
-        string Error(string id) => Assert.Single(Messages(run, id, GH_RuntimeMessageLevel.Error));
+        string Error(string id) => Assert.Single(run.Messages(id, GH_RuntimeMessageLevel.Error));
         Assert.StartsWith("Unknown material 'Granite'. Valid: Brick, ", Error("mat"));
         Assert.StartsWith("Unknown boundary type 'Radiative'. Valid: Adiabatic, Fixed Temperature, Convective (h, T).", Error("bnd"));
         Assert.StartsWith("Unknown type 'Fixed'.", Error("ext"));

@@ -28,16 +28,6 @@ public class JobTests : IDisposable
 
     static Run Solve(string json) => Run.FromJson(host, json, ".");
 
-    static List<object> Output(Run run, string id, string output)
-    {
-        var component = (IGH_Component)run.Objects[id];
-        var param = component.Params.Output.First(p => p.Name == output);
-        return param.VolatileData.AllData(true).Select(g => g.ScriptVariable()).ToList();
-    }
-
-    static IEnumerable<string> Messages(Run run, string id, GH_RuntimeMessageLevel level) =>
-        ((IGH_ActiveObject)run.Objects[id]).RuntimeMessages(level);
-
     static string Json(string text) => JsonSerializer.Serialize(text);
 
     [Fact]
@@ -49,12 +39,12 @@ public class JobTests : IDisposable
                 { "id": "bad", "name": "PALM Domain", "inputs": { "Cells X": 0 } } ] }
             """);
 
-        var domain = Assert.IsType<PalmDomain>(Output(run, "d", "Domain").Single());
+        var domain = Assert.IsType<PalmDomain>(run.Items("d", "Domain").Single());
         Assert.Equal((31, 15, 20, 4.0), (domain.NamelistNx, domain.NamelistNy, domain.NamelistNz, domain.Dz));
         Assert.Equal(["grid 32 x 16 x 20 cells @ 4 m (dz 4 m)", "extent 128 x 64 m, top at 80 m", "anchor 52.5, 13.4 at model (10, 20)"],
-            Output(run, "d", "Summary"));
-        Assert.Empty(Output(run, "bad", "Domain"));
-        Assert.Contains(Messages(run, "bad", GH_RuntimeMessageLevel.Error), m => m.Contains("Cells X must be at least 1"));
+            run.Items("d", "Summary"));
+        Assert.Empty(run.Items("bad", "Domain"));
+        Assert.Contains(run.Messages("bad", GH_RuntimeMessageLevel.Error), m => m.Contains("Cells X must be at least 1"));
     }
 
     string CaseDefinition(string extraInputs, string domainInputs = "\"Cells X\": 10, \"Cells Y\": 8, \"Cells Z\": 12, \"Cell Size\": 2", string clicks = "") => $$"""
@@ -70,8 +60,8 @@ public class JobTests : IDisposable
         var run = Solve(CaseDefinition(", \"Write\": true"));
         string caseDirectory = Path.Combine(_root, "blocks");
 
-        Assert.Equal(PalmCasePaths.StaticDriverPath(caseDirectory), Output(run, "case", "Path").Single());
-        Assert.Contains("buildings: 6 cells (1 ids)", Output(run, "case", "Report"));
+        Assert.Equal(PalmCasePaths.StaticDriverPath(caseDirectory), run.Items("case", "Path").Single());
+        Assert.Contains("buildings: 6 cells (1 ids)", run.Items("case", "Report"));
 
         var namelist = Namelist.ReadFile(PalmCasePaths.NamelistPath(caseDirectory));
         var init = namelist["initialization_parameters"];
@@ -108,7 +98,7 @@ public class JobTests : IDisposable
         var cleared = Solve(CaseDefinition(", \"Clear\": true"));
         Assert.False(Directory.Exists(PalmCasePaths.TmpDirectory(caseDirectory)));
         Assert.False(Directory.Exists(Path.Combine(caseDirectory, "JOBS")));
-        Assert.Empty(Output(cleared, "case", "Driver"));
+        Assert.Empty(cleared.Items("case", "Driver"));
     }
 
     [Fact]
@@ -117,7 +107,7 @@ public class JobTests : IDisposable
         var run = Solve(CaseDefinition("", "\"Cells X\": 400, \"Cells Y\": 4", ", \"clicks\": [\"Preview Grid\"]"));
         run.Document.NewSolution(true);
 
-        Assert.Contains(Messages(run, "case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("grid drawn every 2 cells"));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("grid drawn every 2 cells"));
     }
 
     [Fact]
@@ -146,22 +136,22 @@ public class JobTests : IDisposable
                     { "id": "case", "name": "PALM Case", "inputs": { "Domain": "@d.Domain", "Land Cover": "@lc.Land Cover",
                       "Working Directory": {{Json(_root)}}, "Case Name": "green" } } ] }
                 """);
-            for (int i = 0; i < 200 && Output(run, "lc", "Land Cover").Count == 0 && !Messages(run, "lc", GH_RuntimeMessageLevel.Error).Any(); i++)
+            for (int i = 0; i < 200 && run.Items("lc", "Land Cover").Count == 0 && !run.Messages("lc", GH_RuntimeMessageLevel.Error).Any(); i++)
             {
                 Thread.Sleep(50);
                 run.Settle(TimeSpan.FromSeconds(10));
             }
 
-            var patch = Assert.IsType<PalmLandCoverPatch>(Output(run, "lc", "Land Cover").Single());
+            var patch = Assert.IsType<PalmLandCoverPatch>(run.Items("lc", "Land Cover").Single());
             Assert.Equal((PalmSurfaceKind.Water, (sbyte)4), (patch.Kind, patch.TypeId));
             // The pond lies 7-41 m east and 11-44 m north of the domain's south-west corner.
             Assert.InRange(patch.RingXY.Min(p => p.X), 5, 9);
             Assert.InRange(patch.RingXY.Max(p => p.Y), 42, 46);
-            var report = Output(run, "lc", "Report").Cast<string>().ToList();
+            var report = run.Items("lc", "Report").Cast<string>().ToList();
             Assert.Equal("1 patches: 0 vegetation, 0 pavement, 1 water", report[0]);
             Assert.Contains("skipped 1 x landuse=residential (no confident PALM class)", report);
             // PALM Case paints the pond onto its cells: 17 x 16 cells of 2 m.
-            var caseReport = Output(run, "case", "Report").Cast<string>().ToList();
+            var caseReport = run.Items("case", "Report").Cast<string>().ToList();
             Assert.Equal("vegetation: 3824 · pavement: 0 · water: 272 cells", caseReport[2]);
         }
         finally
@@ -183,7 +173,7 @@ public class JobTests : IDisposable
               0     50  00:15:00.00    2.5000D    3.200    0.020    0.030
             """);
         var run = Solve($$"""{ "components": [ { "id": "p", "name": "PALM Progress", "inputs": { "Case Folder": {{Json(_root)}}, "Live": true } } ] }""");
-        object[] Read(params string[] outputs) => outputs.Select(o => Output(run, "p", o).Single()).ToArray();
+        object[] Read(params string[] outputs) => outputs.Select(o => run.Items("p", o).Single()).ToArray();
         Assert.Equal([0.25, 900.0, false, "palm 25%"], Read("Progress", "Simulated Time", "Done", "Status"));
 
         // Live re-reads the files once a second, with no new solve asked for.
@@ -212,16 +202,16 @@ public class JobTests : IDisposable
                 { "id": "r", "name": "PALM Results", "inputs": { "Case Folder": {{Json(_root)}}, "Domain": "@d.Domain" } } ] }
             """);
 
-        var field = Output(run, "r", "Values").Cast<double>().ToList();
+        var field = run.Items("r", "Values").Cast<double>().ToList();
         Assert.True(double.IsNaN(field[0]));
         Assert.Equal(Enumerable.Range(33, 11).Select(v => (double)v), field.Skip(1));
-        Assert.Equal(["bio_utci*_xy"], Output(run, "r", "Variables"));
-        Assert.Equal([0.0, 600.0], Output(run, "r", "Times"));
-        var info = Output(run, "r", "Info").Cast<string>().ToList();
+        Assert.Equal(["bio_utci*_xy"], run.Items("r", "Variables"));
+        Assert.Equal([0.0, 600.0], run.Items("r", "Times"));
+        var info = run.Items("r", "Info").Cast<string>().ToList();
         Assert.Equal("galredor_av_xy.nc · bio_utci*_xy · frame 2/2", info[0]);
         Assert.Equal("range 33 to 43", info[1]);
         Assert.Equal("UTCI: 55% very strong heat stress · 45% strong heat stress", info[2]);
-        var mesh = Assert.IsType<Mesh>(Output(run, "r", "Mesh").Single());
+        var mesh = Assert.IsType<Mesh>(run.Items("r", "Mesh").Single());
         Assert.Equal(12, mesh.Faces.Count);
         var box = mesh.GetBoundingBox(true);
         Assert.Equal((100.0, 200.0, 108.0, 206.0), (box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
