@@ -173,20 +173,7 @@ public class JobTests : IDisposable
               0     50  00:15:00.00    2.5000D    3.200    0.020    0.030
             """);
         var run = Solve($$"""{ "components": [ { "id": "p", "name": "PALM Progress", "inputs": { "Case Folder": {{Json(_root)}}, "Live": true } } ] }""");
-        // The timer solves on a worker thread; outputs are read at a solution's end, as a canvas would.
-        object[] Read(params string[] outputs)
-        {
-            var read = new TaskCompletionSource<object[]>();
-            GH_Document.SolutionEndEventHandler end = (_, _) =>
-            {
-                try { read.TrySetResult(outputs.Select(o => run.Items("p", o).Single()).ToArray()); }
-                catch (Exception e) { read.TrySetException(e); }
-            };
-            run.Document.SolutionEnd += end;
-            run.Document.ScheduleSolution(0);
-            try { return read.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
-            finally { run.Document.SolutionEnd -= end; }
-        }
+        object[] Read(params string[] outputs) => run.AtSolutionEnd(() => outputs.Select(o => run.Items("p", o).Single()).ToArray());
         Assert.Equal([0.25, 900.0, false, "palm 25%"], Read("Progress", "Simulated Time", "Done", "Status"));
 
         // Live re-reads the files once a second, with no new solve asked for.

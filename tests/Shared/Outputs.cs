@@ -21,6 +21,22 @@ static class Outputs
 
     public static string Text(this Run run, string id, string output) => string.Join("\n", run.Items(id, output));
 
+    /// <summary>Reads at a solution's end, as a canvas would: a timer's solve runs on a worker thread
+    /// here and clears a component's outputs before it sets them again.</summary>
+    public static T AtSolutionEnd<T>(this Run run, Func<T> read)
+    {
+        var result = new TaskCompletionSource<T>();
+        GH_Document.SolutionEndEventHandler end = (_, _) =>
+        {
+            try { result.TrySetResult(read()); }
+            catch (Exception e) { result.TrySetException(e); }
+        };
+        run.Document.SolutionEnd += end;
+        run.Document.ScheduleSolution(0);
+        try { return result.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
+        finally { run.Document.SolutionEnd -= end; }
+    }
+
     public static string[] Messages(this Run run, string id, GH_RuntimeMessageLevel level = GH_RuntimeMessageLevel.Error) =>
         run.Component(id).RuntimeMessages(level).ToArray();
 }

@@ -181,7 +181,7 @@ public class JobTests : IDisposable
         var until = DateTime.UtcNow.AddSeconds(5);
         while (seen.Count < 3 && DateTime.UtcNow < until)
         {
-            if (run.Items("animate", "Instant").FirstOrDefault() is string instant) seen.Add(instant);
+            if (run.AtSolutionEnd(() => run.Items("animate", "Instant").FirstOrDefault()) is string instant) seen.Add(instant);
             Thread.Sleep(20);
         }
         run.Toggle("animate", "Play", false);
