@@ -65,7 +65,7 @@ public class JobTests : HostTests
     {
         Assert.Empty(StartHost.LoadMessages);
         Assert.Equal("GalreDor-Indoor", Assert.Single(StartHost.Libraries).Name);
-        Assert.Equal(26, StartHost.Objects.Count(p => p.Desc.Category == "GalreDor"));
+        Assert.Equal(27, StartHost.Objects.Count(p => p.Desc.Category == "GalreDor"));
     }
 
 

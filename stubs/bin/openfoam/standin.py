@@ -3,7 +3,7 @@
 script answering by the name it is called under (the files beside it link here). No CFD: the meshing
 tools build plain meshes sized from the case's dictionaries and write real polyMesh files, and the
 solver steps through the controlDict's times writing logs, residuals and time folders.
-  blockMesh            the block of system/blockMeshDict as a hex grid, its boundary patches
+  blockMesh            the blocks of system/blockMeshDict as hex grids (no grading), its boundary patches
   snappyHexMesh        removes the cells whose centres lie inside the closed refinement surfaces
                        (their faces become the surface's patch; a surface with a cellZone makes a zone)
   extrudeMesh          constructFrom surface: prism layers under the STL (inward with flipNormals);
@@ -13,6 +13,7 @@ solver steps through the controlDict's times writing logs, residuals and time fo
   checkMesh            counts, cell types, volumes, non-orthogonality, as checkMesh reports them
   foamToSurface        the boundary faces as OBJ
   urbanMicroclimateFoam  time steps of system/controlDict: log, residuals, fields at write times
+  hamFoam              1-D heat and moisture through the wall's cells: Ts, pc, ws at the write times
 Others (surfaceFeatures, changeDictionary, setFields, faceAgglomerate, viewFactorsGen,
 solarRayTracingGen, decomposePar, reconstructPar, postProcess) only log. -region R reads
 constant/R/polyMesh and system/R/<dict>."""
@@ -329,42 +330,53 @@ def block_mesh():
     scale = float(d.get("convertToMeters", d.get("scale", 1)))
     corners = [tuple(float(c) * scale for c in v) for v in d["vertices"]]
     blk = d["blocks"]
-    ids, (nx, ny, nz) = blk[1], blk[2]
-    v = [corners[i] for i in ids]
+    blocks = [(blk[b + 1], blk[b + 2]) for b in range(len(blk)) if blk[b] == "hex"]
+    points, index, cells, where = [], {}, [], []
+    for b, (ids, (nx, ny, nz)) in enumerate(blocks):
+        v = [corners[i] for i in ids]
 
-    def at(u, s, w):
-        lo = [v[0][a] * (1 - u) * (1 - s) + v[1][a] * u * (1 - s) + v[2][a] * u * s + v[3][a] * (1 - u) * s for a in range(3)]
-        hi = [v[4][a] * (1 - u) * (1 - s) + v[5][a] * u * (1 - s) + v[6][a] * u * s + v[7][a] * (1 - u) * s for a in range(3)]
-        return tuple(lo[a] * (1 - w) + hi[a] * w for a in range(3))
+        def at(u, s, w):
+            lo = [v[0][a] * (1 - u) * (1 - s) + v[1][a] * u * (1 - s) + v[2][a] * u * s + v[3][a] * (1 - u) * s for a in range(3)]
+            hi = [v[4][a] * (1 - u) * (1 - s) + v[5][a] * u * (1 - s) + v[6][a] * u * s + v[7][a] * (1 - u) * s for a in range(3)]
+            return tuple(lo[a] * (1 - w) + hi[a] * w for a in range(3))
 
-    points = [at(i / nx, j / ny, k / nz) for k in range(nz + 1) for j in range(ny + 1) for i in range(nx + 1)]
-    pid = lambda i, j, k: i + (nx + 1) * (j + (ny + 1) * k)
-    cells, where = [], []
-    for k in range(nz):
-        for j in range(ny):
-            for i in range(nx):
-                c = [pid(i, j, k), pid(i + 1, j, k), pid(i + 1, j + 1, k), pid(i, j + 1, k),
-                     pid(i, j, k + 1), pid(i + 1, j, k + 1), pid(i + 1, j + 1, k + 1), pid(i, j + 1, k + 1)]
-                cells.append([tuple(c[s] for s in side) for side in HEX_SIDES])
-                where.append((i, j, k))
+        # the blocks' shared faces share their points, so neighbouring blocks make one mesh
+        grid = {}
+        for k in range(nz + 1):
+            for j in range(ny + 1):
+                for i in range(nx + 1):
+                    p = at(i / nx, j / ny, k / nz)
+                    grid[i, j, k] = index.setdefault(tuple(round(c, 9) for c in p), len(points))
+                    if grid[i, j, k] == len(points):
+                        points.append(p)
+        pid = lambda i, j, k: grid[i, j, k]
+        for k in range(nz):
+            for j in range(ny):
+                for i in range(nx):
+                    c = [pid(i, j, k), pid(i + 1, j, k), pid(i + 1, j + 1, k), pid(i, j + 1, k),
+                         pid(i, j, k + 1), pid(i + 1, j, k + 1), pid(i + 1, j + 1, k + 1), pid(i, j + 1, k + 1)]
+                    cells.append([tuple(c[s] for s in side) for side in HEX_SIDES])
+                    where.append((b, i, j, k))
     sides, types = {}, {}
     bnd = d.get("boundary", [])
     for n in range(0, len(bnd), 2):
         name, info = bnd[n], bnd[n + 1]
         types[name] = info.get("type", "patch")
         for f in info.get("faces", []):
-            for s, side in enumerate(HEX_SIDES):
-                if set(ids[x] for x in side) == set(f):
-                    sides[s] = name
+            for b, (ids, _) in enumerate(blocks):
+                for s, side in enumerate(HEX_SIDES):
+                    if set(ids[x] for x in side) == set(f):
+                        sides[b, s] = name
     order = [bnd[n] for n in range(0, len(bnd), 2)]
 
     def patch_of(c, key):
-        i, j, k = where[c]
+        b, i, j, k = where[c]
+        nx, ny, nz = blocks[b][1]
         bounds = [i == 0, i == nx - 1, j == 0, j == ny - 1, k == 0, k == nz - 1]
         for s, side in enumerate(HEX_SIDES):
             cell = cells[c][s]
             if bounds[s] and tuple(sorted(cell)) == key:
-                return sides.get(s, "defaultFaces")
+                return sides.get((b, s), "defaultFaces")
         return "defaultFaces"
 
     write_mesh(mesh_dir(), build(points, cells, patch_of, types, order))
@@ -656,9 +668,150 @@ def solver():
     print("End")
 
 
+def ham_foam():
+    """hamFoam: heat and moisture through the wall, 1-D along x over the mesh's cells (ordered by
+    their centres), each cell's material from its cellZone's buildingMaterials entry (rho, cap,
+    lambda1 + ws*lambda2). Implicit steps (deltaT doubling up to Picard maxDeltaT, landing on the write
+    times): conduction with, on each end patch, the film alpha to Tambient + rad/alpha and the rain's
+    heat gl*c_w at rainTemp; vapour diffusion of pv = phi*psat(T) with one vapour permeability (the
+    material curves are compiled into the real solver, not in the case), the film beta to pv_o, rain gl
+    absorbed up to saturation; each cell stores ws = xi*phi, xi = ws/phi of the start fields (phi from
+    pc by Kelvin's law). Ts, pc and ws at each write time, from the latest time folder on."""
+    rho_w, r_v, c_w, delta_p = 1000.0, 461.52390129744987, 4180.0, 2e-11
+    psat = lambda t: math.exp(65.8094 - 7066.27 / t - 5.976 * math.log(t))
+    d = read_dict(os.path.join("system", "controlDict"))
+    end, dt, interval = float(d["endTime"]), float(d["deltaT"]), float(d["writeInterval"])
+    max_dt, prec = float(d.get("Picard", {}).get("maxDeltaT", interval)), int(d.get("timePrecision", 6))
+    name_of = lambda t: f"{t:.{prec}f}".rstrip("0").rstrip(".") or "0"
+    times = [n for n in os.listdir(".") if re.fullmatch(r"[\d.]+", n) and os.path.exists(os.path.join(n, "Ts"))]
+    start = max(times, key=float)
+    t = float(start)
+    print(f"Create time\n\nCreate mesh for time = {start}\n")
+    points, cells, patch_of, types, _ = read_mesh(mesh_dir())
+    span = [(min(points[i][0] for f in c for i in f), max(points[i][0] for f in c for i in f)) for c in cells]
+    chain = sorted(range(len(cells)), key=lambda c: sum(span[c]))
+    h = [span[c][1] - span[c][0] for c in chain]
+    zone_of = {c: z for z, ids in read_zones(mesh_dir()).items() for c in ids}
+    mats = {m["name"]: m for m in read_dict(os.path.join("constant", "transportProperties"))["buildingMaterials"]}
+    print("Reading transportProperties")
+    for z, m in mats.items():
+        print(f"    {z}: buildingMaterialModel {m['buildingMaterialModel']}, {sum(1 for c in chain if zone_of.get(c) == z)} cells")
+    mat = [mats[zone_of[c]] for c in chain]
+    fields = {f: read_dict(os.path.join(start, f)) for f in ("Ts", "pc", "ws")}
+
+    def values(f):
+        v = fields[f]["internalField"]
+        return [float(v[1])] * len(cells) if v[0] == "uniform" else [float(x) for x in v[-1]]
+
+    T, pc, ws = ([vals[c] for c in chain] for vals in map(values, ("Ts", "pc", "ws")))
+    phi = [math.exp(p / (rho_w * r_v * tk)) for p, tk in zip(pc, T)]
+    xi = [w / f for w, f in zip(ws, phi)]
+
+    def table(entry):
+        rows = [tuple(map(float, r)) for r in re.findall(r"\(\s*([-+\d.eE]+)\s+([-+\d.eE]+)\s*\)", body(entry["file"]))]
+        def at(x):
+            k = next((k for k, r in enumerate(rows) if r[0] > x), len(rows))
+            if k in (0, len(rows)):
+                return rows[min(k, len(rows) - 1)][1]
+            (x0, y0), (x1, y1) = rows[k - 1], rows[k]
+            return y0 + (y1 - y0) * (x - x0) / (x1 - x0)
+        return at
+
+    # the end patches: the patch (not empty) on a face of the first and of the last cell of the chain
+    ends = [next(patch_of[k] for k in map(lambda f: tuple(sorted(f)), cells[chain[e]]) if k in patch_of and types[patch_of[k]] != "empty")
+            for e in (0, -1)]
+    bc = [{k: table(v) for f in ("Ts", "pc") for k, v in fields[f]["boundaryField"][p].items() if isinstance(v, dict) and "file" in v} for p in ends]
+
+    def solve(lower, diag, upper, rhs):
+        n = len(diag)
+        for i in range(1, n):
+            m = lower[i] / diag[i - 1]
+            diag[i] -= m * upper[i - 1]
+            rhs[i] -= m * rhs[i - 1]
+        x = [0.0] * n
+        x[-1] = rhs[-1] / diag[-1]
+        for i in range(n - 2, -1, -1):
+            x[i] = (rhs[i] - upper[i] * x[i + 1]) / diag[i]
+        return x
+
+    def films(time):
+        """Per end: film conductances (heat, vapour), the ambient they reach, rain flux and its temperature."""
+        out = []
+        for e, b in zip((0, len(h) - 1), bc):
+            lam = mat[e]["lambda1"] + ws[e] * mat[e].get("lambda2", 0)
+            alpha, beta = b["alpha"](time), b["beta"](time)
+            out.append((e, 1 / (h[e] / (2 * lam) + 1 / alpha), b["Tambient"](time) + b["rad"](time) / alpha,
+                        1 / (h[e] / (2 * delta_p) + 1 / beta), b["pv_o"](time), b["gl"](time), b["rainTemp"](time)))
+        return out
+
+    def write(time):
+        folder = name_of(time)
+        os.makedirs(folder, exist_ok=True)
+        surface = {}
+        for e, kh, ta, kv, pv, gl, tr in films(time):
+            lam = mat[e]["lambda1"] + ws[e] * mat[e].get("lambda2", 0)
+            ts = T[e] + kh * (ta - T[e]) * h[e] / (2 * lam)
+            surface[ends[e != 0]] = {"Ts": ts, "pc": rho_w * r_v * ts * math.log(phi[e])}
+        for f, vals in (("Ts", T), ("pc", [rho_w * r_v * tk * math.log(p) for tk, p in zip(T, phi)]), ("ws", ws)):
+            by_cell = [0.0] * len(cells)
+            for c, v in zip(chain, vals):
+                by_cell[c] = v
+            text = open(os.path.join(start, f)).read()
+            text = re.sub(r"internalField\s+(uniform|nonuniform)[^;]*;", lambda _: f"internalField   nonuniform List<scalar> {len(cells)}\n(\n"
+                          + "".join(f"{v:.10g}\n" for v in by_cell) + ")\n;", text, count=1)
+            for p, sv in surface.items():
+                if f in sv:
+                    text = re.sub(rf"(\b{p}\s*\{{[^{{}}]*?value\s+)[^;]+;", lambda m: m.group(1) + f"uniform {sv[f]:.10g};", text, count=1)
+            open(os.path.join(folder, f), "w").write(text)
+        print(f"Writing fields at time {folder}\n")
+
+    print(f"\nStarting time loop\n")
+    step = 0
+    while t < end - 1e-9:
+        step += 1
+        target = min(end, (math.floor(t / interval + 1e-9) + 1) * interval)
+        dt = min(2 * dt if step > 1 else dt, max_dt)
+        t_new = target if t + dt >= target - 1e-9 else t + dt
+        dt_now = t_new - t
+        n = len(h)
+        # heat: rho c dT/dt = d/dx(lambda dT/dx), lambda = lambda1 + ws lambda2
+        lam = [m["lambda1"] + w * m.get("lambda2", 0) for m, w in zip(mat, ws)]
+        k = [1 / (h[i] / (2 * lam[i]) + h[i + 1] / (2 * lam[i + 1])) for i in range(n - 1)]
+        cap = [m["rho"] * m["cap"] * hi / dt_now for m, hi in zip(mat, h)]
+        diag = [cap[i] + (k[i - 1] if i else 0) + (k[i] if i < n - 1 else 0) for i in range(n)]
+        rhs = [cap[i] * T[i] for i in range(n)]
+        edge = films(t_new)
+        for e, kh, ta, _, _, gl, tr in edge:
+            diag[e] += kh + gl * c_w
+            rhs[e] += kh * ta + gl * c_w * tr
+        T_new = solve([0.0] + [-x for x in k], diag, [-x for x in k] + [0.0], rhs)
+        # moisture: xi dphi/dt = d/dx(delta_p d(phi psat(T))/dx)
+        ps = [psat(x) for x in T_new]
+        g = [2 * delta_p / (h[i] + h[i + 1]) for i in range(n - 1)]
+        cap = [x * hi / dt_now for x, hi in zip(xi, h)]
+        diag = [cap[i] + ((g[i - 1] if i else 0) + (g[i] if i < n - 1 else 0)) * ps[i] for i in range(n)]
+        rhs = [cap[i] * phi[i] for i in range(n)]
+        for e, _, _, kv, pv, gl, _ in edge:
+            diag[e] += kv * ps[e]
+            rhs[e] += kv * pv + gl
+        phi_new = [min(1.0, max(1e-6, x)) for x in solve([0.0] + [-g[i] * ps[i] for i in range(n - 1)], diag,
+                                                           [-g[i] * ps[i + 1] for i in range(n - 1)] + [0.0], rhs)]
+        res_t = max(abs(a - b) for a, b in zip(T_new, T)) / max(1e-12, max(abs(a) for a in T_new))
+        res_w = max(abs(a - b) for a, b in zip(phi_new, phi)) / max(1e-12, max(phi_new))
+        T, phi, t, dt = T_new, phi_new, t_new, dt_now
+        ws = [x * p for x, p in zip(xi, phi)]
+        print(f"deltaT = {dt:g}\nTime = {name_of(t)}\n\nPicard iteration 1")
+        print(f"DICPCG:  Solving for Ts, Initial residual = {res_t:.6g}, Final residual = {res_t * 1e-6:.6g}, No Iterations 1")
+        print(f"DICPCG:  Solving for pc, Initial residual = {res_w:.6g}, Final residual = {res_w * 1e-6:.6g}, No Iterations 1")
+        print(f"Ts min/max = {min(T):.6g} {max(T):.6g}, ws min/max = {min(ws):.6g} {max(ws):.6g}\nExecutionTime = {step * 0.001:.3f} s\n")
+        if abs(t - target) < 1e-9:
+            write(t)
+
+
 TOOLS = {"blockMesh": block_mesh, "snappyHexMesh": snappy_hex_mesh, "extrudeMesh": extrude_mesh,
          "createPatch": create_patch, "topoSet": topo_set, "checkMesh": check_mesh,
          "foamToSurface": foam_to_surface, "urbanMicroclimateFoam": solver}
+TOOLS["hamFoam"] = ham_foam
 
 banner()
 try:
