@@ -194,4 +194,17 @@ public class JobTests
         Assert.Equal(6, run.Numbers("table", "Intensities").Length);
         Assert.Contains(run.Messages("odd"), m => m.Contains("2 durations and 1 depths"));
     }
+
+    [Fact]
+    public void RefreshAfterAFetchFetchesAgain()
+    {
+        Jobs.Overpass(47, 8, 40);
+        var run = Jobs.Run($$"""{ "components": [ {{LandCover}} ] }""");
+        run.WaitFor("lc", "Zones");
+        Assert.StartsWith("3 zones — fetched", run.Component("lc").Message);
+
+        Assert.True(Menus.Click(run.Component("lc"), "Refresh from OpenStreetMap"));
+        run.WaitFor("lc", "Zones", seconds: 30);
+        Assert.StartsWith("3 zones — fetched", run.Component("lc").Message);
+    }
 }

@@ -133,13 +133,14 @@ public class LandCoverRunoffBELNEREN : GH_BeautifulComponent
     public override void AppendAdditionalMenuItems(System.Windows.Forms.ToolStripDropDown menu)
     {
         base.AppendAdditionalMenuItems(menu);
-        // Clearing the stored result and error and setting the force flag makes the next solve
-        // skip both the error window and the shared cache.
+        // Clearing the stored result, error and pending query and setting the force flag makes the
+        // next solve skip the error window, the running-fetch check and the shared cache.
         Menu_AppendItem(menu, "Refresh from OpenStreetMap", (_, _) =>
         {
             lock (_sync)
             {
                 _forceRefresh = true;
+                _pendingQuery = null;
                 _resultQuery = null;
                 _response = null;
                 _error = null;
