@@ -212,6 +212,7 @@ public class WrfGeoDataBELNEREN : GH_BeautifulComponent
                 _lastMessage = !canceled && error is null
                                ? $"Downloaded and extracted {item.Name}."
                                : $"Download failed: {error?.Message}";
+                ExpireSolution(true);
             });
     }
 

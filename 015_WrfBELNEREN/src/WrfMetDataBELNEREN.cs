@@ -376,9 +376,13 @@ public class WrfMetDataBELNEREN : GH_BeautifulComponent
                 File.Move(partial, destination, overwrite: true);
                 _run.Log($"{file.FileName}: done");
             }
-        }, (canceled, error) => _lastMessage = !canceled && error is null
-            ? $"Downloaded {files.Count} GRIB file(s)."
-            : $"Download failed: {error?.Message}");
+        }, (canceled, error) =>
+        {
+            _lastMessage = !canceled && error is null
+                ? $"Downloaded {files.Count} GRIB file(s)."
+                : $"Download failed: {error?.Message}";
+            ExpireSolution(true);
+        });
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public class JobTests : IDisposable
 
         // Fetch the GRIB files from the NOMADS replacement, then launch the run through the stand-ins.
         run.Toggle("met", "Fetch");
-        run.Resolve("met", () => run.Items("met", "Status").Contains("Downloaded 3 GRIB file(s)."));
+        run.Await(() => run.Items("met", "Status").Contains("Downloaded 3 GRIB file(s)."));
         Assert.Contains("Already downloaded: 3 of 3", run.Items("met", "Status"));
         run.Toggle("run", "Run");
         Assert.Contains("wsl.exe -- bash", run.Item<string>("run", "Command"));
@@ -130,7 +130,7 @@ public class JobTests : IDisposable
         }));
         Assert.Equal(new object[] { "gfs.2023060100.gfs.t00z.pgrb2.0p25.f000", "gfs.2023060100.gfs.t00z.pgrb2.0p25.f006" }, run.Items("met", "Files"));
         run.Toggle("met", "Fetch");
-        run.Resolve("met", () => run.Items("met", "Status").Any(s => ((string)s).StartsWith("Download failed:")));
+        run.Await(() => run.Items("met", "Status").Any(s => ((string)s).StartsWith("Download failed:")));
         Assert.Contains(run.Items("met", "Status"), s => ((string)s).StartsWith("Download failed:") && ((string)s).Contains("HTTP 404"));
         Assert.Empty(Directory.GetFiles(Path.Combine(_root, "grib")));
     }
@@ -148,7 +148,7 @@ public class JobTests : IDisposable
         Assert.Contains("Download geog_low_res_mandatory (209 MB) to fix this.", run.Items("geo", "Status"));
 
         run.Toggle("geo", "Fetch");
-        run.Resolve("geo", () => run.Items("geo", "Status").Any(s => ((string)s).StartsWith("Downloaded") || ((string)s).StartsWith("Download failed")));
+        run.Await(() => run.Items("geo", "Status").Any(s => ((string)s).StartsWith("Downloaded") || ((string)s).StartsWith("Download failed")));
         Assert.True(run.Item<bool>("geo", "Ready"));
         Assert.Contains("Downloaded and extracted geog_low_res_mandatory.", run.Items("geo", "Status"));
         Assert.Empty(Directory.GetFiles(geog));

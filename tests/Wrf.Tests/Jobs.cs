@@ -54,6 +54,14 @@ static class Jobs
         }
     }
 
+    /// <summary>Waits, reading at solutions' ends, until <paramref name="until"/> holds: what a component's
+    /// background work brings back comes through the solve its own finish starts.</summary>
+    public static void Await(this Run run, Func<bool> until, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!run.AtSolutionEnd(until) && DateTime.UtcNow < end) Thread.Sleep(50);
+    }
+
     /// <summary>Starts a replacement web service from stubs/services and points its setting at it.</summary>
     public static IDisposable Service(string script, string setting)
     {
