@@ -68,14 +68,16 @@ public sealed class Run
         return run;
     }
 
-    /// <summary>Settles until each "@id.Output" holds data (or the time is up).</summary>
+    /// <summary>Settles until each "@id.Output" holds data, a flag true (or the time is up).</summary>
     public void Until(IReadOnlyList<string> outputs, TimeSpan timeout)
     {
         var end = DateTime.UtcNow + timeout;
         bool Filled(string wire)
         {
             var component = (IGH_Component)Objects[wire[1..wire.IndexOf('.')]];
-            return Find(component.Params.Output, wire[(wire.IndexOf('.') + 1)..], component.Name).VolatileData.DataCount > 0;
+            var data = Find(component.Params.Output, wire[(wire.IndexOf('.') + 1)..], component.Name).VolatileData;
+            // A flag (Ready, Done) holds false all along, so it counts once it holds true.
+            return data.DataCount > 0 && !data.AllData(true).All(g => g is GH_Boolean { Value: false });
         }
         while (!outputs.All(Filled) && DateTime.UtcNow < end)
         {
