@@ -159,11 +159,14 @@ public class CaseTests : IClassFixture<RunCase>
     [Fact]
     public void PolyMeshReadersShowTheMeshItsCellsAndWarnings()
     {
-        // checkMesh sets and the prepare log are what the meshing tools leave: made here.
+        // checkMesh sets are what the meshing tools leave: made here. The stand-in's topoSet finds every
+        // face decomposable, so tet warnings are added to the log that Prepare's topoSet step wrote.
         string sets = Path.Combine(_case.CaseDir, "constant", "air", "polyMesh", "sets");
         Directory.CreateDirectory(sets);
         File.WriteAllText(Path.Combine(sets, "nonOrthoFaces"), "FoamFile\n{\n    class faceSet;\n}\n2\n(\n0\n1\n)\n");
-        File.WriteAllText(Path.Combine(_case.CaseDir, "prepareLog.txt"), "Warning: No base point for face 3, 4 fallback\n");
+        string topoSetLog = Path.Combine(_case.CaseDir, "11_topoSet_buildings.txt");
+        Assert.Contains("Exec   : topoSet -region buildings", File.ReadAllText(topoSetLog));
+        File.AppendAllText(topoSetLog, "--> FOAM Warning : No base point for face 7, 4(1 2 3 4)\n--> FOAM Warning : No base point for face 42, 4(5 6 7 8)\n");
         _case.Add(("mesh", C("Create Mesh"), W(("Case", "@c.Case"), ("Region", "\"air\""))),
                   ("cells", C("Read Cells"), W(("Case", "@c.Case"), ("Region", "\"buildings\""))),
                   ("sets", C("Read checkMesh"), W(("Case", "@c.Case"), ("Mesh Data", "@mesh.Mesh Data"))),
@@ -177,7 +180,10 @@ public class CaseTests : IClassFixture<RunCase>
         // The building's two wall layers are its cell zones.
         Assert.Equal(new object[] { "buildings_layer1", "buildings_layer2" }, _case.Run.Items("cells", "Cell Zone Names"));
         Assert.NotEmpty(_case.Run.Items("cells", "Cells by Face Indices"));
-        Assert.Equal(new object[] { 3 }, _case.Run.Items("warn", "Face Indices"));
+        Assert.Equal(new object[] { 7, 42 }, _case.Run.Items("warn", "Face Indices"));
+        var (unified, warned) = ((Mesh)_case.Run.Items("mesh", "Unified Mesh").Single(), (Mesh)_case.Run.Items("warn", "Warning Faces").Single());
+        Point3f[] Corners(Mesh m, int f) => new[] { m.Faces[f].A, m.Faces[f].B, m.Faces[f].C, m.Faces[f].D }.Select(v => m.Vertices[v]).ToArray();
+        Assert.Equal(new[] { Corners(unified, 7), Corners(unified, 42) }, new[] { Corners(warned, 0), Corners(warned, 1) });
         Assert.Contains(((IGH_Component)_case.Run.Objects["sets"]).Params.Output, p => p.Name == "nonOrthoFaces");
         Assert.Contains("OBJ file written. Faces: " + faceCount, (string)_case.Run.Items("obj", "Output Info").Single());
         Assert.Equal(faceCount, File.ReadLines(Path.Combine(_case.CaseDir, "air_faces.obj")).Count(l => l.StartsWith("f ")));

@@ -11,7 +11,7 @@ using Rhino.Geometry;
 namespace EvvaNor.BELNEREN.Visualization
 {
     /// <summary>
-    /// Shows the faces a prepare log reports as having no base point for tet decomposition, taken
+    /// Shows the faces the topoSet logs report as having no base point for tet decomposition, taken
     /// from a given mesh by index.
     /// </summary>
     public class ReadTetWarningsBELNEREN : GH_Component
@@ -73,17 +73,18 @@ namespace EvvaNor.BELNEREN.Visualization
         {
             try
             {
-                var filePath = Path.Combine(@case.CaseDir, "prepareLog.txt");
+                // The prepare chain logs each topoSet step to NN_topoSet_<region>.txt, in step order.
+                var logPaths = Directory.GetFiles(@case.CaseDir, "*_topoSet_*.txt").OrderBy(f => f, StringComparer.Ordinal).ToList();
 
-                if (!File.Exists(filePath))
+                if (logPaths.Count == 0)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                        $"Log file not found: {filePath}");
+                        $"No topoSet log found in {@case.CaseDir}");
                     return new List<int>();
                 }
 
-                // ReadLines streams the log, so a long log is not read into memory whole.
-                var faceIndices = ParseFaceWarningIndices(File.ReadLines(filePath));
+                // ReadLines streams the logs, so a long log is not read into memory whole.
+                var faceIndices = ParseFaceWarningIndices(logPaths.SelectMany(File.ReadLines));
 
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
                     $"Face indices found: {faceIndices.Count}");
