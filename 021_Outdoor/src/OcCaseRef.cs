@@ -9,15 +9,14 @@ using System.Text;
 namespace Outdoor
 {
     /// <summary>
-    /// Study handle over an existing output folder: one shared mesh directory plus one sub-folder
-    /// per wind direction, exposed to probing and streamline tools.
+    /// Study handle over an existing output folder: its mesh directory plus one sub-folder per
+    /// wind direction, exposed to probing and streamline tools.
     /// </summary>
     public class OutdoorCaseRef : IProbeTarget, IEngineConfiguredCase, IStreamlineTarget
     {
         public OutdoorCaseRef(string studyDir)
         {
             StudyDir = studyDir;
-            MeshDir = Path.Combine(studyDir, "mesh");
 
             // Ordinal sort of the folder names keeps direction cases in a stable order, so
             // sub-result labels line up with CaseDirs by index.
@@ -27,6 +26,10 @@ namespace Outdoor
             DirectionCaseDirs = Directory.Exists(studyDir)
                 ? Directory.GetDirectories(studyDir, "case_*").OrderBy(isSubCase).ToList()
                 : new List<string>();
+            // A box study meshes each direction in its own mesh_DDD folder, a cylinder study in one
+            // "mesh": the first direction case's mesh, found as MeshLink finds it.
+            MeshDir = DirectionCaseDirs.Select(d => GalsaNex.Deploy.MeshLink.FindMeshDir(d)).FirstOrDefault(m => m != null)
+                ?? Path.Combine(studyDir, "mesh");
         }
         public string StudyDir { get; }
         public string MeshDir { get; }

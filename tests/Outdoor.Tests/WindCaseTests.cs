@@ -434,4 +434,17 @@ public class WindCaseTests
         Assert.Equal(new[] { "100", "200" }, rows.Select(r => r.Split(' ')[0]));
         Assert.All(rows, r => Assert.Matches(@"\(-?0 -6.793659 0\)$", r));
     }
+
+    [Fact]
+    public void LoadWindCase_GivesMeshingProgressTheMeshOfASolvedBoxStudy()
+    {
+        var run = RunWind(Solved.Value, """
+            { "id": "load", "name": "Load Wind Case", "inputs": { "Case Folder": "$DIR/blocks" } },
+            { "id": "progress", "name": "Meshing Progress", "inputs": { "Case": "@load.Case" } }
+            """);
+        Assert.Empty(run.Messages("load", GH_RuntimeMessageLevel.Warning));
+        Assert.Equal(new object[] { 1.0 }, run.Items("progress", "Progress"));
+        Assert.Equal("Meshing finished", run.Text("progress", "Status"));
+        Assert.Equal(new object[] { true }, run.Items("progress", "Done"));
+    }
 }
