@@ -799,7 +799,12 @@ namespace Grasshopper.Kernel
             return true;
         }
         public void Clear() { Input.Clear(); Output.Clear(); }
-        public void OnParametersChanged() => ParametersChanged?.Invoke(this, EventArgs.Empty);
+        /// <summary>Raises the event and expires the component, so that the next solution solves it over its new layout.</summary>
+        public void OnParametersChanged()
+        {
+            ParametersChanged?.Invoke(this, EventArgs.Empty);
+            if (Owner.Phase != GH_SolutionPhase.Blank) Owner.ExpireSolution(false);
+        }
         public int IndexOfInputParam(string name) => Input.FindIndex(p => p.Name == name);
         public int IndexOfInputParam(Guid id) => Input.FindIndex(p => p.InstanceGuid == id);
         public int IndexOfOutputParam(string name) => Output.FindIndex(p => p.Name == name);

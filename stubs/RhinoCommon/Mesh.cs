@@ -502,13 +502,52 @@ namespace Rhino.Geometry
             return cube;
         }
 
-        /// <summary>The Brep's own mesh: the box it is or the mesh it wraps.</summary>
+        /// <summary>The Brep's own mesh: the box it is or the mesh it wraps, each face halved until no edge is longer than MaximumEdgeLength (when set).</summary>
         public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
         {
             if (brep == null) return null;
             var m = brep.ToMesh();
+            if (m != null && meshingParameters?.MaximumEdgeLength > 0)
+            {
+                var split = new Mesh();
+                foreach (var f in m.Faces)
+                    AddSplitFace(split, (f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D }).Select(m.Vertices.Point3dAt).ToArray(), meshingParameters.MaximumEdgeLength);
+                split.Vertices.CombineIdentical(true, true);
+                split.Normals.ComputeNormals();
+                m = split;
+            }
             return m == null ? new Mesh[0] : new[] { m };
+        }
+
+        /// <summary>Adds a face (three or four corners), halved across its edges until none is longer than max.</summary>
+        static void AddSplitFace(Mesh m, Point3d[] p, double max)
+        {
+            Point3d Mid(int i, int j) => (p[i] + p[j]) * 0.5;
+            bool Long(int i, int j) => p[i].DistanceTo(p[j]) > max;
+            if (p.Length == 3 && (Long(0, 1) || Long(1, 2) || Long(2, 0)))
+            {
+                Point3d ab = Mid(0, 1), bc = Mid(1, 2), ca = Mid(2, 0);
+                foreach (var t in new[] { new[] { p[0], ab, ca }, new[] { ab, p[1], bc }, new[] { ca, bc, p[2] }, new[] { ab, bc, ca } }) AddSplitFace(m, t, max);
+            }
+            else if (p.Length == 4 && (Long(0, 1) || Long(3, 2)))
+            {
+                Point3d ab = Mid(0, 1), dc = Mid(3, 2);
+                AddSplitFace(m, new[] { p[0], ab, dc, p[3] }, max);
+                AddSplitFace(m, new[] { ab, p[1], p[2], dc }, max);
+            }
+            else if (p.Length == 4 && (Long(1, 2) || Long(0, 3)))
+            {
+                Point3d bc = Mid(1, 2), ad = Mid(0, 3);
+                AddSplitFace(m, new[] { p[0], p[1], bc, ad }, max);
+                AddSplitFace(m, new[] { ad, bc, p[2], p[3] }, max);
+            }
+            else
+            {
+                int v = m.Vertices.Count;
+                foreach (var q in p) m.Vertices.Add(q);
+                if (p.Length == 3) m.Faces.AddFace(v, v + 1, v + 2); else m.Faces.AddFace(v, v + 1, v + 2, v + 3);
+            }
         }
         public static Mesh CreateFromSurface(Surface surface) => CreateFromSurface(surface, MeshingParameters.Default);
         public static Mesh CreateFromSurface(Surface surface, MeshingParameters meshingParameters) => surface?.ToMesh();

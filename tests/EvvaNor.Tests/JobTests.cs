@@ -199,4 +199,14 @@ public class JobTests : IDisposable
         run.Settle(TimeSpan.FromSeconds(10));
         Assert.Empty(Directory.EnumerateFileSystemEntries(caseDir));
     }
+
+    [Fact]
+    public void APickedMetricIsComputedOnceItsInputsAreLaidOut()
+    {
+        // Heat Index drops Wind Speed and MRT after the first solve; the changed layout expires the
+        // component, so the scheduled solution computes it.
+        var run = Solve("""{ "components": [ { "id": "hi", "name": "Thermal Comfort", "inputs": { "Metric": "Heat Index", "Air Temperature": 34, "Relative Humidity": 55 } } ] }""", _dir);
+        Assert.Equal(40.18, (double)run.Items("hi", "Value").Single(), 2);
+        Assert.DoesNotContain(run.Component("hi").Params.Input, p => p.Name == "MRT");
+    }
 }

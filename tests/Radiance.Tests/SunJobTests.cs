@@ -209,4 +209,24 @@ public class SunJobTests : IDisposable
         Assert.Equal(0.5, run.Numbers("ad", "sDA").Single(), 9);
         Assert.Equal(0.5, run.Numbers("ad", "ASE").Single(), 9);
     }
+
+    [Fact]
+    public void FacadeGridSpacingSetsTheCellSizeAndKeepsTheArea()
+    {
+        string box = Box(0, 0, 0, 12, 8, 15);
+        var run = Run($$"""
+            { "components": [
+              { "id": "s1", "name": "Facade Grid", "inputs": { "Geometry": {{box}}, "Spacing": 1 } },
+              { "id": "s3", "name": "Facade Grid", "inputs": { "Geometry": {{box}}, "Spacing": 3 } },
+              { "id": "s6", "name": "Facade Grid", "inputs": { "Geometry": {{box}}, "Spacing": 6 } } ] }
+            """, _dir);
+        var areas = new[] { 1, 3, 6 }.Select(s => (Spacing: s, Cells: run.Numbers($"s{s}", "Areas"))).ToList();
+        Assert.True(areas[0].Cells.Length > areas[1].Cells.Length && areas[1].Cells.Length > areas[2].Cells.Length);
+        foreach (var (spacing, cells) in areas)
+        {
+            Assert.Equal(792, cells.Sum(), 6);
+            // Each cell is half a mesh face whose edges are at most the spacing long.
+            Assert.True(cells.Max() <= spacing * spacing / 2.0 + 1e-9);
+        }
+    }
 }
