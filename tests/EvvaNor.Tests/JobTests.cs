@@ -114,9 +114,8 @@ public class JobTests : IDisposable
                 "Pressure": 1013.25, "Age": 35, "Sex": "male", "Height": 1.75, "Weight": 75, "Body Position": "standing", "Clothing Insulation": 0.5,
                 "Metabolic Rate": 80, "Climate Type": "Temperate" } } ] }
             """, _dir);
-        // Picking a metric lays the inputs out for it after the solve; the canvas's Recompute then computes it.
-        run.Document.NewSolution(true);
-
+        // Picking a metric lays the inputs out for it after the solve, and the scheduled solution computes it.
+        Assert.DoesNotContain(run.Component("hi").Params.Input, p => p.Name == "MRT");
         // Wind and radiant temperature left at their defaults (0.5 m/s, MRT 20 °C), a little cooler than the air.
         Assert.InRange((double)run.Items("utci", "Value").Single(), 26, 29);
         Assert.Contains("MRT=20.0", (string)run.Items("utci", "Details").Single());
@@ -198,15 +197,5 @@ public class JobTests : IDisposable
         ((GUI.GH_ToggleParam)((IGH_Component)run.Objects["c"]).Params.Input.First(p => p.Name == "Clear Case")).SetToggle(true);
         run.Settle(TimeSpan.FromSeconds(10));
         Assert.Empty(Directory.EnumerateFileSystemEntries(caseDir));
-    }
-
-    [Fact]
-    public void APickedMetricIsComputedOnceItsInputsAreLaidOut()
-    {
-        // Heat Index drops Wind Speed and MRT after the first solve; the changed layout expires the
-        // component, so the scheduled solution computes it.
-        var run = Solve("""{ "components": [ { "id": "hi", "name": "Thermal Comfort", "inputs": { "Metric": "Heat Index", "Air Temperature": 34, "Relative Humidity": 55 } } ] }""", _dir);
-        Assert.Equal(40.18, (double)run.Items("hi", "Value").Single(), 2);
-        Assert.DoesNotContain(run.Component("hi").Params.Input, p => p.Name == "MRT");
     }
 }

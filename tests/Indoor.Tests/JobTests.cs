@@ -132,7 +132,7 @@ public class JobTests : HostTests
     [Fact]
     public void RepairMenuItemWritesTheRoomSurfacesAsMeshed()
     {
-        // The room as a mesh whose floor is drawn twice: the repair drops the duplicate.
+        // The room as a mesh whose floor is drawn twice: the repair drops the duplicate (the floor meshed at 1 m: 32 triangles).
         File.WriteAllText(Path.Combine(Dir, "room.obj"), """
             v 0 0 0
             v 4 0 0
@@ -155,7 +155,7 @@ public class JobTests : HostTests
                 { "id": "case", "name": "Indoor Case", "inputs": { "Case Name": "rep", "Working Directory": $DIR, "Room": {"mesh": "room.obj"},
                   "Inlets": "@in.Inlet", "Outlets": "@out.Outlet" } } ] }
             """);
-        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair (walls.stl): removed 2 duplicate face(s)."));
+        Assert.Contains(run.Messages("case", GH_RuntimeMessageLevel.Remark), m => m.StartsWith("Geometry repair (walls.stl): removed 32 duplicate face(s)."));
 
         Assert.True(Menus.Click(run.Objects["case"], "Repair Room Surfaces Before Meshing"));
         run.Settle(TimeSpan.FromSeconds(10));

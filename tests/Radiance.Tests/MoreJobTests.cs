@@ -37,7 +37,7 @@ public class MoreJobTests : IDisposable
                 "Sensors": "@sen.Sensors", "EPW": "{{_epw}}", "Settings": "@set.Settings", "Run": true }, "clicks": ["Show sky dome"] } ] }
             """, _dir);
         run.WaitFor("all", "Result");
-        Assert.Equal("Tree · 6 faces · τ 0.03", run.Component("tr").Message);
+        Assert.Equal("Tree · 72 faces · τ 0.03", run.Component("tr").Message);
         var mrt = run.Item<MrtResult>("all", "Result");
         Assert.True(mrt.AnnualByProbe[1][3996] > mrt.AnnualByProbe[0][3996] + 5);
         Assert.NotNull(run.Item<Rhino.Geometry.Mesh>("all", "Sky Dome"));
@@ -51,7 +51,7 @@ public class MoreJobTests : IDisposable
               "clicks": ["Opaque tree canopy (legacy)"] } ] }
             """, _dir);
         Assert.Null(run.Item<MrtSurface>("tr", "Surface").Canopy);
-        Assert.Equal("Tree · 6 faces", run.Component("tr").Message);
+        Assert.Equal("Tree · 72 faces", run.Component("tr").Message);
     }
 
     [Fact]

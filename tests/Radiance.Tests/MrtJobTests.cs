@@ -71,7 +71,8 @@ public class MrtJobTests(MrtStudy study) : IClassFixture<MrtStudy>
     {
         var surface = _run.Item<MrtSurface>("bld", "Surface");
         Assert.Equal(RadiationSurfaceType.Building, surface.Type);
-        Assert.Equal(6, surface.Polys.Count);
+        // Six faces, each meshed at the default Patch Size (3 m) into 4 x 4 patches.
+        Assert.Equal(96, surface.Polys.Count);
         Assert.All(surface.Polys, p => Assert.Equal(SimulationType.Simulated, p.SimulationType));
     }
 
@@ -91,13 +92,15 @@ public class MrtJobTests(MrtStudy study) : IClassFixture<MrtStudy>
         {
             var vf = probe.VFtoMaterial;
             Assert.Equal(1, vf.Values.Sum(), 2);
-            // An upward sensor 3 m from a 10 m wall: the wall takes a third of its hemisphere.
-            Assert.InRange(vf["Sky"], 0.55, 0.75);
-            Assert.InRange(vf["Building"], 0.25, 0.45);
-            Assert.Equal(0, vf["Ground"]);
+            // A probe 1.1 m above open ground and 3 m from a 10 m wall sees all around: the ground
+            // below and the wall about a quarter each, the sky the rest.
+            Assert.InRange(vf["Sky"], 0.4, 0.55);
+            Assert.InRange(vf["Building"], 0.2, 0.35);
+            Assert.InRange(vf["Ground"], 0.2, 0.35);
         }
-        // The box faces seen by the probes: its south and north walls.
-        Assert.Equal(2, _run.Numbers("dv", "Values").Count(v => v > 0));
+        // The patches seen by the probes: the box's south and north walls (16 each) and the
+        // ground's 60 top patches beside the box (the 4 under it are hidden).
+        Assert.Equal(92, _run.Numbers("dv", "Values").Count(v => v > 0));
     }
 
     [Fact]

@@ -117,7 +117,8 @@ public class ThermalComfortBELNEREN : GH_BeautifulComponent, IGH_VariableParamet
         TryCanonicalMetric(_activeMetric, out var displayed);
         // Parameters must not be changed during a solution, so the re-layout runs in a callback
         // scheduled 5 ms later. ApplyDynamicParams is told not to expire the solution because the
-        // scheduled solution recomputes anyway.
+        // scheduled solution recomputes anyway; the component is expired there, since a metric
+        // with the same inputs (UTCI and WBGT) changes no parameter.
         if (selectedMetric != displayed)
         {
             if (_pendingMetric != selectedMetric)
@@ -128,6 +129,7 @@ public class ThermalComfortBELNEREN : GH_BeautifulComponent, IGH_VariableParamet
                 {
                     _pendingMetric = null;
                     ApplyDynamicParams(selectedMetric, expire: false);
+                    ExpireSolution(false);
                 });
             }
 
