@@ -51,13 +51,15 @@ public class WindCaseTests
     static string Setup(bool write) => CaseSetup.Replace("WRITE", write ? "true" : "false");
 
     /// <summary>One study written, meshed and solved for the tests that read results; its folder.</summary>
-    static readonly Lazy<string> Solved = new(() =>
+    static readonly Lazy<string> Solved = new(SolveStudy);
+
+    static string SolveStudy()
     {
         var dir = Jobs.NewFolder();
         RunWind(dir, Setup(true) + """, { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case", "Run All": true } }""");
         WaitForFile(Path.Combine(dir, "blocks", "mesh_000", "run_docker.bat.log"), "Container execution complete");
         return dir;
-    });
+    }
 
     static void WaitUntil(Func<bool> done, string what, int seconds = 300)
     {
@@ -433,5 +435,18 @@ public class WindCaseTests
         var rows = File.ReadLines(Path.Combine(study, "case_000", "postProcessing", "mast", "20", "U")).Where(l => !l.StartsWith('#')).ToList();
         Assert.Equal(new[] { "100", "200" }, rows.Select(r => r.Split(' ')[0]));
         Assert.All(rows, r => Assert.Matches(@"\(-?0 -6.793659 0\)$", r));
+    }
+
+    [Fact]
+    public void CleanCase_AClickOnItsRunDotDeletesTheSolvedResultsAndKeepsTheMesh()
+    {
+        // A study of its own: the shared one keeps its results for the tests that read them.
+        var dir = SolveStudy();
+        var study = Path.Combine(dir, "blocks");
+        Assert.True(Directory.Exists(Path.Combine(study, "case_000", "200")));
+        RunWind(dir, """{ "id": "clean", "name": "Clean Case", "inputs": { "Case": "$DIR/blocks", "Mode": 1, "Force": true }, "clicks": [{ "toggle": "Run" }] }""");
+        foreach (var c in new[] { "case_000", "case_090" })
+            Assert.False(Directory.Exists(Path.Combine(study, c, "200")), c);
+        Assert.True(File.Exists(Path.Combine(study, "mesh_000", "constant", "polyMesh", "points")));
     }
 }

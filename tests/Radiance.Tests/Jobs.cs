@@ -14,6 +14,10 @@ static class Jobs
     internal static void Init()
     {
         Grasshopper.StandIn.MonoWindowsForms.Install();
+        // Engine installs (ToolPaths.InstallDir, under the user's config folder) go to a folder of the tests.
+        var config = Directory.CreateTempSubdirectory("radiance-config-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(config, true);
         // The engines' stand-ins, through the code's own settings.
         ToolPaths.RadianceDir = Path.Combine(Root(), "stubs", "bin", "radiance");
         ToolPaths.EnergyPlusDir = Path.Combine(Root(), "stubs", "bin", "energyplus");

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using GalsaNex;
 using GH_IO;
 using GH_IO.Serialization;
@@ -115,5 +116,48 @@ public class MoreJobTests : IDisposable
         string logs = run.Text("ie", "Logs");
         Assert.DoesNotContain("Radiance", logs);
         Assert.DoesNotContain("EnergyPlus", logs);
+    }
+
+    [Fact]
+    public void InstallEnginesNamedByItsGuidInstallsRadianceFromTheReleaseHost()
+    {
+        // EvvaNor's Install Engines has the same name: a saved file names Radiance's by its GUID.
+        var releases = Path.Combine(_dir, "releases");
+        var tag = Directory.CreateDirectory(Path.Combine(releases, "LBNL-ETA", "Radiance", "releases", "download", ToolPaths.RadianceReleaseTag)).FullName;
+        using (var zip = ZipFile.Open(Path.Combine(tag, ToolPaths.RadianceArchiveName), ZipArchiveMode.Create))
+            zip.CreateEntry("radiance/bin/oconv");
+        var (service, url) = Services.Start("github.py", releases, "0");
+        using var _ = service;
+        try
+        {
+            Environment.SetEnvironmentVariable("GALREDOR_GITHUB_URL", url);
+            var run = Run("""{ "components": [ { "id": "ie", "guid": "A7B3C8D2-4E5F-6A7B-8C9D-0E1F2A3B4C5D", "inputs": { "Install Radiance": true } } ] }""", _dir);
+            Assert.Equal("Install Engines", run.Objects["ie"].Name);
+        }
+        finally
+        {
+            service.Kill();
+            Environment.SetEnvironmentVariable("GALREDOR_GITHUB_URL", null);
+        }
+        Assert.True(File.Exists(Path.Combine(ToolPaths.InstallDir, ToolPaths.RadianceFolderName, "radiance", "bin", "oconv")));
+    }
+
+    [Fact]
+    public void PetRunClickedOnceTheMrtResultShowsSolvesEachSensor()
+    {
+        var weather = new Weather(_epw);
+        var run = Run($$"""
+            { "components": [
+              { "id": "sen", "name": "MRT Sensors", "inputs": { "Sensors": [{{P(5, -3, 0)}}, {{P(5, 13, 0)}}], "Normal": [{{P(0, 0, 1)}}] } },
+              { "id": "bld", "name": "MRT Surface", "inputs": { "Geometry": {{Box(0, 0, 0, 10, 10, 10)}}, "Type": "Building" } },
+              { "id": "set", "name": "MRT Settings", "inputs": { "Radiance Reflections": false, "EnergyPlus Surfaces": false } },
+              { "id": "vf", "name": "MRT View Factors", "inputs": { "Surfaces": "@bld.Surface", "Sensors": "@sen.Sensors", "Run": true } },
+              { "id": "so", "name": "MRT Solve", "inputs": { "Working Directory": "{{_dir.Replace('\\', '/')}}", "VF Model": "@vf.VF Model", "EPW": "{{_epw}}", "Settings": "@set.Settings", "Run": true } },
+              { "id": "pe", "name": "PET (Simulation)", "inputs": { "MRT": "@so.Result", "Air Temperature": {{List(weather.DryBulbTemp)}}, "Relative Humidity": {{List(weather.RelativeHumidity)}} },
+                "clicks": [{ "toggle": "Run", "after": ["@so.Result"] }] },
+              { "id": "du", "name": "Deconstruct UTCI", "inputs": { "Result": "@pe.Result", "HOY": [3997] } } ],
+              "until": ["@du.Mean"] }
+            """, _dir);
+        Assert.Equal(2, run.Numbers("du", "Mean").Length);
     }
 }

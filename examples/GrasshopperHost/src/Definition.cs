@@ -13,19 +13,24 @@ namespace GrasshopperHost;
 /// { "components": [
 ///     { "id": "a", "name": "Display Name",
 ///       "inputs": { "Input": 1.5, "Other": "@b.Output", "Pts": [{"point": [0,0,0]}, {"point": [1,0,0]}] },
-///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}] } ],
+///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}, {"toggle": "Run", "after": ["@b.Output"]}] },
+///     { "id": "b", "guid": "ComponentGuid", "inputs": { } } ],
 ///   "until": ["@id.Output"] }
 /// </code>
 /// Values: number, text, boolean, list, {"point":[x,y,z]}, {"box":[x0,y0,z0,x1,y1,z1]},
 /// {"mesh":"file.obj"} (beside the definition); "@id.Output" wires another component's output.
-/// "subcategory" (optional, on a component) picks between components of one name in two plug-ins.
+/// "subcategory" (optional, on a component) picks between components of one name in two plug-ins;
+/// "guid" (instead of "name") picks the component type by its ComponentGuid, as a saved file does
+/// (hidden components that share a display name).
+/// {"toggle": "Input name"} is a click on that GH_ToggleParam input's dot (it flips the toggle).
+/// "after" (optional, on an object-form click) settles until those outputs hold data, then clicks.
 /// "until" (optional) names outputs to wait for, filled by work a component hands to a background task.
 /// </summary>
 public sealed class Run
 {
     public GH_Document Document { get; } = new GH_Document();
     public Dictionary<string, IGH_DocumentObject> Objects { get; } = new();
-    /// <summary>Clicks whose item or button was not found.</summary>
+    /// <summary>Clicks whose item, button or toggle was not found.</summary>
     public List<string> Problems { get; } = new();
 
     public static Run FromFile(Host host, string path) => FromJson(host, File.ReadAllText(path), Path.GetDirectoryName(Path.GetFullPath(path))!);
@@ -38,26 +43,27 @@ public sealed class Run
         Grasshopper.Instances.ActiveCanvas = Grasshopper.GUI.Canvas.GH_Canvas.Showing(run.Document);
         using var doc = JsonDocument.Parse(json);
         var components = doc.RootElement.GetProperty("components").EnumerateArray().ToList();
+        var ids = new List<string>();
         foreach (var c in components)
         {
-            var obj = host.Create(c.GetProperty("name").GetString()!, c.TryGetProperty("subcategory", out var sub) ? sub.GetString() : null);
+            var obj = c.TryGetProperty("guid", out var guid) ? host.Create(Guid.Parse(guid.GetString()!))
+                      : host.Create(c.GetProperty("name").GetString()!, c.TryGetProperty("subcategory", out var sub) ? sub.GetString() : null);
             var id = c.TryGetProperty("id", out var idEl) ? idEl.GetString()! : obj.Name;
+            ids.Add(id);
             run.Objects[id] = obj;
             run.Document.AddObject(obj, false);
         }
-        foreach (var c in components)
+        foreach (var (c, id) in components.Zip(ids))
         {
-            var id = c.TryGetProperty("id", out var idEl) ? idEl.GetString()! : c.GetProperty("name").GetString()!;
             if (!c.TryGetProperty("inputs", out var inputs)) continue;
             var component = run.Objects[id] as IGH_Component ?? throw new InvalidDataException($"'{id}' has no inputs.");
             foreach (var input in inputs.EnumerateObject())
                 run.SetInput(component, input.Name, input.Value, baseDirectory);
         }
         run.Document.NewSolution(true);
-        foreach (var c in components)
+        foreach (var (c, id) in components.Zip(ids))
         {
             if (!c.TryGetProperty("clicks", out var clicks)) continue;
-            var id = c.TryGetProperty("id", out var idEl) ? idEl.GetString()! : c.GetProperty("name").GetString()!;
             foreach (var click in clicks.EnumerateArray()) run.Click(run.Objects[id], id, click);
         }
         run.Document.NewSolution(false);
@@ -154,9 +160,21 @@ public sealed class Run
                 Problems.Add($"{id}: no menu item '{click.GetString()}' (menu: {string.Join(" | ", Menus.Texts(Menus.Of(obj)))})");
             return;
         }
+        // "after": a click made once a background result shows.
+        if (click.TryGetProperty("after", out var after))
+            Until(after.EnumerateArray().Select(u => u.GetString()!).ToList(), TimeSpan.FromMinutes(5));
         if (click.TryGetProperty("button", out var button) && button.ValueKind == JsonValueKind.True)
         {
             if (!Menus.ClickButton(obj)) Problems.Add($"{id}: no button");
+            return;
+        }
+        if (click.TryGetProperty("toggle", out var toggle))
+        {
+            // What a click on a GH_ToggleParam's dot does (016 ToggleUI.RespondToMouseDown): SetToggle(!Toggle).
+            var dot = Find(((IGH_Component)obj).Params.Input, toggle.GetString()!, obj.Name);
+            var set = dot.GetType().GetMethod("SetToggle", new[] { typeof(bool) });
+            if (set == null) Problems.Add($"{id}.{toggle.GetString()}: not a toggle");
+            else set.Invoke(dot, new object[] { !(bool)dot.GetType().GetProperty("Toggle")!.GetValue(dot)! });
             return;
         }
         var input = click.GetProperty("input").GetString()!;

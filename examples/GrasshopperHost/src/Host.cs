@@ -128,6 +128,10 @@ public sealed class Host
         return proxy.CreateInstance();
     }
 
+    /// <summary>Creates the object whose ComponentGuid is given.</summary>
+    public IGH_DocumentObject Create(Guid guid) =>
+        (proxies.FirstOrDefault(p => p.Guid == guid) ?? throw new KeyNotFoundException($"No component with GUID {guid}.")).CreateInstance();
+
     /// <summary>Each object: category, subcategory, name, inputs and outputs.</summary>
     public string List()
     {
