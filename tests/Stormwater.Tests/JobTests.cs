@@ -199,11 +199,12 @@ public class JobTests
     public void RefreshAfterAFetchFetchesAgain()
     {
         Jobs.Overpass(47, 8, 40);
-        var run = Jobs.Run($$"""{ "components": [ {{LandCover}} ] }""");
-        run.WaitFor("lc", "Zones");
-        Assert.StartsWith("3 zones — fetched", run.Component("lc").Message);
-
-        Assert.True(Menus.Click(run.Component("lc"), "Refresh from OpenStreetMap"));
+        // Refresh clicked once the first fetch's zones show: it fetches again.
+        var run = Jobs.Run("""
+            { "components": [ { "id": "lc", "name": "Land Cover Runoff", "inputs": { "Latitude": 47, "Longitude": 8, "Radius": 40, "Anchor": {"point": [30, 20, 0]} },
+                "clicks": [{ "item": "Refresh from OpenStreetMap", "after": ["@lc.Zones"] }] } ] }
+            """);
+        Assert.Empty(run.Problems);
         run.WaitFor("lc", "Zones", seconds: 30);
         Assert.StartsWith("3 zones — fetched", run.Component("lc").Message);
     }

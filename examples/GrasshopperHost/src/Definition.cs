@@ -13,7 +13,8 @@ namespace GrasshopperHost;
 /// { "components": [
 ///     { "id": "a", "name": "Display Name",
 ///       "inputs": { "Input": 1.5, "Other": "@b.Output", "Pts": [{"point": [0,0,0]}, {"point": [1,0,0]}] },
-///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}, {"toggle": "Run", "after": ["@b.Output"]}] },
+///       "clicks": ["Menu item", {"input": "Input name", "item": "Menu item"}, {"button": true}, {"toggle": "Run", "after": ["@b.Output"]},
+///                  {"item": "Menu item", "after": ["@a.Output"]}] },
 ///     { "id": "b", "guid": "ComponentGuid", "inputs": { } } ],
 ///   "until": ["@id.Output"] }
 /// </code>
@@ -179,11 +180,11 @@ public sealed class Run
             else set.Invoke(dot, new object[] { !(bool)dot.GetType().GetProperty("Toggle")!.GetValue(dot)! });
             return;
         }
-        var input = click.GetProperty("input").GetString()!;
+        // {"input": ..., "item": ...} is an input's menu item; without "input", the component's own.
         var item = click.GetProperty("item").GetString()!;
-        var param = Find(((IGH_Component)obj).Params.Input, input, obj.Name);
-        if (!Menus.Click(param, item))
-            Problems.Add($"{id}.{input}: no menu item '{item}' (menu: {string.Join(" | ", Menus.Texts(Menus.Of(param)))})");
+        var target = click.TryGetProperty("input", out var input) ? Find(((IGH_Component)obj).Params.Input, input.GetString()!, obj.Name) : obj;
+        if (!Menus.Click(target, item))
+            Problems.Add($"{id}{(target == obj ? "" : "." + input.GetString())}: no menu item '{item}' (menu: {string.Join(" | ", Menus.Texts(Menus.Of(target)))})");
     }
 
     /// <summary>Every object's runtime messages and every output's data, as text.</summary>
