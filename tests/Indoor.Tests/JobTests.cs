@@ -41,12 +41,12 @@ public abstract class HostTests : IDisposable
 
     public void Dispose() => Directory.Delete(Dir, true);
 
-    void Quad(string name, params (double X, double Y, double Z)[] v) => File.WriteAllText(Path.Combine(Dir, name),
+    internal void Quad(string name, params (double X, double Y, double Z)[] v) => File.WriteAllText(Path.Combine(Dir, name),
         string.Concat(v.Select(p => string.Create(CultureInfo.InvariantCulture, $"v {p.X} {p.Y} {p.Z}\n"))) + "f 1 2 3 4\n");
 
-    internal Run Solve(string json)
+    internal Run Solve(string json, Host? host = null)
     {
-        var run = Run.FromJson(StartHost, json.Replace("$DIR", JsonSerializer.Serialize(Dir)), Dir);
+        var run = Run.FromJson(host ?? StartHost, json.Replace("$DIR", JsonSerializer.Serialize(Dir)), Dir);
         Assert.Empty(run.Problems);
         return run;
     }

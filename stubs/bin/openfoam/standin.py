@@ -13,8 +13,11 @@ solver steps through the controlDict's times writing logs, residuals and time fo
   checkMesh            counts, cell types, volumes, non-orthogonality, as checkMesh reports them
   foamToSurface        the boundary faces as OBJ
   urbanMicroclimateFoam  time steps of system/controlDict: log, residuals, fields at write times
+  foamRun, postProcess  the OpenFOAM 12 stand-in's (../openfoam12/standin.py, loaded as a module)
+  splitMeshRegions     -cellZones: a constant/<zone>/polyMesh per cellZone, <a>_to_<b> between them
+  foamMultiRun         no flow: each region's T conducts heat toward its boundary temperatures
 Others (surfaceFeatures, changeDictionary, setFields, faceAgglomerate, viewFactorsGen,
-solarRayTracingGen, decomposePar, reconstructPar, postProcess) only log. -region R reads
+solarRayTracingGen, decomposePar, reconstructPar) only log. -region R reads
 constant/R/polyMesh and system/R/<dict>."""
 import math, os, re, struct, sys
 
@@ -656,9 +659,169 @@ def solver():
     print("End")
 
 
+def openfoam12():
+    """The OpenFOAM 12 stand-in beside this one (the image's OpenFOAM is that release): its mesh,
+    field and tool code, loaded as a module."""
+    import importlib.util
+    path = os.path.join(os.path.dirname(os.path.realpath(__file__)), "..", "openfoam12", "standin.py")
+    spec = importlib.util.spec_from_file_location("openfoam12", path)
+    module = importlib.util.module_from_spec(spec)
+    spec.loader.exec_module(module)
+    return module
+
+
+def split_mesh_regions():
+    """splitMeshRegions -cellZones: a region per cellZone (cells in none go to -defaultRegionName),
+    each written to constant/<region>/polyMesh, the faces between regions as <region>_to_<other>."""
+    of = openfoam12()
+    mesh = of.Mesh.read(mesh_dir())
+    default = arg("-defaultRegionName", "region0")
+    region_of = [default] * mesh.n_cells
+    for zone, ids in mesh.zones.items():
+        for c in ids:
+            region_of[c] = zone
+    for region in [z for z in mesh.zones if z in region_of] + ([default] if default in region_of else []):
+        part = mesh.subset([r == region for r in region_of], lambda other, f: (f"{region}_to_{region_of[other]}", "mappedWall"))
+        part.zones = {z: ids for z, ids in part.zones.items() if ids}
+        part.write(mesh_dir(region))
+        print(f"Region {region}: {part.n_cells} cells, patches {' '.join(p[0] for p in part.patches if p[3])}")
+
+
+def region_properties(of, region, start):
+    """kappa and rho*Cp of a region's physicalProperties: a solid's as given, a fluid's as still air
+    (kappa = mu Cp / Pr, a perfect gas at the region's initial p and 20 C)."""
+    mix = (of.read_dict(os.path.join("constant", region, "physicalProperties")) or of.Dict()).sub("mixture") or of.Dict()
+    sub = lambda k: mix.sub(k) or of.Dict()
+    cp = sub("thermodynamics").num("Cv", None) or sub("thermodynamics").num("Cp", 1005.0)
+    kappa = sub("transport").num("kappa", None) or sub("transport").num("mu", 1.8e-5) * cp / sub("transport").num("Pr", 0.7)
+    rho = sub("equationOfState").num("rho", None)
+    if rho is None:
+        p = os.path.join(start, region, "p")
+        rho = (of.read_field(p)[0][0] if os.path.exists(p) else 1e5) * sub("specie").num("molWeight", 28.96) / 8314.47 / 293.15
+    return kappa, rho * cp
+
+
+def foam_multi_run():
+    """foamMultiRun: no flow solve. The T of every region of regionSolvers conducts heat: implicit
+    steps (kappa and rho*Cp of the region; none in a steadyState region) under its fixedValue and
+    externalWallHeatFluxTemperature patches, the faces between regions coupled, so each region's T
+    goes toward its boundary temperatures. Steps of the diffusion number maxDi (adjustTimeStep) or
+    deltaT, landing on the write times; the residuals function objects; at write times each
+    region's fields."""
+    of = openfoam12()
+    ctl = of.control()
+    solvers = ctl.sub("regionSolvers") or of.Dict()
+    energy = {r: "e" if solvers.word(r) == "solid" else "h" for r in solvers.keys()}
+    times = of.time_dirs(of.CASE)
+    start = times[-1] if ctl.word("startFrom", "startTime") == "latestTime" and times else of.fnum(ctl.num("startTime", 0.0))
+    t, end, wi = float(start), ctl.num("endTime", 1.0), ctl.num("writeInterval", 1.0)
+    T, cap, adj, fixed, span, couple = [], [], [], [], {}, {}
+    print("Create time\n")
+    for r in energy:
+        mesh = of.Mesh.read(of.poly_dir(None, r))
+        centres, vols, fcs, fss, _ = mesh.cell_geom()
+        kappa, rho_cp = region_properties(of, r, start)
+        steady = ((of.read_dict(os.path.join("system", r, "fvSchemes")) or of.Dict()).sub("ddtSchemes") or of.Dict()).word("default") == "steadyState"
+        base = len(T)
+        vals = of.read_field(os.path.join(start, r, "T"))[0]
+        T += [of.value_at(vals, c) for c in range(mesh.n_cells)]
+        cap += [0.0 if steady else rho_cp * v for v in vols]
+        adj += [[] for _ in range(mesh.n_cells)]
+        fixed += [[] for _ in range(mesh.n_cells)]
+        dist = lambda a, b: math.sqrt(sum((a[k] - b[k]) ** 2 for k in range(3))) or 1e-30
+        mag = lambda f: math.sqrt(sum(c * c for c in fss[f]))
+        for f in range(mesh.n_internal):
+            o, n = base + mesh.owner[f], base + mesh.neighbour[f]
+            g = kappa * mag(f) / dist(centres[mesh.owner[f]], centres[mesh.neighbour[f]])
+            adj[o].append((n, g))
+            adj[n].append((o, g))
+        bf = (of.read_dict(os.path.join(start, r, "T")) or of.Dict()).sub("boundaryField") or of.Dict()
+        for name, _, first, count in mesh.patches:
+            bc = bf.sub(name) or of.Dict()
+            typ = bc.word("type", "")
+            for f in range(first, first + count):
+                c, d = base + mesh.owner[f], dist(centres[mesh.owner[f]], fcs[f])
+                if typ == "fixedValue":
+                    fixed[c].append((kappa * mag(f) / d, bc.num("value", 0.0)))
+                elif typ == "externalWallHeatFluxTemperature" and bc.word("mode") == "coefficient":
+                    fixed[c].append((mag(f) / (1.0 / bc.num("h", 1.0) + d / kappa), bc.num("Ta", 0.0)))
+                elif typ == "coupledTemperature":
+                    couple.setdefault(tuple(round(x, 7) for x in fcs[f]), []).append((c, d / kappa / mag(f)))
+        span[r] = (base, len(T))
+        print(f"Create mesh for region {r} for time = {start}")
+    for sides in couple.values():
+        if len(sides) == 2:
+            (a, ra), (b, rb) = sides
+            adj[a].append((b, 1.0 / (ra + rb)))
+            adj[b].append((a, 1.0 / (ra + rb)))
+    conductance = [sum(g for _, g in adj[c]) + sum(g for g, _ in fixed[c]) for c in range(len(T))]
+    residuals = {}
+    for name in (ctl.sub("functions") or of.Dict()).keys():
+        fd = ctl.sub("functions").sub(name)
+        if fd is not None and fd.word("type") == "residuals" and fd.word("region") in span:
+            folder = os.path.join("postProcessing", name, start)
+            os.makedirs(folder, exist_ok=True)
+            cols = [w for w in fd.lst("fields") if isinstance(w, str)]
+            out = open(os.path.join(folder, "residuals.dat"), "w")
+            out.write("# Residuals\n# Time" + "".join("  " + w for w in cols) + "\n")
+            residuals[name] = (out, cols, fd.word("region"))
+    print("\nStarting time loop\n")
+    max_di, max_dt = ctl.num("maxDi", 10.0), ctl.num("maxDeltaT", 1e300)
+    while t < end - 1e-9 * max(1.0, end):
+        dt = ctl.num("deltaT", 1.0)
+        if ctl.word("adjustTimeStep", "no") in ("yes", "on", "true"):
+            dt = min([max_di * cap[c] / conductance[c] for c in range(len(T)) if cap[c] > 0 and conductance[c] > 0] + [max_dt])
+        nxt = (math.floor(t / wi + 1e-9) + 1) * wi
+        dt = min(dt, nxt - t, end - t)
+        t += dt
+        print(f"Time = {of.fnum(t)}s\n")
+        old = list(T)
+
+        def imbalance(lo, hi):
+            return sum(abs((cap[c] / dt) * (old[c] - T[c]) + sum(g * (T[o] - T[c]) for o, g in adj[c]) +
+                           sum(g * (tb - T[c]) for g, tb in fixed[c])) for c in range(lo, hi))
+        norms = {r: sum(abs(T[c]) * (cap[c] / dt + conductance[c]) for c in range(*span[r])) or 1.0 for r in span}
+        first = {r: imbalance(*span[r]) / norms[r] for r in span}
+        sweeps = 0
+        while sweeps < 1000:
+            sweeps += 1
+            change = 0.0
+            for c in range(len(T)):
+                a = cap[c] / dt + conductance[c]
+                if a > 0:
+                    new = (cap[c] / dt * old[c] + sum(g * T[o] for o, g in adj[c]) + sum(g * tb for g, tb in fixed[c])) / a
+                    change, T[c] = max(change, abs(new - T[c])), new
+            if change < 1e-7:
+                break
+        res = {}
+        for r in span:
+            res[r] = (first[r], imbalance(*span[r]) / norms[r])
+            print(f"Solving for {solvers.word(r)} region {r}\nDICPCG:  Solving for {energy[r]}, "
+                  f"Initial residual = {res[r][0]:.6g}, Final residual = {res[r][1]:.6g}, No Iterations {sweeps}")
+        for out, cols, r in residuals.values():
+            out.write(of.fnum(t) + "".join("  " + (f"{res[r][0]:.6g}" if w == energy[r] else "N/A") for w in cols) + "\n")
+        if abs(t / wi - round(t / wi)) < 1e-9 or t >= end - 1e-9 * max(1.0, end):
+            for r, (lo, hi) in span.items():
+                dst = os.path.join(of.fnum(t), r)
+                os.makedirs(dst, exist_ok=True)
+                for field in sorted(os.listdir(os.path.join(start, r))):
+                    text = open(os.path.join(start, r, field)).read()
+                    if field == "T":
+                        text = re.sub(r"internalField\s+[^;]*;", lambda m: "internalField   nonuniform List<scalar> %d\n(\n%s)\n;" % (
+                            hi - lo, "".join(of.fnum(v) + "\n" for v in T[lo:hi])), text, count=1)
+                    with open(os.path.join(dst, field), "w") as fo:
+                        fo.write(field_as_list(text, hi - lo))
+            print(f"Writing fields at time {of.fnum(t)}\n")
+    for out, _, _ in residuals.values():
+        out.close()
+    print("End")
+
+
 TOOLS = {"blockMesh": block_mesh, "snappyHexMesh": snappy_hex_mesh, "extrudeMesh": extrude_mesh,
          "createPatch": create_patch, "topoSet": topo_set, "checkMesh": check_mesh,
          "foamToSurface": foam_to_surface, "urbanMicroclimateFoam": solver}
+TOOLS.update({"foamRun": lambda: openfoam12().foam_run(), "postProcess": lambda: openfoam12().post_process(),
+              "splitMeshRegions": split_mesh_regions, "foamMultiRun": foam_multi_run})
 
 banner()
 try:

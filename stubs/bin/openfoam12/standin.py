@@ -5,9 +5,9 @@
 #   blockMesh        the hex blocks of system/blockMeshDict (vertices, cell counts, simple/multi
 #                    grading; arc edges are straight) as a real constant/polyMesh with its patches
 #   surfaceFeatures  the feature edges of each surface in surfaceFeaturesDict -> triSurface/*.eMesh
-#   snappyHexMesh    no refinement or snapping: removes the background cells inside each closed
-#                    refinement surface and below each open one (ground, terrain), keeps the region of
-#                    locationInMesh; the cut faces become the surface's patch
+#   snappyHexMesh    no refinement or snapping: keeps the background cells reachable from
+#                    locationInMesh without crossing a refinement surface (a face whose cell-centre
+#                    segment crosses one is a wall); the cut faces become the surface's patch
 #   topoSet, subsetMesh  cellSet/cellZoneSet actions (regionToCell, surfaceToCell, boxToCell), subset
 #   checkMesh        the mesh's own counts, volumes, non-orthogonality and skewness
 #   decomposePar, reconstructPar  processor folders hold the whole case (no partition); a -parallel
@@ -15,7 +15,8 @@
 #   foamRun / simpleFoam / potentialFoam  no flow solve: the written field is the equilibrium
 #                    atmospheric boundary layer of 0/ABLConditions (Richards & Hoxey: U, k, epsilon,
 #                    omega, nut) in every cell, or the uniform initial flow; the residuals decay to the
-#                    SIMPLE residualControl; function objects residuals, yPlus, probes, volFieldValue
+#                    SIMPLE residualControl; function objects residuals, yPlus, probes, volFieldValue,
+#                    surfaceFieldValue (phi from 0/U's inflow, leaving by the open patches), age (V/Q)
 #   foamPostProcess / postProcess  -func probes (cell values at the points, Not Found outside the
 #                    mesh), streamlines (tracks through the cell velocities), pressure coefficient
 #   foamDictionary   -entry A/B -set V / -value, edits and writes the dictionary
@@ -468,7 +469,7 @@ class Mesh:
 
     def subset(self, keep, exposed_patch_of):
         """The mesh of the kept cells; a face between a kept and a removed cell goes to the patch
-        exposed_patch_of(removed cell) (oriented out of the kept cell)."""
+        exposed_patch_of(removed cell, face) (oriented out of the kept cell)."""
         newid, n = {}, 0
         for c in range(self.n_cells):
             if keep[c]:
@@ -487,7 +488,7 @@ class Mesh:
                 elif ko or kn:
                     cell, other = (o, nb) if ko else (nb, o)
                     fc = self.faces[f] if ko else tuple(reversed(self.faces[f]))
-                    name, typ = exposed_patch_of(other)
+                    name, typ = exposed_patch_of(other, f)
                     if name not in types:
                         order.append(name)
                         types[name] = typ
@@ -647,6 +648,53 @@ def surface_test(path):
     if is_closed(tris):
         return (lambda p: len(rays.hits_above(p)) % 2 == 1), True
     return (lambda p: len(rays.hits_above(p)) > 0), False
+
+
+class SegmentHits:
+    """Where straight segments cross a set of triangles (each tagged), bucketed in a grid of size h."""
+
+    def __init__(self, tris, tags, h):
+        self.tris, self.tags, self.h = tris, tags, h
+        self.grid = {}
+        for i, t in enumerate(tris):
+            lo = self.key([min(p[k] for p in t) for k in range(3)])
+            hi = self.key([max(p[k] for p in t) for k in range(3)])
+            for gx in range(lo[0], hi[0] + 1):
+                for gy in range(lo[1], hi[1] + 1):
+                    for gz in range(lo[2], hi[2] + 1):
+                        self.grid.setdefault((gx, gy, gz), []).append(i)
+
+    def key(self, p):
+        return tuple(int(math.floor(c / self.h)) for c in p)
+
+    def first(self, a, b):
+        """The tag of the crossing nearest to a on the segment a-b (its ends included), or None."""
+        lo = self.key([min(a[k], b[k]) for k in range(3)])
+        hi = self.key([max(a[k], b[k]) for k in range(3)])
+        d = [b[k] - a[k] for k in range(3)]
+        eps, seen, best = 1e-9, set(), None
+        for gx in range(lo[0], hi[0] + 1):
+            for gy in range(lo[1], hi[1] + 1):
+                for gz in range(lo[2], hi[2] + 1):
+                    for i in self.grid.get((gx, gy, gz), ()):
+                        if i in seen:
+                            continue
+                        seen.add(i)
+                        p0, p1, p2 = self.tris[i]
+                        e1 = [p1[k] - p0[k] for k in range(3)]
+                        e2 = [p2[k] - p0[k] for k in range(3)]
+                        h = (d[1] * e2[2] - d[2] * e2[1], d[2] * e2[0] - d[0] * e2[2], d[0] * e2[1] - d[1] * e2[0])
+                        det = sum(e1[k] * h[k] for k in range(3))
+                        if abs(det) <= 1e-12 * math.sqrt(sum(x * x for x in e1) * sum(x * x for x in h)):
+                            continue  # along the triangle's plane
+                        s = [a[k] - p0[k] for k in range(3)]
+                        u = sum(s[k] * h[k] for k in range(3)) / det
+                        q = (s[1] * e1[2] - s[2] * e1[1], s[2] * e1[0] - s[0] * e1[2], s[0] * e1[1] - s[1] * e1[0])
+                        v = sum(d[k] * q[k] for k in range(3)) / det
+                        t = sum(e2[k] * q[k] for k in range(3)) / det
+                        if u >= -eps and v >= -eps and u + v <= 1 + eps and -eps <= t <= 1 + eps and (best is None or t < best[0]):
+                            best = (t, self.tags[i])
+        return best[1] if best else None
 
 
 # ---------------------------------------------------------------- blockMesh
@@ -872,10 +920,12 @@ def mirror(rel):
             shutil.copytree(src, dst, symlinks=False)
 
 
-def flood(mesh, start, allowed):
-    """Cells reachable from start through internal faces between allowed cells."""
+def flood(mesh, start, allowed, walls=None):
+    """Cells reachable from start through internal faces (other than walls) between allowed cells."""
     nbrs = [[] for _ in range(mesh.n_cells)]
     for f in range(mesh.n_internal):
+        if walls and walls[f]:
+            continue
         o, n = mesh.owner[f], mesh.neighbour[f]
         nbrs[o].append(n)
         nbrs[n].append(o)
@@ -900,12 +950,12 @@ def snappy():
         fatal("Cannot open system/snappyHexMeshDict")
     t0 = time.time()
     mesh = Mesh.read(poly_dir(root))
-    centres = mesh.cell_geom()[0]
+    centres, vols = mesh.cell_geom()[:2]
     geometry = d.sub("geometry") or Dict()
     castellated = d.sub("castellatedMeshControls") or Dict()
     surfaces = castellated.sub("refinementSurfaces") or Dict()
     print("Read mesh in = %.2f s\n\nOverall mesh bounding box  : %d cells" % (time.time() - t0, mesh.n_cells))
-    removed_by = [None] * mesh.n_cells
+    tris, tags = [], []
     for name in surfaces.keys():
         sd = surfaces.sub(name) or Dict()
         if sd.get("cellZone") is not None or sd.get("faceZone") is not None:
@@ -918,27 +968,27 @@ def snappy():
         if not os.path.exists(path):
             print("Surface %s: file %s not found - skipped" % (name, file_name))
             continue
-        test, closed = surface_test(path)
-        ptype = (sd.sub("patchInfo") or Dict()).word("type", "wall")
-        n = 0
-        for c, p in enumerate(centres):
-            if removed_by[c] is None and test(p):
-                removed_by[c] = (name, ptype)
-                n += 1
-        print("Surface %-20s (%s): %d cell(s) %s" % (name, "closed" if closed else "open", n,
-              "inside removed" if closed else "below removed"))
-    keep = [r is None for r in removed_by]
+        surface = read_stl(path)
+        tris += surface
+        tags += [(name, (sd.sub("patchInfo") or Dict()).word("type", "wall"))] * len(surface)
+        print("Surface %-20s: %d triangle(s)" % (name, len(surface)))
+    # The background cells reachable from locationInMesh without crossing a surface: a face whose
+    # cell-centre to cell-centre segment crosses one is a wall for the fill.
+    hits = SegmentHits(tris, tags, (sum(abs(v) for v in vols) / max(mesh.n_cells, 1)) ** (1.0 / 3.0) or 1.0)
+    cut = [hits.first(centres[mesh.owner[f]], centres[mesh.neighbour[f]]) is not None for f in range(mesh.n_internal)]
     loc = castellated.vector("locationInMesh")
-    if loc is not None:
-        loc_cell = Locator(mesh).find(loc)
-        if loc_cell < 0 or not keep[loc_cell]:
-            fatal("Point %s is not inside the mesh or is inside a surface (locationInMesh)" % vec(loc))
-        reach = flood(mesh, loc_cell, keep)
-        for c in range(mesh.n_cells):
-            if keep[c] and not reach[c]:
-                keep[c] = False
-                removed_by[c] = ("oldInternalFaces", "patch")
-    out = mesh.subset(keep, lambda r: removed_by[r] or ("oldInternalFaces", "patch"))
+    loc_cell = Locator(mesh).find(loc) if loc is not None else -1
+    if loc_cell < 0:
+        fatal("Point %s is not inside the mesh or is inside a surface (locationInMesh)" % (vec(loc) if loc else "none"))
+    keep = flood(mesh, loc_cell, [True] * mesh.n_cells, cut)
+    print("Cells reachable from locationInMesh %s: %d, removed: %d (%d face(s) cut by the surfaces)" % (
+        vec(loc), sum(keep), mesh.n_cells - sum(keep), sum(cut)))
+
+    def exposed(removed, f):
+        """The surface crossed nearest to the face's kept cell."""
+        kept = mesh.owner[f] if mesh.neighbour[f] == removed else mesh.neighbour[f]
+        return hits.first(centres[kept], centres[removed]) or ("oldInternalFaces", "patch")
+    out = mesh.subset(keep, exposed)
     print("Castellated mesh : cells:%d  faces:%d  points:%d" % (out.n_cells, len(out.faces), len(out.points)))
     if d.word("snap", "true") == "true":
         print("\nMorphing phase\n--------------\nSnapped mesh : cells:%d  faces:%d  points:%d" % (out.n_cells, len(out.faces), len(out.points)))
@@ -1024,7 +1074,7 @@ def subset_mesh():
         fatal("cellSet %s is empty or missing" % name)
     mesh = Mesh.read(poly_dir())
     keep = [c in cells for c in range(mesh.n_cells)]
-    out = mesh.subset(keep, lambda r: ("oldInternalFaces", "wall"))
+    out = mesh.subset(keep, lambda r, f: ("oldInternalFaces", "wall"))
     out.write(poly_dir() if "-overwrite" in FLAGS else os.path.join(CASE, "1", "polyMesh"))
     print("Subset %d of %d cells\nEnd\n" % (out.n_cells, mesh.n_cells))
 
@@ -1297,7 +1347,7 @@ def foam_run():
     wi = ctl.num("writeInterval", 100.0) or 100.0
     purge = int(ctl.num("purgeWrite", 0) or 0)
     print("Create time\n\nCreate mesh for time = %s\n\nSelecting solver %s\nSelecting RAS turbulence model %s\n" %
-          (fnum(t0), VAL.get("-solver", "incompressibleFluid"), model))
+          (fnum(t0), VAL.get("-solver", ctl.word("solver", "incompressibleFluid")), model))
     mesh = Mesh.read(poly_dir(root))
     geom = mesh.cell_geom()
     centres = geom[0]
@@ -1327,6 +1377,7 @@ def foam_run():
     tau = max(20.0, 3.0 * len(U) ** (1.0 / 3.0))
     funcs = ctl.sub("functions") or Dict()
     fo = FunctionObjects(root, funcs, mesh, geom, fields, t0, ustar)
+    written += [f for f in fo.solved if f not in written]
     t, it = t0, 0
     converged = False
     n_iter = int(round((end - t0) / dt))
@@ -1403,6 +1454,70 @@ class FunctionObjects:
         pp = read_dict(os.path.join(CASE, "constant", "physicalProperties")) or Dict()
         self.nu = pp.num("nu", 1.5e-5) or 1.5e-5
         self.loc = None
+        self.phi = self.boundary_flux()
+        self.solved = []
+        for name, fd in self.each("age"):
+            # The steady age of air of the stand-in's flow, which mixes the whole volume: the mean
+            # age V/Q in every cell (Q the flow entering through the boundary).
+            inflow = sum(-f for f in self.phi.values() if f < 0)
+            if inflow <= 0:
+                print("age %s: no flow enters the mesh, so no age" % name)
+                continue
+            fields["age"] = ([sum(geom[1]) / inflow] * mesh.n_cells, False)
+            self.solved.append("age")
+            print("age %s: mean age %s s from an inflow of %s m3/s" % (name, fnum(fields["age"][0][0]), fnum(inflow)))
+
+    def boundary_flux(self):
+        """phi of each boundary face, from 0/U's conditions: a flowRateInletVelocity spreads its rate
+        over the patch by area; what enters leaves through the open patches (inletOutlet,
+        zeroGradient) by area, as continuity has it; walls carry none."""
+        bf = (read_dict(os.path.join(self.root, "0", "U")) or Dict()).sub("boundaryField") or Dict()
+        mag = lambda f: math.sqrt(sum(c * c for c in self.geom[3][f]))
+        phi, open_faces = {}, []
+        for pname, ptype, start, n in self.mesh.patches:
+            bc, faces = bf.sub(pname) or Dict(), range(start, start + n)
+            if bc.word("type") == "flowRateInletVelocity":
+                area = sum(mag(f) for f in faces) or 1.0
+                phi.update((f, -bc.num("volumetricFlowRate", 0.0) * mag(f) / area) for f in faces)
+            elif bc.word("type") in ("inletOutlet", "zeroGradient"):
+                open_faces += faces
+            else:
+                phi.update((f, 0.0) for f in faces)
+        net, area = sum(phi.values()), sum(mag(f) for f in open_faces) or 1.0
+        phi.update((f, -net * mag(f) / area) for f in open_faces)
+        return phi
+
+    def surface_value(self, name, fd, t):
+        """A surfaceFieldValue over a patch: the sum, or the (weighted) average, of phi or of a cell
+        field (its patch value is the cell's) over the patch faces."""
+        pname = fd.word(fd.word("select", "patch"), "")
+        patch = next((p for p in self.mesh.patches if p[0] == pname), None)
+        if patch is None or patch[3] == 0:
+            print("surfaceFieldValue %s: no faces in %s %s, nothing written" % (name, fd.word("select", "patch"), pname))
+            return
+        faces = range(patch[2], patch[2] + patch[3])
+        op, weight = fd.word("operation", "sum"), fd.word("weightField")
+
+        def values(field):
+            if field in ("phi", "phiVolume"):
+                return [self.phi[f] for f in faces]
+            got = self.fields.get(field)
+            return [value_at(got[0], self.mesh.owner[f]) for f in faces] if got and not got[1] else None
+
+        cols, vals = [], []
+        for field in [w for w in fd.lst("fields") if isinstance(w, str)]:
+            v, w = values(field), values(weight) if weight else [1.0] * len(faces)
+            if op not in ("sum", "average") or v is None or w is None or (op == "average" and not sum(w)):
+                print("surfaceFieldValue %s: %s over %s not available" % (name, field, pname))
+                continue
+            cols.append("%s(%s)" % (op, field))
+            vals.append(sum(v) if op == "sum" else sum(a * b for a, b in zip(v, w)) / sum(w))
+            print("surfaceFieldValue %s write:\n    %s(%s) of %s = %s" % (name, op, pname, field, fnum(vals[-1])))
+        if cols:
+            area = sum(math.sqrt(sum(c * c for c in self.geom[3][f])) for f in faces)
+            f = self.out(name, "surfaceFieldValue.dat", "# Region type : %s %s\n# Faces       : %d\n# Area        : %s\n# Time" % (
+                fd.word("select", "patch"), pname, len(faces), fnum(area)) + "".join("  " + c for c in cols) + "\n")
+            f.write(fnum(t) + "".join("  " + fnum(v) for v in vals) + "\n")
 
     def out(self, name, fname, header):
         key = (name, fname)
@@ -1487,6 +1602,8 @@ class FunctionObjects:
         for name, fd in self.each("volFieldValue"):
             if fd.word("writeControl", "writeTime") != "timeStep":
                 self.vol_value(name, fd, t)
+        for name, fd in self.each("surfaceFieldValue"):
+            self.surface_value(name, fd, t)
         for f in self.files.values():
             f.flush()
 
@@ -1506,7 +1623,7 @@ def probe_write(name, fd, mesh, geom, field_of, times, first_time, append=None):
     loc = Locator(mesh, geom)
     cells = [loc.find(p) for p in pts]
     wanted = [w for w in fd.lst("fields") if isinstance(w, str)]
-    d = os.path.join(CASE, "postProcessing", name, first_time)
+    d = os.path.join(CASE, "postProcessing", name, VAL.get("-region", ""), first_time)
     os.makedirs(d, exist_ok=True)
     for w in wanted:
         rows = []
