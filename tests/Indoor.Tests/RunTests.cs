@@ -46,18 +46,7 @@ public class RunTests : HostTests
         """;
 
     [Fact]
-    public void RunMeshesTheRoomAroundItsLocationInMesh()
-    {
-        SolveAndWait($$"""{ "components": [ {{Room(true)}}, {{RunAll("case")}} ] }""", "room");
-
-        // The room's own 8 x 6 x 5 cells, the openings meshed to the area drawn, nothing of the outer box left.
-        var run = Solve($$"""{ "components": [ {{Room(false)}} ] }""", RunHost);
-        Assert.Equal("On disk · 240 cells", run.Component("case").Message);
-        Assert.Empty(run.Messages("case", GH_RuntimeMessageLevel.Warning).Concat(run.Messages("case")));
-    }
-
-    [Fact]
-    public void ReadResultsReadsTheRoomsFlowAndExhaustAge()
+    public void RunMeshesTheRoomAndReadResultsReadsItsFlowAndExhaustAge()
     {
         SolveAndWait($$"""{ "components": [ {{Room(true)}}, {{RunAll("case")}} ] }""", "room");
 
@@ -67,6 +56,9 @@ public class RunTests : HostTests
                 { "id": "age", "name": "Read Results", "inputs": { "Case": "@case.Case", "Dataset": "exhaustAge" } } ],
               "until": ["@flow.Values", "@age.Values"] }
             """, RunHost);
+        // The room's own 8 x 6 x 5 cells, the openings meshed to the area drawn, nothing of the outer box left.
+        Assert.Equal("On disk · 240 cells", run.Component("case").Message);
+        Assert.Empty(run.Messages("case", GH_RuntimeMessageLevel.Warning).Concat(run.Messages("case")));
         Assert.Equal(["exhaustAge/surfaceFieldValue.dat", "exhaustFlow/surfaceFieldValue.dat", "supplyFlow/surfaceFieldValue.dat"], run.Items("age", "Datasets"));
         // 0.25 m³/s leaves the 30 m³ room, mixed: the air is 120 s old at the exhaust.
         Assert.Equal(0.25, run.Numbers("flow", "Values").Last(), 9);

@@ -969,10 +969,9 @@ def foam_multi_run():
 
 TOOLS = {"blockMesh": block_mesh, "snappyHexMesh": snappy_hex_mesh, "extrudeMesh": extrude_mesh,
          "createPatch": create_patch, "topoSet": topo_set, "checkMesh": check_mesh,
-         "foamToSurface": foam_to_surface, "urbanMicroclimateFoam": solver}
-TOOLS["hamFoam"] = ham_foam
-TOOLS.update({"foamRun": lambda: openfoam12().foam_run(), "postProcess": lambda: openfoam12().post_process(),
-              "splitMeshRegions": split_mesh_regions, "foamMultiRun": foam_multi_run})
+         "foamToSurface": foam_to_surface, "urbanMicroclimateFoam": solver, "hamFoam": ham_foam,
+         "foamRun": lambda: openfoam12().foam_run(), "postProcess": lambda: openfoam12().post_process(),
+         "splitMeshRegions": split_mesh_regions, "foamMultiRun": foam_multi_run}
 
 banner()
 try:
