@@ -56,7 +56,7 @@ public class HamCaseBELNEREN : GH_BeautifulComponent
     ///     The Custom case: the wall's layers, each side's climate from its temperature (°C) and
     ///     relative humidity, the transfer coefficients and everything else as HamWallCase has them.
     /// </summary>
-    public static HamWallCase Build(string name, string dir, HamWallSpec wall, double outsideC, double outsideRh,
+    static HamWallCase Build(string name, string dir, HamWallSpec wall, double outsideC, double outsideRh,
         double insideC, double insideRh, double endTime)
     {
         var basis = new HamWallCase(name, dir);
