@@ -569,6 +569,8 @@ namespace Grasshopper.Kernel
         public void NewSolution(bool expireAllObjects, GH_SolutionMode mode)
         {
             if (!Enabled) return;
+            // Solving takes Rhino's UI thread, so an action handed to it waits until this solution ends.
+            lock (Rhino.RhinoApp.UiThread)
             lock (solveLock)
             {
                 if (solving) { again = true; return; }

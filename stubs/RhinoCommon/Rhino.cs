@@ -1,6 +1,6 @@
 // Stand-in for the host program (RhinoCommon, Rhino 8): the application, document and math
-// helpers the plug-ins call. There is no Rhino here: the "UI thread" is the caller's thread and
-// the document is an empty headless one. Not Rhino itself; see stubs/README.md.
+// helpers the plug-ins call. There is no Rhino here: the "UI thread" is a lock that a Grasshopper
+// solution holds, and the document is an empty headless one. Not Rhino itself; see stubs/README.md.
 namespace Rhino
 {
     public enum UnitSystem
@@ -75,8 +75,12 @@ namespace Rhino
         public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
         public static void Write(string message) => WriteLine(message);
 
-        /// <summary>No separate UI thread here: the action runs on the caller's thread.</summary>
-        public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
+        /// <summary>Rhino's UI thread, where Grasshopper solves: a solution holds it while it runs.</summary>
+        internal static readonly object UiThread = new object();
+
+        /// <summary>Runs the action on the caller's thread once no solution is in flight, as on Rhino's UI
+        /// thread; called from within a solution (or another such action), it runs at once.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args) { lock (UiThread) method.DynamicInvoke(args); }
 
         public static bool InvokeRequired => false;
         public static Version Version => new Version(8, 0);

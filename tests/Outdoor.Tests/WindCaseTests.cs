@@ -393,30 +393,50 @@ public class WindCaseTests
         Assert.Equal(LogLaw(25), speeds.Single(), 4);
     }
 
-    [Fact]
-    public void OpenInParaView_WritesTheSceneScriptAndStartsParaViewOnIt()
+    /// <summary>Runs the body with the ParaView stand-in where the code looks for ParaView.</summary>
+    static void WithParaView(Action body)
     {
         // The code looks for ParaView at its two fixed Linux locations: the stand-in goes there when neither is.
         const string link = "/usr/local/bin/paraview";
         bool linked = !File.Exists("/usr/bin/paraview") && !File.Exists(link);
         if (linked) File.CreateSymbolicLink(link, Path.Combine(Jobs.Root, "stubs", "bin", "paraview"));
-        try
-        {
-            var run = RunWind(Solved.Value, Setup(false) + """
-                , { "id": "pv", "name": "Open In ParaView", "inputs": { "Case": "@case.Case", "Open": true } }
-                """);
-            var script = Path.Combine(Solved.Value, "blocks", "paraview_setup.py");
-            WaitForFile(script + ".log", "opens");
-            var log = File.ReadAllText(script + ".log");
-            Assert.Contains("parsed", log);
-            Assert.Contains("case_000.foam: found", log);
-            Assert.Contains("case_090.foam: found", log);
-        }
+        try { body(); }
         finally
         {
             if (linked) File.Delete(link);
         }
     }
+
+    [Fact]
+    public void OpenInParaView_WritesTheSceneScriptAndStartsParaViewOnIt() => WithParaView(() =>
+    {
+        var run = RunWind(Solved.Value, Setup(false) + """
+            , { "id": "pv", "name": "Open In ParaView", "inputs": { "Case": "@case.Case", "Open": true } }
+            """);
+        var script = Path.Combine(Solved.Value, "blocks", "paraview_setup.py");
+        WaitForFile(script + ".log", "opens");
+        var log = File.ReadAllText(script + ".log");
+        Assert.Contains("parsed", log);
+        Assert.Contains("case_000.foam: found", log);
+        Assert.Contains("case_090.foam: found", log);
+    });
+
+    [Fact]
+    public void OpenInParaView_ShowsABoxStudysDirectionMeshBeforeTheRun() => WithParaView(() =>
+    {
+        var dir = Jobs.NewFolder();
+        RunWind(dir, Setup(true) + """, { "id": "run", "name": "Run", "inputs": { "Case": "@case.Case", "Mesh": true } }""");
+        WaitForFile(Path.Combine(dir, "blocks", "mesh_000", "run_docker.bat.log"), "Container execution complete");
+        var run = RunWind(dir, """
+            { "id": "load", "name": "Load Wind Case", "inputs": { "Case Folder": "$DIR/blocks" } },
+            { "id": "pv", "name": "Open In ParaView", "inputs": { "Case": "@load.Case", "Open": true } }
+            """);
+        // The launch's remark goes with the re-solve that resets Open; a study without a mesh keeps its warning.
+        Assert.Empty(run.Messages("pv", GH_RuntimeMessageLevel.Warning));
+        var script = Path.Combine(dir, "blocks", "mesh_000", "paraview_setup.py");
+        WaitForFile(script + ".log", "opens", 30);
+        Assert.Contains("mesh_000.foam: found", File.ReadAllText(script + ".log"));
+    });
 
     [Fact]
     public void ProbeLogOverTime_BakesTheProbesIntoTheSolveWhichRecordsEveryWrite()

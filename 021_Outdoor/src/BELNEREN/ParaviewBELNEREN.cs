@@ -1094,8 +1094,8 @@ namespace Outdoor.BELNEREN
         }
 
         /// <summary>
-        /// The mesh folder beside the direction case folders (the "mesh" sibling of
-        /// a case folder's parent). Null when none exists yet.
+        /// The mesh folder beside the direction case folders: a box study's mesh_DDD of a case_DDD,
+        /// as MeshLink finds it, else the "mesh" sibling. Null when none exists yet.
         /// </summary>
         private static string MeshDirFor(IReadOnlyList<string> caseDirs)
         {
@@ -1105,6 +1105,8 @@ namespace Outdoor.BELNEREN
                 // instead of the case folder itself.
                 var runs = Path.GetDirectoryName(dir?.TrimEnd(Path.DirectorySeparatorChar));
                 if (runs == null) continue;
+                var linked = GalsaNex.Deploy.MeshLink.FindMeshDir(dir);
+                if (linked != null) return linked;
                 string mesh = Path.Combine(runs, "mesh");
                 if (Directory.Exists(mesh)) return mesh;
             }
