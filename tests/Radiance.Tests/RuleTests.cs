@@ -152,6 +152,16 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
+    public void PetIsNotAValueWhenTheBalanceHasNoRootBetweenMinus40And60()
+    {
+        // 50 °C air under a 90 °C radiant field in still air: the balance keeps its sign over the whole span.
+        var result = new PetHoeppe.PETCalculator(new PetHoeppe.Person(35, PetHoeppe.Sex.Male, 1.75, 75, PetHoeppe.BodyPosition.Standing, 80),
+            new PetHoeppe.Environment(50, 90, 50, 0.1, 1013.25, PetHoeppe.Climate.Temperate), new PetHoeppe.Clothing(0.5)).Calculate();
+        Assert.True(double.IsNaN(result.PET), $"PET {result.PET}");
+        Assert.Equal("Solver Failed", result.ThermalStress);
+    }
+
+    [Fact]
     public void ASavedSurfaceTempResultReadsBackAndForeignBytesReadAsNothing()
     {
         var series = Daily(12.25, 3, 2);

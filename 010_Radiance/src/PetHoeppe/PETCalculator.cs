@@ -207,6 +207,10 @@ public class PETCalculator
         // This step must follow the node solve. Bisection holds the solved Tcr, Tsk and Tcl fixed
         // and varies only the reference environment.
         double petValue = SolveForPetBisection((resultTcr, resultTsk, resultTcl));
+        if (double.IsNaN(petValue))
+        {
+            return new PETResult(double.NaN, "Solver Failed", "N/A", new Dictionary<string, double>());
+        }
         var (effectPet, categoryPet) = GetThermalCategories(petValue, _env.Climate);
 
         // Recalculate balances at the solved points to populate the debug dictionary
@@ -363,22 +367,20 @@ public class PETCalculator
         }
 
         // Check the boundaries to make sure the root can be found.
-        if (PetSpanMin < minTemp || PetSpanMax > maxTemp) // Don't check if we can solve the exact bounds.
+        var systMaxBounds = Syst(temperaturesArray, maxTemp, maxTemp, true);
+        double balanceAtMax = systMaxBounds.ScalarBalance;
+        if (double.IsNaN(balanceAtMax))
         {
-            var systMaxBounds = Syst(temperaturesArray, maxTemp, maxTemp, true);
-            double balanceAtMax = systMaxBounds.ScalarBalance;
-            if (double.IsNaN(balanceAtMax))
-            {
-                return double.NaN;
-            }
+            return double.NaN;
+        }
 
-            // If the signs are the same (e.g., both are positive or both are negative), a root is NOT between our bounds.
-            if (Math.Sign(balanceAtMin) * Math.Sign(balanceAtMax) > 0)
-            {
-                // Positive infinity means no root lies inside the bracket the caller supplied. NaN
-                // is kept for a balance that could not be evaluated.
-                return double.PositiveInfinity;
-            }
+        // If the signs are the same (e.g., both are positive or both are negative), a root is NOT between our bounds.
+        if (Math.Sign(balanceAtMin) * Math.Sign(balanceAtMax) > 0)
+        {
+            // Positive infinity means no root lies inside a bracket narrower than the -40 to 60 °C
+            // span, so the caller may widen it. NaN is kept for no root in the full span and for a
+            // balance that could not be evaluated.
+            return PetSpanMin < minTemp || PetSpanMax > maxTemp ? double.PositiveInfinity : double.NaN;
         }
 
         // A simple root-finding algorithm (Bisection Method).
