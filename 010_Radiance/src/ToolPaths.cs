@@ -171,7 +171,7 @@ namespace Radiance
         private static string _radianceDir = DefaultRadianceDir();
         private static string _energyPlusDir = DefaultEnergyPlusDir();
 
-        private static readonly bool IsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-        private static readonly bool IsArm64 = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
+        private static bool IsWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+        private static bool IsArm64 => RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
     }
 }
