@@ -31,5 +31,8 @@ namespace Radiance
 
         /// <summary>The Radiance flags the quality level stands for.</summary>
         public MrtQualityParameters ResolveRadianceQuality() => MrtQualityPresets.For(RadianceQuality);
+
+        /// <summary>A copy a solve can set its engine choice on without changing the settings it was given.</summary>
+        public MrtSettings Clone() => (MrtSettings)MemberwiseClone();
     }
 }

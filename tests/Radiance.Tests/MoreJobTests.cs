@@ -162,6 +162,22 @@ public class MoreJobTests : IDisposable
     }
 
     [Fact]
+    public void MrtSolveLeavesTheEngineOfTheSettingsItSharesAsItWas()
+    {
+        var run = Run($$"""
+            { "components": [
+              { "id": "sen", "name": "MRT Sensors", "inputs": { "Sensors": [{{P(5, -3, 0)}}], "Normal": [{{P(0, 0, 1)}}] } },
+              { "id": "bld", "name": "MRT Surface", "inputs": { "Geometry": {{Box(0, 0, 0, 10, 10, 10)}}, "Type": "Building" } },
+              { "id": "set", "name": "MRT Settings", "inputs": { "Radiance Reflections": false, "EnergyPlus Surfaces": false } },
+              { "id": "vf", "name": "MRT View Factors", "inputs": { "Surfaces": "@bld.Surface", "Sensors": "@sen.Sensors", "Run": true } },
+              { "id": "so", "name": "MRT Solve", "inputs": { "VF Model": "@vf.VF Model", "EPW": "{{_epw}}", "Settings": "@set.Settings", "Engine": "Containerized", "Run": true } } ],
+              "until": ["@so.Result"] }
+            """, _dir);
+        // Another solve wired to the same MRT Settings still reads its own (native) engine choice.
+        Assert.False(run.Item<MrtSettings>("set", "Settings").UseContainerEngines);
+    }
+
+    [Fact]
     public void UtciReadsAnHourTreeOnlyAsFarAsTheWeatherReaches()
     {
         // {hour}(probes): three probes for the two weather hours, and a short branch past them.

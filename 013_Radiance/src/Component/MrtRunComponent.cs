@@ -369,7 +369,7 @@ namespace Radiance.Component
 
                 if (settingsWrapper?.Value is MrtSettings s)
                 {
-                    settings = s;
+                    settings = s.Clone();
                 }
                 else
                 {

@@ -178,7 +178,7 @@ namespace Radiance.Component
 
                 // An unwired or non-MrtSettings input gets fresh default settings with reflections
                 // off, which takes the raycast shortwave path.
-                var settings = settingsWrapper?.Value as MrtSettings
+                var settings = (settingsWrapper?.Value as MrtSettings)?.Clone()
                                ?? new MrtSettings
                                {
                                    ComputeReflectionsAndDiffuseRadiation = false

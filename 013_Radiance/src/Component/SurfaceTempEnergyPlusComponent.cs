@@ -132,8 +132,8 @@ namespace Radiance.Component
                     return;
                 }
 
-                // A settings object passed in is modified in place by the engine choice below.
-                var settings = (settingsGoo?.Value as MrtSettings) ?? new MrtSettings();
+                // The engine choice below is set on a copy, so a settings object passed in stays as it was.
+                var settings = (settingsGoo?.Value as MrtSettings)?.Clone() ?? new MrtSettings();
                 // "Docker" is accepted as well as "Containerized" so older engine values still
                 // select the container path.
                 settings.UseContainerEngines = string.Equals(engine, "Containerized", StringComparison.OrdinalIgnoreCase)
