@@ -220,7 +220,7 @@ public static class NamelistReader
         // is only knowable once the next key has been seen — `dx = 18000.0, 6000.0` has no
         // terminator, so the comma between the two numbers cannot be told apart from the one
         // before `ref_lat` without looking ahead.
-        var assignments = new List<(string Key, int ValueStart, int ValueEnd)>();
+        var assignments = new List<(string Key, int Index, int ValueStart, int ValueEnd)>();
         var quote = '\0';
         for (var i = 0; i < code.Length; i++)
         {
@@ -252,8 +252,11 @@ public static class NamelistReader
                 bracket--;
             }
             // The depth count pairs nested brackets, so in `a(b(1)) = 2` the key is still `a`.
+            // Only a plain whole-number subscript is kept as the index; anything else leaves it 0.
+            var index = 0;
             if (bracket >= 0 && code[bracket] == ')')
             {
+                var close = bracket;
                 var depth = 0;
                 while (bracket >= 0)
                 {
@@ -263,6 +266,7 @@ public static class NamelistReader
                     }
                     else if (code[bracket] == '(' && --depth == 0)
                     {
+                        int.TryParse(code.Substring(bracket + 1, close - bracket - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out index);
                         bracket--;
                         break;
                     }
@@ -294,21 +298,33 @@ public static class NamelistReader
             if (assignments.Count > 0)
             {
                 var last = assignments[^1];
-                assignments[^1] = (last.Key, last.ValueStart, nameStart);
+                assignments[^1] = (last.Key, last.Index, last.ValueStart, nameStart);
             }
             // The last assignment keeps running to the end of the body until a later key cuts it
             // short.
-            assignments.Add((key, i + 1, code.Length));
+            assignments.Add((key, index, i + 1, code.Length));
         }
 
-        foreach (var (key, valueStart, valueEnd) in assignments)
+        foreach (var (key, index, valueStart, valueEnd) in assignments)
         {
             // The trailing comma of the final element is dropped here; SplitTopLevel also drops
             // empty parts, so `a = 1,` and `a = 1` give the same value.
             var raw = code.Substring(valueStart, valueEnd - valueStart).Trim().TrimEnd(',').Trim();
-            // The indexer overwrites, so a key assigned twice in one group keeps the later value,
-            // and every index of `x(1)` and `x(2)` goes to the same key `x`.
-            group[key] = ParseValue(raw, group.Name, key);
+            // The indexer overwrites, so a key assigned twice in one group keeps the later value.
+            // An indexed `x(2) = 5` (or `x(2) = 5, 6`) instead writes its elements from that 1-based
+            // index into the value `x` already holds, keeping the others; an integer mixed with
+            // reals is promoted to real, as in ParseValue.
+            var value = ParseValue(raw, group.Name, key);
+            if (index > 0 && group.TryGetValue(key, out var prior) && index <= prior.Count + 1)
+            {
+                var items = new object[Math.Max(prior.Count, index - 1 + value.Count)];
+                for (var j = 0; j < items.Length; j++)
+                {
+                    items[j] = j >= index - 1 && j < index - 1 + value.Count ? value.RawItem(j - index + 1) : prior.RawItem(j);
+                }
+                value = NamelistValue.FromItems(prior.Kind == value.Kind ? value.Kind : NamelistValueKind.Real, prior.IsList || items.Length > 1, items);
+            }
+            group[key] = value;
         }
     }
 

@@ -70,6 +70,14 @@ public class CoreTests
     }
 
     [Fact]
+    public void IndexedAssignmentsSetOneElementOfTheList()
+    {
+        var group = Namelist.Parse("&share\n e_we = 1, 2, 3,\n e_we(2) = 5,\n res(1) = 'a',\n res(2) = 'b',\n/")["share"];
+        Assert.Equal(new long[] { 1, 5, 3 }, group["e_we"].AsIntegerList());
+        Assert.Equal(new[] { "a", "b" }, group["res"].AsStringList());
+    }
+
+    [Fact]
     public void NamelistInputTakesGridAndLevelsFromWpsOutput()
     {
         var wps = Temp();
