@@ -2,6 +2,7 @@ using GalsaNex.Site;
 using GalsaNex.Site.Buildings;
 using GalsaNex.Site.Context;
 using GalsaNex.Site.Form;
+using GalsaNex.Site.Raster;
 using GalsaNex.Site.Terrain;
 using GalsaNex.Site.Thermal;
 using Xunit;
@@ -44,6 +45,33 @@ public sealed class SiteTests : IDisposable
         var ground = ThermalSensors.Generate(model, 100).Where(s => s.Kind == ThermalSensors.Ground).ToList();
         Assert.NotEmpty(ground);
         Assert.All(ground, s => Assert.Equal(-Math.Sqrt(0.5), s.Nx, 1e-4));
+    }
+
+    [Fact]
+    public async Task BilinearResampleTakesA1mRasterOntoA2mGrid()
+    {
+        // An 8 x 8 float TIFF of 1 m pixels from (0, 8), each pixel holding its column index.
+        string path = Path.Combine(_dir, "dsm.tif");
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write("II"u8); w.Write((ushort)42); w.Write(8u);
+            (ushort Tag, ushort Type, uint Count, uint Value)[] tags =
+            [
+                (256, 3, 1, 8), (257, 3, 1, 8), (258, 3, 1, 32), (259, 3, 1, 1), (273, 4, 1, 218), (277, 3, 1, 1),
+                (278, 3, 1, 8), (279, 4, 1, 256), (339, 3, 1, 3), (33550, 12, 3, 146), (33922, 12, 6, 170),
+            ];
+            w.Write((ushort)tags.Length);
+            foreach (var t in tags) { w.Write(t.Tag); w.Write(t.Type); w.Write(t.Count); w.Write(t.Value); }
+            w.Write(0u);
+            foreach (double d in new double[] { 1, 1, 0, 0, 0, 0, 0, 8, 0 }) w.Write(d);
+            for (int i = 0; i < 64; i++) w.Write((float)(i % 8));
+        }
+        using var tiff = await GeoTiff.OpenAsync(new FileRangeSource(path));
+
+        var z = await Resample.BilinearAsync(tiff, 0, 0, 8, 8, 4, 4);
+
+        // Each 2 m cell centre lies midway between two source pixels: 0.5, 2.5, 4.5, 6.5.
+        Assert.Equal(new[] { 0.5f, 2.5f, 4.5f, 6.5f }, Enumerable.Range(0, 4).Select(c => z[1, c]));
     }
 
     [Fact]

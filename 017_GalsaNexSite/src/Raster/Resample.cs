@@ -6,8 +6,9 @@ namespace GalsaNex.Site.Raster;
 /// are damped when averaged over a 2 m cell, so an area-averaged DSM under-represents exactly
 /// where a shed sits. Bilinear resampling preserves the DSM's 1 m structure on the 2 m grid and
 /// is much faster than per-pixel area averages.</para>
-/// <para>Resampling to a coarser grid is unsupported: a 2:1 source:output ratio would alias every
-/// other source pixel into the result. <see cref="AreaAverage"/> remains for that.</para>
+/// <para>Resampling to a grid more than twice as coarse is unsupported: above a 2:1 source:output
+/// ratio the two bilinear taps skip source pixels, aliasing them out of the result.
+/// <see cref="AreaAverage"/> remains for that.</para>
 /// </summary>
 public static class Resample
 {
@@ -18,10 +19,10 @@ public static class Resample
     {
         var (colW, rowN) = tiff.WorldToPixel(west, north);
         var (colE, rowS) = tiff.WorldToPixel(east, south);
-        // The ratio is source pixels per output pixel; anything above 1 means the output is
-        // coarser than the source and is rejected.
+        // The ratio is source pixels per output pixel; anything above 2 means the taps skip
+        // source pixels and is rejected.
         double sx = (colE - colW) / colsOut, sy = (rowS - rowN) / rowsOut;
-        if (sx > 1.0 || sy > 1.0)
+        if (sx > 2.0 || sy > 2.0)
             throw new NotSupportedException(
                 $"bilinear resampling to a coarser grid ({sx:0.##} x {sy:0.##} source pixels per output pixel)");
 
