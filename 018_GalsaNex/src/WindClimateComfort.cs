@@ -259,7 +259,9 @@ public static class WindClimateComfort
         // so the result is identical to the sequential loop.
         Parallel.For(0, nProbes, p =>
         {
-            // A scratch array per probe avoids sharing buffers between workers.
+            // Arrays per probe avoid sharing buffers between workers.
+            var mean = new double[nSectors];
+            var gust = new double[nSectors];
             var scratch = new double[nSectors];
             for (int t = 0; t < table.Count; t++)
             {
@@ -270,12 +272,15 @@ public static class WindClimateComfort
                     double factor = k.A == k.B
                         ? ratios.Ratios[p, k.A]
                         : k.WA * ratios.Ratios[p, k.A] + k.WB * ratios.Ratios[p, k.B];
-                    scratch[s] = hf * factor;
+                    mean[s] = hf * factor;
+                    // Gust ratios, where present, are used as they stand; otherwise the gust is the
+                    // mean times the gust factor.
+                    gust[s] = ratios.GustRatios is { } g
+                        ? hf * (k.A == k.B ? g[p, k.A] : k.WA * g[p, k.A] + k.WB * g[p, k.B])
+                        : mean[s] * gustFactor.GetValueOrDefault();
                 }
-                // The same combined factor goes in as mean, gust and scratch, so RowExceedance's
-                // rewrite of scratch changes the gust input too.
                 exceedance[p, t] = RowExceedance(table[t], wp, truncation,
-                    scratch, scratch, scratch, peakFactor);
+                    mean, gust, scratch, peakFactor);
             }
             var probe = new double[table.Count];
             // Copies the row out because Walk takes a span, not a row of the 2-D array.

@@ -299,4 +299,24 @@ public sealed class WeatherTests : IDisposable
         Assert.Equal(Math.Exp(-1.5625), result.Exceedance[0, 0], 9);
         Assert.Equal("B", result.Categories[0]!.Value.ClassLetter);
     }
+
+    [Fact]
+    public void ClimateGustRowTestsTheGustRatioOrGustFactor()
+    {
+        var climate = new WindClimate
+        {
+            SectorCount = 1,
+            Periods = [new WindClimatePeriod { Period = AnnualPeriod.Year,
+                Sectors = [new WindClimateSector { Direction = 0, Probability = 1, WeibullC = 2, WeibullK = 2 }] }],
+        };
+        WindComfortThreshold[] table = [new(1, 4.0, 0.0, "Unsafe", "S", ComfortOperator.Greater, SpeedReference.Gust, isSafety: true)];
+        // Gust = mean 1.0 x factor 2: the gust exceeds 4 m/s when the reference exceeds 2 m/s, e^-1.
+        var byFactor = WindClimateComfort.ClassifyAll(table, climate, AnnualPeriod.Year,
+            new WindSpeedRatios([0.0], new double[,] { { 1.0 } }, 10, 0.5), gustFactor: 2.0);
+        Assert.Equal(Math.Exp(-1), byFactor.Exceedance[0, 0], 9);
+        // A gust ratio of 4 stands as it is (no factor): the reference need only exceed 1 m/s, e^-0.25.
+        var byRatio = WindClimateComfort.ClassifyAll(table, climate, AnnualPeriod.Year,
+            new WindSpeedRatios([0.0], new double[,] { { 1.0 } }, 10, 0.5, new double[,] { { 4.0 } }), gustFactor: 2.0);
+        Assert.Equal(Math.Exp(-0.25), byRatio.Exceedance[0, 0], 9);
+    }
 }
