@@ -144,6 +144,13 @@ public sealed class NodeTests : IDisposable
     }
 
     [Fact]
+    public void SyncthingScanWithAMistypedUrlIsReportedAsAFailure()
+    {
+        string? said = SyncthingScan.Notify("http://127.0.0.1:8384x", "k3y", "default", "case-1.tar.gz", new Serves([]));
+        Assert.Contains("failed (UriFormatException", said);
+    }
+
+    [Fact]
     public void LatestTimesSkipTheInitialDirectoryAndNeedEveryProcessor()
     {
         string caseDir = Path.Combine(_dir, "case");

@@ -132,15 +132,15 @@ public static class SyncthingScan
         HttpMessageHandler? handler = null,
         TimeSpan? timeout = null)
     {
-        // Without an api key or folder there is nothing to ask for.
-        using HttpRequestMessage? request = Request(url, apiKey, folder, fileName);
-        if (request is null)
-        {
-            return null;
-        }
-
         try
         {
+            // Without an api key or folder there is nothing to ask for.
+            using HttpRequestMessage? request = Request(url, apiKey, folder, fileName);
+            if (request is null)
+            {
+                return null;
+            }
+
             using HttpClient client = handler is null
                 ? new HttpClient(SyncthingHttp.LoopbackHandler())
                 : new HttpClient(handler, disposeHandler: false);
