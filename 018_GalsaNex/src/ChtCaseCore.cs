@@ -556,7 +556,7 @@ public sealed class ChtCaseCore : IRunnableCase, IEngineConfiguredCase, IProbeTa
             // WithRegion keeps a region the function already names; only an unscoped one is
             // scoped to the first solved region.
             var scoped = RegionNames.Count > 0 ? f.WithRegion(RegionNames[0]) : f;
-            sb.AppendLine(ControlDictFunctions.Indent(scoped.BlockText(), "    "));
+            sb.AppendLine(ControlDictFunctions.Indent(scoped.BlockText(Extras.FunctionKey(f)), "    "));
         }
         sb.AppendLine("}");
         return sb.ToString();

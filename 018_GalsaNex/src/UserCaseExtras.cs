@@ -86,6 +86,18 @@ namespace GalsaNex
         }
 
         /// <summary>
+        /// The key <paramref name="function"/> is written under in <c>functions{}</c>: its name, with
+        /// <c>_region</c> appended when another recorded object of that name belongs to a different
+        /// region, since one <c>functions{}</c> block holds a single object per key.
+        /// </summary>
+        public string FunctionKey(UserFunctionObject function)
+            => !string.IsNullOrEmpty(function.Region) && System.Linq.Enumerable.Any(Functions, other =>
+                   string.Equals(other.Name, function.Name, System.StringComparison.Ordinal) &&
+                   !string.Equals(other.Region, function.Region, System.StringComparison.Ordinal))
+                ? $"{function.Name}_{function.Region}"
+                : function.Name;
+
+        /// <summary>
         /// Write these extras into the given snappyHexMeshDicts and controlDicts of
         /// <paramref name="target"/>. A no-op when there are no extras.
         /// </summary>
@@ -232,10 +244,10 @@ namespace GalsaNex
                     continue;
                 }
 
-                // A parsed body is written under its name; a second write with the same name goes
-                // through Entry.Modify on the same key.
+                // A parsed body is written under its FunctionKey; a second write with the same key
+                // goes through Entry.Modify on the same key.
                 foreach (UserFunctionObject function in member)
-                    log.AppendLine(new Entry(location, new EntryKey("functions", function.Name), function.BodyForWrite(), false).Modify(target));
+                    log.AppendLine(new Entry(location, new EntryKey("functions", FunctionKey(function)), function.BodyForWrite(), false).Modify(target));
 
                 // One include per file regardless of how many verbatim bodies there are — they all
                 // share the same sidecar container.
@@ -256,7 +268,7 @@ namespace GalsaNex
             {
                 // Each verbatim object is written as a full name { ... } block, and the blocks are
                 // separated by blank lines.
-                raw.AppendLine(function.BlockText());
+                raw.AppendLine(function.BlockText(FunctionKey(function)));
                 raw.AppendLine();
             }
 

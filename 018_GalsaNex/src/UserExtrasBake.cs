@@ -99,7 +99,7 @@ namespace GalsaNex
                     string before = System.IO.File.ReadAllText(path);
                     string text = before;
                     foreach (UserFunctionObject function in extras.Functions)
-                        text = ControlDictFunctions.UpsertMember(text, "functions", function.Name, function.BlockText());
+                        text = ControlDictFunctions.UpsertMember(text, "functions", extras.FunctionKey(function), function.BlockText(extras.FunctionKey(function)));
                     if (text != before)
                     {
                         System.IO.File.WriteAllText(path, text);

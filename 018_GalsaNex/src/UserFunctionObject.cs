@@ -133,10 +133,11 @@ namespace GalsaNex
         }
 
         /// <summary>
-        /// The complete <c>name { ... }</c> block, with the body indented by four spaces.
+        /// The complete <c>name { ... }</c> block, with the body indented by four spaces; the block is
+        /// headed by <paramref name="key"/> when one is given, by <see cref="Name"/> otherwise.
         /// Verbatim bodies keep their own text and get a leading <c>region</c> line when they need one.
         /// </summary>
-        public string BlockText()
+        public string BlockText(string key = null)
         {
             string body;
             if (IsRaw)
@@ -158,7 +159,7 @@ namespace GalsaNex
 
             // Every body line is indented by four spaces inside name { ... }; for example "type
             // probes;" becomes "    type probes;".
-            return $"{Name}\n{{\n{ControlDictFunctions.Indent(body, "    ")}\n}}";
+            return $"{key ?? Name}\n{{\n{ControlDictFunctions.Indent(body, "    ")}\n}}";
         }
 
         private static bool HasRegionKey(string body)

@@ -312,6 +312,19 @@ public sealed class OpenFoamTests : IDisposable
     }
 
     [Fact]
+    public void FunctionObjectsOfOneNameInTwoRegionsAreBothWritten()
+    {
+        var campus = CampusDefaults.Build("campus", _dir, [5, 0, 0, 0, 0, 2], withTerrain: false,
+            _ => MeshPrimitives.Box(new Aabb(new Vec3(0, 0, 0), new Vec3(10, 10, 10))), withVegetation: false);
+        foreach (string region in new[] { "air", "buildings" })
+            campus.Extras.Add(UserFunctionObject.FromText("minMaxT", "type fieldMinMax;\nfields (T);", region));
+
+        campus.WriteCase();
+        string controlDict = File.ReadAllText(Path.Combine(_dir, "campus", "system", "controlDict"));
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(controlDict, @"type\s+fieldMinMax;").Count);
+    }
+
+    [Fact]
     public void CheckMeshFailureBesidesHighAspectRatioStaysAMeshFailure()
     {
         string log = Header + """
