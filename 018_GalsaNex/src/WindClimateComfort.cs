@@ -263,25 +263,18 @@ public static class WindClimateComfort
             var mean = new double[nSectors];
             var gust = new double[nSectors];
             var scratch = new double[nSectors];
-            for (int t = 0; t < table.Count; t++)
+            // The sector ratios depend on the probe alone, so they are blended once for every row.
+            for (int s = 0; s < nSectors; s++)
             {
-                var wp = periods[t];
-                for (int s = 0; s < nSectors; s++)
-                {
-                    var k = weights[s];
-                    double factor = k.A == k.B
-                        ? ratios.Ratios[p, k.A]
-                        : k.WA * ratios.Ratios[p, k.A] + k.WB * ratios.Ratios[p, k.B];
-                    mean[s] = hf * factor;
-                    // Gust ratios, where present, are used as they stand; otherwise the gust is the
-                    // mean times the gust factor.
-                    gust[s] = ratios.GustRatios is { } g
-                        ? hf * (k.A == k.B ? g[p, k.A] : k.WA * g[p, k.A] + k.WB * g[p, k.B])
-                        : mean[s] * gustFactor.GetValueOrDefault();
-                }
-                exceedance[p, t] = RowExceedance(table[t], wp, truncation,
-                    mean, gust, scratch, peakFactor);
+                var k = weights[s];
+                double Blend(double[,] r) => k.A == k.B ? r[p, k.A] : k.WA * r[p, k.A] + k.WB * r[p, k.B];
+                mean[s] = hf * Blend(ratios.Ratios);
+                // Gust ratios, where present, are used as they stand; otherwise the gust is the
+                // mean times the gust factor.
+                gust[s] = ratios.GustRatios is { } g ? hf * Blend(g) : mean[s] * gustFactor.GetValueOrDefault();
             }
+            for (int t = 0; t < table.Count; t++)
+                exceedance[p, t] = RowExceedance(table[t], periods[t], truncation, mean, gust, scratch, peakFactor);
             var probe = new double[table.Count];
             // Copies the row out because Walk takes a span, not a row of the 2-D array.
             for (int t = 0; t < table.Count; t++) probe[t] = exceedance[p, t];

@@ -283,15 +283,18 @@ public sealed class WeatherTests : IDisposable
         Assert.Equal("D", WindComfort.ClassifyAll(WindComfortMetric.LawsonGeneral, [walking])[0]!.Value.ClassLetter);
     }
 
+    // One sector all year round, Weibull c = 2 and k = 2, so P(V > u) = e^-(u/2)^2.
+    static WindClimate OneSectorClimate() => new()
+    {
+        SectorCount = 1,
+        Periods = [new WindClimatePeriod { Period = AnnualPeriod.Year,
+            Sectors = [new WindClimateSector { Direction = 0, Probability = 1, WeibullC = 2, WeibullK = 2 }] }],
+    };
+
     [Fact]
     public void ClimateClassTestsTheMeanLegOnTheMean()
     {
-        var climate = new WindClimate
-        {
-            SectorCount = 1,
-            Periods = [new WindClimatePeriod { Period = AnnualPeriod.Year,
-                Sectors = [new WindClimateSector { Direction = 0, Probability = 1, WeibullC = 2, WeibullK = 2 }] }],
-        };
+        var climate = OneSectorClimate();
         var ratios = new WindSpeedRatios([0.0], new double[,] { { 1.0 } }, 10, 0.5);
         var result = WindClimateComfort.ClassifyAll(WindComfort.Thresholds(WindComfortMetric.CityOfLondon),
             climate, AnnualPeriod.Year, ratios, gustFactor: 1.5);
@@ -303,12 +306,7 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void ClimateGustRowTestsTheGustRatioOrGustFactor()
     {
-        var climate = new WindClimate
-        {
-            SectorCount = 1,
-            Periods = [new WindClimatePeriod { Period = AnnualPeriod.Year,
-                Sectors = [new WindClimateSector { Direction = 0, Probability = 1, WeibullC = 2, WeibullK = 2 }] }],
-        };
+        var climate = OneSectorClimate();
         WindComfortThreshold[] table = [new(1, 4.0, 0.0, "Unsafe", "S", ComfortOperator.Greater, SpeedReference.Gust, isSafety: true)];
         // Gust = mean 1.0 x factor 2: the gust exceeds 4 m/s when the reference exceeds 2 m/s, e^-1.
         var byFactor = WindClimateComfort.ClassifyAll(table, climate, AnnualPeriod.Year,
