@@ -99,7 +99,10 @@ namespace GalsaNex
                     string before = System.IO.File.ReadAllText(path);
                     string text = before;
                     foreach (UserFunctionObject function in extras.Functions)
-                        text = ControlDictFunctions.UpsertMember(text, "functions", extras.FunctionKey(function), function.BlockText(extras.FunctionKey(function)));
+                    {
+                        string key = extras.FunctionKey(function);
+                        text = ControlDictFunctions.UpsertMember(text, "functions", key, function.BlockText(key));
+                    }
                     if (text != before)
                     {
                         System.IO.File.WriteAllText(path, text);
